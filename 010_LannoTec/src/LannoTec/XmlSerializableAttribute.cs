@@ -1,0 +1,11 @@
+using System;
+using System.Xml.Serialization;
+ 
+namespace LannoTec
+{
+  [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
+  internal class XmlSerializableAttribute : Attribute
+  {
+  
+  }
+}

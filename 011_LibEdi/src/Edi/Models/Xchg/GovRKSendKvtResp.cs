@@ -1,0 +1,10 @@
+namespace Edi.Models.Xchg
+{//LibEDI.Core
+
+  /// <summary>
+  /// Результат передачі повідомлення до реситорію СГ
+  /// </summary>
+  public class GovRKSendKvtResp : ResponseBase
+  {
+  }
+}

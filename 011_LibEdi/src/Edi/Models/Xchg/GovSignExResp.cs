@@ -1,0 +1,14 @@
+namespace Edi.Models.Xchg
+{   //LibEDI.Core
+
+  /// <summary>
+  ///   Відповідь на запит підприємного підпису
+  /// </summary>
+  public class GovSignExResp : ResponseBase
+  {
+    /// <summary>
+    /// Підписаний документ
+    /// </summary>
+    public byte[] Body { get; set; }
+  }
+}

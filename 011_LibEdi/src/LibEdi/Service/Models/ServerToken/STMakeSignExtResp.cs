@@ -1,0 +1,10 @@
+namespace LibEdi.Service.Models.ServerToken
+{
+    public class STMakeSignExtResp : STResponseBase
+    {
+        /// <summary>
+        /// Signature bytes.
+        /// </summary>
+        public byte[] SignBuf { get; set; }
+    }
+}
