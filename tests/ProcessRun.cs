@@ -1,0 +1,40 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace Tests
+{
+    /// <summary>Runs a program of the build under Mono in a folder of its own, as a user starts it.</summary>
+    static class ProcessRun
+    {
+        public static string NewFolder()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "edi-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        public static string CopyExe(Type typeInExe, string dir)
+        {
+            var src = typeInExe.Assembly.Location;
+            var dst = Path.Combine(dir, Path.GetFileName(src));
+            File.Copy(src, dst, true);
+            return dst;
+        }
+
+        public static int Mono(string exe, string args = "")
+        {
+            var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
+            {
+                UseShellExecute = false,
+                WorkingDirectory = Path.GetDirectoryName(exe),
+            };
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            using (var p = Process.Start(psi))
+            {
+                if (!p.WaitForExit(60000)) { p.Kill(); throw new TimeoutException(exe); }
+                return p.ExitCode;
+            }
+        }
+    }
+}
