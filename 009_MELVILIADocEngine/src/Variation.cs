@@ -9,7 +9,6 @@ using System.Windows.Forms;
 using System.IO;
 using System.Reflection;
 using MELVILIA.DocEngine.Infrastructure;
-using MELVILIA.Report.Data.Builders;
 using MELVILIA.Config;
 
 using PropertyInfo = MELVILIA.Report.Info.PropertyInfo;

@@ -1,0 +1,19 @@
+using System;
+
+namespace MELVILIA.Report.Document
+{
+    /// <summary>A field of the document changed: table ("MAIN" for the main fields), row and field.</summary>
+    public class DocumentReportFieldChangeEventArgs : EventArgs
+    {
+        public DocumentReportFieldChangeEventArgs(string table, int row, string field)
+        {
+            Table = table;
+            Row = row;
+            Field = field;
+        }
+
+        public string Table { get; }
+        public int Row { get; }
+        public string Field { get; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace MELVILIA.Report.Info
+{
+    /// <summary>Whether a field may be edited: Yes, No, or Disabled (shown greyed).</summary>
+    public enum EEditableValue
+    {
+        Yes = 0,
+        No = 1,
+        Disabled = 2,
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace MELVILIA.Report.Info
+{
+    /// <summary>What every field description of a report has: its name and caption.</summary>
+    [Serializable]
+    public class PropertyInfo
+    {
+        public string Name { get; set; }
+        public string Description { get; set; }
+
+        public override string ToString() => Name;
+    }
+}
