@@ -109,7 +109,12 @@ namespace MELVILIA.DocEngine
         {
             SimpleVisualDocument.PropertyInfo pi;
             var main = TabNum == 0 ? this : CreateForTable(0, 0);
-            return main.TryGetProp(name, out pi) ? pi.PXInfo.ExtendedProperties : null;
+            if (!main.TryGetProp(name, out pi))
+                return null;
+            var res = new HybridDictionary(true);
+            foreach (System.Collections.DictionaryEntry e in pi.PXInfo.ExtendedProperties)
+                res[e.Key.ToString()] = e.Value;
+            return res;
         }
 
         /// <summary>

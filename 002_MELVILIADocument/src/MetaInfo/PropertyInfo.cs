@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
+using System.Collections;
 using MELVILIA.Report.Info;
 
 namespace MELVILIA.Document.MetaInfo
@@ -12,7 +12,7 @@ namespace MELVILIA.Document.MetaInfo
     [Serializable]
     public class PropertyInfo : MELVILIA.Report.Info.PropertyInfo
     {
-        HybridDictionary _ExtendedProperties;
+        Hashtable _ExtendedProperties;
 
         public PropertyInfo() { }
 
@@ -32,9 +32,24 @@ namespace MELVILIA.Document.MetaInfo
         public bool? IsCheckBoxType { get; set; }
         public EEditableValue IsEditable { get; set; } = EEditableValue.Yes;
 
-        public HybridDictionary ExtendedProperties
+        /// <summary>Settings keyed by their text, in any case: the key '\'' and "'" are one.</summary>
+        public Hashtable ExtendedProperties
         {
-            get { return _ExtendedProperties ?? (_ExtendedProperties = new HybridDictionary(true)); }
+            get { return _ExtendedProperties ?? (_ExtendedProperties = new Hashtable(new TextKeyComparer())); }
+        }
+
+        [Serializable]
+        class TextKeyComparer : IEqualityComparer
+        {
+            public new bool Equals(object x, object y)
+            {
+                return string.Equals(x?.ToString(), y?.ToString(), StringComparison.OrdinalIgnoreCase);
+            }
+
+            public int GetHashCode(object obj)
+            {
+                return StringComparer.OrdinalIgnoreCase.GetHashCode(obj.ToString());
+            }
         }
 
         public override string ToString() => Name;

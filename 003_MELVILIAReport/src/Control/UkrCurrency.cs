@@ -54,7 +54,7 @@ namespace MELVILIA.Report.Control
 
         /// <summary>
         /// The amount in words with a capital first letter. With the currency the fraction is
-        /// written as a number of kopecks (digits places, rounded); shortCurrency writes
+        /// written as a number of kopecks (digits places, rounded half away from zero); shortCurrency writes
         /// "грн."/"коп." instead of the words.
         /// </summary>
         public static string Str(double value, bool withCurrency, int digits, bool shortCurrency, string lang)
@@ -68,7 +68,8 @@ namespace MELVILIA.Report.Control
             }
             if (digits < 0)
                 digits = 0;
-            decimal amount = Math.Round((decimal)value, digits, MidpointRounding.AwayFromZero);
+            // Without the currency the fraction is dropped, so 12.5 is written as twelve.
+            decimal amount = withCurrency ? Math.Round((decimal)value, digits, MidpointRounding.AwayFromZero) : Math.Truncate((decimal)value);
             long whole = (long)Math.Truncate(amount);
             long frac = (long)((amount - whole) * (decimal)Math.Pow(10, digits));
 

@@ -9,22 +9,16 @@ namespace Edi.Models
 {
 	public static partial class Packed
 	{
-        [DllImport("liblzma.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern unsafe int Lzma86_GetUnpackSize(byte* src, uint srcLen, out ulong unpackSize);
+        // liblzma.dll is reached through its stand-in (stubs/DocStubs/Liblzma.cs).
+        public static unsafe int Lzma86_GetUnpackSize(byte* src, uint srcLen, out ulong unpackSize) => Liblzma.Lzma.Lzma86_GetUnpackSize(src, srcLen, out unpackSize);
 
-        [DllImport("liblzma.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern unsafe int Lzma86_Decode(byte* dest, ref uint destLen, byte* src, ref uint srcLen);
+        public static unsafe int Lzma86_Decode(byte* dest, ref uint destLen, byte* src, ref uint srcLen) => Liblzma.Lzma.Lzma86_Decode(dest, ref destLen, src, ref srcLen);
 
-        [DllImport("liblzma.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern unsafe int Lzma86_Encode(byte* dest, ref uint destLen, byte* src, uint srcLen, int level, uint dictSize, int filterMode);
+        public static unsafe int Lzma86_Encode(byte* dest, ref uint destLen, byte* src, uint srcLen, int level, uint dictSize, int filterMode) => Liblzma.Lzma.Lzma86_Encode(dest, ref destLen, src, srcLen, level, dictSize, filterMode);
 
-		[DllImport("liblzma.dll", EntryPoint = "MakeEncode")]
-		static extern int MakeEncode([MarshalAs(UnmanagedType.IUnknown)] object inStream,
-			[MarshalAs(UnmanagedType.IUnknown)] object outStream, [MarshalAs(UnmanagedType.LPStr)] StringBuilder sbRes);
+		static int MakeEncode(object inStream, object outStream, StringBuilder sbRes) => Liblzma.Lzma.MakeEncode((Stream)inStream, (Stream)outStream, sbRes);
 
-		[DllImport("liblzma.dll", EntryPoint = "MakeDecode")]
-		static extern int MakeDecode([MarshalAs(UnmanagedType.IUnknown)] object inStream,
-			[MarshalAs(UnmanagedType.IUnknown)] object outStream, [MarshalAs(UnmanagedType.LPStr)] StringBuilder sbRes);
+		static int MakeDecode(object inStream, object outStream, StringBuilder sbRes) => Liblzma.Lzma.MakeDecode((Stream)inStream, (Stream)outStream, sbRes);
 
 		public enum LZMAProcType
 		{
