@@ -157,6 +157,8 @@ namespace DevExpress.Pdf
 
         static PdfGraphics() { FontFiles.Install(); }
 
+        internal static void EnsureFonts() { FontFiles.Install(); }
+
         public bool ConvertImagesToJpeg { get; set; }
 
         public void DrawString(string text, Font font, Brush brush, RectangleF rect)
