@@ -182,6 +182,9 @@ namespace MELVILIA.Document
         public void SetFormat(PropertyInfo property, DocumnetRowCellFormat format) { _Main.SetFormat(property, format); }
         public void SetStyle(PropertyInfo property, string style) { _Main.SetStyle(property, style); }
         public DocumentRowMerge[] GetMerges() { return _Main.GetMerges(); }
+        public DateTime? GetDateValue(string name) { return _Main.GetDateValue(name); }
+        public IDocumentTable DocumentTable { get { return null; } }
+        public int RowIndex { get { return 0; } }
         #endregion
     }
 
@@ -209,6 +212,13 @@ namespace MELVILIA.Document
         /// <summary>EDRPOU and department of each side of the document's route, in order.</summary>
         public List<string> ExchangeSidesEDRPOU { get; } = new List<string>();
         public List<string> ExchangeSidesDEPT { get; } = new List<string>();
+
+        /// <summary>Signing order of the document: the queue number of each signer, and their personal codes.</summary>
+        public List<int> SignQueueList { get; set; }
+        public List<string> SignQueueDRFOList { get; set; }
+
+        /// <summary>How the document is turned into the exchange (ECOM) documents of each provider.</summary>
+        public MELVILIA.Document.EDI.EDITransform EDITransform { get; set; }
 
         /// <summary>The document written as text: its binary serialization in Base64.</summary>
         public string ToBinaryRTFString()

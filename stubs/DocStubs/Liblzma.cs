@@ -1,6 +1,7 @@
 // Stand-in for liblzma.dll (the LZMA SDK build the program ships): its Lzma86_* buffer calls and
 // the MakeEncode/MakeDecode stream calls, handing the compression on to SharpCompress's LZMA.
-// Lzma86 data: 1 byte filter (0), 5 bytes LZMA properties, 8 bytes unpacked size, LZMA data.
+// Lzma86 data: 1 byte filter (0), 5 bytes LZMA properties, 8 bytes unpacked size, LZMA data
+// ending in its end marker, so data may follow it.
 // MakeEncode writes "PACKED_XML\0", the 4-byte unpacked size, then the same LZMA record without
 // the filter byte; MakeDecode reads that record from the stream's position.
 using System;
@@ -51,11 +52,14 @@ namespace Liblzma
             System.Runtime.InteropServices.Marshal.Copy((IntPtr)(src + 1), input, 0, input.Length);
             try
             {
-                byte[] output = ReadRecord(new MemoryStream(input));
+                var ms = new MemoryStream(input);
+                byte[] output = ReadRecord(ms);
                 if (output.Length > destLen)
                     return SZ_ERROR_OUTPUT_EOF;
                 System.Runtime.InteropServices.Marshal.Copy(output, 0, (IntPtr)dest, output.Length);
                 destLen = (uint)output.Length;
+                // Bytes after the LZMA data (its end marker) are not read: srcLen tells how many were.
+                srcLen = (uint)(1 + ms.Position);
                 return SZ_OK;
             }
             catch (Exception e) when (e is IOException || e is InvalidOperationException || e is ArgumentException)
@@ -102,7 +106,7 @@ namespace Liblzma
         {
             var body = new MemoryStream();
             byte[] props;
-            using (var lz = new LzmaStream(new LzmaEncoderProperties(false, Math.Max(dictSize, 1 << 12)), false, body))
+            using (var lz = new LzmaStream(new LzmaEncoderProperties(true, Math.Max(dictSize, 1 << 12)), false, body))
             {
                 input.CopyTo(lz);
                 props = lz.Properties;
@@ -122,14 +126,13 @@ namespace Liblzma
             Array.Copy(head, props, 5);
             long size = BitConverter.ToInt64(head, 5);
             var output = new byte[size];
-            using (var lz = new LzmaStream(props, input, input.Length - input.Position, size))
-            {
-                int read = 0, n;
-                while (read < size && (n = lz.Read(output, read, (int)(size - read))) > 0)
-                    read += n;
-                if (read != size)
-                    throw new IOException("LZMA data is cut short");
-            }
+            // Not disposed: that would close the caller's stream, which stays at the end of the data.
+            var lz = new LzmaStream(props, input, input.Length - input.Position, size);
+            int read = 0, n;
+            while (read < size && (n = lz.Read(output, read, (int)(size - read))) > 0)
+                read += n;
+            if (read != size)
+                throw new IOException("LZMA data is cut short");
             return output;
         }
     }

@@ -18,6 +18,12 @@ namespace MELVILIA.Document.Data
         /// <summary>Sets the cell format from its text form (see DocumnetRowCellFormat.Parse).</summary>
         void SetStyle(PropertyInfo property, string style);
         DocumentRowMerge[] GetMerges();
+        /// <summary>The value of a date field, or null when empty.</summary>
+        DateTime? GetDateValue(string name);
+        /// <summary>Table the row belongs to; null for the main fields.</summary>
+        IDocumentTable DocumentTable { get; }
+        /// <summary>Index of the row in its table; 0 for the main fields.</summary>
+        int RowIndex { get; }
     }
 
     /// <summary>A table of the document: its field descriptions and rows.</summary>

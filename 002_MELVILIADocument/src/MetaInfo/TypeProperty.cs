@@ -22,15 +22,19 @@ namespace MELVILIA.Document.MetaInfo
         Boolean = 12,
         Double = 13,
         Long = 14,
+        /// <summary>A link to a large object kept outside the document.</summary>
+        BLOB = 15,
+        /// <summary>Dictionary whose values are grouped.</summary>
+        SPRAV_GRP = 16,
 
-        String = typeText, STRING = typeText,
-        Integer = typeLong, LONG = typeLong,
-        Float = typeFloat, FLOAT = typeFloat, Numeric = typeFloat, NUMERIC = typeFloat,
+        String = typeText, STRING = typeText, Str = typeText,
+        Integer = typeLong, LONG = typeLong, IntNum = typeLong,
+        Float = typeFloat, FLOAT = typeFloat, Numeric = typeFloat, NUMERIC = typeFloat, Num = typeFloat, DECIMAL = typeFloat,
         Bool = typeBool, BOOL = typeBool,
         Date = typeDate, DATE = typeDate,
         DateTime = typeDateTime, DATETIME = typeDateTime,
         Time = typeTime, TIME = typeTime,
-        Table = typeTable, TABLE = typeTable,
-        Dictionary = typeVBDictionary, Dict = typeVBDictionary, SPRAV = typeVBDictionary,
+        Table = typeTable, TABLE = typeTable, Arr = typeTable,
+        Dictionary = typeVBDictionary, Dict = typeVBDictionary, SPRAV = typeVBDictionary, Dic = typeVBDictionary, DICTIONARY = typeVBDictionary,
     }
 }

@@ -1,10 +1,13 @@
 using System;
+using System.Collections.Generic;
+using MELVILIA.Report.Document;
 
 namespace MELVILIA.Document
 {
     /// <summary>
-    /// The document's script (VB text the template carries). Scripts are run only where
-    /// isScriptAllow is set; the service turns them off for every document it loads.
+    /// The document's script (VB text the template carries), run by the script engine only where
+    /// isScriptAllow is set. This library has no VB engine: the import step and the checks run no
+    /// script, so they leave the document as it is and report no message.
     /// </summary>
     [Serializable]
     public class DocumentScript
@@ -13,12 +16,22 @@ namespace MELVILIA.Document
 
         public string Text { get; set; }
 
+        /// <summary>Messages of the last check: errors, warnings and notes.</summary>
+        public List<ErorrInfo> ErrorFormatted { get; } = new List<ErorrInfo>();
+        public List<ErorrInfo> WarningFormatted { get; } = new List<ErorrInfo>();
+        public List<ErorrInfo> InfoFormatted { get; } = new List<ErorrInfo>();
+
         /// <summary>Runs the script's import step after data was loaded.</summary>
         public void Import()
         {
-            if (!isScriptAllow || string.IsNullOrEmpty(Text))
-                return;
-            throw new NotSupportedException("Document scripts are not run by this engine");
+        }
+
+        /// <summary>Runs the script's checks of the data; the messages go to the lists above.</summary>
+        public void Check()
+        {
+            ErrorFormatted.Clear();
+            WarningFormatted.Clear();
+            InfoFormatted.Clear();
         }
     }
 }

@@ -24,7 +24,15 @@ namespace MELVILIA.Document.Table
         }
 
         /// <summary>Index of the row in its table; 0 for the main fields.</summary>
-        public int Index { get { return Owner == null || TableName == "MAIN" ? 0 : Owner.GetRowIndex(TableName, this); } }
+        public int RowIndex { get { return Owner == null || TableName == "MAIN" ? 0 : Owner.GetRowIndex(TableName, this); } }
+
+        public IDocumentTable DocumentTable { get { return TableName == "MAIN" ? null : Owner?.GetTable(TableName); } }
+
+        public DateTime? GetDateValue(string name)
+        {
+            object v = GetValue(_Lookup(name));
+            return v is DateTime ? (DateTime?)v : null;
+        }
 
         public void SetValue(string name, object value)
         {
@@ -43,7 +51,7 @@ namespace MELVILIA.Document.Table
                 _Values.Remove(property.Name);
             else
                 _Values[property.Name] = v;
-            Owner?.OnFieldChanged(TableName, Index, property.Name);
+            Owner?.OnFieldChanged(TableName, RowIndex, property.Name);
         }
 
         public object GetValue(PropertyInfo property)

@@ -17,3 +17,15 @@ namespace MELVILIA.Report.Document
         public string Field { get; }
     }
 }
+
+namespace MELVILIA.Report.Document
+{
+    /// <summary>A message of a document check: its text, the field and the line it is about.</summary>
+    [System.Serializable]
+    public class ErorrInfo
+    {
+        public string errorMessage;
+        public string filedName;
+        public int line;
+    }
+}

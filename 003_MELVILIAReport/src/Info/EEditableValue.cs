@@ -6,5 +6,7 @@ namespace MELVILIA.Report.Info
         Yes = 0,
         No = 1,
         Disabled = 2,
+        /// <summary>Kept from the user's edits (a table as a whole).</summary>
+        Protected = 3,
     }
 }

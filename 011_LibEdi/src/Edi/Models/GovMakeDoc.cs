@@ -28,6 +28,8 @@ namespace Edi.Models {
     using MELVILIA.Document.Controls;
     using MELVILIA.Tgr;
     using MELVILIA.Report.Convertor;
+    using PropertyInfo = MELVILIA.Document.MetaInfo.PropertyInfo;
+    using FieldInfo = MELVILIA.Report.Info.FieldInfo;
 
     /// <summary>
     /// Гос.формы
