@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Runtime.Serialization.Formatters.Binary;
 using MELVILIA.Document.Data;
 using MELVILIA.Document.MetaInfo;
 using MELVILIA.Document.Table;
@@ -221,19 +219,8 @@ namespace MELVILIA.Document
         public MELVILIA.Document.EDI.EDITransform EDITransform { get; set; }
 
         /// <summary>The document written as text: its binary serialization in Base64.</summary>
-        public string ToBinaryRTFString()
-        {
-            using (var ms = new MemoryStream())
-            {
-                new BinaryFormatter().Serialize(ms, this);
-                return Convert.ToBase64String(ms.ToArray());
-            }
-        }
+        public string ToBinaryRTFString() { return Serialize.BinaryText.Write(this); }
 
-        public static RTFDocument FromBinaryRTFString(string data)
-        {
-            using (var ms = new MemoryStream(Convert.FromBase64String(data)))
-                return (RTFDocument)new BinaryFormatter().Deserialize(ms);
-        }
+        public static RTFDocument FromBinaryRTFString(string data) { return Serialize.BinaryText.Read<RTFDocument>(data); }
     }
 }

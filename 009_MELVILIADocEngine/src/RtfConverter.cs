@@ -35,7 +35,7 @@ namespace MELVILIA.DocEngine.BRATAVEX.RtfToHtml
         readonly int _Resolution;
         readonly Dictionary<int, string> _Fonts = new Dictionary<int, string>();
         readonly List<Color> _Colors = new List<Color>();
-        Encoding _Enc = Encoding.GetEncoding(1251);
+        Encoding _Enc = MELVILIA.Common.Encoding.CodePages.Get(MELVILIA.Common.Encoding.CodePages.Default);
 
         ContentItem _Container;          // where the paragraphs go: root, header, footer
         ContentItem _Para;               // current paragraph
@@ -141,7 +141,7 @@ namespace MELVILIA.DocEngine.BRATAVEX.RtfToHtml
             Style s = st.Style;
             switch (k.NodeKey)
             {
-                case "ansicpg": try { _Enc = Encoding.GetEncoding(p); } catch (ArgumentException) { } break;
+                case "ansicpg": _Enc = MELVILIA.Common.Encoding.CodePages.Get(p); break;
                 case "paperw": DocProps.PaperWidth = p; break;
                 case "paperh": DocProps.PaperHeight = p; break;
                 case "margl": DocProps.MargL = p; break;

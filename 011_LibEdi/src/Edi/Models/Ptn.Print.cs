@@ -6,9 +6,8 @@ using System.Drawing;
 using System.Linq;
 using Edi.Models.Xchg;
 using LibEdi;
-using PDFExport;
+using static Edi.Models.PDFExport;
 using Edi.Models.PdfCnv;
-using Edi.Models.RtfToPdf;
 using MELVILIA.Report.Convertor;
 
 namespace Edi.Models

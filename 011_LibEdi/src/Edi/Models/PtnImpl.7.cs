@@ -20,7 +20,7 @@ using Edi.Models.PdfCnv;
 using Edi.Models.Xchg;
 using ICSharpCode.SharpZipLib.Zip;
 using LibEdi;
-using PDFExport;
+using static Edi.Models.PDFExport;
 
 namespace Edi.Models
 {
