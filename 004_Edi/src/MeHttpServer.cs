@@ -352,14 +352,14 @@ namespace Edi
         // 1 = API
         private IMeLic GetLicByHeader(HttpListenerContext ctx)
         {
-            return MeCallCtx.FromCtx(ctx).PrgType == MePrgType.MPV1C ? _MeLic.Lic1C : _MeLic.LicAPI;
+            return MeCallCtx.FromCtx(ctx).PrgType == MePrgType.Me1C ? _MeLic.Lic1C : _MeLic.LicAPI;
         }
 
         // 0 = 1C
         // 1 = API
         private IMeLic GetLicByHeader(MeCallCtx mc)
         {
-            return mc.PrgType == MePrgType.MPV1C ? _MeLic.Lic1C : _MeLic.LicAPI;
+            return mc.PrgType == MePrgType.Me1C ? _MeLic.Lic1C : _MeLic.LicAPI;
         }
 
         private delegate TResp GenericHandlerNoReqDelegate<TResp>(MeCallCtx mc);

@@ -315,7 +315,7 @@ namespace Edi
                                 // modules have already expired.
                                 if (! matched)
                                 {
-                                    EdiLogger.Write(EdiLogLevel.INFORM, Properties.Messages.MsgNoPtah, fileName);
+                                    EdiLogger.Write(EdiLogLevel.INFO, Properties.Messages.MsgNoPtah, fileName);
                                 }
                             }
                         }
@@ -326,22 +326,22 @@ namespace Edi
                     _MeLicImplAPI.SetFirms(apiFirms);
                     _Me1cLicImpl.SetFirms(c1cFirms);
 
-                    EdiLogger.Write(EdiLogLevel.INFORM, Properties.Messages.MsgCurrentLic);
+                    EdiLogger.Write(EdiLogLevel.INFO, Properties.Messages.MsgCurrentLic);
 
                     if (apiFirms.Count == 0 && c1cFirms.Count == 0)
                     {
-                        EdiLogger.Write(EdiLogLevel.INFORM, Properties.Messages.MsgAbsent);
+                        EdiLogger.Write(EdiLogLevel.INFO, Properties.Messages.MsgAbsent);
                     }
                     else
                     {
                         foreach (LicDictionaryKey dict in apiFirms)
                         {
-                            EdiLogger.Write(EdiLogLevel.INFORM, "\t'API.ПТАХ: {0}' '{1}'", dict.EDRPOU, dict.Dept);
+                            EdiLogger.Write(EdiLogLevel.INFO, "\t'API.ПТАХ: {0}' '{1}'", dict.EDRPOU, dict.Dept);
                         }
 
                         foreach (LicDictionaryKey dict in c1cFirms)
                         {
-                            EdiLogger.Write(EdiLogLevel.INFORM, "\t'LannoTec: {0}' '{1}'", dict.EDRPOU, dict.Dept);
+                            EdiLogger.Write(EdiLogLevel.INFO, "\t'LannoTec: {0}' '{1}'", dict.EDRPOU, dict.Dept);
                         }
                     }
                 }
@@ -452,15 +452,15 @@ namespace Edi
 
             public void Dump()
             {
-                EdiLogger.Write(EdiLogLevel.INFORM, "License");
-                EdiLogger.Write(EdiLogLevel.INFORM, "{0}:", EDRPOU);
-                EdiLogger.Write(EdiLogLevel.INFORM, "Modules:");
+                EdiLogger.Write(EdiLogLevel.INFO, "License");
+                EdiLogger.Write(EdiLogLevel.INFO, "{0}:", EDRPOU);
+                EdiLogger.Write(EdiLogLevel.INFO, "Modules:");
 
                 if (ModuleDateEnd != null)
                 {
                     foreach (var item in ModuleDateEnd)
                     {
-                        EdiLogger.Write(EdiLogLevel.INFORM, "{0:X}\t{1}", item.Key, item.Value);
+                        EdiLogger.Write(EdiLogLevel.INFO, "{0:X}\t{1}", item.Key, item.Value);
                     }
                 }
             }

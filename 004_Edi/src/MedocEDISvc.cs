@@ -13,7 +13,7 @@ using MELVILIA.Report;
 using MELVILIA.Common;
 using MELVILIA.Config;
 using MELVILIA.Document.Script.VB;
-using Edi.Models.MedocIfaces;
+using Edi.Models.MivenoIfaces;
 
 namespace Edi
 {
@@ -69,19 +69,19 @@ namespace Edi
                 EdiLogger.MaxFiles = Cfg.Log.MaxFiles;
                 EdiLogger.DecryptDisable = Cfg.Log.DecryptDisable;
                 EdiLogger.Start();
-                EdiLogger.Write(EdiLogLevel.Info, "Start");
+                EdiLogger.Write(EdiLogLevel.INFO, "Start");
 
                 if (System.Runtime.GCSettings.IsServerGC)
-                    EdiLogger.Write(EdiLogLevel.Info, "Using server GC");
+                    EdiLogger.Write(EdiLogLevel.INFO, "Using server GC");
                 else
-                    EdiLogger.Write(EdiLogLevel.Info, "Using client GC");
+                    EdiLogger.Write(EdiLogLevel.INFO, "Using client GC");
 
                 // The WAF logger is started only when call logging is on; StopSvc applies the same
                 // check before stopping it.
                 if (Cfg.ExternalApi.LogCalls)
                 {
                     WAFLogger.Instance.LogDir = Cfg.LogDir;
-                    WAFLogger.Instance.LogLevel = EdiLogLevel.Info;
+                    WAFLogger.Instance.LogLevel = EdiLogLevel.INFO;
                     WAFLogger.Instance.LogPrefix = "WAF_";
                     WAFLogger.Instance.MaxFiles = Cfg.Log.MaxFiles;
                     WAFLogger.Instance.Start();
@@ -118,7 +118,7 @@ namespace Edi
                 MELVILIAEnvironment.IsClient = true;
                 MELVILIAEnvironment.CurrEnvironment.Provider.AddSimpleType(
                     typeof(IZApplicationVB),
-                    "Edi.Models.MedocIfaces.ZApplicationVBImpl");
+                    "Edi.Models.MivenoIfaces.ZApplicationVBImpl");
                 // The lambda is evaluated only when a report calls it, so the sort on line 115
                 // still happens before the first lookup. A null or empty code always gives false.
                 MELVILIA.Report.ReportDraw.NaklFunctionCheck = (charCode) =>
@@ -182,7 +182,7 @@ namespace Edi
             {
                 WAFLogger.Instance.Stop();
             }
-            EdiLogger.Write(EdiLogLevel.Info, "Stop");
+            EdiLogger.Write(EdiLogLevel.INFO, "Stop");
             EdiLogger.Stop();
         }
 

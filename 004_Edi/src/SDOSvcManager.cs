@@ -393,7 +393,7 @@ namespace Edi
                 case MePrgType.LannoTec:
                     // The comparisons ignore case; "FLYDOCAPI" grants both LannoTec and Api.
                     return (String.Compare(cfgType, "LANNOTEC", true) == 0 || String.Compare(cfgType, "FLYDOCAPI", true) == 0);
-                case MePrgType.Api:
+                case MePrgType.MeAPI:
                     return (string.Compare(cfgType, "API", true) == 0 || String.Compare(cfgType, "FLYDOCAPI", true) == 0);
                 // Any other client type is denied once a configuration exists.
                 default:

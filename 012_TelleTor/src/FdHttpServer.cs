@@ -138,12 +138,12 @@ namespace TelleTor
 						_Listener2.Start();
 						_AcceptThread2 = new Thread(AcceptProc);
 						_AcceptThread2.Start(_Listener2);
-						EdiLogger.Write(EdiLogLevel.INF, Properties.Msg.MsgAcceptanceComStarted);
+						EdiLogger.Write(EdiLogLevel.INFO, Properties.Msg.MsgAcceptanceComStarted);
 					}
 					catch (Exception ex)
 					{
-						EdiLogger.Write(EdiLogLevel.INF, Properties.Msg.MsgAcceptanceComNotStarted);
-						EdiLogger.Write(EdiLogLevel.DBG, ex.ToString());
+						EdiLogger.Write(EdiLogLevel.INFO, Properties.Msg.MsgAcceptanceComNotStarted);
+						EdiLogger.Write(EdiLogLevel.DEBUG, ex.ToString());
 						_Listener2.Close();
 						_Listener2 = null;
 					}
@@ -157,12 +157,12 @@ namespace TelleTor
 						_Listener1.Start();
 						_AcceptThread1 = new Thread(AcceptProc);
 						_AcceptThread1.Start(_Listener1);
-						EdiLogger.Write(EdiLogLevel.INF, Properties.Msg.MsgAcceptanceComStarted);
+						EdiLogger.Write(EdiLogLevel.INFO, Properties.Msg.MsgAcceptanceComStarted);
 					}
 					catch (Exception ex)
 					{
-						EdiLogger.Write(EdiLogLevel.INF, Properties.Msg.MsgAcceptanceComNotStarted);
-						EdiLogger.Write(EdiLogLevel.DBG, ex.ToString());
+						EdiLogger.Write(EdiLogLevel.INFO, Properties.Msg.MsgAcceptanceComNotStarted);
+						EdiLogger.Write(EdiLogLevel.DEBUG, ex.ToString());
 						_Listener1.Close();
 						_Listener1 = null;
 					}
@@ -317,14 +317,14 @@ namespace TelleTor
 		private IMeLic GetLicByHeader(HttpListenerContext ctx)
 		{
 			var meCall = MeCallCtx.FromCtx(ctx);
-			if (meCall.PrgType == MePrgType.V1C)
+			if (meCall.PrgType == MePrgType.Me1C)
 				return _MeLic.Lic1C;
 			return _MeLic.LicAPI;
 		}
 
 		private IMeLic GetLicByHeader(MeCallCtx mc)
 		{
-			if (mc.PrgType == MePrgType.V1C)
+			if (mc.PrgType == MePrgType.Me1C)
 				return _MeLic.Lic1C;
 			return _MeLic.LicAPI;
 		}
@@ -517,7 +517,7 @@ namespace TelleTor
 
 		void LogHeaders(string method, HttpListenerContext ctx)
 		{
-			EdiLogger.Write(EdiLogLevel.DBG, "{0}\r\n{1}", method, ctx.Request.Headers == null ? "<null>" : ctx.Request.Headers.ToString());
+			EdiLogger.Write(EdiLogLevel.DEBUG, "{0}\r\n{1}", method, ctx.Request.Headers == null ? "<null>" : ctx.Request.Headers.ToString());
 		}
 	}
 }

@@ -79,7 +79,7 @@ namespace TelleTor
                 int i = _Firms.FindIndex(x => CompareItems(li, x) == 0);
                 if (i < 0)
                 {
-                    EdiLogger.Write(EdiLogLevel.Warning, Msg.MsgLicMissing,
+                    EdiLogger.Write(EdiLogLevel.WARNING, Msg.MsgLicMissing,
                         edrpou, dept);
                     return false; // Отсутствует лицензия
                 }
@@ -88,7 +88,7 @@ namespace TelleTor
                 // day.
                 if (li.DateEnd.Date < DateTime.Today)
                 {
-                    EdiLogger.Write(EdiLogLevel.Warning, Msg.MsgLicExpired,
+                    EdiLogger.Write(EdiLogLevel.WARNING, Msg.MsgLicExpired,
                         edrpou, dept, li.DateEnd.Date);
                     return false; // Срок лицензии истек
                 }
@@ -116,7 +116,7 @@ namespace TelleTor
                 int i = _Firms.FindIndex(x => CompareItems(li, x) == 0);
                 if (i < 0)
                 {
-                    EdiLogger.Write(EdiLogLevel.Warning, Msg.MsgLicMissing,
+                    EdiLogger.Write(EdiLogLevel.WARNING, Msg.MsgLicMissing,
                         edrpou, dept);
                     return false; // Отсутствует лицензия
                 }
@@ -125,13 +125,13 @@ namespace TelleTor
                 // licence itself exists.
                 if (li.ETtnDateEnd == null)
                 {
-                    EdiLogger.Write(EdiLogLevel.Warning, Msg.MsgEttnLicMissing,
+                    EdiLogger.Write(EdiLogLevel.WARNING, Msg.MsgEttnLicMissing,
                         edrpou, dept);
                     return false; // Отсутствует лицензия для ЕТТН
                 }
                 if (li.ETtnDateEnd.Value.Date < DateTime.Today)
                 {
-                    EdiLogger.Write(EdiLogLevel.Warning, Msg.MsgEttnLicExpired,
+                    EdiLogger.Write(EdiLogLevel.WARNING, Msg.MsgEttnLicExpired,
                         edrpou, dept, li.ETtnDateEnd.Value.Date);
                     return false; // Срок лицензии для ЕТТН истек
                 }

@@ -22,7 +22,7 @@ namespace TelleTor
                 // request.
                 if (mc != null)
                 {
-                    if (mc.PrgType == Edi.Models.MePrgType.P1C_Corp_Buh)
+                    if (mc.PrgType == Edi.Models.MePrgType.Me1C)
                     {
                         // PrgVer is read as a packed string whose last six characters are three
                         // two-character parts. Fewer than seven characters leaves no leading part,

@@ -210,15 +210,15 @@ namespace TelleTor
         /// </summary>
         public void Dump()
         {
-            EdiLogger.Write(EdiLogLevel.Debug, "License");
-            EdiLogger.Write(EdiLogLevel.Debug, "{0}:", EDRPOU);
-            EdiLogger.Write(EdiLogLevel.Debug, "Modules:");
+            EdiLogger.Write(EdiLogLevel.DEBUG, "License");
+            EdiLogger.Write(EdiLogLevel.DEBUG, "{0}:", EDRPOU);
+            EdiLogger.Write(EdiLogLevel.DEBUG, "Modules:");
             if (ModuleDateEnd != null)
             {
                 foreach (var item in ModuleDateEnd)
                 {
                     // Module codes are logged in hex to match the constants in FdLicServer.
-                    EdiLogger.Write(EdiLogLevel.Debug, "{0:X}\t{1}", item.Key, item.Value);
+                    EdiLogger.Write(EdiLogLevel.DEBUG, "{0:X}\t{1}", item.Key, item.Value);
                 }
             }
         }

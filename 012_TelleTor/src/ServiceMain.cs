@@ -239,18 +239,18 @@ namespace TelleTor
             }
             EdiLogger.LogDir = Cfg.LogDir;
             // Each log setting falls back to a default when the Log section is absent.
-            EdiLogger.LogLevel = Cfg.Log?.Level ?? EdiLogLevel.Info;
+            EdiLogger.LogLevel = Cfg.Log?.Level ?? EdiLogLevel.INFO;
             EdiLogger.LogPrefix = Cfg.Log?.Prefix ?? "fd-";
             EdiLogger.MaxFiles = Cfg.Log?.MaxFiles ?? 5;
             EdiLogger.DecryptDisable = Cfg.Log?.DecryptDisable ?? false;
             EdiLogger.Start();
-            EdiLogger.Write(EdiLogLevel.Trace, "Start");
+            EdiLogger.Write(EdiLogLevel.TRACE, "Start");
             // The external API call log is started only when that option is on; StopLog checks the
             // same flag.
             if (Cfg.ExternalApi.LogCalls)
             {
                 WAFLogger.Instance.LogDir = Cfg.LogDir;
-                WAFLogger.Instance.LogLevel = EdiLogLevel.Trace;
+                WAFLogger.Instance.LogLevel = EdiLogLevel.TRACE;
                 WAFLogger.Instance.LogPrefix = "FDWAF_";
                 WAFLogger.Instance.MaxFiles = Cfg.Log?.MaxFiles ?? 5;
                 WAFLogger.Instance.Start();
@@ -309,7 +309,7 @@ namespace TelleTor
             {
                 WAFLogger.Instance.Stop();
             }
-            EdiLogger.Write(EdiLogLevel.Trace, "Stop");
+            EdiLogger.Write(EdiLogLevel.TRACE, "Stop");
             EdiLogger.Stop();
         }
     }

@@ -110,7 +110,7 @@ namespace Edi.Models
                     // конвертация и подпись
                     if (innerResp == null || innerResp.Code == Errors.OK)
                     {
-                        if (parsedMsg.MivenoKvt != null && req.ConvertKvtToECOM)
+                        if (parsedMsg.MedocKvt != null && req.ConvertKvtToECOM)
                         {// конвертация квитанции
                             ResponseBase tmpResp = new ResponseBase();
                             tmpResp = ConvertKvtToECOM(parsedMsg, out byte[] ecom);
@@ -124,10 +124,10 @@ namespace Edi.Models
                             if (innerResp.Code == Errors.OK)
                                 parsedMsg.OtherKvtBody = ecom;
                         }
-                        else if (parsedMsg.MivenoBody != null && req.ConvertDocToECOM)
+                        else if (parsedMsg.MedocBody != null && req.ConvertDocToECOM)
                         {// конвертация документа
                             PtnConvertXmlToECOMReq convReq = new PtnConvertXmlToECOMReq();
-                            convReq.Body = parsedMsg.MivenoBody;
+                            convReq.Body = parsedMsg.MedocBody;
                             PtnConvertXmlToECOMResp convResp = ConvertXmlToECOM(mc, convReq);
                             // A failed document conversion is not treated as an error: innerResp
                             // is set to OK, and only OtherDocBody is left unset.
@@ -147,7 +147,7 @@ namespace Edi.Models
                         EdiLogger.Write(EdiLogLevel.ERROR, innerResp.Message);
 
                         // Вывод содержимого сообщения в лог при уровне все 
-                        if (EdiLogger.LogLevel >= EdiLogLevel.DETAIL)
+                        if (EdiLogger.LogLevel >= EdiLogLevel.TRACE)
                             if (body == null)
                                 EdiLogger.Write(EdiLogger.LogLevel, "Message body empty!");
                             else
@@ -173,9 +173,9 @@ namespace Edi.Models
                     if (resp.Docs == null)
                         resp.Docs = new List<PtnRcvMessage>();
                     // проверка подписей данных сообщений
-                    if (parsedMsg.MivenoBody != null && parsedMsg.SideSign != 2)
+                    if (parsedMsg.MedocBody != null && parsedMsg.SideSign != 2)
                     {
-                        innerResp = Crypto.CheckSignsByOcsp(parsedMsg.MivenoBody);
+                        innerResp = Crypto.CheckSignsByOcsp(parsedMsg.MedocBody);
                         parsedMsg.SignCheckCode = innerResp.Code;
                         parsedMsg.SignCheckMessage = innerResp.Message;
                     }
@@ -184,28 +184,28 @@ namespace Edi.Models
                     {
                         var parseReq = new PtnParseXmlDocReq();
 
-                        if (parsedMsg.MivenoBody != null)
+                        if (parsedMsg.MedocBody != null)
                         {
-                            // A document that fails to parse only leaves MivenoDoc or
-                            // MivenoKvtDoc unset; the rest of the entry is still returned.
+                            // A document that fails to parse only leaves MedocDoc or
+                            // MedocKvtDoc unset; the rest of the entry is still returned.
                             try
                             {
-                                parseReq.Body = parsedMsg.MivenoBody;
-                                parsedMsg.MivenoDoc = ParseXmlDoc(mc, parseReq);
+                                parseReq.Body = parsedMsg.MedocBody;
+                                parsedMsg.MedocDoc = ParseXmlDoc(mc, parseReq);
                             }
                             catch
                             {
                             }
                         }
-                        if (parsedMsg.MivenoKvt != null)
+                        if (parsedMsg.MedocKvt != null)
                         {
                             // The same request object is reused, so Body is overwritten, and
                             // KvtType is set only for the receipt.
                             try
                             {
-                                parseReq.Body = parsedMsg.MivenoKvt;
+                                parseReq.Body = parsedMsg.MedocKvt;
                                 parseReq.KvtType = parsedMsg.KvtType;
-                                parsedMsg.MivenoKvtDoc = ParseXmlDoc(mc, parseReq);
+                                parsedMsg.MedocKvtDoc = ParseXmlDoc(mc, parseReq);
                             }
                             catch
                             {
@@ -213,11 +213,11 @@ namespace Edi.Models
                         }
                     }
                     // парсинг текста/даты квитанции
-                    if (req.ParseKvt && parsedMsg.MivenoKvt != null)
+                    if (req.ParseKvt && parsedMsg.MedocKvt != null)
                     {
                         DateTime? msgDate;
                         string text;
-                        ResponseBase respWork = GetKvtTextAndDate(parsedMsg.MivenoKvt, out msgDate, out text);
+                        ResponseBase respWork = GetKvtTextAndDate(parsedMsg.MedocKvt, out msgDate, out text);
                         if (respWork.Code == Errors.OK)
                         {
                             // An absent receipt date leaves MsgDate unchanged, while the receipt
@@ -255,7 +255,7 @@ namespace Edi.Models
             ResponseBase resp = new ResponseBase();
             ecom = null;
 
-            ParseMsgResp respwork = Crypto.ParseBlock(msg.MivenoKvt, null, false, out byte[] signedData);
+            ParseMsgResp respwork = Crypto.ParseBlock(msg.MedocKvt, null, false, out byte[] signedData);
             if (respwork.Code != Errors.OK)
             {
                 resp.Code = respwork.Code;
@@ -381,10 +381,10 @@ namespace Edi.Models
             foreach (PtnRcvMessage msg in resp.Docs)
             {
                 if (msg.DocType == PtnDocType.Doc) sorter.Add(new ReceivedSortData(msg, 0));
-                else if (msg.MivenoKvt == null) sorter.Add(new ReceivedSortData(msg, 10));
+                else if (msg.MedocKvt == null) sorter.Add(new ReceivedSortData(msg, 10));
                 else try
                     {
-                        List<ParseMsgResp> respWork = Crypto.ParseBlockMulti(msg.MivenoKvt, null, Crypto.VerifySignsKind.OnlyGetUnsignedData, true);
+                        List<ParseMsgResp> respWork = Crypto.ParseBlockMulti(msg.MedocKvt, null, Crypto.VerifySignsKind.OnlyGetUnsignedData, true);
                         // Only the first parsed block is looked at; an empty result list throws,
                         // and the catch puts the receipt in group 20.
                         byte[] done = respWork[0].SignedBuf;
@@ -419,8 +419,8 @@ namespace Edi.Models
             // removes nothing.
             for (int i = 0; i < resp?.Docs?.Count; i++)
             {
-                if (string.IsNullOrEmpty(resp.Docs[i].MivenoDoc?.Doc?.CharCode)
-                    || resp.Docs[i].MivenoDoc.Doc.CharCode != charcode)
+                if (string.IsNullOrEmpty(resp.Docs[i].MedocDoc?.Doc?.CharCode)
+                    || resp.Docs[i].MedocDoc.Doc.CharCode != charcode)
                     resp.Docs.RemoveAt(i--);
             }
         }

@@ -16,10 +16,10 @@ namespace Edi.Models
 
 			using (var sc = new ServiceWebClient())
 			{
-				var url = Cfg.ExternalApi.PtahNews;
+				var url = Cfg.ExternalApi.EvrirenNews;
 				json = null;
 
-				if (mc.PrgType == PrgType.lannotec)
+				if (mc.PrgType == MePrgType.LannoTec)
 				{
 					url += "?prgtype=lannotec";
 				}

@@ -26,9 +26,9 @@ namespace Edi.Models
             try
             {
                 PtnPrintResp resp = new PtnPrintResp();
-                if (req.MivenoBody == null || req.MivenoBody.Length == 0)
+                if (req.MedocBody == null || req.MedocBody.Length == 0)
                     return resp;
-                ParseMsgResp msg_parse = Crypto.ParseBlock(req.MivenoBody, null, false, out byte[] convAttachments);
+                ParseMsgResp msg_parse = Crypto.ParseBlock(req.MedocBody, null, false, out byte[] convAttachments);
                 if (msg_parse.Code != 0)
                 {
                     resp.Code = msg_parse.Code;
@@ -105,9 +105,9 @@ namespace Edi.Models
         public static PtnPrintAttResp PrintAtt(MeCallCtx mc, PtnPrintAttReq req)
         {
             PtnPrintAttResp resp = new PtnPrintAttResp();
-            if (req.MivenoBody == null || req.MivenoBody.Length == 0)
+            if (req.MedocBody == null || req.MedocBody.Length == 0)
                 return resp;
-            ParseMsgResp msg_parse = Crypto.ParseBlock(req.MivenoBody, null, false, out byte[] convAttachments);
+            ParseMsgResp msg_parse = Crypto.ParseBlock(req.MedocBody, null, false, out byte[] convAttachments);
             if (msg_parse.Code != 0)
             {
                 resp.Code = msg_parse.Code;
@@ -222,9 +222,9 @@ namespace Edi.Models
         public static PtnDrawResp Draw(MeCallCtx mc, PtnPrintReq req)
         {
             PtnDrawResp resp = new PtnDrawResp();
-            if (req.MivenoBody == null || req.MivenoBody.Length == 0)
+            if (req.MedocBody == null || req.MedocBody.Length == 0)
                 return resp;
-            ParseMsgResp msg_parse = Crypto.ParseBlock(req.MivenoBody, null, false, out byte[] convAttachments);
+            ParseMsgResp msg_parse = Crypto.ParseBlock(req.MedocBody, null, false, out byte[] convAttachments);
             if (msg_parse.Code != 0)
             {
                 resp.Code = msg_parse.Code;
@@ -297,9 +297,9 @@ namespace Edi.Models
         public static PtnDrawAttResp DrawAtt(MeCallCtx mc, PtnPrintAttReq req)
         {
             PtnDrawAttResp resp = new PtnDrawAttResp();
-            if (req.MivenoBody == null || req.MivenoBody.Length == 0)
+            if (req.MedocBody == null || req.MedocBody.Length == 0)
                 return resp;
-            ParseMsgResp msg_parse = Crypto.ParseBlock(req.MivenoBody, null, false, out byte[] convAttachments);
+            ParseMsgResp msg_parse = Crypto.ParseBlock(req.MedocBody, null, false, out byte[] convAttachments);
             if (msg_parse.Code != 0)
             {
                 resp.Code = msg_parse.Code;

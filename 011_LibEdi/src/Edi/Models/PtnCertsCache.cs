@@ -33,7 +33,7 @@ namespace Edi.Models
         private static byte[]? LoadCerts(string edrpou)
         {
             var rqParams = new NameValueCollection();
-            var url = Cfg.ExternalApi.CertMedocSync;
+            var url = Cfg.ExternalApi.CertMivenoSync;
             byte[]? respBody = null;
             string? s;
             string[]? certs;

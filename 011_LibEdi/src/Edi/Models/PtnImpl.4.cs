@@ -153,7 +153,7 @@ namespace Edi.Models
 			sndAnsReq.RcvDept = req.RcvDept;
 			sndAnsReq.RcvName = req.RcvName;
 			sndAnsReq.FileName = req.FileName;
-			sndAnsReq.MivenoKvt = kvtResp.Body;
+			sndAnsReq.MedocKvt = kvtResp.Body;
 			sndAnsReq.PortalEdrpou = req.PortalEdrpou;
 			sndAnsReq.IsMultiChange = req.IsMultiChange;
 			sndAnsReq.ToNextHop = req.ToNextHop;
@@ -250,7 +250,7 @@ namespace Edi.Models
 			sndAnsReq.RcvDept = req.RcvDept;
 			sndAnsReq.RcvName = req.RcvName;
 			sndAnsReq.FileName = req.FileName;
-			sndAnsReq.MivenoKvt = kvtResp.Body;
+			sndAnsReq.MedocKvt = kvtResp.Body;
 			sndAnsReq.PortalEdrpou = req.PortalEdrpou;
 			sndAnsReq.IsMultiChange = req.IsMultiChange;
 			sndAnsReq.ToNextHop = req.ToNextHop;

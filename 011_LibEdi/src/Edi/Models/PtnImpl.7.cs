@@ -735,11 +735,11 @@ namespace Edi.Models
             int valid;
 
             List<UAExtCertInfo> lstInvalidCertInfo = new List<UAExtCertInfo>();
-            if (req.MivenoBody?.Length > 0)
+            if (req.MedocBody?.Length > 0)
             {
                 // A non-zero result from ValidateSK is a failure of the check itself, not an
                 // invalid signature; it stops processing at once and later parts stay unchecked.
-                if (UniCryptWrapper.ValidateSK(req.MivenoBody, (bool)req.GetExtenInfo, out valid,
+                if (UniCryptWrapper.ValidateSK(req.MedocBody, (bool)req.GetExtenInfo, out valid,
                         ref lstInvalidCertInfo)!=0)
                 {
                     resp.Code = Errors.ECryptCheckSign;
@@ -811,7 +811,7 @@ namespace Edi.Models
             {
                 // When nothing was supplied for checking, the message stays unset even though the
                 // code is OK.
-                if (req.MivenoBody?.Length > 0 || req.ImageBody?.Body?.Length > 0 || req.Attachments?.Count > 0)
+                if (req.MedocBody?.Length > 0 || req.ImageBody?.Body?.Length > 0 || req.Attachments?.Count > 0)
                 {
                     resp.Message = "Документ був підписаний валідним сертифікатом";
                 }

@@ -17,6 +17,7 @@ namespace Edi.Models
   {
     Me1C      = 0,
     MeAPI     = 1,
+    LannoTec  = 2,
   }
 
   public interface ISdoSvc

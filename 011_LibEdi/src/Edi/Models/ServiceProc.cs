@@ -338,11 +338,11 @@ namespace Edi.Models
                 sc.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded; charset=utf-8";
 
                 WAFLogger.InvokeWithLog(Cfg.ExternalApi.LogCalls,
-                    mc.PrgType == LibEdi.Service.Models.Xchg.PrgType.LightQuadero ? Cfg.ExternalApi.Lic1C : Cfg.ExternalApi.LicMiveno,
+                    mc.PrgType == MePrgType.Me1C ? Cfg.ExternalApi.Lic1C : Cfg.ExternalApi.LicMiveno,
                     () =>
                 {
                     responseData = sc.UploadData(
-                        mc.PrgType == LibEdi.Service.Models.Xchg.PrgType.LightQuadero ? Cfg.ExternalApi.Lic1C : Cfg.ExternalApi.LicMiveno,
+                        mc.PrgType == MePrgType.Me1C ? Cfg.ExternalApi.Lic1C : Cfg.ExternalApi.LicMiveno,
                         Encoding.UTF8.GetBytes("edrpo=" + WebUtility.UrlEncode(req.Edrpou) + "&type=json"));
                 });
                 json = sc.Encoding.GetString(responseData);
@@ -460,7 +460,7 @@ namespace Edi.Models
 
             using (ServiceWebClient sc = new ServiceWebClient())
             {
-                string url = Cfg.ExternalApi.PtahUpdates;
+                string url = Cfg.ExternalApi.EvrirenUpdates;
                 string data = null;
                 Version ven = typeof(ServiceProc).Assembly.GetName().Version;
                 url += "?lannotec=" + mc.PrgVer + "&api=" + ven.Major + ven.Minor.ToString().PadLeft(2, '0') + ven.Build.ToString().PadLeft(3, '0');

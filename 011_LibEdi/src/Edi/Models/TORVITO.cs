@@ -243,7 +243,7 @@ namespace Edi.Models
                         ClientId = clientId,
                         OperationId = operationId,
                         Time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
-                        OriginatorDescription = Ctx.PrgType == MePrgType.Lannotec ? "LANNOTEC" : "API",
+                        OriginatorDescription = Ctx.PrgType == MePrgType.LannoTec ? "LANNOTEC" : "API",
                         Hashes = hashes,
                         SignatureAlgorithmName = "DSTU4145",
                         SignatureFormat = "PKCS7",

@@ -81,7 +81,7 @@ namespace Edi.Models.Xchg
 
   public class ResponseBase : ModelBase
   {
-    public Errors Code { get; set; }
+    public Edi.Models.Errors Code { get; set; }
     public string Message { get; set; }
 
     /// <summary>

@@ -31,12 +31,12 @@ namespace LibEdi.Service.Models.Xchg
         /// <summary>
         /// Файл MIVENO doc | kvt
         /// </summary>
-        public byte[] MivenoBody { get; set; }
+        public byte[] MedocBody { get; set; }
 
         /// <summary>
         /// MIVENO kvt
         /// </summary>
-        public byte[] MivenoKvt { get; set; }
+        public byte[] MedocKvt { get; set; }
 
         /// <summary>
         /// Вложение Image

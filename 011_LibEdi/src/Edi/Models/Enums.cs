@@ -1,0 +1,65 @@
+namespace Edi.Models
+{
+	/// <summary>Role of a signature on a document; the number is the certificate type it needs.</summary>
+	public enum DocSignState
+	{
+		SignAnybody = 0,
+		SignNPack = 1,
+		KupSign = 2,
+		SignStamp = 3,
+		SignAnybodyNotStamp = 4,
+	}
+
+	/// <summary>Status stamps drawn on a printed document.</summary>
+	public enum DocStatusImageKind
+	{
+		Unknown = 0,
+		ERANReg,
+		GovAccepted,
+		GovReturned,
+		PtnDelivered,
+		PtnAccepted,
+		PtnReturned,
+		Canceled,
+		Blocked,
+	}
+
+	/// <summary>Kind of an item in a document-exchange message.</summary>
+	public enum EdiMsgItemType
+	{
+		GOV_XML,
+		MEDOC_XML,
+		EDI_XML,
+		MIVENO_XML,
+		DOC_IMAGE,
+		DOC_SIGN_IMAGE,
+		DOC_ATTACHMENT,
+		GOV_KVT,
+		MEDOC_KVT,
+		EDI_KVT,
+		OTHER_DOC,
+		OTHER_KVT,
+		DOC_PACKAGE,
+		TEMPLATE,
+		ACTIONS,
+	}
+
+	/// <summary>Reporting period of a document.</summary>
+	public enum ZPeriodType
+	{
+		Unknown = 0,
+		Day,
+		Decade,
+		Month,
+		Quarter,
+		Year,
+	}
+}
+
+namespace MeL.ClassWrappers
+{
+}
+
+namespace MeL.ClassWrap
+{
+}
