@@ -43,17 +43,6 @@ namespace Edi.Models
 		TEMPLATE,
 		ACTIONS,
 	}
-
-	/// <summary>Reporting period of a document.</summary>
-	public enum ZPeriodType
-	{
-		Unknown = 0,
-		Day,
-		Decade,
-		Month,
-		Quarter,
-		Year,
-	}
 }
 
 namespace MeL.ClassWrappers
