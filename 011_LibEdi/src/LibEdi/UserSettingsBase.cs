@@ -53,6 +53,7 @@ namespace LibEdi
 	{
 		public string EDRPOU { get; set; }
 		public string Dept { get; set; }
+		public string Name { get; set; }
 		public DateTime DateEnd { get; set; }
 		public string Key { get; set; }
 		public bool ETtn { get; set; }

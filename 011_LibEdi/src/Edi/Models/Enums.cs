@@ -5,8 +5,8 @@ namespace Edi.Models
 	{
 		SignAnybody = 0,
 		SignNPack = 1,
-		KupSign = 2,
-		SignStamp = 3,
+		SignStamp = 2,
+		KupSign = 3,
 		SignAnybodyNotStamp = 4,
 	}
 
@@ -42,6 +42,23 @@ namespace Edi.Models
 		DOC_PACKAGE,
 		TEMPLATE,
 		ACTIONS,
+	}
+}
+
+namespace Edi.Models
+{
+	/// <summary>Whose signature comes first on a document sent to a partner.</summary>
+	public enum EdiSideSign
+	{
+		Ours = 1,
+		Theirs = 2,
+	}
+
+	/// <summary>Whether a message to a partner is encrypted.</summary>
+	public enum PtnSEncrypt
+	{
+		No = 0,
+		Yes = 1,
 	}
 }
 

@@ -62,6 +62,11 @@ namespace Edi.Models
 			return TryGetValue(key, out var v) ? v : defValue;
 		}
 
+		public void Add(HeaderKeys key, string value)
+		{
+			Add(key.ToString(), value);
+		}
+
 		public void SetValue(HeaderKeys key, string value)
 		{
 			this[key.ToString()] = value;

@@ -384,7 +384,7 @@ namespace Edi.Models
                 else if (msg.MedocKvt == null) sorter.Add(new ReceivedSortData(msg, 10));
                 else try
                     {
-                        List<ParseMsgResp> respWork = Crypto.ParseBlockMulti(msg.MedocKvt, null, Crypto.VerifySignsKind.OnlyGetUnsignedData, true);
+                        ParseMsgResp[] respWork = Crypto.ParseBlockMulti(msg.MedocKvt, null, Crypto.VerifySignsKind.OnlyGetUnsignedData, true);
                         // Only the first parsed block is looked at; an empty result list throws,
                         // and the catch puts the receipt in group 20.
                         byte[] done = respWork[0].SignedBuf;
@@ -813,7 +813,7 @@ namespace Edi.Models
             TTransHd transHd = TTransHd.GetDefault(
                 mc.TransHdPrgType, mc.TransHdPrgVer,
                 mc.TransHdApiPrgType, mc.TransHdApiPrgVer,
-                TZPMsgType.enEDIRejectToMIVENO);
+                TZPMsgType.enEDIRejectToMEDOC);
 
             transHd.EDRPOU = edrpou;
             transHd.DEPT = dept;

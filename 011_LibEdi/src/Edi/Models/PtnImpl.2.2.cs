@@ -366,7 +366,7 @@ namespace Edi.Models
                             // If the signed container cannot be read, the decoded text is cleared,
                             // but the raw body is still kept.
                             var rs = Crypto.ParseBlock(GovBody, null, true, out _);
-                            if (rs.Code != UniSignReadResult.OK)
+                            if (rs.Code != Errors.OK)
                                 GovText = null;
                             else if (rs.Text != null && rs.Text.Length > 0)
                                 GovText = System.Text.Encoding.GetEncoding(1251).GetString(rs.Text);
@@ -378,7 +378,7 @@ namespace Edi.Models
                         if (MedocBody != null && MedocBody.Length > 0)
                         {
                             var rs = Crypto.ParseBlock(MedocBody, null, true, out _);
-                            if (rs.Code == UniSignReadResult.OK)
+                            if (rs.Code == Errors.OK)
                                 MedocText = rs.Text;
                             else
                                 MedocText = null;
@@ -390,7 +390,7 @@ namespace Edi.Models
                         if (EdiBody != null && EdiBody.Length > 0)
                         {
                             var rs = Crypto.ParseBlock(EdiBody, null, true, out _);
-                            if (rs.Code == UniSignReadResult.OK)
+                            if (rs.Code == Errors.OK)
                                 EdiText = rs.Text;
                             else
                                 EdiText = null;
@@ -560,7 +560,7 @@ namespace Edi.Models
                     // Applied, otherwise a picture of the text "ЕП " followed by the signer name.
                     if (it.Body == null || !it.Body.Any())
                     {
-                        if (signImg.SignState == (int) PtnDocSignState.Applied)
+                        if (signImg.SignState == (int) DocSignState.SignStamp)
                             it.Body = LibEdi.Service.Models.PtnStamp.GetStampImageData(signImg.SignerName, signImg.Drfo);
                         else
                             it.Body = PtnImpl.GetImgFileBuffer(@"ЕП " + signImg.SignerName, 96);

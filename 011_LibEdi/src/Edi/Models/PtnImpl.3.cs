@@ -116,7 +116,7 @@ namespace Edi.Models
                         // For an answer the header's sender and receiver fields are swapped, so
                         // doc.Edrpou always names the party that sent this message and
                         // doc.RcvEdrpou the party that receives it.
-                        doc.DocType = sdoHeader.REQ_DCTP == 1 ? PtnDocType.Req : PtnDocType.Ans;
+                        doc.DocType = sdoHeader.REQ_DCTP == 1 ? PtnDocType.Doc : PtnDocType.Ans;
                         doc.FileName = sdoHeader.FILENAME;
                         doc.AnsFileName = sdoHeader.ANSWERID;
                         if (doc.DocType == PtnDocType.Ans)

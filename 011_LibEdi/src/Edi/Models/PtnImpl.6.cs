@@ -99,7 +99,7 @@ namespace Edi.Models
 
                 if (img.Body == null || img.Body.Length == 0)
                 {
-                    if (img.SignState == SOST_UUTXK.YUr)
+                    if (img.SignState == (int)DocSignState.SignStamp)
                     {
                         var edrpou = string.IsNullOrEmpty(sgn.CertInfo.Value.EDRPOU) ? sgn.CertInfo.Value.DRFO : sgn.CertInfo.Value.EDRPOU;
                         img.Body = PtnStamp.GetStampImageData(sgn.CertInfo.Value.Name, edrpou);

@@ -300,7 +300,7 @@ namespace Edi.Models
 
                     // The password is logged only as "***". KeyInfoForLog builds a copy, so the
                     // real request keeps it.
-                    Logger.LogInfo("KeyInfoReqTORVITO", KeyInfoForLog(keyInfoReqTORVITO));
+                    EdiLogger.LogTrace("KeyInfoReqTORVITO", KeyInfoForLog(keyInfoReqTORVITO));
                     byte[] rawReqData = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(keyInfoReqTORVITO));
                     var pubKeys = new List<byte[]>
                     {
@@ -376,11 +376,11 @@ namespace Edi.Models
                     catch { }
                     if (string.IsNullOrEmpty(errResp))
                         errResp = $"{(int)ex.Status} {ex.Message}";
-                    Logger.LogError("SignTORVITO", errResp);
+                    EdiLogger.LogError("SignTORVITO", errResp);
                 }
                 catch (Exception ex)
                 {
-                    Logger.LogException("SignTORVITO", ex);
+                    EdiLogger.LogException("SignTORVITO", ex);
                 }
                 finally
                 {
@@ -501,7 +501,7 @@ namespace Edi.Models
                         KeyId = senderCertInfo.subjectKeyIdentifier,
                         PrivateKeyPassword = senderPwd
                     };
-                    Logger.LogInfo("KeyInfoReqTORVITO", KeyInfoForLog(keyInfoReqTORVITO));
+                    EdiLogger.LogTrace("KeyInfoReqTORVITO", KeyInfoForLog(keyInfoReqTORVITO));
                     byte[] rawReqData = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(keyInfoReqTORVITO));
                     var pubKeys = new List<byte[]>
                     {
@@ -606,11 +606,11 @@ namespace Edi.Models
                     catch { }
                     if (string.IsNullOrEmpty(errResp))
                         errResp = $"{(int)ex.Status} {ex.Message}";
-                    Logger.LogError("EncryptTORVITO", errResp);
+                    EdiLogger.LogError("EncryptTORVITO", errResp);
                 }
                 catch (Exception ex)
                 {
-                    Logger.LogException("EncryptTORVITO", ex);
+                    EdiLogger.LogException("EncryptTORVITO", ex);
                 }
             }
 
@@ -729,7 +729,7 @@ namespace Edi.Models
                         KeyId = cert.subjectKeyIdentifier,
                         PrivateKeyPassword = pwd
                     };
-                    Logger.LogInfo("KeyInfoReqTORVITO", KeyInfoForLog(keyInfoReqTORVITO));
+                    EdiLogger.LogTrace("KeyInfoReqTORVITO", KeyInfoForLog(keyInfoReqTORVITO));
                     byte[] rawReqData = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(keyInfoReqTORVITO));
                     var pubKeys = new List<byte[]>
                     {
@@ -802,11 +802,11 @@ namespace Edi.Models
                     catch { }
                     if (string.IsNullOrEmpty(errResp))
                         errResp = $"{(int)ex.Status} {ex.Message}";
-                    Logger.LogError("DecryptTORVITO", errResp);
+                    EdiLogger.LogError("DecryptTORVITO", errResp);
                 }
                 catch (Exception ex)
                 {
-                    Logger.LogException("DecryptTORVITO", ex);
+                    EdiLogger.LogException("DecryptTORVITO", ex);
                 }
             }
 

@@ -74,7 +74,7 @@ namespace Edi.Models.Xchg
                 // Validate then reports the missing data.
                 CertKeyListItemEx[] aOut = null;
                 // A null Dept is passed as an empty string.
-                if (GetDataCallBack(Edrpou, Dept ?? "", out aOut).Code == OpCode.Done)
+                if (GetDataCallBack(Edrpou, Dept ?? "", out aOut).Code == LibEdi.RetCodes.retOK)
                 {
                     if (aOut != null && aOut.Length > 0)
                     {

@@ -212,7 +212,7 @@ namespace Edi.Models.Xchg
                 CertKeyListItemEx[] lOut = null;
                 // A null Dept is passed as an empty string. Only the first stored entry is used,
                 // and nothing changes when the lookup fails or returns no entries.
-                if (GetDataCallBack.Invoke(Edrpou, Dept ?? "", ref lOut).Code == Err.ErrOk && lOut != null && lOut.Length > 0)
+                if (GetDataCallBack.Invoke(Edrpou, Dept ?? "", out lOut).Code == LibEdi.RetCodes.retOK && lOut != null && lOut.Length > 0)
                 {
                     Cert = lOut[0].Cert;
                     Key = lOut[0].Key;

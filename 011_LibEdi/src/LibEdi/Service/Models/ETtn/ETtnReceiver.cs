@@ -208,7 +208,7 @@ namespace LibEdi.Service.Models.ETtn
 				Password = password,
 				OCSP = false, // без ОЦСП
 				TSP = false // без мітки часу
-			});
+			}, null);
 
 			if (signedBlock.Code != Errors.EOK)
 			{

@@ -109,7 +109,7 @@ namespace LibEdi.Service.Models.Xchg
                 CertKeyListItemEx[] array = null;
                 // A null Dept is passed as an empty string so that the lookup always gets a
                 // department code.
-                var GetDataResult = GetDataCallBack(Edrpou, Dept ?? "", ref array);
+                var GetDataResult = GetDataCallBack(Edrpou, Dept ?? "", out array);
                 if (GetDataResult.Code == Errors.ENoError)
                 {
                     // Only the first stored entry is used. On an error code or an empty result the
