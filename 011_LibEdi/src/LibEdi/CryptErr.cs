@@ -76,6 +76,38 @@ namespace LibEdi
     SMARTID_CERTIFICATE_NOT_FOUND       = 8200,  // Не найден сертификат на сервере
     SMARTID_PRIVATE_KEY_NOT_FOUND       = 8201,  // Не найден секретный ключ на сервере
     SMARTID_INVALID_PRIVATE_KEY_PASSWORD = 8202, // Неверный пароль для доступа к серверному секретному ключу
+
+    // The crypto library's names for the same codes
+    CRYPT_E_NOMEM                   = CRYPT_BUFFER_EMPTY,
+    CRYPT_E_NOT_INITIALIZED         = CRYPT_DLL_NOT_LOADED,
+    CRYPT_E_ISSUER_INFO             = CRYPT_BAD_CERT,
+    CRYPT_E_KEYUSAGE                = CRYPT_CERT_NOT_ALLOWED,
+    CRYPT_E_CANCELED                = CRYPT_PWD_CANCELLED,
+    CRYPT_E_NOTMATCH_CERTIFICATE_KEY = CRYPT_SK_NOT_MATCH,
+    CRYPT_E_KEY                     = CRYPT_SK_CORRUPT,
+    CRYPT_E_BADPASS                 = CRYPT_BAD_PASSWORD,
+    CRYPT_E_ASN1                    = VALREREL_BAD_BUFFER,
+    CRYPT_E_SIGNATURE               = VALREREL_BUFFER_CORRUPT,
+    CRYPT_E_INVALID_DATA            = CRYPT_BAD_SIGN,
+    CRYPT_E_UNKNOWN                 = CRYPT_INTERNAL_ERR,
+    CRYPT_E_FILE                    = VALREREL_BAD_CRC,
+    CRYPT_E_UNSUPPORTED             = CRYPT_NOT_SUPPORTED,
+    CRYPT_E_GET_CERT_FAILED         = VALREREL_CHK_ROOT_CERT,
+    CRYPT_E_TOKEN                   = VALREREL_ERROR_TOKEN,
+    CRYPT_E_HASH_UNSUPPORTED        = VALREREL_TS_ALG_HASH,
+    CRYPT_E_ENCODE                  = VALREREL_TS_ENC_REQ,
+    CRYPT_E_SHELL_ENCODE            = VALREREL_TS_ENC_SHELL,
+    CRYPT_E_NO_MSG_DIGEST           = VALREREL_TS_NO_HASH,
+    CRYPT_E_CONNECT                 = VALREREL_TS_SOCK,
+    CRYPT_E_TSP_BAD_RESPONSE        = VALREREL_TS_ANSWER,
+    CRYPT_E_TSP_TIMESTAMP_NOT_MATCH = VALREREL_TS_DIFHASH,
+    CRYPT_E_CERT_REVOKED            = CRYPT_CERT_REVOKED,
+    UCL_OK                          = CRYPT_OK,
+    UCL_FILE_INAPPROPRIATE_CONTENT  = VALREREL_BAD_BUFFER,
+    UCL_FILE_REAL_LEN_TOO_SHORT     = VALREREL_BUFFER_CORRUPT,
+    UCL_CMS_ERROR_WRONG_ATTRIBUTES  = VALREREL_BAD_BUFFER,
+    UCL_USER_DATA_ERROR             = VALREREL_BAD_BUFFER,
+    ECRYPT_NOTIFY_ERROR             = 17,   // a token's test signature failed
   }
 
   /// <summary>

@@ -7,7 +7,9 @@ namespace LibEdi
       /// </summary>
       Ok = 0,
       Revoked = 1,
-      Unknown = 2
+      Unknown = 2,
+      Good = Ok,
+      UAOCSP_CCS_NONE = Ok
   };
 
 }

@@ -70,6 +70,10 @@ using tNOTNULL = System.String;
 		BUF_CADES_SIGN		=1000,
 		BUF_CADES_CRYPT		=1001,
 		BUF_EDI_MEDOC_XCHG	= 2000,
-		BUF_EDI_DATA		= 2001
+		BUF_EDI_DATA		= 2001,
+		// The crypto library's names: plain data and the CAdES signed and enveloped messages
+		BUF_PURE_DATA		= BUF_UNKNOWN,
+		BUF_SIGNED_ENVELOPED_CRYPTO_MSG	= BUF_CADES_SIGN,
+		BUF_ENVELOPED_CRYPTO_MSG	= BUF_CADES_CRYPT
 	}
 }	// namespace LibEdi

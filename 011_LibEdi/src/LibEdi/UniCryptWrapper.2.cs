@@ -184,7 +184,7 @@ namespace LibEdi
                     {
                         var stack = new System.Diagnostics.StackTrace();
                         var errLog = new StringBuilder();
-                        errLog.AppendLine($"{nameof(MakeSignSmartId)}:");
+                        errLog.AppendLine($"{nameof(MakeSignDepository)}:");
                         errLog.AppendLine($"  Error: {mkParamDepParam.mkParam.Result}");
                         errLog.AppendLine($"  InBuf: {mkParamDepParam.mkParam.InBuf?.Length.ToString() ?? "null"}");
                         errLog.AppendLine($"  CertBuf: {mkParamDepParam.mkParam.CertBuf?.Length.ToString() ?? "null"}");

@@ -6,6 +6,7 @@ namespace LibEdi.Depository
 	public enum ErrorCode
 	{
 		Ok = 0,
+		Success = Ok,
 		RequestProcessing = 1,
 		WaitingForUserConfirmation = 2,
 		CrytographyError = 3,
