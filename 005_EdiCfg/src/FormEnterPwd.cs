@@ -227,7 +227,7 @@ namespace EdiCfg
                     }
                     else
                     {
-                        if (UniCryptWrapper.Dongles_EnumTokenKeys(UADongleId.FromInfo(token), ref keyInfojList) == 0)
+                        if (UniCryptWrapper.Dongles_EnumTokenKeys(UADongleId.FromInfo(token), out keyInfojList) == 0)
                         {
 
                             // look through all key pairs in token
