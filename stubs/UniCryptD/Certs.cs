@@ -135,6 +135,16 @@ namespace UniCryptD
 			info.subjectCN = Name(c.SubjectDN, X509Name.CN);
 			info.subjectO = Name(c.SubjectDN, X509Name.O);
 			info.subjectTitle = Name(c.SubjectDN, X509Name.T);
+			info.Name = info.subjectCN;
+			info.Surname = Name(c.SubjectDN, X509Name.Surname);
+			info.GivenName = Name(c.SubjectDN, X509Name.GivenName);
+			info.Title = info.subjectTitle;
+			info.Email = Name(c.SubjectDN, X509Name.EmailAddress);
+			info.Tel = Name(c.SubjectDN, X509Name.TelephoneNumber);
+			info.Adres = Name(c.SubjectDN, X509Name.Street);
+			info.Obl = Name(c.SubjectDN, X509Name.ST);
+			info.Rayon = Name(c.SubjectDN, X509Name.L);
+			info.PostalCode = Name(c.SubjectDN, X509Name.PostalCode);
 			info.EDRPOU = edrpou;
 			info.DRFO = drfo;
 			info.subjectKeyIdentifier = SubjectKeyId(c);

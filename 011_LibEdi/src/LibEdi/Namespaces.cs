@@ -10,3 +10,7 @@ namespace LibEdi.Xchg
 namespace LibEdi.Tgr
 {
 }
+
+namespace Edi.Models.Ocsp
+{
+}

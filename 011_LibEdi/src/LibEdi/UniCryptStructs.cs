@@ -142,6 +142,26 @@ namespace LibEdi
 		public int ExtKeyUsageExtLen;
 		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 1024)]
 		public string ExtKeyUsageOIDs;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
+		public string Name;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+		public string Surname;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+		public string GivenName;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
+		public string Title;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+		public string Email;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)]
+		public string Tel;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
+		public string Adres;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+		public string Obl;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+		public string Rayon;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+		public string PostalCode;
 		[MarshalAs(UnmanagedType.I1)]
 		public bool IsKeyOnSmartId;
 

@@ -1527,7 +1527,7 @@ namespace Edi.Models
 						}
 					}
 					break;
-				case VALRERELBuffType.BUF_EDI_MIVENO_XCHG:
+				case VALRERELBuffType.BUF_EDI_MEDOC_XCHG:
 					IEnumerable<EdiMessageItem> edi_items = null;
 					using (var ms = new MemoryStream(inBlock))
 						edi_items = EdiMessage.FromStream(ms);
@@ -1810,7 +1810,7 @@ namespace Edi.Models
 					}
 					curBlock = out_data;
 					break;
-				case VALRERELBuffType.BUF_EDI_MIVENO_XCHG:
+				case VALRERELBuffType.BUF_EDI_MEDOC_XCHG:
 					IEnumerable<EdiMessageItem> edi_items = null;
 					using (var ms = new MemoryStream(curBlock))
 						edi_items = EdiMessage.FromStream(ms);
@@ -2171,7 +2171,7 @@ namespace Edi.Models
 
 					inBlock = tmp_buf;
 					break;
-				case VALRERELBuffType.BUF_EDI_MIVENO_XCHG:
+				case VALRERELBuffType.BUF_EDI_MEDOC_XCHG:
 					IEnumerable<EdiMessageItem> edi_items = null;
 					using (var ms = new MemoryStream(inBlock))
 						edi_items = EdiMessage.FromStream(ms);

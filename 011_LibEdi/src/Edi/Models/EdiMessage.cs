@@ -6,13 +6,13 @@ namespace Edi.Models
 {
 	/// <summary>
 	/// The exchange container of a partner message (buffer type BUF_EDI_MEDOC_XCHG): the mark
-	/// "EDIXCHG\0", the number of items, then per item its type, its header pairs and its body.
+	/// "MEDOC_XCHG\0" (UniCryptWrapper.cEDI_MEDOC_XCHG), the number of items, then per item its type, its header pairs and its body.
 	/// Numbers are 4-byte little-endian; a string or body is its length (-1 for null) and its bytes,
 	/// strings in UTF-8.
 	/// </summary>
 	internal static class EdiMessage
 	{
-		public static readonly byte[] Mark = Encoding.ASCII.GetBytes("EDIXCHG\0");
+		private static byte[] Mark => LibEdi.UniCryptWrapper.cEDI_MEDOC_XCHG;
 
 		public static void ToStream(Stream stream, IEnumerable<EdiMessageItem> items)
 		{

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
-namespace Edi.Models
+namespace LibEdi
 {
 	/// <summary>
 	/// The transport header that goes before a document in the tax and partner exchange: the mark
