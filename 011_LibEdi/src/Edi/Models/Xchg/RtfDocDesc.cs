@@ -7,18 +7,6 @@ namespace Edi.Models.Xchg {
     public string Dept { get; set; }
   }
 
-  /// <summary>Kind of a field's values, as the field descriptions of a template give it.</summary>
-  public enum RtfDocFieldType {
-    Text,
-    Long,
-    Float,
-    Bool,
-    Date,
-    Time,
-    DateTime,
-    Dictionary,
-  }
-
   /// <summary>A field of a template table: name, caption, kind and longest text.</summary>
   public class RtfDocFieldDesc {
     public string Name { get; set; }
