@@ -180,28 +180,6 @@ namespace Edi.Models.Xchg
     public byte[] Pdf { get; set; }
   }
 
-  public class RtfDocRouteDesc
-  {
-    public string Edrpou { get; set; }
-    public string Dept { get; set; }
-  }
-
-  public class RtfDocFieldDesc
-  {
-    public string Name { get; set; }
-    public string Description { get; set; }
-    public RtfDocFieldType DataType { get; set; }
-    public int MaxLength { get; set; }
-  }
-
-  public class RtfDocTableDesc
-  {
-    public int Num { get; set; }
-    public string Name { get; set; }
-    public string Description { get; set; }
-    public List<RtfDocFieldDesc> Fields { get; set; }
-  }
-
   public class PtnGetDocRkReq : ModelBase
   {
     public string CharCode { get; set; }
