@@ -3,7 +3,7 @@ using System.IO;
 using System.Net;
 using System.Text;
 using LibEdi;
-using LibEdi.Cfg;
+using static LibEdi.Cfg;
 using LibEdi.Service.Models;
 using LibEdi.Service.Models.CryptSrv;
 using LibEdi.Service.Models.ServerToken;
@@ -52,6 +52,7 @@ namespace Edi
       response = null;
       responseInfo = null;
       certInfo = null;
+      WSAResponse = 0;
 
       fixed (byte* pCert = targetCert)
       {

@@ -716,9 +716,10 @@ namespace Edi
             return resp;
         }
 
-        public ResponseBase GetStoredCertKeys(string Edrpou, string Dept, ref CertKeyListItemEx[] certKeyListItem)
+        public ResponseBase GetStoredCertKeys(string Edrpou, string Dept, out CertKeyListItemEx[] certKeyListItem)
         {
             ResponseBase resp = new ResponseBase();
+            certKeyListItem = null;
             try
             {
                 SvcStoreCertKeysListReq certKeyLIsts = this._ProtectedCertKeysLists == null ? new SvcStoreCertKeysListReq() : SvcListCertKeysDoProtect.RestoreFromByteArray(this._ProtectedCertKeysLists);

@@ -14,7 +14,7 @@ using Service = LibEdi.Service;
 namespace Edi
 {
     // Клиент
-    class SDOSvcManager : ISdoSvc
+    class SDOSvcManager : ISdoSvc, IDisposable
     {
         /// <summary>
         /// SOAP client for the document service. Each request gets the configured proxy and

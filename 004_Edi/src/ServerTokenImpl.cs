@@ -134,7 +134,7 @@ namespace Edi
     {
       var tok = new UADonglesTokenInfo();
       var res = new STDongles_GetTokenInfoResp();
-      res.Result = UniCryptWrapper.Dongles_GetTokenInfo(req.Id, ref tok);
+      res.Result = UniCryptWrapper.Dongles_GetTokenInfo(req.Id, out tok);
       res.TokenInfo = tok;
       return res;
     }

@@ -79,20 +79,20 @@ namespace Edi
 						ret.Tmpl = tmpl;
 					// Если нашли глобальный , а ранее был локальный
 					// Запоминаем глобальный
-					else if (ret.Tmpl.Access == TmplGlobalAccess.Local && tmpl.Access == TmplGlobalAccess.Global) {
+					else if (ret.Tmpl.Access == TmplGlobalAccess.Owner && tmpl.Access == TmplGlobalAccess.Everyone) {
 						ret.Tmpl = tmpl;
 						break; // Начиная с первого глобального остальные добавлять не имеет смысла
 					}
-					if (ret.Tmpl.Access == TmplGlobalAccess.Global)
+					if (ret.Tmpl.Access == TmplGlobalAccess.Everyone)
 						break;
-					if (tmpl.Access == TmplGlobalAccess.Local)
+					if (tmpl.Access == TmplGlobalAccess.Owner)
 						clocal++;
 				}
 				if (ret.Tmpl == null) {
 					ret.Code = Errors.EERR_TEMPLATE_NOT_FOUND;
 					ret.Message = string.Format (Msg.ETmplNoFile, ownerEdrpou + " - " + charCode);
 				}
-				else if (ret.Tmpl.Access == TmplGlobalAccess.Local && clocal > 1) {
+				else if (ret.Tmpl.Access == TmplGlobalAccess.Owner && clocal > 1) {
 					ret.Code = Errors.EERR_TEMPLATE_NOT_UNIQ_CODE;
 					ret.Message = Msg.ETmplNotUniqCharCode + ": " + charCode;
 				}
@@ -144,7 +144,7 @@ namespace Edi
 			foreach (var docTmpl in all) {
 				// With an owner set, that owner's templates plus every Global one are returned.
 				// The owner compare here is case-sensitive, unlike GetTmplByCharCode.
-				if (!ownerCodeSet || string.Compare (req.TmplOwnerCode, docTmpl.OwnerEdrpou) == 0 || docTmpl.Access == TmplGlobalAccess.Global)
+				if (!ownerCodeSet || string.Compare (req.TmplOwnerCode, docTmpl.OwnerEdrpou) == 0 || docTmpl.Access == TmplGlobalAccess.Everyone)
 					if (!docTmpl.Archived || req.IncludeArchived) {
 						TmplsRespOrg tmplsRespOrg;
 						if (!d.TryGetValue (docTmpl.OwnerEdrpou, out tmplsRespOrg)) {

@@ -40,9 +40,9 @@ namespace Edi
 
 				while (true) {
 					var bufType = UniCryptWrapper.Buffer_GetType (data);
-					if (bufType == VALRERELBuffType.UDT_PACKED_DATA)
+					if (bufType == VALRERELBuffType.BUF_PACKED)
 						data = Packed.UnpackRawLZMA (data);
-					else if (bufType != VALRERELBuffType.UDT_RAW_DATA) {
+					else if (bufType != VALRERELBuffType.BUF_PURE_DATA) {
 						var wsResp = Crypto.ParseBlock (data, null, false);
 						if (wsResp.Code != Models.Errors.EDI_ERR_SUCCESS) {
 							EdiLogger.LogError (logref, wsResp.Message);
