@@ -2,7 +2,7 @@
 // document/literal wrapped) and its global-template service (Template): a console server that
 // answers the operations the client calls, from its own store. Start:
 //   mono SdoServer.exe [--prefix http://HOST:PORT/ ...] [--ettn URL]
-// --prefix may be given more than once (default http://127.0.0.1:9085/); any path under a prefix
+// --prefix may be given more than once (default http://127.0.0.1:9082/); any path under a prefix
 // takes SOAP posts, and GET doc/ID gives a document by the web id of its link. --ettn hands the
 // waybill operations on to a waybill exchange at URL (its send and receive JSON methods).
 using System;
@@ -40,7 +40,7 @@ namespace SdoServer
 					ettn = args[i + 1];
 			}
 			if (prefixes.Count == 0)
-				prefixes.Add("http://127.0.0.1:9085/");
+				prefixes.Add("http://127.0.0.1:9082/");
 			var server = new Program(prefixes, ettn);
 			Console.WriteLine("SdoServer listening on " + string.Join(" ", prefixes));
 			server.Run();
