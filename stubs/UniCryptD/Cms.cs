@@ -94,12 +94,37 @@ namespace UniCryptD
 			return CmsSignedData.ReplaceCertificatesAndCrls(res, X509StoreFactory.Create("Certificate/Collection", new X509CollectionStoreParameters(certs)), a.GetCrls("Collection"), null);
 		}
 
+		/// <summary>
+		/// A signature made once for the size call and the call that fills it: an ECDSA signature
+		/// (and the signing time) changes its length from one signing to the next. inputs name
+		/// the signing.
+		/// </summary>
+		static int PutSigned(byte[] outBuf, ref int outLen, Func<byte[]> sign, params byte[][] inputs)
+		{
+			var key = Key("SIGN", null, inputs);
+			if (!Answered(key, out var res))
+				res = sign();
+			return Deliver(key, res, outBuf, ref outLen);
+		}
+
+		static byte[] Password(string password, int keyTag)
+		{
+			return Encoding.UTF8.GetBytes(keyTag + "/" + password);
+		}
+
+		static byte[] Fields(UACADESInfo pars)
+		{
+			var ts = pars.contentTS.data != IntPtr.Zero && pars.contentTS.datalen > 0 ? Read(pars.contentTS.data, pars.contentTS.datalen) : new byte[0];
+			return BitConverter.GetBytes(pars.writeFields).Concat(BitConverter.GetBytes(pars.GetSigningTime.Ticks)).Concat(ts).ToArray();
+		}
+
 		public static int UCLCTX_CreateContainer(byte[] data, int dataLen, byte[] cert, int certLen, byte[] privateKey, int privateKeyLen, string password, byte[] container, ref int containerLen, ref UACADESInfo additionalFields)
 		{
 			var res = GetKey(cert, certLen, privateKey, privateKeyLen, password, out var c, out var key);
 			if (res != OK)
 				return res;
-			return Put(Sign(Take(data, dataLen), c, key, additionalFields, true).GetEncoded(), container, ref containerLen);
+			var pars = additionalFields;
+			return PutSigned(container, ref containerLen, () => Sign(Take(data, dataLen), c, key, pars, true).GetEncoded(), Fields(pars), data, cert, privateKey, Password(password, privateKeyLen));
 		}
 
 		public static int UCLCTX_AddSignature(byte[] origContainer, int origContainerLen, byte[] cert, int certLen, byte[] privateKey, int privateKeyLen, string password, byte[] container, ref int containerLen, ref UACADESInfo additionalFields)
@@ -110,7 +135,8 @@ namespace UniCryptD
 			var res = GetKey(cert, certLen, privateKey, privateKeyLen, password, out var c, out var key);
 			if (res != OK)
 				return res;
-			return Put(Merge(sd, Sign(Content(sd), c, key, additionalFields, true)).GetEncoded(), container, ref containerLen);
+			var pars = additionalFields;
+			return PutSigned(container, ref containerLen, () => Merge(sd, Sign(Content(sd), c, key, pars, true)).GetEncoded(), Fields(pars), origContainer, cert, privateKey, Password(password, privateKeyLen));
 		}
 
 		public static int UCLCTX_GetEnvelopeType(byte[] envelope, int envelopeLen, out int envelopeType)
@@ -211,7 +237,8 @@ namespace UniCryptD
 		}
 
 		/// <summary>
-		/// Checks every signature; results gets one VR code per signer.
+		/// Checks every signature; results gets one VR code per signer, and a signature that does not
+		/// hold fails the call.
 		/// </summary>
 		public static int UCLCTX_Verify(byte[] container, int containerLen, int[] results, ref int resultsCount)
 		{
@@ -244,7 +271,7 @@ namespace UniCryptD
 				results[n++] = vr;
 			}
 			resultsCount = n;
-			return OK;
+			return results.Take(n).All(r => r == UACADESConst.VR_OK) ? OK : Fail(E_SIGN, "A signature is not valid");
 		}
 
 		public static int UCLCTX_RemoveContent(byte[] origContainer, int origContainerLen, byte[] container, ref int containerLen)
@@ -403,7 +430,7 @@ namespace UniCryptD
 			var res = GetKey(cert, certLen, sk, skLen, password, out var c, out var key);
 			if (res != OK)
 				return res;
-			return Put(Wrap(cUA1Sign, Sign(Take(inBuf, inLen), c, key, new UACADESInfo(), true).GetEncoded()), outBuf, ref outLen);
+			return PutSigned(outBuf, ref outLen, () => Wrap(cUA1Sign, Sign(Take(inBuf, inLen), c, key, new UACADESInfo(), true).GetEncoded()), cUA1Sign, inBuf, cert, sk, Password(password, skLen));
 		}
 
 		/// <summary>
@@ -433,7 +460,7 @@ namespace UniCryptD
 			var res = GetKey(cert, certLen, sk, skLen, password, out var c, out var key);
 			if (res != OK)
 				return res;
-			return Put(Sign(Take(inBuf, inLen), c, key, new UACADESInfo(), false).GetEncoded(), signBuf, ref signLen);
+			return PutSigned(signBuf, ref signLen, () => Sign(Take(inBuf, inLen), c, key, new UACADESInfo(), false).GetEncoded(), new byte[] { 0 }, inBuf, cert, sk, Password(password, skLen));
 		}
 
 		public static int UCLD_Sign_CheckValidExt(IntPtr lib, int nmr, byte[] inBuf, int inLen, byte[] signBuf, int signLen, byte[] cert, ref int certLen, int chkRoot)

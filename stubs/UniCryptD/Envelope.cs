@@ -29,10 +29,28 @@ namespace UniCryptD
 			}
 		}
 
-		static X509Certificate Originator(EnvelopedData env)
+		/// <summary>
+		/// The certificates in the originator info: the sender's and the recipients'.
+		/// </summary>
+		static List<X509Certificate> EnvelopeCerts(EnvelopedData env)
 		{
 			var certs = env.OriginatorInfo?.Certificates;
-			return certs == null || certs.Count == 0 ? null : new X509CertificateParser().ReadCertificate(certs[0].ToAsn1Object().GetEncoded());
+			return certs == null ? new List<X509Certificate>() : certs.Cast<Asn1Encodable>().Select(c => new X509CertificateParser().ReadCertificate(c.ToAsn1Object().GetEncoded())).ToList();
+		}
+
+		/// <summary>
+		/// The sender's certificate: the one with the originator key of the key agreement.
+		/// </summary>
+		static X509Certificate Originator(EnvelopedData env)
+		{
+			var certs = EnvelopeCerts(env);
+			foreach (Asn1Encodable ri in env.RecipientInfos)
+			{
+				var key = (RecipientInfo.GetInstance(ri).Info as KeyAgreeRecipientInfo)?.Originator?.OriginatorKey?.PublicKey;
+				if (key != null)
+					return certs.FirstOrDefault(c => c.CertificateStructure.SubjectPublicKeyInfo.PublicKeyData.Equals(key));
+			}
+			return certs.FirstOrDefault();
 		}
 
 		static int Encrypt(byte[] data, X509Certificate sender, AsymmetricKeyParameter key, IEnumerable<byte[]> recipients, out byte[] envelope)
@@ -56,7 +74,8 @@ namespace UniCryptD
 				return Fail(E_KEY, "Encryption failed: " + ex.Message);
 			}
 			var e = EnvelopedData.GetInstance(ed.ContentInfo.Content);
-			var withSender = new EnvelopedData(new OriginatorInfo(new DerSet(sender.CertificateStructure), null), e.RecipientInfos, e.EncryptedContentInfo, e.UnprotectedAttrs);
+			var certs = new[] { sender.CertificateStructure }.Concat(recipients.Select(r => ReadCert(r, -1).CertificateStructure)).ToArray();
+			var withSender = new EnvelopedData(new OriginatorInfo(new DerSet(certs), null), e.RecipientInfos, e.EncryptedContentInfo, e.UnprotectedAttrs);
 			envelope = new ContentInfo(CmsObjectIdentifiers.EnvelopedData, withSender).GetEncoded(Asn1Encodable.Der);
 			return OK;
 		}
@@ -157,6 +176,7 @@ namespace UniCryptD
 					var info = new UAExtCertInfo
 					{
 						issuer = ids[i].Issuer?.ToString(),
+						issuerID = ids[i].Issuer == null ? string.Empty : Name(ids[i].Issuer, OidOrgIdentifier),
 						serialNumber = ids[i].SerialNumber == null ? null : Hex(ids[i].SerialNumber.ToByteArrayUnsigned()),
 						subjectKeyIdentifier = Hex(ids[i].SubjectKeyIdentifier)
 					};
@@ -174,23 +194,26 @@ namespace UniCryptD
 		}
 
 		/// <summary>
-		/// The sender certificates of an envelope of the older format.
+		/// The recipients' certificates of an envelope of the older format.
 		/// </summary>
 		public static int UCLD_Crypt_MULTI_GetCerts(IntPtr lib, byte[] inBuf, int inLen, UARecord[] certs, ref int certsCount)
 		{
 			var body = Unwrap(cUA1Crypt, inBuf, inLen);
 			var env = body == null ? null : ReadEnveloped(body, -1);
-			var c = env == null ? null : Originator(env);
-			if (c == null)
+			if (env == null)
 				return Fail(E_FORMAT, "Not an envelope");
-			var enc = c.GetEncoded();
-			if (certs != null && certs.Length > 0)
+			var ids = new CmsEnvelopedData(body).GetRecipientInfos().GetRecipients().Cast<RecipientInformation>().Select(r => r.RecipientID).ToList();
+			var found = EnvelopeCerts(env).Where(c => ids.Any(id => id.Match(c))).Select(c => c.GetEncoded()).ToList();
+			if (certs != null)
 			{
-				if (certs[0].data != IntPtr.Zero && certs[0].datalen >= enc.Length)
-					Marshal.Copy(enc, 0, certs[0].data, enc.Length);
-				certs[0].datalen = enc.Length;
+				for (var i = 0; i < found.Count && i < certs.Length; i++)
+				{
+					if (certs[i].data != IntPtr.Zero && certs[i].datalen >= found[i].Length)
+						Marshal.Copy(found[i], 0, certs[i].data, found[i].Length);
+					certs[i].datalen = found[i].Length;
+				}
 			}
-			certsCount = 1;
+			certsCount = certs == null ? found.Count : Math.Min(found.Count, certs.Length);
 			return OK;
 		}
 

@@ -1,0 +1,121 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Edi.Models;
+using Edi.Models.Xchg;
+using LibEdi;
+using Xunit;
+
+namespace Tests.Crypto
+{
+    /// <summary>
+    /// The crypto library (the stand-in UniCryptD from x64/ beside the tests) loaded by
+    /// UniCryptWrapper.Init, and two keys with certificates made for the tests: each key and its
+    /// request by the wrapper, the certificate by the CA stand-in run in-process.
+    /// </summary>
+    public class CryptoFixture : IDisposable
+    {
+        public const string Password = "test-password";
+        public readonly CaServer.Server Ca;
+        public readonly byte[] Key1, Cert1, Key2, Cert2;
+
+        public CryptoFixture()
+        {
+            var dir = ProcessRun.NewFolder();
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            var port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            Ca = new CaServer.Server(port, Path.Combine(dir, "ca"));
+            Ca.Start();
+            var cryptDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "x64");
+            Assert.True(UniCryptWrapper.Init(Path.Combine(cryptDir, "crypt.ini"), cryptDir, Path.Combine(dir, "root"), false));
+            (Key1, Cert1) = Issue("Петренко Петро", "12345678", "1234567890");
+            (Key2, Cert2) = Issue("Іваненко Іван", "87654321", "0987654321");
+        }
+
+        (byte[], byte[]) Issue(string name, string edrpou, string drfo)
+        {
+            var info = new UAReqInfo { Name = name, OrganizationName = "ТОВ Тест", EDRPOU = edrpou, DRFO = drfo, Email = "test@example.com", Obl = "Київська" };
+            Assert.Equal(0, UniCryptWrapper.CreateSimpleCertRequest(9, info, Password, out var key, out var request, out _, out _, out _, false, false));
+            using (var wc = new WebClient())
+            {
+                wc.Headers[HttpRequestHeader.ContentType] = "application/pkcs10";
+                return (key, wc.UploadData(Ca.Url, request));
+            }
+        }
+
+        public void Dispose()
+        {
+            Ca.Stop();
+        }
+    }
+
+    public class CryptoTests : IClassFixture<CryptoFixture>
+    {
+        readonly CryptoFixture f;
+        static readonly byte[] Data = Encoding.UTF8.GetBytes("<DECLAR>документ</DECLAR>");
+
+        public CryptoTests(CryptoFixture fixture)
+        {
+            f = fixture;
+        }
+
+        [Fact]
+        public void SignedDataVerifiesAndAChangedOneDoesNot()
+        {
+            Assert.Equal(0, UniCryptWrapper.MakeSign(Data, out var signed, f.Key1, null, f.Cert1, CryptoFixture.Password, false, 0L, null, false, true, PrgInteropMode.PrgNone, true));
+            Assert.Equal(0, UniCryptWrapper.CadesSignVerify(signed));
+
+            var i = IndexOf(signed, Data);
+            signed[i] ^= 1;
+            Assert.NotEqual(0, UniCryptWrapper.CadesSignVerify(signed));
+        }
+
+        [Fact]
+        public void EncryptedDataDecryptsForTheRecipientOnly()
+        {
+            var resp = new ResponseBase();
+            var envelope = Edi.Models.Crypto.Encrypt(Data, f.Cert2, f.Cert1, f.Key1, null, CryptoFixture.Password, resp);
+            Assert.True(resp.Code == Errors.OK, resp.Code + " " + resp.Message);
+
+            var data = Edi.Models.Crypto.Decrypt(envelope, f.Cert1, new CertKeyList { new CertKeyListItem { Cert = f.Cert2, Key = f.Key2, Password = CryptoFixture.Password } }, resp);
+            Assert.True(resp.Code == Errors.OK, resp.Message);
+            Assert.Equal(Data, data);
+
+            Edi.Models.Crypto.Decrypt(envelope, f.Cert1, new CertKeyList { new CertKeyListItem { Cert = f.Cert1, Key = f.Key1, Password = CryptoFixture.Password } }, resp);
+            Assert.NotEqual(Errors.OK, resp.Code);
+        }
+
+        [Fact]
+        public void CertificateFieldsReadBack()
+        {
+            var info = Edi.Models.Crypto.GetCertInfo(null, new GetCertInfoReq { Cert = f.Cert1 }).Info.Value;
+            Assert.Equal("Петренко Петро", info.subjectCN);
+            Assert.Equal("ТОВ Тест", info.subjectO);
+            Assert.Equal("12345678", info.EDRPOU);
+            Assert.Equal("1234567890", info.DRFO);
+            Assert.Equal("Київська", info.Obl);
+            Assert.Equal(f.Ca.OcspUrl, info.accessOCSP);
+            Assert.True(Edi.Models.Crypto.IsSertForSign(info) && Edi.Models.Crypto.IsSertForCrypt(info));
+        }
+
+        [Theory]
+        [InlineData(CryptoFixture.Password, false, Errors.OK)]
+        [InlineData("wrong", false, Errors.ECryptBadPassword)]
+        [InlineData(CryptoFixture.Password, true, Errors.ECryptSkNotMatch)]
+        public void KeyCheckMapsPasswordAndMismatch(string password, bool otherKey, Errors expected)
+        {
+            var resp = Edi.Models.Crypto.CheckCertKey(null, new CheckCertKeyReq { Cert = f.Cert1, Key = otherKey ? f.Key2 : f.Key1, Password = password });
+            Assert.Equal(expected, resp.Code);
+        }
+
+        static int IndexOf(byte[] buf, byte[] part)
+        {
+            return Enumerable.Range(0, buf.Length - part.Length + 1).First(i => buf.Skip(i).Take(part.Length).SequenceEqual(part));
+        }
+    }
+}
