@@ -38,6 +38,7 @@ namespace CaServer
 		static readonly SecureRandom Random = new SecureRandom();
 		readonly HttpListener _Listener = new HttpListener();
 		readonly string _Dir;
+		public string Dir => _Dir;
 		readonly object _Lock = new object();
 		AsymmetricKeyParameter _CaKey, _TsaKey;
 		X509Certificate _CaCert, _TsaCert;
@@ -155,7 +156,6 @@ namespace CaServer
 				gen.AddExtension(X509Extensions.BasicConstraints, true, new BasicConstraints(true));
 			if (purpose != null)
 				gen.AddExtension(X509Extensions.ExtendedKeyUsage, true, new ExtendedKeyUsage(purpose));
-			if (issuer != null)
 			{
 				gen.AddExtension(X509Extensions.AuthorityInfoAccess, false, new DerSequence(
 					new AccessDescription(AccessDescription.IdADOcsp, new GeneralName(GeneralName.UniformResourceIdentifier, OcspUrl)),

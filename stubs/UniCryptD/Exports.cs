@@ -59,7 +59,7 @@ namespace UniCryptD
 				"UCLD_GetLibIdxR", "", "UCLD_GetLibNmr", "UCLD_GetLibCSKName", "",
 				"UCLD_Sign_MakeP", "UCLD_Sign_CheckValidP", "", "", "UCLD_Cert_CheckSKMatchB", "UCLD_Cert_GetStructB",
 				"", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "",
-				"UCLD_ChangeKeyPassword", "", "", "", "", "UCLD_Cert_GetExtStructB", "", "UCLD_Crypt_MULTI_GetCerts",
+				"UCLD_ChangeKeyPassword", "", "", "UCLD_CRL_GetInfo", "", "UCLD_Cert_GetExtStructB", "", "UCLD_Crypt_MULTI_GetCerts",
 				"UCLD_Sign_MakeExt", "UCLD_Sign_CheckValidExt", "UCLD_Crypt_EnumRecipients", "", "UCLD_SetupLogger"
 			};
 		}
