@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Runtime.Serialization.Formatters.Binary;
 using MELVILIA.Document.Data;
 using MELVILIA.Document.MetaInfo;
 using MELVILIA.Document.Table;
@@ -182,6 +180,9 @@ namespace MELVILIA.Document
         public void SetFormat(PropertyInfo property, DocumnetRowCellFormat format) { _Main.SetFormat(property, format); }
         public void SetStyle(PropertyInfo property, string style) { _Main.SetStyle(property, style); }
         public DocumentRowMerge[] GetMerges() { return _Main.GetMerges(); }
+        public DateTime? GetDateValue(string name) { return _Main.GetDateValue(name); }
+        public IDocumentTable DocumentTable { get { return null; } }
+        public int RowIndex { get { return 0; } }
         #endregion
     }
 
@@ -210,20 +211,16 @@ namespace MELVILIA.Document
         public List<string> ExchangeSidesEDRPOU { get; } = new List<string>();
         public List<string> ExchangeSidesDEPT { get; } = new List<string>();
 
-        /// <summary>The document written as text: its binary serialization in Base64.</summary>
-        public string ToBinaryRTFString()
-        {
-            using (var ms = new MemoryStream())
-            {
-                new BinaryFormatter().Serialize(ms, this);
-                return Convert.ToBase64String(ms.ToArray());
-            }
-        }
+        /// <summary>Signing order of the document: the queue number of each signer, and their personal codes.</summary>
+        public List<int> SignQueueList { get; set; }
+        public List<string> SignQueueDRFOList { get; set; }
 
-        public static RTFDocument FromBinaryRTFString(string data)
-        {
-            using (var ms = new MemoryStream(Convert.FromBase64String(data)))
-                return (RTFDocument)new BinaryFormatter().Deserialize(ms);
-        }
+        /// <summary>How the document is turned into the exchange (ECOM) documents of each provider.</summary>
+        public MELVILIA.Document.EDI.EDITransform EDITransform { get; set; }
+
+        /// <summary>The document written as text: its binary serialization in Base64.</summary>
+        public string ToBinaryRTFString() { return Serialize.BinaryText.Write(this); }
+
+        public static RTFDocument FromBinaryRTFString(string data) { return Serialize.BinaryText.Read<RTFDocument>(data); }
     }
 }
