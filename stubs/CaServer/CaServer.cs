@@ -113,7 +113,7 @@ namespace CaServer
 					}
 				}
 				if (answer == null)
-					ctx.Response.StatusCode = 400;
+					ctx.Response.StatusCode = CloudKey.Handles(ctx.Request.Url.AbsolutePath) ? 403 : 400;
 				else
 				{
 					ctx.Response.ContentType = answerType;
