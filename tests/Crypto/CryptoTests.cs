@@ -7,6 +7,7 @@ using System.Text;
 using Edi.Models;
 using Edi.Models.Xchg;
 using LibEdi;
+using LibEdi.Service.Models.Xchg;
 using Xunit;
 
 namespace Tests.Crypto
@@ -111,6 +112,29 @@ namespace Tests.Crypto
         {
             var resp = Edi.Models.Crypto.CheckCertKey(null, new CheckCertKeyReq { Cert = f.Cert1, Key = otherKey ? f.Key2 : f.Key1, Password = password });
             Assert.Equal(expected, resp.Code);
+        }
+
+        [Fact]
+        public void KeyOnACarrierIsListedFoundAndChecked()
+        {
+            var carrier = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "x64", "tokens", "TEST" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(carrier);
+            try
+            {
+                var keyId = Edi.Models.Crypto.GetCertInfo(null, new GetCertInfoReq { Cert = f.Cert1 }).Info.Value.subjectKeyIdentifier;
+                File.WriteAllBytes(Path.Combine(carrier, keyId + ".key"), f.Key1);
+                var t = Edi.Models.Crypto.EnumTokens(null, null).Tokens.Single(x => x.TokenSerialNumber == Path.GetFileName(carrier));
+                var token = new CryptoTokenId { ProviderName = t.ProviderName, SlotId = t.SlotId, TokenSerialNumber = t.TokenSerialNumber };
+
+                Assert.Equal(keyId, Edi.Models.Crypto.EnumTokenKeys(null, token).Keys.Single().KeyId);
+                Assert.Equal(Errors.OK, Edi.Models.Crypto.NamedKeyExists(null, new CryptoNamedKeyExistsReq { Token = token, Cert = f.Cert1 }).Code);
+                Assert.Equal(Errors.EKeyAbsent, Edi.Models.Crypto.NamedKeyExists(null, new CryptoNamedKeyExistsReq { Token = token, Cert = f.Cert2 }).Code);
+                Assert.Equal(Errors.OK, Edi.Models.Crypto.CheckCertKey(null, new CheckCertKeyReq { Cert = f.Cert1, Token = token, Password = CryptoFixture.Password }).Code);
+            }
+            finally
+            {
+                Directory.Delete(carrier, true);
+            }
         }
 
         static int IndexOf(byte[] buf, byte[] part)
