@@ -77,6 +77,19 @@ namespace Tests.Crypto
         }
 
         [Fact]
+        public void SignaturesSplitOffAndPutBack()
+        {
+            UniCryptWrapper.MakeSign(Data, out var signed, f.Key1, null, f.Cert1, CryptoFixture.Password, false, 0L, null, false, true, PrgInteropMode.PrgNone, true);
+            var split = Edi.Models.Crypto.P7SFromSign(null, new P7SFromSignReq { Body = signed });
+            Assert.Equal(Data, split.Body);
+
+            var joined = Edi.Models.Crypto.SignFromP7S(null, new SignFromP7SReq { Body = split.Body, Signs = split.Signs });
+            Assert.Equal(Errors.OK, joined.Code);
+            Assert.Equal(0, UniCryptWrapper.CadesSignVerify(joined.Body));
+            Assert.Equal(Errors.ENoSign, Edi.Models.Crypto.P7SFromSign(null, new P7SFromSignReq { Body = Data }).Code);
+        }
+
+        [Fact]
         public void EncryptedDataDecryptsForTheRecipientOnly()
         {
             var resp = new ResponseBase();
