@@ -174,11 +174,13 @@ namespace SdoServer
 				{
 					case MsgDoc:
 						return SendDoc(who, hd, payload, contacts, out webId);
+					// A receipt without content the caller sends to itself deletes; any other is an answer.
+					case MsgKvt when payload.Length == 0:
+						return Delete(who, hd, false);
+					case MsgKvt:
 					case MsgAns:
 					case MsgMultiSided:
 						return SendAns(who, hd, payload, contacts, out webId);
-					case MsgKvt:
-						return Delete(who, hd, false);
 					case RejectToSender:
 						return Delete(who, hd, true);
 					case OrgPrt:

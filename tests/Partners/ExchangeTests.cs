@@ -137,7 +137,7 @@ namespace Tests.Partners
             Assert.Equal(new byte[] { 1, 2, 3 }, doc.Body.Skip(doc.Body.Length - 3));
             var ver = Header(doc.Body).Split(';').First(f => f.StartsWith("VER_DATA=")).Substring(9);
 
-            Assert.Equal(0, Send(_B, "DOC_TYPE=3;FILENAME=" + file + ";ANSWERID=K" + file + ";EDRPOU=22222222;RCV_EDRPOU=11111111;VER_DATA=" + ver, new byte[] { 9 }, out _, out _));
+            Assert.Equal(0, Send(_B, "DOC_TYPE=2;FILENAME=" + file + ";ANSWERID=K" + file + ";EDRPOU=22222222;RCV_EDRPOU=11111111;VER_DATA=" + ver, new byte[] { 9 }, out _, out _));
             var kvt = List(_A).Single(m => m.FileName == "K" + file);
             // The answer's header names the document's sender and receiver, as the document's does.
             Assert.Contains("FILENAME=" + file + ";ANSWERID=K" + file + ";EDRPOU=11111111;RCV_EDRPOU=22222222;", Header(kvt.Body));
