@@ -39,7 +39,7 @@ namespace MELVILIA.Document
         [NonSerialized] int _TraceDepth;
 
         [field: NonSerialized]
-        public event EventHandler<DocumentReportFieldChangeEventArgs> FieldChange;
+        public event EventDocumentReportField FieldChange;
 
         /// <summary>Called with table, row and field of each change; set by the one who shows the data.</summary>
         [NonSerialized]
@@ -55,6 +55,13 @@ namespace MELVILIA.Document
             Build();
         }
 
+        /// <summary>Takes new field descriptions; the tables are made again, empty.</summary>
+        internal void SetClass(DocumentClass cls)
+        {
+            Class = cls;
+            Build();
+        }
+
         void Build()
         {
             _Main = new DocumentRow(GetPropertyInfoByName, this, "MAIN");
@@ -62,7 +69,7 @@ namespace MELVILIA.Document
             foreach (PropertyInfo p in Class.Properties)
                 if (p.Type == TypeProperty.Table)
                 {
-                    var tp = (p as PropertyXInfo)?.TableProperties;
+                    var tp = p.TableProperties;
                     _Tables[p.Name] = new DocumentTable(p.Name, tp?.ToArray(), this);
                 }
         }
@@ -70,7 +77,7 @@ namespace MELVILIA.Document
         public DocumentClass Class { get; private set; }
         public PropertyInfo[] Properties { get { return Class.Properties; } }
         public DocAttributes Attributes { get { return _Attributes; } }
-        public DocumentScript Script { get; private set; }
+        public DocumentScript Script { get; protected set; }
         public Dictionary<string, object> GlobalVar { get; private set; }
 
         public string GetAttribute(string name)
@@ -125,6 +132,26 @@ namespace MELVILIA.Document
             t.RemoveRow(row);
             foreach (PropertyInfo p in t.Properties)
                 OnFieldChanged(table, row, p.Name);
+        }
+
+        /// <summary>Orders the rows of the table by the field's value (empty first).</summary>
+        public void SortTableRows(string table, string field)
+        {
+            var t = (DocumentTable)GetTable(table);
+            PropertyInfo p = t.GetPropertyByName(field);
+            t.Sort((a, b) => System.Collections.Comparer.Default.Compare(a.GetValue(p), b.GetValue(p)));
+            for (int i = 0; i < t.GetRowCount(); i++)
+                OnFieldChanged(table, i, field);
+        }
+
+        /// <summary>Adds a copy of the row after it.</summary>
+        public void CopyTableRow(string table, int row)
+        {
+            var t = (DocumentTable)GetTable(table);
+            IDocumentRow src = t.GetRow(row);
+            IDocumentRow copy = t.InsertRow(row + 1);
+            foreach (PropertyInfo p in t.Properties)
+                copy.SetValue(p, src.GetValue(p));
         }
 
         /// <summary>Sets a field of the main row ("MAIN") or of a table row from its text.</summary>

@@ -36,6 +36,12 @@ namespace MELVILIA.Document.Data
         /// <summary>The row at index, or null past the last row.</summary>
         IDocumentRow GetRow(int index);
         IDocumentRow NewRow();
+        /// <summary>Removes every row.</summary>
+        void Clear();
+        /// <summary>The table has a field numbered automatically (IsAutoIncType).</summary>
+        bool HasAutoinc { get; }
+        /// <summary>Its automatic fields take the row's number (from AutoIncStart, else 1) as rows are added.</summary>
+        bool EnableNativeAutoinc { get; set; }
     }
 
     /// <summary>Cells of a row joined into one, from field First to field Last.</summary>

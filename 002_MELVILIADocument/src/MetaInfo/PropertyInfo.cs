@@ -31,6 +31,51 @@ namespace MELVILIA.Document.MetaInfo
         public string NullFormatVal { get; set; }
         public bool? IsCheckBoxType { get; set; }
         public EEditableValue IsEditable { get; set; } = EEditableValue.Yes;
+        /// <summary>Digits after the point; none or zero takes the document's um_digit.</summary>
+        public int? Digits { get; set; }
+        /// <summary>Stored values are divided by it when printed.</summary>
+        public double MultiplyValue { get; set; } = 1;
+        public bool IsMultiply { get; set; }
+        public string CustomDateFormat { get; set; }
+        /// <summary>Code of the dictionary the value is chosen from.</summary>
+        public string Dictionary { get; set; }
+        public string DicFieldName { get; set; }
+        public string DicFilter { get; set; }
+        public bool NeedCheckSprVal { get; set; }
+        public bool IsDicMultiSelect { get; set; }
+        public bool IsMemo { get; set; }
+        /// <summary>Fields of the table, for a property of kind Table.</summary>
+        public List<PropertyInfo> TableProperties { get; set; }
+        public int MemoNum { get; set; }
+        /// <summary>Digits kept for the most precise values (0: none).</summary>
+        public int HightPrecisionDigitVal { get; set; }
+        /// <summary>A zero stays a zero instead of an empty value.</summary>
+        public bool ZeroNotNull { get; set; }
+        public string Default { get; set; }
+        public string Note { get; set; }
+        public string Category { get; set; }
+        public string CheckItems { get; set; }
+        public string CheckType { get; set; }
+        public string CheckVal { get; set; }
+        public string ConsType { get; set; }
+        public string Evaluation { get; set; }
+        public string Verify { get; set; }
+        public bool Required { get; set; }
+        public bool Skip { get; set; }
+        public int? GroupIdx { get; set; }
+        /// <summary>Name of the element of the exchange XML that carries the value.</summary>
+        public string XsdFieldName { get; set; }
+        public bool IsAutoIncType { get; set; }
+        public string AutoIncFrmt { get; set; }
+        public int AutoIncStart { get; set; }
+        public bool SplitReverse { get; set; }
+        /// <summary>Text printed for a ticked check box.</summary>
+        public string ChkPrint { get; set; }
+        public int DateMinYear { get; set; }
+        public int DateMaxYear { get; set; }
+        public bool Calendar { get; set; }
+        public string RegExp { get; set; }
+        public string RegExpMsg { get; set; }
 
         /// <summary>Settings keyed by their text, in any case: the key '\'' and "'" are one.</summary>
         public Hashtable ExtendedProperties
@@ -66,12 +111,5 @@ namespace MELVILIA.Document.MetaInfo
 
         public PropertyXInfo(string name, TypeProperty type) : base(name, type) { }
 
-        /// <summary>Digits after the point; none or zero takes the document's um_digit.</summary>
-        public int? Digits { get; set; }
-        /// <summary>Stored values are divided by it when printed.</summary>
-        public double MultiplyValue { get; set; } = 1;
-        public string CustomDateFormat { get; set; }
-        /// <summary>Fields of the table, for a property of kind Table.</summary>
-        public List<PropertyInfo> TableProperties { get; set; }
     }
 }

@@ -26,6 +26,11 @@ namespace MELVILIA.Document
         {
         }
 
+        /// <summary>Runs the script's step before the document is saved.</summary>
+        public void SaveDocument()
+        {
+        }
+
         /// <summary>Runs the script's checks of the data; the messages go to the lists above.</summary>
         public void Check()
         {

@@ -137,6 +137,13 @@ namespace MELVILIA.Document.Table
 
         public IDocumentRow NewRow() { return InsertRow(_Rows.Count); }
 
+        public bool HasAutoinc
+        {
+            get { return Array.Exists(Properties, p => p.IsAutoIncType); }
+        }
+
+        public bool EnableNativeAutoinc { get; set; }
+
         /// <summary>Inserts an empty row before index (at the end when index is past it).</summary>
         public IDocumentRow InsertRow(int index)
         {
@@ -144,10 +151,28 @@ namespace MELVILIA.Document.Table
             if (index < 0 || index > _Rows.Count)
                 index = _Rows.Count;
             _Rows.Insert(index, row);
+            if (EnableNativeAutoinc)
+                for (int i = index; i < _Rows.Count; i++)
+                    foreach (PropertyInfo p in Properties)
+                        if (p.IsAutoIncType)
+                            _Rows[i].SetValue(p, string.Format("{0}", Math.Max(p.AutoIncStart, 1) + i));
             return row;
         }
 
         public void RemoveRow(int index) { _Rows.RemoveAt(index); }
+
+        /// <summary>Orders the rows; equal rows keep their order.</summary>
+        public void Sort(Comparison<DocumentRow> comparison)
+        {
+            var sorted = new List<DocumentRow>(_Rows);
+            int n = 0;
+            var order = new Dictionary<DocumentRow, int>();
+            foreach (DocumentRow r in sorted)
+                order[r] = n++;
+            sorted.Sort((a, b) => { int c = comparison(a, b); return c != 0 ? c : order[a].CompareTo(order[b]); });
+            _Rows.Clear();
+            _Rows.AddRange(sorted);
+        }
 
         public void Clear() { _Rows.Clear(); }
     }

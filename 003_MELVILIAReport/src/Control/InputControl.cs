@@ -8,7 +8,6 @@ using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using System.Globalization;
 using MELVILIA.Report.Info;
-using MELVILIA.Common.Common;
 using MELVILIA.Common.Interface;
 using MELVILIA.Config;
 using MELVILIA.Report.VB6Controls;

@@ -26,6 +26,7 @@ namespace MELVILIA.Report.Document
     {
         public string errorMessage;
         public string filedName;
-        public int line;
+        /// <summary>Line of the table (from 1); null for a main field.</summary>
+        public int? line;
     }
 }

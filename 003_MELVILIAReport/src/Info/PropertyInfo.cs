@@ -6,7 +6,9 @@ namespace MELVILIA.Report.Info
     [Serializable]
     public class PropertyInfo
     {
-        public string Name { get; set; }
+        protected string prName;
+
+        public string Name { get { return prName; } set { prName = value; } }
         public string Description { get; set; }
 
         public override string ToString() => Name;

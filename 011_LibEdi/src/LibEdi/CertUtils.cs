@@ -4,7 +4,6 @@ using System.Security.Permissions;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 using MELVILIA.Document.Script;
-using MELVILIA.Tgr.ICSCrypture;
 using MELVILIA.DocEngine;
 using MELVILIA.Document.Data;
 

@@ -38,6 +38,9 @@ using tNOTNULL = System.String;
 		enZPMsgKvt	=2,
 		enZPMsgAns	=3, 
 		enZPMsgMultiSided     	=33,//Документ для мультиподписи
+		/// <summary>Receipt of a document; the extended one answers a position of a multi-sided route.</summary>
+		DH_ADV_KVT = enZPMsgKvt,
+		DH_ADV_KVT_EX = enZPMsgMultiSided,
 		/// <summary>
 		/// Codes 5 to 9 and 11 to 32 have no member.
 		/// </summary>

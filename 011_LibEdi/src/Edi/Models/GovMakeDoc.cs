@@ -25,7 +25,6 @@ namespace Edi.Models {
     using MELVILIA.Document.MetaInfo;
     using MELVILIA.Document.Data;
     using MELVILIA.Document.Setter;
-    using MELVILIA.Document.Controls;
     using MELVILIA.Tgr;
     using MELVILIA.Report.Convertor;
     using PropertyInfo = MELVILIA.Document.MetaInfo.PropertyInfo;

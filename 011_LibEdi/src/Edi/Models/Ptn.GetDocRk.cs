@@ -6,7 +6,7 @@ using Edi.Models.PdfCnv;
 using MELVILIA.Document.MetaInfo;
 using MELVILIA.Document.Data;
 using MELVILIA.Document.Table;
-using PDFExport;
+using static Edi.Models.PDFExport;
 
 namespace Edi.Models
 {
@@ -95,7 +95,7 @@ namespace Edi.Models
             }
             resp.Route = resp_tmpl.Route;
             resp.IsMultisided = resp_tmpl.IsMultisided;
-            resp.SidesCount = resp_tmpl.SidesCount;
+            resp.SidesCount = resp_tmpl.SidesCount ?? 0;
             return resp;
         }
         //-------------------------------------------------------------------

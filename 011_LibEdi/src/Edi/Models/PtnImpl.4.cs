@@ -15,6 +15,7 @@ using Edi.Models.Xchg;
 using MELVILIA.Report.Convertor;
 using Edi.Models.PdfCnv;
 using System.Collections.Concurrent;
+using Err = Edi.Models.Errors;
 
 namespace Edi.Models
 {

@@ -9,17 +9,13 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using Edi.Models.Xchg;
-using Edi.Security;
 using MELVILIA;
 using MELVILIA.Document;
 using MELVILIA.Document.Data;
 using MELVILIA.Document.MetaInfo;
-using MELVILIA.Document.Templates.InfoTemplates;
 using MELVILIA.Report.Convertor;
-using MELVILIA.Report.Convertor.Page;
 using MELVILIA.Tgr;
 using LibEdi;
-using LibEdi.Log;
 using LibEdi.Service.Models;
 using Microsoft.Win32;
 
@@ -189,7 +185,7 @@ namespace Edi.Models
             // check cert
             var UACertInfo = new UACertInfo();
             var err = UniCryptWrapper.UCL_Cert_GetStructB(req.Cert, out UACertInfo);
-            if (err != UniCryptWrapper.UCL_OK)
+            if (err != (int)CryptErrors.UCL_OK)
             {
                 ret.Code = Errors.EGetCertInfo;
                 ret.Message = string.Format(Msg.EGetCertInfo, UniCryptWrapper.GetErrorStr(err));
@@ -248,7 +244,7 @@ namespace Edi.Models
             }
 
             err = UniCryptWrapper.CheckSKMatchCert(req.Key, ((req.Token == null) ? null : req.Token.ToUADongleId()), req.Cert, CryptoTokenId.MakePass(req.Token, req.Password));
-            if (err != UniCryptWrapper.UCL_OK)
+            if (err != (int)CryptErrors.UCL_OK)
             {
                 ret.Code = Errors.ECryptSkNotMatch;
                 ret.Message = Msg.ECryptSkNotMatch;
@@ -266,7 +262,7 @@ namespace Edi.Models
 
 
             err = UniCryptWrapper.MakeSign(doc, out doc, req.Key, (req.Token == null) ? null : req.Token.ToUADongleId(), req.Cert, CryptoTokenId.MakePass(req.Token, req.Password), PrgInteropMode.PrgNone);
-            if (err != UniCryptWrapper.UCL_OK)
+            if (err != (int)CryptErrors.UCL_OK)
             {
                 ret.Code = Errors.ECryptSignErr;
                 ret.Message = string.Format(Msg.EGetCertInfo, UniCryptWrapper.GetErrorStr(err));
@@ -298,7 +294,7 @@ namespace Edi.Models
             // check cert
             var UACertInfo = new UACertInfo();
             var err = UniCryptWrapper.UCL_Cert_GetStructB(req.Cert, out UACertInfo);
-            if (err != UniCryptWrapper.UCL_OK)
+            if (err != (int)CryptErrors.UCL_OK)
             {
                 ret.Code = Errors.EGetCertInfo;
                 ret.Message = string.Format(Msg.EGetCertInfo, UniCryptWrapper.GetErrorStr(err));
@@ -349,7 +345,7 @@ namespace Edi.Models
             }
 
             err = UniCryptWrapper.CheckSKMatchCert(req.Key, ((req.Token == null) ? null : req.Token.ToUADongleId()), req.Cert, CryptoTokenId.MakePass(req.Token, req.Password));
-            if (err != UniCryptWrapper.UCL_OK)
+            if (err != (int)CryptErrors.UCL_OK)
             {
                 ret.Code = Errors.ECryptSkNotMatch;
                 ret.Message = Msg.ECryptSkNotMatch;

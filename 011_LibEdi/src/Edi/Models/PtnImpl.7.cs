@@ -109,7 +109,7 @@ namespace Edi.Models
                 return charCode;
             }
 
-            Xchg.ParseMsgResp rr = Crypto.ParseBlock(body);
+            Xchg.ParseMsgResp rr = Crypto.ParseBlock(body, null, false);
             if (rr.Code != Errors.OK)
             {
                 EdiLogger.LogError(_logName, $"Crypto.ParseBlock: {rr.Code} {rr.Message}");
@@ -671,7 +671,7 @@ namespace Edi.Models
 
         #endregion
 
-        internal static void bw(ref PRtfDoc rd, TmplResp tmpl, byte[] body)
+        internal static void Initialize(ref PRtfDoc rd, TmplResp tmpl, byte[] body)
         {
             // The document is built only once; an instance passed in is reused unchanged, and tmpl
             // and body are then ignored.

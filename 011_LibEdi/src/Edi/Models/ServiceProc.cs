@@ -1,5 +1,4 @@
 using MELVILIA.Document;
-using MELVILIA.Report.Enums;
 using Edi.Models.Xchg;
 using ICSharpCode.SharpZipLib.Zip;
 using LibEdi;

@@ -6,7 +6,6 @@ using MELVILIA.Document;
 using MELVILIA.Document.Data;
 using MELVILIA.Document.MetaInfo;
 using MELVILIA.Tgr;
-using MELVILIA.Tgr.ICSCrypture;
 using Edi.Models.Xchg;
 using Newtonsoft.Json;
 using System.Xml;

@@ -101,6 +101,8 @@ namespace Edi.Models.Xchg
     public string OutId { get; set; }
     public string Notation { get; set; }
     public int? SDocType { get; set; }
+    public bool AutoEdition { get; set; }
+    public bool ForbidEdition { get; set; }
     public List<RtfDocRouteRecord> Route { get; set; }
     public Dictionary<int, Dictionary<string, string>[]> Tables { get; set; }
   }
