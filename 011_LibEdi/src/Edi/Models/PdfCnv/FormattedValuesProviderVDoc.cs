@@ -68,6 +68,19 @@ namespace Edi.Models.PdfCnv
 		}
 
 		/// <summary>
+		/// The provider of a row of a table (TabNum 0: the main fields): it reads that row, and the
+		/// main provider keeps the row being edited.
+		/// </summary>
+		public override MELVILIA.DocEngine.FormattedValuesProviderBase CreateForTable(int tabNum, int row)
+		{
+			var p = (FormattedValuesProviderVDoc)base.CreateForTable(tabNum, row);
+			p._DocTable = tabNum == 0 ? null : _PRtfDoc.Doc.GetTable("TAB" + tabNum.ToString());
+			p._Row = p._DocTable == null ? _PRtfDoc.Doc : p._DocTable.GetRow(row);
+			p._MainProvider = _MainProvider;
+			return p;
+		}
+
+		/// <summary>
 		/// TabNum - номер таблиці. 0 - головна таблиця документу 
 		/// </summary>
 		public override int TabNum { get; set; }
