@@ -1,0 +1,56 @@
+using System.Text;
+using Edi.Models;
+using Edi.Models.Xchg;
+using LibEdi.Service.Models.ETtn;
+using Xunit;
+
+namespace Tests.DocEngine
+{
+    /// <summary>Tax forms: their XML read into the form's code and tables, and a form with no form files.</summary>
+    public class GovFormTests
+    {
+        static PtnParseXmlDocResp Parse(string head, string body)
+        {
+            string xml = "<DECLAR xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"><DECLARHEAD>" + head
+                + "</DECLARHEAD><DECLARBODY>" + body + "</DECLARBODY></DECLAR>";
+            return GovMakeDoc.ParseXmlDoc(new PtnParseXmlDocReq { Body = Encoding.UTF8.GetBytes(xml) });
+        }
+
+        const string Head = "<TIN>12345678</TIN><C_DOC>J12</C_DOC><C_DOC_SUB>1</C_DOC_SUB><C_DOC_VER>3</C_DOC_VER>";
+
+        [Fact]
+        public void CodeIsPaddedAndBodyRowsGoToTableOne()
+        {
+            PtnParseXmlDocResp r = Parse(Head, "<HNAME>ТОВ</HNAME><R01G2 xsi:nil=\"true\"/><T1RXXXXG2 ROWNUM=\"1\">a</T1RXXXXG2><T1RXXXXG2 ROWNUM=\"3\">c</T1RXXXXG2>");
+            Assert.Equal(Errors.OK, r.Code);
+            Assert.Equal("J120103", r.Doc.CharCode);
+            Assert.Equal("12345678", r.Doc.Edrpou);
+            var main = r.Doc.Tables[0][0];
+            Assert.Equal("ТОВ", main["HNAME"]);
+            Assert.True(main.ContainsKey("R01G2") && main["R01G2"] == null);
+            var rows = r.Doc.Tables[1];
+            Assert.Equal(3, rows.Length);
+            Assert.Equal("a", rows[0]["T1RXXXXG2"]);
+            Assert.Empty(rows[1]);
+            Assert.Equal("c", rows[2]["T1RXXXXG2"]);
+        }
+
+        [Fact]
+        public void MissingCodeOrRowNumberPastTheBodyIsNotADocument()
+        {
+            Assert.Equal(Errors.ENoXmlDoc, Parse("<TIN>1</TIN><C_DOC>J12</C_DOC>", "").Code);
+            Assert.Equal(Errors.ENoXmlDoc, Parse(Head, "<A ROWNUM=\"2\">x</A>").Code);
+            Assert.Equal(Errors.ENoXmlDoc, Parse(Head, "<A ROWNUM=\"0\">x</A>").Code);
+        }
+
+        [Fact]
+        public void FormWithoutItsFilesAnswersTheMissingTemplateError()
+        {
+            PtnPrintResp r = GovMakeDoc.Print("J1201003", new PtnPrintReq(), Encoding.UTF8.GetBytes("<DECLAR/>"), null, null, false, null);
+            Assert.Equal(Errors.ETmplNoFile, r.Code);
+            Assert.Contains("J1201003", r.Message);
+            PtnPrintResp ttn = ETtnPrint.Print(new PtnPrintReq { MedocBody = Encoding.UTF8.GetBytes("<ZVIT/>") });
+            Assert.Equal(Errors.ETmplNoFile, ttn.Code);
+        }
+    }
+}
