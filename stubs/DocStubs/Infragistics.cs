@@ -109,8 +109,11 @@ namespace Infragistics.Win.UltraWinEditors
     }
 
     /// <summary>A date editor: a MaskedTextBox for dd.MM.yyyy.</summary>
-    public class UltraDateTimeEditor : MaskedTextBox
+    public class UltraDateTimeEditor : MaskedTextBox, System.ComponentModel.ISupportInitialize
     {
+        public void BeginInit() { }
+        public void EndInit() { }
+
         public UltraDateTimeEditor()
         {
             Appearance.Changed += (s, e) => TextAlign = Appearance.ToAlignment(Appearance.TextHAlign);
