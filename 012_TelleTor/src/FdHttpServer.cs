@@ -3,13 +3,10 @@ using System.Net;
 using System.Threading;
 using Edi.Models;
 using LibEdi;
-using LibEdi.Cfg;
 using System.Linq;
 using System.Collections.Generic;
 using Edi.Models.Xchg;
 using LibEdi.Service.Models.Xchg;
-using LibEdi.Service.Models.Xchg.Gov;
-using Edi.Models.Xchg.Gov;
 
 namespace TelleTor
 {
@@ -127,7 +124,7 @@ namespace TelleTor
 			{
 				ServicePointManager.DefaultConnectionLimit = 1024;
 				_Stop = false;
-				if (FdCfg.AppendUserName)
+				if (FdCfg.Get().AppendUserName)
 				{
 					if (string.IsNullOrEmpty(FdCfg.LocalHttpPath))
 						FdCfg.LocalHttpPath = WebUtility.UrlEncode(Environment.UserName);

@@ -1,7 +1,6 @@
 using Edi.Models;
 using Edi.Models.Xchg;
 using LibEdi;
-using LibEdi.Service.Models.ClientMain;
 using LibEdi.Service.Models.CryptSrv;
 using LibEdi.Service.Models.ServerToken;
 using LibEdi.Service.Models.Xchg;
@@ -102,6 +101,7 @@ namespace TelleTor
                 _LicServer = new FdLicServer();
                 _LicServer.Start();
                 Cert.CertProxy = new CertsProxy();
+                PtnCertsCache.PtnCertsCacheProxy = new PtnCertsCacheProxy();
                 _CrtRootServer = new FdCrtRootServer();
                 _CrtRootServer.Start();
                 FdRtfTmplServer.Start();

@@ -37,7 +37,7 @@ namespace TelleTor
             while (true)
             {
                 var buffType = UniCryptWrapper.Buffer_GetType(buff);
-                if (buffType == VALRERELBuffType.LZMA)
+                if (buffType == VALRERELBuffType.BUF_PACKED)
                 {
                     buff = Packed.UnpackRawLZMA(buff);
                 }

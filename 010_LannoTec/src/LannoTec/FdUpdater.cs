@@ -10,6 +10,8 @@ using System.Threading;
 
 using LannoTec;
 using TelleTor;
+using Edi.Models.Xchg;
+using LibEdi.Models.Xchg;
 using System.Security.Cryptography;
 
 namespace LannoTec

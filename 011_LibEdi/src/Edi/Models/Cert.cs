@@ -81,12 +81,20 @@ namespace Edi.Models
 			return ret;
 		}
 
+		/// <summary>Where set (the client), certificates are loaded and published through it instead of the certificate service.</summary>
+		public static ICertProxy CertProxy { get; set; }
+
 		/// <summary>
 		/// The certificates the certificate service holds for a taxpayer code: the list address gives
 		/// their file names, one a line, and the load address gives each file.
 		/// </summary>
 		public static void LoadCertFromInternet(string edrpou, out List<byte[]> certs)
 		{
+			if (CertProxy != null)
+			{
+				CertProxy.LoadCertFromInternet(edrpou, out certs);
+				return;
+			}
 			certs = new List<byte[]>();
 			using (var wc = new ServiceWebClient())
 			{
@@ -105,6 +113,11 @@ namespace Edi.Models
 		/// <summary>Publishes a certificate to the certificate service.</summary>
 		public static void UploadCertToInternet(byte[] cert)
 		{
+			if (CertProxy != null)
+			{
+				CertProxy.UploadCertToInternet(cert);
+				return;
+			}
 			using (var wc = new ServiceWebClient())
 				WAFLogger.InvokeWithLog(Cfg.ExternalApi.LogCalls, Cfg.ExternalApi.CertMivenoUpload, () => { wc.UploadData(Cfg.ExternalApi.CertMivenoUpload, cert); });
 		}
