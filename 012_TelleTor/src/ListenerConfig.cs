@@ -4,7 +4,8 @@ namespace TelleTor
 {
     /// <summary>
     /// Prefixes of the client's local listener: only this machine (localhost) on the configured
-    /// port, under the local HTTP path when one is given.
+    /// port, under the local HTTP path when one is given. The path comes URL-encoded; the listener
+    /// matches the decoded request path, so the prefix takes it decoded ("a+b" serves "/a b/").
     /// </summary>
     internal static class ListenerConfig
     {
@@ -13,7 +14,7 @@ namespace TelleTor
             string prefix = "http://localhost:" + port + "/";
             if (!string.IsNullOrEmpty(httpPath))
             {
-                prefix += httpPath + "/";
+                prefix += WebUtility.UrlDecode(httpPath) + "/";
             }
             listener.Prefixes.Add(prefix);
         }
