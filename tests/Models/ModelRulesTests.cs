@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Xml;
+using Edi.Models;
 using Edi.Models.Xchg;
 using LibEdi;
 using Newtonsoft.Json;
@@ -68,6 +69,33 @@ namespace Tests.Models
             Assert.Equal("127.0.0.1", doc.SelectSingleNode("/configuration/server/@host").Value);
             Assert.NotNull(doc.SelectSingleNode("/configuration/keep"));
             Assert.Equal("30", doc.SelectSingleNode("/configuration/sdo/@timeout").Value);
+        }
+
+        [Fact]
+        public void ARequestNamingOnlyTheTaxpayerTakesItsStoredKeysAndIsCheckedAsTheServiceDoes()
+        {
+            var req = JsonConvert.DeserializeObject<GovDelReq>("{\"Edrpou\":\"12345678\",\"Dept\":\"2\",\"GateId\":\"G1\"}");
+            var stored = new CertKeyListItemEx { Cert = new byte[] { 1 }, Key = new byte[] { 2 }, Password = "p" };
+            string askedDept = null;
+            req.FillStoredData((string e, string d, out CertKeyListItemEx[] data) =>
+            {
+                askedDept = d;
+                data = new[] { stored };
+                return new ResponseBase { Code = Errors.OK };
+            });
+            Assert.Equal("2", askedDept);
+            Assert.Equal(stored.Cert, req.Cert);
+            Assert.Equal("p", req.Password);
+            req.ThowIfInvalid();
+
+            var noId = new GovDelReq { Edrpou = "12345678" };
+            Assert.Equal(Msg.MsgNoMsgId, Assert.Throws<ArgumentException>(() => noId.ThowIfInvalid()).Message);
+            var noCert = new GovDelReq { GateId = "G1" };
+            Assert.False(noCert.Validate(out var err));
+            Assert.Equal(Msg.MsgNoCert, err);
+
+            var json = JsonConvert.SerializeObject(new GovDelResp { Code = Errors.SvcEGov, Message = "m" });
+            Assert.Contains("\"Code\":" + (int)Errors.SvcEGov, json);
         }
     }
 }
