@@ -2,6 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 
+// The library keeps its settings in statics (Cfg), so tests that set them run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     /// <summary>Runs a program of the build under Mono in a folder of its own, as a user starts it.</summary>
