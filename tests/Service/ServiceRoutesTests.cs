@@ -33,8 +33,9 @@ namespace Tests.Service
             Assert.Equal(OK, (int)r["Code"]);
             Assert.Equal(new Uri(_Svc.Url("/")).Port.ToString(), ((string)r["SvcAddr"]).Split(':').Last());
             Assert.Equal(AppDomain.CurrentDomain.BaseDirectory, (string)r["SvcDir"]);
-            // No client library beside the service: no client version.
-            Assert.Null((string)_Svc.Call("/svc/flydocversion")["Version"]);
+            // The client library beside the service (the tests reference the client): its version.
+            Assert.Equal(System.Reflection.AssemblyName.GetAssemblyName(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libediclient.dll")).Version.ToString(4),
+                (string)_Svc.Call("/svc/flydocversion")["Version"]);
         }
 
         [Fact]

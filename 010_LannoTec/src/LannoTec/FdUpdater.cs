@@ -354,7 +354,7 @@ namespace LannoTec
       using (WebClient wc = new WebClient())
       {
         GetClientFileReq req = new GetClientFileReq();
-        string name = "EDI.EXE.CONFIG";
+        string name = "edi.exe.config";
         XmlSerializer ser1 = new XmlSerializer(typeof(GetClientFileReq));
         XmlSerializer ser2 = new XmlSerializer(typeof(GetClientFileResp));
         string absPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name), absPathDir;
@@ -377,7 +377,7 @@ namespace LannoTec
           File.WriteAllBytes(absPath, cfr.Body);
         }
 
-        name = "EDICLIENT.EXE.CONFIG";
+        name = "EDICLIENT.exe.config";
         absPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
         req.Name = "EDICLIENT\\" + name;
         reqStr.Clear();

@@ -664,8 +664,18 @@ namespace Edi.Models
                 fn = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, req.Name);
             }
 
-            if (File.Exists(fn))
+            // The name comes upper-cased: opening finds the file whatever the case of its name
+            // (MONO_IOMAP), File.Exists does not, so a missing file is told by the open.
+            try
+            {
                 rv.Body = File.ReadAllBytes(fn);
+            }
+            catch (FileNotFoundException)
+            {
+            }
+            catch (DirectoryNotFoundException)
+            {
+            }
             return rv;
         }
 

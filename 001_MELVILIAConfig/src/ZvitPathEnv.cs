@@ -1,13 +1,13 @@
 using System;
 using System.IO;
 
-namespace Edi
+namespace MELVILIA.Config
 {
     /// <summary>
     /// The program folder's layout: native libraries live in the x86 and x64 subfolders, one per
     /// bitness.
     /// </summary>
-    static class ZvitPathEnv
+    public static class ZvitPathEnv
     {
         /// <summary>
         /// Deletes the copies of the 32-bit libraries that an older layout left beside the

@@ -1,0 +1,209 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Xml.Serialization;
+using Edi.Models.Xchg;
+using LibEdi.Models.Xchg;
+using TelleTor;
+using Xunit;
+
+namespace Tests.Client
+{
+    /// <summary>
+    /// The client: FdUpdater's update step against a loopback main service, and TelleTor's ServiceMain
+    /// with its local HTTP server.
+    /// </summary>
+    public class ClientTests
+    {
+        static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        static string Xml<T>(T o)
+        {
+            using (var sw = new StringWriter())
+            {
+                new XmlSerializer(typeof(T)).Serialize(sw, o);
+                return sw.ToString();
+            }
+        }
+
+        /// <summary>The main service's client-file routes, answered in XML as the updater asks.</summary>
+        static HttpListener MainService(int port, string version, Dictionary<string, byte[]> files)
+        {
+            var http = new HttpListener();
+            http.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            http.Start();
+            new Thread(() =>
+            {
+                while (http.IsListening)
+                {
+                    HttpListenerContext ctx;
+                    try { ctx = http.GetContext(); } catch { return; }
+                    string body;
+                    switch (ctx.Request.Url.AbsolutePath)
+                    {
+                        case "/svc/flydocversion":
+                            body = Xml(new SvcVerResp { Version = version });
+                            break;
+                        case "/svc/clientfiles":
+                            body = Xml(new GetClientFilesResp { Files = new List<string>(files.Keys) });
+                            break;
+                        default:
+                            var req = (GetClientFileReq)new XmlSerializer(typeof(GetClientFileReq)).Deserialize(new StringReader(new StreamReader(ctx.Request.InputStream).ReadToEnd()));
+                            body = Xml(new GetClientFileResp { Body = files[req.Name] });
+                            break;
+                    }
+                    var buf = Encoding.UTF8.GetBytes(body);
+                    ctx.Response.OutputStream.Write(buf, 0, buf.Length);
+                    ctx.Response.Close();
+                }
+            }) { IsBackground = true }.Start();
+            return http;
+        }
+
+        [Fact]
+        public void UpdateStepComparesTheLibraryVersionAndFetchesTheListedFilesIntoTheFolder()
+        {
+            int port = FreePort();
+            string cfgDir = ProcessRun.NewFolder(), dst = ProcessRun.NewFolder();
+            File.WriteAllText(Path.Combine(cfgDir, "EDICLIENT.exe.config"),
+                "<configuration><applicationSettings><EdiClient.Properties.Settings><setting name=\"mainService\"><value>http://127.0.0.1:" + port + "/</value></setting>" +
+                "</EdiClient.Properties.Settings></applicationSettings></configuration>");
+            var files = new Dictionary<string, byte[]>
+            {
+                { "libedi.dll", new byte[] { 1, 2 } },
+                { @"TMPL\J1201009.XSD", new byte[] { 3 } },
+                { @"EdiClient\EdiClient.exe.config", new byte[] { 4 } },
+                { @"..\outside.txt", new byte[] { 5 } },
+                { (Environment.Is64BitProcess ? "x86" : "x64") + @"\other.dll", new byte[] { 6 } },
+                { "missing.dll", null },
+            };
+            Type t = Type.GetType("LannoTec.FdUpdater, EDICLIENT", true);
+            object u = Activator.CreateInstance(t);
+            MethodInfo hasNew = t.GetMethod("HasNewVersionOnServer", BindingFlags.Instance | BindingFlags.NonPublic);
+            MethodInfo download = t.GetMethod("DownloadFromServer", BindingFlags.Instance | BindingFlags.NonPublic);
+            string localVersion = AssemblyName.GetAssemblyName(typeof(ServiceMain).Assembly.Location).Version.ToString(4);
+            FdCfg.Reset();
+            FdCfg.Get(cfgDir);
+            try
+            {
+                using (MainService(port, localVersion, files))
+                {
+                    // The same version beside this assembly: nothing new; none in the folder: new.
+                    Assert.False((bool)hasNew.Invoke(u, new object[] { null }));
+                    Assert.True((bool)hasNew.Invoke(u, new object[] { dst }));
+
+                    download.Invoke(u, new object[] { FdCfg.Get().MainService, dst });
+                }
+            }
+            finally
+            {
+                FdCfg.Reset();
+            }
+            Assert.Equal(new byte[] { 1, 2 }, File.ReadAllBytes(Path.Combine(dst, "libedi.dll")));
+            Assert.Equal(new byte[] { 3 }, File.ReadAllBytes(Path.Combine(dst, "TMPL", "J1201009.XSD")));
+            // The client's own folder on the server lands in the folder itself.
+            Assert.Equal(new byte[] { 4 }, File.ReadAllBytes(Path.Combine(dst, "EdiClient.exe.config")));
+            Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(dst), "outside.txt")));
+            Assert.False(Directory.Exists(Path.Combine(dst, Environment.Is64BitProcess ? "x86" : "x64")));
+            Assert.False(File.Exists(Path.Combine(dst, "missing.dll")));
+        }
+
+        /// <summary>
+        /// ServiceMain in a domain of its own: the client starts it once per process (its logger
+        /// starts once), so each start here gets fresh statics.
+        /// </summary>
+        public sealed class InDomain : MarshalByRefObject
+        {
+            public string Initialize(string httpPath)
+            {
+                string f = Path.Combine(ProcessRun.NewFolder(), "UserSettings.cfg");
+                File.WriteAllText(f, "<?xml version=\"1.0\"?><configuration><log level=\"ERROR\" /></configuration>");
+                LibEdi.Cfg.UserCfgFileName = f;
+                ServiceMain.Initialize(httpPath);
+                return FdCfg.LocalHttpPath;
+            }
+
+            public int Start()
+            {
+                ServiceMain.Start();
+                return FdCfg.Get().LocalPort;
+            }
+
+            public void End()
+            {
+                ServiceMain.Stop();
+                ServiceMain.Terminate();
+            }
+        }
+
+        static T InNewDomain<T>(Func<InDomain, T> run)
+        {
+            AppDomain d = AppDomain.CreateDomain("client", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                return run((InDomain)d.CreateInstanceAndUnwrap(typeof(InDomain).Assembly.FullName, typeof(InDomain).FullName));
+            }
+            finally
+            {
+                AppDomain.Unload(d);
+            }
+        }
+
+        [Fact]
+        public void InitializeStripsOneQuotePairEncodesOnceAndTakesTheUserNameForAnEmptyPath()
+        {
+            var cases = new[]
+            {
+                new[] { "\"my client\"", "my+client" },
+                new[] { "%D0%AF", "%D0%AF" },
+                new[] { "\"\"", "" },
+                new[] { null, WebUtility.UrlEncode(Environment.UserName) },
+            };
+            foreach (var c in cases)
+            {
+                Assert.Equal(c[1], InNewDomain(s =>
+                {
+                    try { return s.Initialize(c[0]); } finally { s.End(); }
+                }));
+            }
+        }
+
+        [Fact]
+        public void StartedServerAnswersOnTheLocalPath()
+        {
+            var resp = InNewDomain(s =>
+            {
+                try
+                {
+                    s.Initialize("client one");
+                    int port = s.Start();
+                    using (var wc = new WebClient())
+                    {
+                        wc.Headers[HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
+                        return Newtonsoft.Json.JsonConvert.DeserializeObject<SvcVerResp>(
+                            wc.DownloadString("http://localhost:" + port + "/client+one/svc/version"));
+                    }
+                }
+                finally
+                {
+                    s.End();
+                }
+            });
+            Assert.Equal(Edi.Models.Errors.OK, resp.Code);
+            // Answered by the service in this process, from its own folder.
+            Assert.Equal(AppDomain.CurrentDomain.BaseDirectory, resp.SvcDir);
+        }
+    }
+}
