@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Xml;
 using Edi.Models;
@@ -137,6 +138,20 @@ namespace Tests.Ettn
             var doc = new XmlDocument();
             doc.LoadXml(Encoding.UTF8.GetString(signed.Body));
             Assert.Equal("ORIGINATOR", doc.SelectSingleNode("/DECLAR/SIGNATURE/@OWNER").Value);
+            // The signature is of the envelope in canonical form (C14N), detached.
+            var envelope = new XmlDocument();
+            envelope.LoadXml(doc.SelectSingleNode("/DECLAR/SIGN_ENVELOPE").OuterXml);
+            var c14n = new XmlDsigC14NTransform();
+            c14n.LoadInput(envelope);
+            var canonical = new MemoryStream();
+            ((Stream)c14n.GetOutput(typeof(Stream))).CopyTo(canonical);
+            var joined = Edi.Models.Crypto.SignFromP7S(null, new SignFromP7SReq
+            {
+                Body = canonical.ToArray(),
+                Signs = new List<byte[]> { Convert.FromBase64String(doc.SelectSingleNode("/DECLAR/SIGNATURE").InnerText) },
+            });
+            Assert.Equal(Errors.OK, joined.Code);
+            Assert.Equal(0, UniCryptWrapper.CadesSignVerify(joined.Body));
 
             var sent = Send(signed.Body, f.Crypto.Key1, f.Crypto.Cert1);
             Assert.True(sent.Code == Errors.OK, sent.Message);

@@ -55,7 +55,7 @@ namespace LibEdi.Service.Models.ETtn
 
 			var resp = Crypto.MakePtnSign(new PtnSignReq()
 			{
-				Body = InBuf,
+				Body = signingData,
 				Key = SKBuf, 
 				Token = token,
 				Cert = CertBuf, 
