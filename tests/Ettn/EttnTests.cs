@@ -209,4 +209,48 @@ namespace Tests.Ettn
             Assert.Contains("No registration for 33333333", sent.KvtJson);
         }
     }
+
+    /// <summary>The waybill jobs through the running service: making needs no licence, signing and sending end at the licence the signer's certificate lacks.</summary>
+    public class EttnServiceTests : IClassFixture<Service.ServiceFixture>, IClassFixture<CryptoFixture>
+    {
+        const int SvcEMeLicense = 77;
+        readonly Service.ServiceFixture _Svc;
+        readonly CryptoFixture _Crypto;
+
+        public EttnServiceTests(Service.ServiceFixture svc, CryptoFixture crypto)
+        {
+            _Svc = svc;
+            _Crypto = crypto;
+        }
+
+        [Fact]
+        public void MakeXmlDocWritesTheWaybillThenWrapsItForTheNextStage()
+        {
+            var tables = new Dictionary<int, Dictionary<string, string>[]> { [0] = new[] { new Dictionary<string, string> { ["HNUM"] = "TTN-7", ["HTIN"] = "12345678", ["R013G1"] = "2.5" } } };
+            var first = _Svc.Call("/ettn/makexmldoc", new { Tables = tables });
+            Assert.Equal(0, (int)first["Code"]);
+            var doc = new XmlDocument();
+            doc.Load(new MemoryStream((byte[])first["Body"]));
+            Assert.Equal("ORIGINATOR_SIGNED", doc.SelectSingleNode("/DECLAR/SIGN_ENVELOPE/@STATE").Value);
+            Assert.Equal("T01", doc.SelectSingleNode("/DECLAR/SIGN_ENVELOPE/DECLARHEAD/C_DOC").InnerText);
+            Assert.Equal("TTN-7", doc.SelectSingleNode("//DECLARBODY/HNUM").InnerText);
+            Assert.Equal("2.50", doc.SelectSingleNode("//DECLARBODY/R013G1").InnerText);
+
+            var next = _Svc.Call("/ettn/makexmldoc", new { Body = (byte[])first["Body"], Tables = new Dictionary<int, Dictionary<string, string>[]>() });
+            Assert.Equal(0, (int)next["Code"]);
+            doc.Load(new MemoryStream((byte[])next["Body"]));
+            Assert.Equal("TRANSPORTER_SIGNED_LOADED", doc.SelectSingleNode("/DECLAR/SIGN_ENVELOPE/@STATE").Value);
+            Assert.Equal("ORIGINATOR_SIGNED", doc.SelectSingleNode("/DECLAR/SIGN_ENVELOPE/SIGN_ENVELOPE/@STATE").Value);
+        }
+
+        [Theory]
+        [InlineData("/ettn/sign")]
+        [InlineData("/ettn/send")]
+        public void SigningAndSendingNeedTheSignersLicence(string route)
+        {
+            var r = _Svc.Call(route, new { Body = Encoding.UTF8.GetBytes("<DECLAR/>"), Cert = _Crypto.Cert1, Key = _Crypto.Key1, Password = CryptoFixture.Password });
+            Assert.Equal(SvcEMeLicense, (int)r["Code"]);
+            Assert.Equal(Msg.ENoEttnLic, (string)r["Message"]);
+        }
+    }
 }
