@@ -199,6 +199,23 @@ namespace Tests.Ettn
         }
 
         [Fact]
+        public void TheReceiptsTonnageReadsBackUnderAUkrainianCulture()
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("uk-UA");
+            try
+            {
+                var json = Newtonsoft.Json.JsonConvert.SerializeObject(new ETtnCbdSendDocTransportsReq { Type = "TRUCK", Tonnage = 1500.5m });
+                Assert.Contains("\"1500.5\"", json);
+                Assert.Equal(1500.5m, Newtonsoft.Json.JsonConvert.DeserializeObject<ETtnCbdSendDocTransportsReq>(json).Tonnage);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void ASendBeforeRegisteringIsRefusedByTheRegister()
         {
             var signed = Sign(MakeWaybill("33333333", "TTN-3"), f.Key3, f.Cert3);

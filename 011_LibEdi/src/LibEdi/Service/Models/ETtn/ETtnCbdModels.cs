@@ -121,8 +121,8 @@ namespace LibEdi.Service.Models.ETtn
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
             var s = reader.Value?.ToString();
-            // TryParse here uses the current culture, while writing uses the invariant culture.
-            if (!string.IsNullOrEmpty(s) && decimal.TryParse(s, out var d))
+            // Read in the invariant culture, as written.
+            if (!string.IsNullOrEmpty(s) && decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out var d))
             {
                 return d;
             }
