@@ -79,6 +79,8 @@ namespace WebHosts
         volatile bool _Stop;
 
         public int Port { get; }
+        /// <summary>Where requests for the docflow.example hosts go: the document-exchange stand-in.</summary>
+        public string DocFlow { get; set; } = "http://127.0.0.1:9082";
         /// <summary>The certificate of the authority that issues the stand-in's host certificates.</summary>
         public X509Certificate2 AuthorityCertificate => _Authority.Certificate;
 
@@ -146,7 +148,14 @@ namespace WebHosts
                             return;
                         req.Host = host;
                     }
-                    if (IsThisMachine(req.Host) && req.Headers.ContainsKey("X-Absolute"))
+                    if (req.Host == "docflow.example" || req.Host.EndsWith(".docflow.example"))
+                    {
+                        // The document-exchange hosts: the SdoServer stand-in on this machine.
+                        req.Headers["X-Absolute"] = DocFlow;
+                        req.Headers["Host"] = new Uri(DocFlow).Authority;
+                        PassOn(stream, req);
+                    }
+                    else if (IsThisMachine(req.Host) && req.Headers.ContainsKey("X-Absolute"))
                         PassOn(stream, req);
                     else
                         Write(stream, _Hosts.Answer(req));
