@@ -23,15 +23,23 @@ namespace Tests.Crypto
         public readonly CaServer.Server Ca;
         public readonly byte[] Key1, Cert1, Key2, Cert2;
 
-        public CryptoFixture()
+        // One CA for the whole run: the crypto library keeps the first root store it reads and the
+        // OCSP and timestamp hosts it has used, so every fixture's certificates come from one CA.
+        static readonly Lazy<CaServer.Server> SharedCa = new Lazy<CaServer.Server>(() =>
         {
-            var dir = ProcessRun.NewFolder();
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             var port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            Ca = new CaServer.Server(port, Path.Combine(dir, "ca"));
-            Ca.Start();
+            var ca = new CaServer.Server(port, Path.Combine(ProcessRun.NewFolder(), "ca"));
+            ca.Start();
+            return ca;
+        });
+
+        public CryptoFixture()
+        {
+            var dir = ProcessRun.NewFolder();
+            Ca = SharedCa.Value;
             var cryptDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "x64");
             Assert.True(UniCryptWrapper.Init(Path.Combine(cryptDir, "crypt.ini"), cryptDir, Path.Combine(dir, "root"), false));
             (Key1, Cert1) = Issue("Петренко Петро", "12345678", "1234567890");
@@ -51,7 +59,6 @@ namespace Tests.Crypto
 
         public void Dispose()
         {
-            Ca.Stop();
         }
     }
 
