@@ -23,6 +23,8 @@ namespace UniCryptD
 		/// organization identifier, DRFO (10 digits) in the serial number.
 		/// </summary>
 		static readonly DerObjectIdentifier OidOrgIdentifier = new DerObjectIdentifier("2.5.4.97");
+		/// <summary>The person's record number in the demographic register (subject directory attribute).</summary>
+		const string OidEddr = "1.2.804.2.1.1.1.11.1.4.7.1";
 
 		static X509Certificate ReadCert(byte[] cert, int certLen)
 		{
@@ -118,6 +120,21 @@ namespace UniCryptD
 			info.DRFO = drfo;
 			info.dateBeg = Time(c.NotBefore);
 			info.dateEnd = Time(c.NotAfter);
+			info.Title = Name(c.SubjectDN, X509Name.T);
+			info.Email = Name(c.SubjectDN, X509Name.EmailAddress);
+			info.Tel = Name(c.SubjectDN, X509Name.TelephoneNumber);
+			info.Adres = Name(c.SubjectDN, X509Name.Street);
+			info.Obl = Name(c.SubjectDN, X509Name.ST);
+			info.Rayon = Name(c.SubjectDN, X509Name.L);
+			info.PostalCode = Name(c.SubjectDN, X509Name.PostalCode);
+			info.UnitName = Name(c.SubjectDN, X509Name.OU);
+			info.EDDRU = string.Empty;
+			var sda = c.GetExtensionValue(X509Extensions.SubjectDirectoryAttributes);
+			if (sda != null)
+				foreach (AttributeX509 a in SubjectDirectoryAttributes.GetInstance(X509ExtensionUtilities.FromExtensionValue(sda)).Attributes)
+					if (a.AttrType.Id == OidEddr && a.AttrValues.Count > 0)
+						info.EDDRU = a.AttrValues[0].ToString();
+			info.PKAlg = c.GetPublicKey() is RsaKeyParameters ? TenPublicKeyAlgorithm.enRSA_ALG : TenPublicKeyAlgorithm.enOTHER_ALG;
 			return OK;
 		}
 

@@ -89,6 +89,25 @@ namespace LibEdi
 		public string DRFO;
 		public UASystemTime dateBeg;
 		public UASystemTime dateEnd;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
+		public string Title;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+		public string Email;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)]
+		public string Tel;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
+		public string Adres;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+		public string Obl;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+		public string Rayon;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
+		public string PostalCode;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+		public string UnitName;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 15)]
+		public string EDDRU;
+		public TenPublicKeyAlgorithm PKAlg;
 
 		public DateTime GetDateBeg { get { return dateBeg.ToDateTime(); } }
 		public DateTime GetDateEnd { get { return dateEnd.ToDateTime(); } }
