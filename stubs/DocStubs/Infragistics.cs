@@ -68,7 +68,7 @@ namespace Infragistics.Win.UltraWinEditors
     /// A TextBox with buttons on its right. A press on a button goes to the editor's own mouse
     /// events at the place it falls, so the editor tells the button by the position.
     /// </summary>
-    public class UltraTextEditor : TextBox
+    public class UltraTextEditor : TextBox, ISupportInitialize
     {
         readonly List<PictureBox> _Boxes = new List<PictureBox>();
 
@@ -106,6 +106,10 @@ namespace Infragistics.Win.UltraWinEditors
         {
             return new MouseEventArgs(e.Button, e.Clicks, e.X + box.Left, e.Y + box.Top, e.Delta);
         }
+
+        /// <summary>The designer's settings come between the two: layout waits for the end.</summary>
+        public void BeginInit() { SuspendLayout(); }
+        public void EndInit() { ResumeLayout(); }
     }
 
     /// <summary>A date editor: a MaskedTextBox for dd.MM.yyyy.</summary>

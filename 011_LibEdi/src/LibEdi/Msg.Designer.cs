@@ -163,6 +163,7 @@ namespace LibEdi
         public static string MsgClarifying => ResourceManager.GetString("MsgClarifying", resourceCulture);
         public static string MsgCloudKeyConnectionError => ResourceManager.GetString("MsgCloudKeyConnectionError", resourceCulture);
         public static string MsgCommonError => ResourceManager.GetString("MsgCommonError", resourceCulture);
+        public static string MsgCreateSsl => ResourceManager.GetString("MsgCreateSsl", resourceCulture);
         public static string MsgConnectionError => ResourceManager.GetString("MsgConnectionError", resourceCulture);
         public static string MsgConnectionTspErr => ResourceManager.GetString("MsgConnectionTspErr", resourceCulture);
         public static string MsgCryptoError => ResourceManager.GetString("MsgCryptoError", resourceCulture);
@@ -250,6 +251,7 @@ namespace LibEdi
         public static string MsgRootCertCzoNotFound => ResourceManager.GetString("MsgRootCertCzoNotFound", resourceCulture);
         public static string MsgRootCertFaultCheckConnectOscp => ResourceManager.GetString("MsgRootCertFaultCheckConnectOscp", resourceCulture);
         public static string MsgRootCertNotFound => ResourceManager.GetString("MsgRootCertNotFound", resourceCulture);
+        public static string MsgSelctedTestSsl => ResourceManager.GetString("MsgSelctedTestSsl", resourceCulture);
         public static string MsgSender => ResourceManager.GetString("MsgSender", resourceCulture);
         public static string MsgSendingRespResult => ResourceManager.GetString("MsgSendingRespResult", resourceCulture);
         public static string MsgServerCallingErr => ResourceManager.GetString("MsgServerCallingErr", resourceCulture);
@@ -273,6 +275,7 @@ namespace LibEdi
         public static string MsgUnpackingError => ResourceManager.GetString("MsgUnpackingError", resourceCulture);
         public static string MsgUser => ResourceManager.GetString("MsgUser", resourceCulture);
         public static string MsgWaitForUserConfirm => ResourceManager.GetString("MsgWaitForUserConfirm", resourceCulture);
+        public static string MsgWarningUsingTestSsl => ResourceManager.GetString("MsgWarningUsingTestSsl", resourceCulture);
         public static string MsgXmlDescrMissing => ResourceManager.GetString("MsgXmlDescrMissing", resourceCulture);
         public static string MsgXmlShemaMissing => ResourceManager.GetString("MsgXmlShemaMissing", resourceCulture);
         public static string MsgZipFileDescrMissing => ResourceManager.GetString("MsgZipFileDescrMissing", resourceCulture);
