@@ -26,7 +26,7 @@ namespace EdiCfg
 
             UACertInfo pStructRes = default(UACertInfo);
             // The basic and extended fields come from separate calls on the same bytes.
-            UniCryptWrapper.UCL_Cert_GetStructB(certB, ref pStructRes);
+            UniCryptWrapper.UCL_Cert_GetStructB(certB, out pStructRes);
 
             UAExtCertInfo extCInfo;
             UniCryptWrapper.UCL_Cert_GetExtStructB(certB, out extCInfo);

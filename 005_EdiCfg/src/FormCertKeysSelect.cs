@@ -301,7 +301,7 @@ namespace EdiCfg
                         //Create bin of loaded certficate and Check certificate
                         Byte[] certBuff = File.ReadAllBytes(fi.FullName);
                         LibEdi.UACertInfo UACertInfo = default;
-                        LibEdi.UniCryptWrapper.UCL_Cert_GetStructB(certBuff, ref UACertInfo);
+                        LibEdi.UniCryptWrapper.UCL_Cert_GetStructB(certBuff, out UACertInfo);
                         // Only certificates whose EDRPOU equals the one entered in the dialog are
                         // accepted. Others stay selected and are offered again in the next pass.
                         if (UACertInfo.EDRPOU != item.Edrpou)

@@ -154,7 +154,7 @@ namespace EdiCfg
             if (edEDRPOU.Enabled && Cert != null)
             {
                 UACertInfo certInfo = default;
-                UniCryptWrapper.UCL_Cert_GetStructB(Cert, ref certInfo);
+                UniCryptWrapper.UCL_Cert_GetStructB(Cert, out certInfo);
                 edEDRPOU.Text = certInfo.EDRPOU;
             }
 

@@ -209,15 +209,14 @@ namespace EdiCfg
             dsMain.Clear();
             dsMain.AcceptChanges();
 
-            // Fatal and Error share index 1, and Debug and Trace share index 3. Saving writes
-            // Error for index 1 and Trace for index 3, so a file with Fatal or Debug is written
-            // back as Error or Trace. Any other level leaves the previous index.
+            // Debug and Trace share index 3. Saving writes Trace for index 3, so a file with
+            // Debug is written back as Trace. Any other level leaves the previous index.
             switch (Cfg.Log.Level)
             {
-                case EdiLogLevel.Off: cbLogLevel.SelectedIndex = 0; break;
-                case EdiLogLevel.Fatal: case EdiLogLevel.Error: cbLogLevel.SelectedIndex = 1; break;
-                case EdiLogLevel.Info: cbLogLevel.SelectedIndex = 2; break;
-                case EdiLogLevel.Debug: case EdiLogLevel.Trace: cbLogLevel.SelectedIndex = 3; break;
+                case EdiLogLevel.OFF: cbLogLevel.SelectedIndex = 0; break;
+                case EdiLogLevel.ERROR: cbLogLevel.SelectedIndex = 1; break;
+                case EdiLogLevel.INFO: cbLogLevel.SelectedIndex = 2; break;
+                case EdiLogLevel.DEBUG: case EdiLogLevel.TRACE: cbLogLevel.SelectedIndex = 3; break;
             }
 
             edLogDir.Text = Cfg.LogDir;
@@ -378,10 +377,10 @@ namespace EdiCfg
 
             switch (cbLogLevel.SelectedIndex)
             {
-                case 0: Cfg.Log.Level = EdiLogLevel.Off; break;
-                case 1: Cfg.Log.Level = EdiLogLevel.Error; break;
-                case 2: Cfg.Log.Level = EdiLogLevel.Info; break;
-                case 3: Cfg.Log.Level = EdiLogLevel.Trace; break;
+                case 0: Cfg.Log.Level = EdiLogLevel.OFF; break;
+                case 1: Cfg.Log.Level = EdiLogLevel.ERROR; break;
+                case 2: Cfg.Log.Level = EdiLogLevel.INFO; break;
+                case 3: Cfg.Log.Level = EdiLogLevel.TRACE; break;
             }
 
             Cfg.Log.Dir = edLogDir.Text;
@@ -1606,7 +1605,7 @@ namespace EdiCfg
                                         }
 
                                         byte[] crkeybuff = File.ReadAllBytes(crkeyitem.CertFileFullName);
-                                        UniCryptWrapper.UCL_Cert_GetStructB(crkeybuff, ref cert);
+                                        UniCryptWrapper.UCL_Cert_GetStructB(crkeybuff, out cert);
                                         if (cert.EDRPOU != crkey.Edrpou)
                                         {
                                             MessageBox.Show(string.Format(

@@ -1,7 +1,24 @@
+using System;
+using System.IO;
 using System.Windows.Forms;
+using LibEdi;
 
 namespace EdiCfg
 {
+    internal static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            // The forms read certificates through the crypto library, which is loaded from the
+            // crypt folder beside the program.
+            Cfg.InitSystemDefault();
+            UniCryptWrapper.Init(Path.Combine(Cfg.CryptDir, "crypt.ini"), Cfg.CryptDir, Cfg.CrtRoot, false);
+            Application.Run(new FormMain());
+        }
+    }
+
     /// <summary>
     /// Attribute names are stored in saved settings, so renaming a value breaks reading existing
     /// configurations.
