@@ -1106,8 +1106,8 @@ namespace EdiCfg
 
         /// <summary>
         /// _Modified is cleared directly so the FormClosing raised by Application.Exit asks nothing
-        /// about settings; unsaved edits are dropped. CodeBase is a file URI, which Process.Start
-        /// opens through the shell.
+        /// about settings; unsaved edits are dropped. The program is started again from its file
+        /// path (Mono's Process.Start finds no file behind a file URI).
         /// </summary>
         private void tsbtnLang_DropDownItemClicked(object sender, ToolStripItemClickedEventArgs e)
         {
@@ -1121,7 +1121,7 @@ namespace EdiCfg
             }
             SaveLang();
             _Modified = false;
-            System.Diagnostics.Process.Start(System.Reflection.Assembly.GetExecutingAssembly().CodeBase);
+            System.Diagnostics.Process.Start(System.Reflection.Assembly.GetExecutingAssembly().Location);
             Application.Exit();
 
         }

@@ -11,10 +11,10 @@ namespace EdiCfg
         static void Main()
         {
             Application.EnableVisualStyles();
-            // The forms read certificates through the crypto library, which is loaded from the
-            // crypt folder beside the program.
-            Cfg.InitSystemDefault();
-            UniCryptWrapper.Init(Path.Combine(Cfg.CryptDir, "crypt.ini"), Cfg.CryptDir, Cfg.CrtRoot, false);
+            // The forms read certificates through the crypto library, loaded from the crypt folder
+            // beside the program as the service loads it.
+            string cryptDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, IntPtr.Size == 4 ? "x86" : "x64");
+            UniCryptWrapper.Init(Path.Combine(cryptDir, "crypt.ini"), cryptDir, Cfg.CrtRoot, false);
             Application.Run(new FormMain());
         }
     }
