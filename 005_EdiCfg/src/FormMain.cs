@@ -1299,6 +1299,9 @@ namespace EdiCfg
         {
             CertKeysDataSource ds = new CertKeysDataSource();
             dgCertKey.DataSource = ds.GetDataSource(certKeysReq);
+            // Mono names a generated column by its caption; the columns are found by property name.
+            foreach (DataGridViewColumn col in dgCertKey.Columns)
+                col.Name = col.DataPropertyName;
             if (dgCertKey.Columns["Dept"] != null)
                 dgCertKey.Columns["Dept"].Visible = dgCertKey.Rows.Cast<DataGridViewRow>()
                     .Where(r => r.Cells["Dept"].Value != null).FirstOrDefault() != null;
