@@ -61,15 +61,15 @@ namespace Tests.EdiCfg
                 using (var f = new FormCertInfo(new FileInfo(sign)))
                 {
                     var text = Ui.Field<RichTextBox>(f, "rtInfo").Text;
-                    Assert.StartsWith(global::EdiCfg.Properties.Resources.WarningNotForEnc, text);
-                    Assert.Contains(global::EdiCfg.Properties.Resources.EdrpouInstitution + "12345678", text);
-                    Assert.Contains(global::EdiCfg.Properties.Resources.DRFOperson + "1234567890", text);
-                    Assert.Contains(global::EdiCfg.Properties.Resources.Position + "Директор", text);
-                    Assert.Contains(global::EdiCfg.Properties.Resources.Region + "Київська", text);
+                    Assert.StartsWith(Ui.Res("WarningNotForEnc"), text);
+                    Assert.Contains(Ui.Res("EdrpouInstitution") + "12345678", text);
+                    Assert.Contains(Ui.Res("DRFOperson") + "1234567890", text);
+                    Assert.Contains(Ui.Res("Position") + "Директор", text);
+                    Assert.Contains(Ui.Res("Region") + "Київська", text);
                     Assert.Contains("sign.crt", f.Text);
                 }
                 using (var f = new FormCertInfo(new FileInfo(enc)))
-                    Assert.DoesNotContain(global::EdiCfg.Properties.Resources.WarningNotForEnc, Ui.Field<RichTextBox>(f, "rtInfo").Text);
+                    Assert.DoesNotContain(Ui.Res("WarningNotForEnc"), Ui.Field<RichTextBox>(f, "rtInfo").Text);
             });
         }
 

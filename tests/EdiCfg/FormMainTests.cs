@@ -60,7 +60,7 @@ namespace Tests.EdiCfg
                         Ui.Call(f, "LoadDefConfig");
                         C<TextBox>(f, "edLocalPort").Text = "1023";
                         Assert.False((bool)Ui.Call(f, "SaveConfig"));
-                        Assert.Equal(global::EdiCfg.Properties.Resources.ClientSettingRange, Ui.Shown.Last());
+                        Assert.Equal(Ui.Res("ClientSettingRange"), Ui.Shown.Last());
                         Assert.DoesNotContain("maxFiles=\"5\"", s.Read("config/UserSettings.cfg"));
 
                         C<TextBox>(f, "edLocalPort").Text = "20005";

@@ -80,6 +80,12 @@ namespace Tests.EdiCfg
             t.GetAwaiter().GetResult();
         }
 
+        /// <summary>A text of the program's resources, in the current UI culture.</summary>
+        public static string Res(string name)
+        {
+            return new System.Resources.ResourceManager("EdiCfg.Properties.Resources", typeof(global::EdiCfg.FormMain).Assembly).GetString(name);
+        }
+
         public static T Field<T>(object o, string name)
         {
             return (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
@@ -109,15 +115,15 @@ namespace Tests.EdiCfg
 
     /// <summary>
     /// The files the program edits, in a folder of their own: edi.exe.config, config/UserSettings.cfg
-    /// and EDICLIENT/EDICLIENT.exe.config. The program writes the client's file beside itself, so one
-    /// is put there too and removed at the end.
+    /// and EDICLIENT/EDICLIENT.exe.config. The program writes the client's file beside itself: that
+    /// one is put back as it was at the end.
     /// </summary>
     sealed class SettingsDir : IDisposable
     {
         public readonly string Dir = ProcessRun.NewFolder();
         public string LicDir => Path.Combine(Dir, "lic");
         public static string ClientCfg => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EDICLIENT", "EDICLIENT.exe.config");
-        readonly bool _ownClientCfg = !File.Exists(ClientCfg);
+        readonly string _clientCfg = File.Exists(ClientCfg) ? File.ReadAllText(ClientCfg) : null;
 
         public SettingsDir(string docTypes = "<ECOM /><COMDOC /><MEDOC />")
         {
@@ -134,11 +140,8 @@ namespace Tests.EdiCfg
                 "<setting name=\"localPort\" serializeAs=\"String\"><value>20000</value></setting></EdiClient.Properties.Settings></applicationSettings></configuration>";
             Directory.CreateDirectory(Path.Combine(Dir, "EDICLIENT"));
             File.WriteAllText(Path.Combine(Dir, "EDICLIENT", "EDICLIENT.exe.config"), client);
-            if (_ownClientCfg)
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(ClientCfg));
-                File.WriteAllText(ClientCfg, client);
-            }
+            Directory.CreateDirectory(Path.GetDirectoryName(ClientCfg));
+            File.WriteAllText(ClientCfg, client);
             Cfg.EdiExeCfgFileName = Path.Combine(Dir, "edi.exe.config");
             Cfg.UserCfgFileName = Path.Combine(Dir, "config", "UserSettings.cfg");
         }
@@ -147,8 +150,10 @@ namespace Tests.EdiCfg
 
         public void Dispose()
         {
-            if (_ownClientCfg)
+            if (_clientCfg == null)
                 File.Delete(ClientCfg);
+            else
+                File.WriteAllText(ClientCfg, _clientCfg);
             Directory.Delete(Dir, true);
         }
     }
