@@ -1299,9 +1299,13 @@ namespace EdiCfg
         {
             CertKeysDataSource ds = new CertKeysDataSource();
             dgCertKey.DataSource = ds.GetDataSource(certKeysReq);
-            // Mono names a generated column by its caption; the columns are found by property name.
+            // Mono names a generated column by its caption (and shows the name as caption when none
+            // is set); the columns are found by property name.
             foreach (DataGridViewColumn col in dgCertKey.Columns)
+            {
+                col.HeaderText = col.HeaderText;
                 col.Name = col.DataPropertyName;
+            }
             if (dgCertKey.Columns["Dept"] != null)
                 dgCertKey.Columns["Dept"].Visible = dgCertKey.Rows.Cast<DataGridViewRow>()
                     .Where(r => r.Cells["Dept"].Value != null).FirstOrDefault() != null;
