@@ -1,9 +1,9 @@
 using System;
+using System.Configuration;
 using System.Drawing;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Xml;
 using LibEdi;
 
 namespace EdiCfg
@@ -122,29 +122,11 @@ namespace EdiCfg
                     lists[i].Add(t);
             }
 
-            var all = cbAll.Select(cb => cb.Checked).ToArray();
             try
             {
                 UseWaitCursor = true;
-                await Task.Run(() =>
-                {
-                    string fileName = Cfg.CgfFromFile.FilePath;
-                    Cfg.CgfFromFile.Save();
-                    // Mono writes a list's items but not the list's own attribute "all", and a
-                    // second save of the same opened file leaves out the sections saved before:
-                    // the flags are written here and the file is opened again.
-                    var doc = new XmlDocument();
-                    doc.Load(fileName);
-                    XmlNode section = doc.SelectSingleNode("/configuration/ediDocTypes") ??
-                                      doc.DocumentElement.AppendChild(doc.CreateElement("ediDocTypes"));
-                    for (int i = 0; i < Kinds.Length; i++)
-                    {
-                        var list = (XmlElement)(section.SelectSingleNode(Kinds[i]) ?? section.AppendChild(doc.CreateElement(Kinds[i])));
-                        list.SetAttribute("all", all[i] ? "true" : "false");
-                    }
-                    doc.Save(fileName);
-                    Cfg.InitFromFile(fileName, null);
-                });
+                // In full, as Cfg.Save writes it (Mono leaves out unchanged lists otherwise).
+                await Task.Run(() => Cfg.CgfFromFile.Save(ConfigurationSaveMode.Full));
                 MessageBox.Show(Properties.Resources.RestartAfterSave, "", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception ex)

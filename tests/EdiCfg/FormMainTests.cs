@@ -96,6 +96,11 @@ namespace Tests.EdiCfg
                         list.Text = "ORDERS\r\nINVOICE\r\nORDERS";
                         Ui.All<CheckBox>(comdoc).Single().Checked = true;
                         Ui.Wait(ucDocsSet.SaveAsync());
+
+                        // A later save of the general settings keeps the lists.
+                        C<ListBox>(f, "lbMenu").SelectedIndex = 0;
+                        C<TextBox>(f, "edMaxFiles").Text = "4";
+                        Assert.True((bool)Ui.Call(f, "SaveConfig"));
                     }
                     var cfg = s.Read("edi.exe.config");
                     Assert.Contains("<add type=\"INVOICE\" />", cfg);

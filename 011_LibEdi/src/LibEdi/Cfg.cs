@@ -214,8 +214,9 @@ namespace LibEdi
 
 		public static void Save(string fdCfgDir = null)
 		{
-			// Writes the file opened by InitFromFile, then the user settings, then FdCfg.
-			_CgfFromFile.Save();
+			// Writes the file opened by InitFromFile, then the user settings, then FdCfg. In full:
+			// Mono's writer leaves out the items of a list it saw no change in.
+			_CgfFromFile.Save(ConfigurationSaveMode.Full);
 			SaveUserSetings();
             if (string.IsNullOrEmpty(fdCfgDir))
             {
@@ -610,6 +611,23 @@ namespace LibEdi
 		public void Clear()
 		{
 			BaseClear();
+		}
+
+		/// <summary>
+		/// Mono writes a list's items but not the list's own attribute, and its copy for writing
+		/// lacks it: the copy takes it here and it is written before the items.
+		/// </summary>
+		protected override void Unmerge(ConfigurationElement sourceElement, ConfigurationElement parentElement, ConfigurationSaveMode saveMode)
+		{
+			base.Unmerge(sourceElement, parentElement, saveMode);
+			All = ((EDIDocTypeCfgCollection)sourceElement).All;
+		}
+
+		protected override bool SerializeElement(XmlWriter writer, bool serializeCollectionKey)
+		{
+			if (writer != null && !serializeCollectionKey && All && Type.GetType("Mono.Runtime") != null)
+				writer.WriteAttributeString("all", "true");
+			return base.SerializeElement(writer, serializeCollectionKey) || All;
 		}
 	}
 
