@@ -23,8 +23,7 @@ namespace Tests.EdiCfg
     {
         static CertFormsTests()
         {
-            var cryptDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "x64");
-            UniCryptWrapper.Init(Path.Combine(cryptDir, "crypt.ini"), cryptDir, Path.Combine(ProcessRun.NewFolder(), "root"), false);
+            Ui.InitCrypt();
         }
 
         /// <summary>A user certificate with the subject fields the crypto library reads.</summary>

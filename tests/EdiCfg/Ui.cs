@@ -72,6 +72,13 @@ namespace Tests.EdiCfg
             }
         }
 
+        /// <summary>The crypto library stand-in from x64/ beside the tests, as the program loads it.</summary>
+        public static void InitCrypt()
+        {
+            var cryptDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "x64");
+            UniCryptWrapper.Init(Path.Combine(cryptDir, "crypt.ini"), cryptDir, Path.Combine(ProcessRun.NewFolder(), "root"), false);
+        }
+
         /// <summary>Waits for a task of the UI thread while its messages are handled.</summary>
         public static void Wait(System.Threading.Tasks.Task t)
         {
