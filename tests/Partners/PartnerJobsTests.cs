@@ -1,0 +1,201 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Tests.Crypto;
+using Tests.Service;
+using Xunit;
+
+namespace Tests.Partners
+{
+    /// <summary>The document-exchange stand-in on a free loopback port.</summary>
+    public sealed class SdoFixture : IDisposable
+    {
+        readonly SdoServer.Program _Server;
+        public readonly string Url;
+
+        public SdoFixture()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            Url = "http://127.0.0.1:" + ((IPEndPoint)l.LocalEndpoint).Port + "/";
+            l.Stop();
+            _Server = new SdoServer.Program(new[] { Url }, null);
+            new Thread(_Server.Run) { IsBackground = true }.Start();
+        }
+
+        public void Dispose() => _Server.Stop();
+    }
+
+    /// <summary>
+    /// The service with the document-exchange stand-in as its sdo address, the crypto set up as the
+    /// service starts it (certificate-service requests, the CA's certificate in the root store) and
+    /// two keys: A (12345678) and B (87654321).
+    /// </summary>
+    public sealed class PartnerJobsFixture : IDisposable
+    {
+        public readonly ServiceFixture Svc = new ServiceFixture();
+        public readonly CryptoFixture Keys = new CryptoFixture();
+        public readonly SdoFixture Sdo = new SdoFixture();
+
+        public PartnerJobsFixture()
+        {
+            LibEdi.Cfg.SDO.Addr = Sdo.Url + "SdoWebServices.asmx";
+            Svc.Hosts.DocFlow = Sdo.Url;
+            LibEdi.UniCryptWrapper.CryptSrvReq = (LibEdi.IUniCryptSrvReq)Activator.CreateInstance(Assembly.Load("Edi").GetType("Edi.UniCryptSrvReq", true), true);
+            Directory.CreateDirectory(LibEdi.Cfg.CrtRoot);
+            File.WriteAllBytes(Path.Combine(LibEdi.Cfg.CrtRoot, "ca.cer"), Keys.Ca.CaCert.GetEncoded());
+        }
+
+        public void Dispose()
+        {
+            Sdo.Dispose();
+            Keys.Dispose();
+            Svc.Dispose();
+        }
+    }
+
+    /// <summary>The partner jobs through the running service, one request each as a client makes it.</summary>
+    public class PartnerJobsTests : IClassFixture<PartnerJobsFixture>
+    {
+        const int OK = 0, Abonent = 2;
+        const string A = "12345678", B = "87654321";
+        readonly PartnerJobsFixture f;
+
+        public PartnerJobsTests(PartnerJobsFixture fixture)
+        {
+            f = fixture;
+            Rcv(B);
+        }
+
+        object Keys(string code, object req)
+        {
+            var o = JObject.FromObject(req);
+            o["Edrpou"] = code;
+            o["Cert"] = code == A ? f.Keys.Cert1 : f.Keys.Cert2;
+            o["Key"] = code == A ? f.Keys.Key1 : f.Keys.Key2;
+            o["Password"] = CryptoFixture.Password;
+            return o;
+        }
+
+        JObject Call(string route, string code, object req)
+        {
+            return f.Svc.Call(route, Keys(code, req));
+        }
+
+        JArray Rcv(string code)
+        {
+            var r = Call("/ptn/rcv", code, new { });
+            Assert.True((int)r["Code"] == OK, (string)r["Message"]);
+            return r["Docs"] as JArray ?? new JArray();
+        }
+
+        JObject SendFree(string to)
+        {
+            var key = JObject.FromObject(new { Cert = f.Keys.Cert1, Key = f.Keys.Key1, Password = CryptoFixture.Password });
+            return f.Svc.Call("/ptn/sendfree", new
+            {
+                Edrpou = A,
+                RcvEdrpou = to,
+                OtherBody = Encoding.UTF8.GetBytes("<doc>рахунок</doc>"),
+                Signers = new[] { key },
+                EncryptCert = f.Keys.Cert1,
+                EncryptKey = f.Keys.Key1,
+                EncryptPassword = CryptoFixture.Password,
+            });
+        }
+
+        string Sent()
+        {
+            var r = SendFree(B);
+            Assert.True((int)r["Code"] == OK, (string)r["Message"]);
+            return (string)r["FileName"];
+        }
+
+        [Fact]
+        public void DocumentGoesToItsAddressee_AndItsReceiptComesBack()
+        {
+            var file = Sent();
+            var doc = Rcv(B).Single(d => (string)d["FileName"] == file);
+            Assert.Equal(A, (string)doc["Edrpou"]);
+            Assert.Equal(B, (string)doc["RcvEdrpou"]);
+            Assert.Equal(1, (int)doc["DocType"]);
+
+            // The receipt is sent and the document leaves B's mailbox.
+            var ok = Call("/ptn/rcvdocok", B, new { RcvEdrpou = A, FileName = file });
+            Assert.True((int)ok["Code"] == OK, (string)ok["Message"]);
+            Assert.DoesNotContain(Rcv(B), d => (string)d["FileName"] == file);
+
+            var kvt = Rcv(A).Single(d => (string)d["FileName"] == file);
+            Assert.Equal(2, (int)kvt["DocType"]);
+            Assert.Equal(B, (string)kvt["Edrpou"]);
+            Assert.Equal((string)ok["AnsFileName"], (string)kvt["AnsFileName"]);
+
+            var done = Call("/ptn/rcvkvtok", A, new { FileName = file, AnsFileName = (string)kvt["AnsFileName"] });
+            Assert.True((int)done["Code"] == OK, (string)done["Message"]);
+            Assert.DoesNotContain(Rcv(A), d => (string)d["FileName"] == file);
+        }
+
+        [Fact]
+        public void Reply_ReachesTheSender()
+        {
+            var file = Sent();
+            var ans = Call("/ptn/sendans", B, new { RcvEdrpou = A, FileName = file, MedocKvt = Encoding.UTF8.GetBytes("<UniRpl><Status>A</Status></UniRpl>") });
+            Assert.True((int)ans["Code"] == OK, (string)ans["Message"]);
+            Assert.Contains(Rcv(A), d => (string)d["AnsFileName"] == (string)ans["AnsFileName"] && (string)d["Edrpou"] == B);
+        }
+
+        [Fact]
+        public void Delete_TakesTheDocumentOutOfTheMailbox_Once()
+        {
+            var file = Sent();
+            Assert.Equal(OK, (int)Call("/ptn/del", B, new { FileName = file })["Code"]);
+            Assert.DoesNotContain(Rcv(B), d => (string)d["FileName"] == file);
+            Assert.NotEqual(OK, (int)Call("/ptn/del", B, new { FileName = file })["Code"]);
+        }
+
+        [Fact]
+        public void DocumentForACodeThatIsNotRegistered_IsRefused()
+        {
+            var r = SendFree("99999999");
+            Assert.Equal(Abonent, (int)r["Code"]);
+            Assert.Contains("99999999", (string)r["Message"]);
+            Assert.Null((string)r["FileName"]);
+        }
+
+        [Fact]
+        public void PublishedTemplate_IsListedAndHandedOut()
+        {
+            var id = Guid.NewGuid().ToString();
+            Assert.Equal(0, LibEdi.UniCryptWrapper.MakeSign(Encoding.UTF8.GetBytes("<TEMPLATE/>"), out var body, f.Keys.Key1, null, f.Keys.Cert1, CryptoFixture.Password));
+            // An exchange container of one template item (Edi.Models.EdiMessage).
+            var ms = new MemoryStream();
+            var w = new BinaryWriter(ms);
+            Action<string> str = s => { var b = Encoding.UTF8.GetBytes(s); w.Write(b.Length); w.Write(b); };
+            w.Write(Encoding.ASCII.GetBytes("MEDOC_XCHG\0"));
+            w.Write(1);
+            w.Write((int)Edi.Models.EdiMsgItemType.TEMPLATE);
+            w.Write(3);
+            str("P_GLOBAL_ID"); str(id);
+            str("CHARCODE"); str("J1201010");
+            str("GB_NAME"); str("Рахунок");
+            w.Write(body.Length);
+            w.Write(body);
+
+            var pub = f.Svc.Call("/ws/sdopublishglobaltemplate", new { EdiMessage = ms.ToArray() });
+            Assert.Equal(OK, (int)pub["Result"]);
+            var list = Encoding.UTF8.GetString((byte[])f.Svc.Call("/ws/sdogettemplates", new { TmplVer = 0 })["Xml"]);
+            Assert.Contains("<ORG edrpou=\"" + A + "\"", list);
+            Assert.Contains("<GLOBAL_ID version=\"" + id + "\"><GB_NAME>Рахунок</GB_NAME><CHARCODE>J1201010</CHARCODE>", list);
+            var data = (byte[])f.Svc.Call("/ws/sdogettemplatedata", new { GlobalId = id })["Xml"];
+            var tmpl = new Edi.Models.PtnMessage();
+            tmpl.FromBlock(data);
+            Assert.Equal(body, tmpl.Template);
+        }
+    }
+}
