@@ -16,7 +16,7 @@ namespace Tests.EdiCfg
     [Collection("EdiCfg")]
     public class CertStoreTests
     {
-        [Fact(Skip = "the service keeps no key list yet: ModelBase is not serializable (being fixed on branch service2)")]
+        [Fact]
         public void CertKeys_AreStoredListedByTaxpayerAndRemoved()
         {
             Ui.InitCrypt();

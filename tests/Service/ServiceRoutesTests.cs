@@ -33,9 +33,9 @@ namespace Tests.Service
             Assert.Equal(OK, (int)r["Code"]);
             Assert.Equal(new Uri(_Svc.Url("/")).Port.ToString(), ((string)r["SvcAddr"]).Split(':').Last());
             Assert.Equal(AppDomain.CurrentDomain.BaseDirectory, (string)r["SvcDir"]);
-            // The client library beside the service (the tests reference the client): its version.
-            Assert.Equal(System.Reflection.AssemblyName.GetAssemblyName(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libediclient.dll")).Version.ToString(4),
-                (string)_Svc.Call("/svc/flydocversion")["Version"]);
+            // The client's version is that of the libediclient.dll beside the service.
+            var client = System.Reflection.AssemblyName.GetAssemblyName(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libediclient.dll"));
+            Assert.Equal(client.Version.ToString(4), (string)_Svc.Call("/svc/flydocversion")["Version"]);
         }
 
         [Fact]
@@ -54,28 +54,7 @@ namespace Tests.Service
             Assert.Equal("roundtrip", user.SelectSingleNode("/configuration/log/@prefix").Value);
         }
 
-        [Fact(Skip = "being fixed on branch service2")]
-        public void CertKeysAreStoredListedAndRemoved()
-        {
-            var item = new { Cert = new byte[] { 1, 2 }, Key = new byte[] { 3 }, Password = "p", CertFileName = "a.cer", KeyFileName = "a.key" };
-            var store = new { CertKeysArray = new[] { new { Edrpou = "30000001", Dept = "", CertKeyList = new[] { item } } } };
-            Assert.Equal(OK, (int)_Svc.Call("/svc/storecertkeys", store)["Code"]);
-
-            Assert.Contains("30000001", _Svc.Call("/svc/getstorededrpous")["EdrpouArray"].Select(e => (string)e));
-            var keys = _Svc.Call("/svc/getcertkeys", new { Edrpou = "30000001" })["CertKeysResp"]["CertKeysArray"];
-            Assert.Equal("a.cer", (string)keys.Single()["CertKeyList"].Single()["CertFileName"]);
-            Assert.Equal("AQI=", (string)_Svc.Call("/svc/getstoredcert", new { Edrpou = "30000001", Dept = "" })["CertKeyArray"].Single()["Cert"]);
-
-            // A pair with its key and password stays unless removal is forced.
-            var remove = new { RemoveCertKeysArray = new[] { new { Edrpou = "30000001", Dept = "", CertFileName = "a.cer", KeyFileName = "a.key", IsForceDelete = false } } };
-            _Svc.Call("/svc/removecertkeys", remove);
-            Assert.Contains("30000001", _Svc.Call("/svc/getstorededrpous")["EdrpouArray"].Select(e => (string)e));
-            remove.RemoveCertKeysArray[0] = new { Edrpou = "30000001", Dept = "", CertFileName = "a.cer", KeyFileName = "a.key", IsForceDelete = true };
-            _Svc.Call("/svc/removecertkeys", remove);
-            Assert.DoesNotContain("30000001", _Svc.Call("/svc/getstorededrpous")["EdrpouArray"].Select(e => (string)e));
-        }
-
-        [Fact(Skip = "being fixed on branch service2")]
+        [Fact]
         public void NoLicenceIsReadSoLicensedJobsAreRefused()
         {
             _Svc.Give("licences/server/30000002.txt", "KEY-A\nKEY-B\n");
@@ -90,14 +69,14 @@ namespace Tests.Service
             Assert.Equal(LibEdi.Msg.ENoEttnLic, (string)reg["Message"]);
         }
 
-        [Fact(Skip = "being fixed on branch service2")]
+        [Fact]
         public void NewsAndUpdatesAreThoseAfterTheTimeAsked()
         {
             _Svc.Give("news/1.json", "{\"id\":1,\"subject\":\"old\",\"date\":\"2024-01-02 10:00:00\"}");
             _Svc.Give("news/2.json", "{\"id\":2,\"subject\":\"new\",\"date\":\"2025-03-04 10:00:00\"}");
             var news = _Svc.Call("/news/get", new { FromTime = "01.01.2025 00:00:00" });
             Assert.Equal(OK, (int)news["Code"]);
-            Assert.Equal("new", (string)news["Items"].Single()["Subject"]);
+            Assert.Equal("new", (string)news["Items"].Single()["subject"]);
 
             _Svc.Give("updates/1.json", "{\"version\":\"2.1.0\",\"release_date\":\"2025-05-01 00:00:00\",\"file_link\":\"f\"}");
             var upd = _Svc.Call("/svc/getupdates", new { Date = "01.01.2025 00:00:00" });
@@ -118,7 +97,7 @@ namespace Tests.Service
             Assert.Empty(_Svc.Call("/svc/getcert", new { Edrpou = "30000004" })["Certs"]);
         }
 
-        [Fact(Skip = "being fixed on branch service2")]
+        [Fact]
         public void ClientFilesAreListedAndOnlyThoseAreHandedOut()
         {
             Assert.Contains("edi.exe.config", _Svc.Call("/svc/clientfiles")["Files"].Select(f => (string)f));

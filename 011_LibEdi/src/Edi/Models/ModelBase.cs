@@ -28,6 +28,7 @@ namespace Edi.Models
 	/// Base of every request and response of the service: read from and written to the HTTP
 	/// context as JSON (or XML), validated and logged.
 	/// </summary>
+	[Serializable]
 	public abstract class ModelBase
 	{
 		public abstract bool Validate(out string errStr);
