@@ -123,7 +123,9 @@ namespace UniCryptD
 		public static int UCLD_Buffer_GetType(IntPtr lib, byte[] buf, int bufLen, out int availLen)
 		{
 			availLen = bufLen;
-			return buf == null ? E_PARAM : OK;
+			// The older signed format is told by its label and answered as its type (BUF_UNI_SIGN);
+			// for any other buffer the wrapper tells the type itself.
+			return buf == null ? E_PARAM : Unwrap(cUA1Sign, buf, bufLen) != null ? 14 : OK;
 		}
 
 		/// <summary>

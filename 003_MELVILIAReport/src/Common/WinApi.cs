@@ -6,9 +6,22 @@ namespace MELVILIA.Common
     /// <summary>Windows calls the report controls and the service make.</summary>
     public static class WinApi
     {
-        /// <summary>Puts a message in the queue of the window's thread and returns at once.</summary>
-        [DllImport("user32.dll", CharSet = CharSet.Auto)]
-        public static extern bool PostMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
+        /// <summary>
+        /// Puts a message in the queue of the window's thread and returns at once. Outside Windows
+        /// (no such call) the window is marked for repainting, which is what the report controls
+        /// post their messages for.
+        /// </summary>
+        public static bool PostMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                return NativePostMessage(hWnd, msg, wParam, lParam);
+            System.Windows.Forms.Control c = System.Windows.Forms.Control.FromHandle(hWnd);
+            c?.Invalidate();
+            return c != null;
+        }
+
+        [DllImport("user32.dll", EntryPoint = "PostMessage", CharSet = CharSet.Auto)]
+        static extern bool NativePostMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
 
         /// <summary>
         /// The handle of the library, loaded if need be; zero where the system has no such call
