@@ -33,6 +33,7 @@ namespace UniCryptD
 		static readonly DerObjectIdentifier OidRevocationValues = PkcsObjectIdentifiers.IdAAEtsRevocationValues;
 		static readonly byte[] cUA1Sign = Encoding.ASCII.GetBytes("UA1_SIGN\0");
 		static readonly byte[] cUA1Crypt = Encoding.ASCII.GetBytes("UA1_CRYPT\0");
+		static readonly byte[] cCertCrypt = Encoding.ASCII.GetBytes("CERTCRYPT\0");
 
 		static CmsSignedData ReadSigned(byte[] buf, int len)
 		{

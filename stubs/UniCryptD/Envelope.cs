@@ -230,7 +230,12 @@ namespace UniCryptD
 
 		public static int UCLDUA1_Decrypt(byte[] envelope, int envelopeLen, byte[] privateKey, int privateKeyLen, string password, byte[] certRecipient, int certRecipientLen, byte[] data, ref int dataLen)
 		{
-			var body = Unwrap(cUA1Crypt, envelope, envelopeLen);
+			// The sender's certificate may go before the envelope: "CERTCRYPT\0", its length, the certificate.
+			var buf = Take(envelope, envelopeLen);
+			var sender = Unwrap(cCertCrypt, buf, buf.Length);
+			if (sender != null)
+				buf = buf.Skip(cCertCrypt.Length + 4 + sender.Length).ToArray();
+			var body = Unwrap(cUA1Crypt, buf, buf.Length);
 			if (body == null)
 				return Fail(E_FORMAT, "Not an envelope");
 			return UCLCTX_DecryptData(body, body.Length, IsKeyId(privateKey, certRecipient, certRecipientLen) ? null : privateKey, privateKeyLen, password, null, 0, certRecipient, certRecipientLen, data, ref dataLen);

@@ -120,10 +120,18 @@ namespace UniCryptD
 		{
 		}
 
+		/// <summary>
+		/// The type of a buffer of the older formats (an envelope or signature behind its label);
+		/// OK for any other, which the wrapper then tells by its label or as CMS.
+		/// </summary>
 		public static int UCLD_Buffer_GetType(IntPtr lib, byte[] buf, int bufLen, out int availLen)
 		{
 			availLen = bufLen;
-			return buf == null ? E_PARAM : OK;
+			if (buf == null)
+				return E_PARAM;
+			if (Unwrap(cUA1Crypt, buf, bufLen) != null)
+				return (int)VALRERELBuffType.BUF_UNI_CRYPT;
+			return Unwrap(cUA1Sign, buf, bufLen) != null ? (int)VALRERELBuffType.BUF_UNI_SIGN : OK;
 		}
 
 		/// <summary>
