@@ -169,12 +169,33 @@ namespace Tests.Tax
         }
 
         [Fact]
-        public void CheckXml_RefusesWhatIsNoFormItKnows()
+        public void CheckXml_PassesADocumentOfItsFormAndRefusesOthers()
         {
-            var noForm = Call("/gov/checkxml", new { Body = Enc.GetBytes(Declar) });
+            // A form as the templates folder holds it: fields, layout and schema (with the common types);
+            // without its script and description (.bas, .ztp) only the schema is checked.
+            Give("J1201005.xfld", "<class xsdname=\"J1201005\"><table tabnum=\"0\"><field name=\"HNAME\" type=\"STRING\"/></table></class>");
+            Give("J1201005.tgr", "<tgr><row><field name=\"HNAME\" width=\"2\"/></row></tgr>");
+            Give("common_types.xsd", "<xs:schema xmlns:xs=\"http://www.w3.org/2001/XMLSchema\"><xs:simpleType name=\"DGHNAME\"><xs:restriction base=\"xs:string\"/></xs:simpleType></xs:schema>");
+            Give("J1201005.xsd", "<xs:schema xmlns:xs=\"http://www.w3.org/2001/XMLSchema\"><xs:element name=\"DECLAR\"><xs:complexType><xs:sequence>"
+                + "<xs:element name=\"DECLARHEAD\"><xs:complexType><xs:sequence><xs:any processContents=\"skip\" maxOccurs=\"unbounded\"/></xs:sequence></xs:complexType></xs:element>"
+                + "<xs:element name=\"DECLARBODY\"><xs:complexType><xs:sequence><xs:element name=\"HNAME\" type=\"DGHNAME\"/></xs:sequence></xs:complexType></xs:element>"
+                + "</xs:sequence></xs:complexType></xs:element></xs:schema>");
+            GovMakeDoc.Init();
+
+            var ok = Call("/gov/checkxml", new { Body = Enc.GetBytes(Declar), NoLogicalValidation = 1 });
+            Assert.True((int)ok["Code"] == OK, (string)ok["Message"]);
+            var bad = Call("/gov/checkxml", new { Body = Enc.GetBytes(Declar.Replace("<HNAME>ТОВ Тест</HNAME>", "<HKOD>1</HKOD>")), NoLogicalValidation = 1 });
+            Assert.Equal((int)Errors.EXSDValidation, (int)bad["Code"]);
+            Assert.Contains("HKOD", (string)bad["Message"]);
+            var noForm = Call("/gov/checkxml", new { Body = Enc.GetBytes(Declar.Replace("<C_DOC_VER>5", "<C_DOC_VER>6")) });
             Assert.Equal((int)Errors.ETmplNoFile, (int)noForm["Code"]);
-            Assert.Contains("J1201005", (string)noForm["Message"]);
             Assert.Equal((int)Errors.ENoXmlDoc, (int)Call("/gov/checkxml", new { Body = Enc.GetBytes("<DECLAR/>") })["Code"]);
+        }
+
+        static void Give(string file, string text)
+        {
+            System.IO.Directory.CreateDirectory(Cfg.TmplDir);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(Cfg.TmplDir, file), text);
         }
 
         [Fact]
