@@ -120,12 +120,18 @@ namespace UniCryptD
 		{
 		}
 
+		/// <summary>
+		/// The type of a buffer of the older formats (an envelope or signature behind its label);
+		/// OK for any other, which the wrapper then tells by its label or as CMS.
+		/// </summary>
 		public static int UCLD_Buffer_GetType(IntPtr lib, byte[] buf, int bufLen, out int availLen)
 		{
 			availLen = bufLen;
-			// The older signed format is told by its label and answered as its type (BUF_UNI_SIGN);
-			// for any other buffer the wrapper tells the type itself.
-			return buf == null ? E_PARAM : Unwrap(cUA1Sign, buf, bufLen) != null ? 14 : OK;
+			if (buf == null)
+				return E_PARAM;
+			if (Unwrap(cUA1Crypt, buf, bufLen) != null)
+				return (int)VALRERELBuffType.BUF_UNI_CRYPT;
+			return Unwrap(cUA1Sign, buf, bufLen) != null ? (int)VALRERELBuffType.BUF_UNI_SIGN : OK;
 		}
 
 		/// <summary>
