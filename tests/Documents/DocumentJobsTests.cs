@@ -18,8 +18,9 @@ namespace Tests.Documents
 {
     /// <summary>
     /// The service with the document-exchange stand-in, an act template (form ACT01, set up for
-    /// the ECOM document INVOICE) published there by its owner 12345678, and the template list
-    /// taken up as the service's start does it (MeRtfTmplServer, the template resolver).
+    /// the ECOM document INVOICE) published there by its owner 12345678, the waybill form T0100102
+    /// on the form site, and both taken up as the service's start does it (MeRtfTmplServer, the
+    /// template resolver, the tax forms).
     /// </summary>
     public sealed class DocumentJobsFixture : IDisposable
     {
