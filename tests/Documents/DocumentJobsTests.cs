@@ -71,6 +71,10 @@ namespace Tests.Documents
             P.Svc.Give("TMPL/T0100102.tgr", "<tgr><row><text w=\"1\">TTN</text><field name=\"PNUM\" x=\"1\" /><field name=\"N3\" x=\"2\" /></row>"
                 + "<row table=\"TAB1\"><field name=\"TAB1_A81\" w=\"2\" /><field name=\"TAB1_A10\" x=\"2\" /></row><row><text w=\"2\">Signed</text></row></tgr>");
 
+            // The waybill jobs lay their forms out in Windows Forms controls on the service's
+            // threads: the settings program's tests' UI thread makes the process's first control.
+            Tests.EdiCfg.Ui.Run(() => new System.Windows.Forms.Control().CreateControl());
+
             TmplServer.GetMethod("Start").Invoke(null, null);
             TmplServer.GetMethod("ForceLoadTemplates").Invoke(null, null);
             PtnImpl.TmplResolver = (Edi.Models.Xchg.ITmplResolver)TmplServer.GetMethod("GetTmplResolver").Invoke(null, null);
