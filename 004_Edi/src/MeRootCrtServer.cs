@@ -260,6 +260,8 @@ namespace Edi
                 return;
             }
             var downloadRes = await DownloadListAsync(certListToDownload, LibEdi.Cfg.CrtRoot);
+            // Signatures are checked against the new roots from now on, not after a restart.
+            LibEdi.Service.Models.CertsRootCache.Reload();
         }
         private static List<CertFromApiItem> CompareWithFolder(List<CertFromApiItem> listFromApi)
         {

@@ -107,6 +107,13 @@ namespace SdoServer
 		void GetDoc(HttpListenerContext ctx)
 		{
 			var path = ctx.Request.Url.AbsolutePath.TrimEnd('/');
+			// GET of the service address itself gives its page, as an ASMX service does (/svc/checksdo).
+			if (path.EndsWith(".asmx", StringComparison.OrdinalIgnoreCase))
+			{
+				ctx.Response.ContentType = "text/html; charset=utf-8";
+				Reply(ctx, 200, Encoding.UTF8.GetBytes("<html><body>" + WebUtility.HtmlEncode(path) + "</body></html>"));
+				return;
+			}
 			int i = path.LastIndexOf("/doc/", StringComparison.OrdinalIgnoreCase);
 			byte[] body = null;
 			if (i >= 0)

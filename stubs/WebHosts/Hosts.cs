@@ -178,6 +178,13 @@ namespace WebHosts
                 return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
         }
 
+        /// <summary>The root certificates' hash as the service compares it with its own files.</summary>
+        static string Sha256Hex(byte[] data)
+        {
+            using (var sha = SHA256.Create())
+                return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
+        }
+
         Response Templates(string name)
         {
             var dir = Dir("TMPL");
@@ -197,7 +204,7 @@ namespace WebHosts
         Response RootCerts(Request req, string call)
         {
             var list = Directory.GetFiles(Dir("ROOT")).OrderBy(f => f, StringComparer.Ordinal)
-                .Select(f => new RootCert { Type = "ROOT", FileName = Path.GetFileName(f), Hash = Sha1Hex(File.ReadAllBytes(f)) }).ToList();
+                .Select(f => new RootCert { Type = "ROOT", FileName = Path.GetFileName(f), Hash = Sha256Hex(File.ReadAllBytes(f)) }).ToList();
             if (call == "getcrtver")
                 return Json(new { Ver = Sha1Hex(Encoding.UTF8.GetBytes(string.Join(";", list.Select(c => c.FileName + "=" + c.Hash)))) });
             if (call == "getcrtlist")

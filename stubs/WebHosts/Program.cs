@@ -8,7 +8,7 @@
 // was sent; a request for this machine (the other stand-ins) is passed on as it is. Nothing goes
 // to an outside address.
 //
-//   mono WebHosts.exe [port (9081)] [data folder (webhosts-data)]
+//   mono WebHosts.exe [port (9081)] [data folder (webhosts-data)] [docflow address (http://127.0.0.1:9082)]
 //
 // The authority's certificate is written to ca.pem in the data folder, for the trust store of
 // the machine that runs the service (cert-sync --user ca.pem).
@@ -311,6 +311,8 @@ namespace WebHosts
             var dataDir = Path.GetFullPath(args.Length > 1 ? args[1] : "webhosts-data");
             using (var server = new Server(port, dataDir))
             {
+                if (args.Length > 2)
+                    server.DocFlow = args[2];
                 Console.WriteLine("WebHosts on 127.0.0.1:{0}, data in {1}; Enter stops", server.Port, dataDir);
                 // Without a console (started in the background) it runs until it is ended.
                 if (Console.ReadLine() == null)

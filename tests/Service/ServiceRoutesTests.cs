@@ -63,6 +63,7 @@ namespace Tests.Service
             Assert.True(IsNull(dl["License"]));
             Assert.True(IsNull(_Svc.Call("/svc/parselicense", new { Key = "KEY-A" })["License"]));
             Assert.Empty(_Svc.Call("/svc/licenses")["Licenses"]);
+            Assert.Empty(_Svc.Call("/svc/alllicenses")["LicensesFly"]);
 
             var reg = _Svc.Call("/ettn/regrcv", new { Edrpou = "30000002" });
             Assert.Equal(SvcEMeLicense, (int)reg["Code"]);
@@ -107,12 +108,14 @@ namespace Tests.Service
         }
 
         [Fact]
-        public void CheckDfsTellsWhetherTheGatewayAnswers()
+        public void ChecksTellWhetherTheGatewaysAnswer()
         {
-            LibEdi.Cfg.DFS.Addr = _Svc.Url("/");
-            Assert.Equal(OK, (int)_Svc.Call("/svc/checkdfs")["Code"]);
-            LibEdi.Cfg.DFS.Addr = "http://127.0.0.1:1/";
-            Assert.Equal(Exception, (int)_Svc.Call("/svc/checkdfs")["Code"]);
+            LibEdi.Cfg.DFS.Addr = LibEdi.Cfg.DFSRK.Addr = LibEdi.Cfg.SDO.Addr = _Svc.Url("/");
+            foreach (var route in new[] { "/svc/checkdfs", "/svc/checkdfsrk", "/svc/checksdo" })
+                Assert.Equal(OK, (int)_Svc.Call(route)["Code"]);
+            LibEdi.Cfg.DFS.Addr = LibEdi.Cfg.DFSRK.Addr = LibEdi.Cfg.SDO.Addr = "http://127.0.0.1:1/";
+            foreach (var route in new[] { "/svc/checkdfs", "/svc/checkdfsrk", "/svc/checksdo" })
+                Assert.Equal(Exception, (int)_Svc.Call(route)["Code"]);
         }
 
         static bool IsNull(JToken t) => t == null || t.Type == JTokenType.Null;

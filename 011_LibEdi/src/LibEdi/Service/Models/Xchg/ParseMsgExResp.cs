@@ -43,6 +43,7 @@ namespace LibEdi.Service.Models.Xchg
             DocRegDateTime = resp.DocRegDateTime;
             SignedBuf = resp.SignedBuf;
             IsZipContent = resp.IsZipContent;
+            FromBase(resp);
         }
     }
 }
