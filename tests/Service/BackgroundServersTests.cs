@@ -105,7 +105,8 @@ namespace Tests.Service
             f.Svc.Give("TMPL/J1201010.xsd", "<xs:schema xmlns:xs=\"http://www.w3.org/2001/XMLSchema\"/>");
             f.Svc.Give("forms/10.txt", "J1201010");
             var id = Guid.NewGuid().ToString();
-            Assert.Equal(0, UniCryptWrapper.MakeSign(Encoding.UTF8.GetBytes("{\\rtf1 [NAME]}"), out var signed, f.Keys.Key1, null, f.Keys.Cert1, CryptoFixture.Password, false, 0L, null, false, true, PrgInteropMode.PrgNone, true));
+            var rtf = Encoding.UTF8.GetBytes("{\\rtf1 [NAME]}");
+            Assert.Equal(0, UniCryptWrapper.MakeSign(rtf, out var signed, f.Keys.Key1, null, f.Keys.Cert1, CryptoFixture.Password, false, 0L, null, false, true, PrgInteropMode.PrgNone, true));
             byte[] msg;
             using (var ms = new MemoryStream())
             {
@@ -125,6 +126,9 @@ namespace Tests.Service
                 Assert.Equal(id, (string)f.Svc.Call("/svc/rtfgettmplbycharcode", new { CharCode = "TST1", OwnerEdrpou = "12345678" })["Tmpl"]["Version"]);
                 Assert.Equal("TST1", (string)f.Svc.Call("/svc/rtfgettmplbyversion", new { Version = id })["Tmpl"]["CharCode"]);
                 Assert.Equal(OK, (int)f.Svc.Call("/svc/rtfgettempalte", new { Version = id, CharCode = "TST1" })["Code"]);
+                var t = f.Svc.Call("/tmpl", new { TmplCode = "TST1", TmplOwnerCode = "12345678" });
+                Assert.Equal(id, (string)t["TmplVersion"]);
+                Assert.Equal(rtf, Convert.FromBase64String(Encoding.ASCII.GetString(Packed.UnpackRawLZMA((byte[])t["Body"]))));
                 Assert.True((bool)f.Svc.Call("/svc/rtfgettempperiod")["TempPeriod"]);
 
                 var xsd = f.Svc.Call("/svc/getxsd", new { OrgType = 1, SDocType = 10 });
