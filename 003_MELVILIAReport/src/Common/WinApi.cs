@@ -6,9 +6,17 @@ namespace MELVILIA.Common
     /// <summary>Windows calls the report controls and the service make.</summary>
     public static class WinApi
     {
-        /// <summary>Puts a message in the queue of the window's thread and returns at once.</summary>
-        [DllImport("user32.dll", CharSet = CharSet.Auto)]
-        public static extern bool PostMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
+        /// <summary>
+        /// Puts a message in the queue of the window's thread and returns at once; false (nothing
+        /// posted) where the system has no such call (outside Windows).
+        /// </summary>
+        public static bool PostMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam)
+        {
+            return Environment.OSVersion.Platform == PlatformID.Win32NT && NativePostMessage(hWnd, msg, wParam, lParam);
+        }
+
+        [DllImport("user32.dll", EntryPoint = "PostMessage", CharSet = CharSet.Auto)]
+        static extern bool NativePostMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
 
         /// <summary>
         /// The handle of the library, loaded if need be; zero where the system has no such call

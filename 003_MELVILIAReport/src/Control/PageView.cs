@@ -248,8 +248,7 @@ namespace MELVILIA.Report.Control
             PageActiveCtrl.ReadOnly = dbcell.IsReadOnly;
             PageActiveCtrl.SetMaxLength(fi.MaxLength, dbcell);
             PageActiveCtrl.SetContextMenu(_View.GetCtrlContextMenu);
-            PageActiveCtrl.PrevValue = value ?? string.Empty;
-            PageActiveCtrl.SetEditText(value ?? string.Empty);
+            PageActiveCtrl.Value = value ?? string.Empty;
             PageActiveCtrl.HasChanged = false;
             PageActiveCtrl.Visible = true;
             PageActiveCtrl.SetFocus();
