@@ -76,6 +76,7 @@ namespace Tests.Libraries
                 k.SetValue("Release", 528040);
             }
             Assert.True(InstallHelper.CheckIsNet4Installed());
+            Registry.LocalMachine.DeleteSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full");
 
             // The download goes through a proxy on this machine that no one listens on.
             string appData = ProcessRun.NewFolder();

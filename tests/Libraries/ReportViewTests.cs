@@ -11,6 +11,7 @@ using MELVILIA.Document.Setter;
 using MELVILIA.Report.Convertor;
 using MELVILIA.Report.Info;
 using MELVILIA.Tgr;
+using Tests.EdiCfg;
 using Xunit;
 using PropertyInfo = MELVILIA.Document.MetaInfo.PropertyInfo;
 
@@ -34,33 +35,37 @@ namespace Tests.Libraries
         [Fact]
         public void CellEditedOnTheFormGoesToTheDocumentAndItsPrintedPage()
         {
-            var doc = new VisualDocument(false);
-            string tgr = "<tgr><row height='0.3'><text w='2'>Name</text><field name='NAME' x='2' w='4'/></row></tgr>";
-            SetterVisualDocument.SetParam(doc, "report", ReportConvertor.FromTigr(IgrDoc.ReadStream(new MemoryStream(Encoding.UTF8.GetBytes(tgr)))));
-            var cls = new ClassInfo(false);
-            SetterClassInfo.AddPropertyInfo(cls, new PropertyInfo("NAME", TypeProperty.Str) { IsEditable = EEditableValue.Yes, MaxLength = 40 });
-            SetterVisualDocument.SetParam(doc, "class", cls);
-            doc.SetValue("NAME", "Old");
-            using (var form = new Form())
+            // On the forms' thread (Mono posts to the first thread that made a control).
+            Ui.Run(() =>
             {
-                var view = new ViewVisualDocument { Dock = DockStyle.Fill };
-                form.Controls.Add(view);
-                form.Show();
-                view.VisualDocument = doc;
-                view.ViewMode = false;
-                view.ViewReport(true);
-                view.SetCurrentControlFocus("NAME", null);
-                var input = view.ActivePage.PageActiveCtrl;
-                Assert.Equal("Old", input.ControllText);
-                input.SetEditText("New name");
-                view.PostReportData();
-                Assert.Equal("New name", doc.GetStringValue("NAME"));
+                var doc = new VisualDocument(false);
+                string tgr = "<tgr><row height='0.3'><text w='2'>Name</text><field name='NAME' x='2' w='4'/></row></tgr>";
+                SetterVisualDocument.SetParam(doc, "report", ReportConvertor.FromTigr(IgrDoc.ReadStream(new MemoryStream(Encoding.UTF8.GetBytes(tgr)))));
+                var cls = new ClassInfo(false);
+                SetterClassInfo.AddPropertyInfo(cls, new PropertyInfo("NAME", TypeProperty.Str) { IsEditable = EEditableValue.Yes, MaxLength = 40 });
+                SetterVisualDocument.SetParam(doc, "class", cls);
+                doc.SetValue("NAME", "Old");
+                using (var form = new Form())
+                {
+                    var view = new ViewVisualDocument { Dock = DockStyle.Fill };
+                    form.Controls.Add(view);
+                    form.Show();
+                    view.VisualDocument = doc;
+                    view.ViewMode = false;
+                    view.ViewReport(true);
+                    view.SetCurrentControlFocus("NAME", null);
+                    var input = view.ActivePage.PageActiveCtrl;
+                    Assert.Equal("Old", input.ControllText);
+                    input.SetEditText("New name");
+                    view.PostReportData();
+                    Assert.Equal("New name", doc.GetStringValue("NAME"));
 
-                Assert.Contains("New name", PdfText(view.PrintPagesToPDF(1, 1)));
-                var bmp = new Bitmap(1, 1);
-                view.ExportPageImage(1, ref bmp);
-                Assert.True(bmp.Height > bmp.Width && bmp.Width > 500);
-            }
+                    Assert.Contains("New name", PdfText(view.PrintPagesToPDF(1, 1)));
+                    var bmp = new Bitmap(1, 1);
+                    view.ExportPageImage(1, ref bmp);
+                    Assert.True(bmp.Height > bmp.Width && bmp.Width > 500);
+                }
+            });
         }
     }
 }
