@@ -54,6 +54,7 @@ namespace Tests.Libraries
             Assembly a = AppDomainUtils.AppDomain_AssemblyResolve(null, new ResolveEventArgs(name + ", Version=0.0.0.0, Culture=neutral"));
             Assert.Equal(Path.Combine(dir, name + ".dll"), a.Location);
             Assert.Null(AppDomainUtils.AppDomain_AssemblyResolve(null, new ResolveEventArgs("Absent" + name)));
+            File.Delete(a.Location);
 
             File.WriteAllText(Path.Combine(baseDir, name + ".old"), "");
             Directory.CreateDirectory(Path.Combine(baseDir, name, "sub"));
