@@ -7,17 +7,12 @@ namespace MELVILIA.Common
     public static class WinApi
     {
         /// <summary>
-        /// Puts a message in the queue of the window's thread and returns at once. Outside Windows
-        /// (no such call) the window is marked for repainting, which is what the report controls
-        /// post their messages for.
+        /// Puts a message in the queue of the window's thread and returns at once; false (nothing
+        /// posted) where the system has no such call (outside Windows).
         /// </summary>
         public static bool PostMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam)
         {
-            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
-                return NativePostMessage(hWnd, msg, wParam, lParam);
-            System.Windows.Forms.Control c = System.Windows.Forms.Control.FromHandle(hWnd);
-            c?.Invalidate();
-            return c != null;
+            return Environment.OSVersion.Platform == PlatformID.Win32NT && NativePostMessage(hWnd, msg, wParam, lParam);
         }
 
         [DllImport("user32.dll", EntryPoint = "PostMessage", CharSet = CharSet.Auto)]
