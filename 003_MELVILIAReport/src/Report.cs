@@ -601,7 +601,7 @@ namespace MELVILIA.Report
                     {
                         tableFirstRow = rowIndex;
                     }
-                    if (rowIndex < prShema.Rows.Count - 1 && prShema.Rows[rowIndex + 1].Table != rdr.RowTemplate.Table)
+                    if (rowIndex == prShema.Rows.Count - 1 || prShema.Rows[rowIndex + 1].Table != rdr.RowTemplate.Table)
                     {
                         tableLastRow = rowIndex;
                     }

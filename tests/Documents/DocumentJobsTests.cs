@@ -69,7 +69,7 @@ namespace Tests.Documents
             P.Svc.Give("TMPL/T0100102.xfld", "<class xsdname=\"T0100102\"><table tabnum=\"0\"><field name=\"PNUM\" /><field name=\"N3\" /></table>"
                 + "<table tabnum=\"1\"><field name=\"TAB1_A81\" /><field name=\"TAB1_A10\" type=\"FLOAT\" /></table><table tabnum=\"2\"><field name=\"TAB2_VAL\" /></table><table tabnum=\"3\"><field name=\"TAB3_TEXT\" /></table></class>");
             P.Svc.Give("TMPL/T0100102.tgr", "<tgr><row><text w=\"1\">TTN</text><field name=\"PNUM\" x=\"1\" /><field name=\"N3\" x=\"2\" /></row>"
-                + "<row table=\"TAB1\"><field name=\"TAB1_A81\" w=\"2\" /><field name=\"TAB1_A10\" x=\"2\" /></row><row><text w=\"2\">Signed</text></row></tgr>");
+                + "<row table=\"TAB1\"><field name=\"TAB1_A81\" w=\"2\" /><field name=\"TAB1_A10\" x=\"2\" /></row></tgr>");
 
             // The waybill jobs lay their forms out in Windows Forms controls on the service's
             // threads: the settings program's tests' UI thread makes the process's first control.
@@ -189,7 +189,7 @@ namespace Tests.Documents
             File.WriteAllBytes(pdf, (byte[])Call("/ettn/print", new { MedocBody = body })["Pdf"]);
             var run = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", pdf + " -") { UseShellExecute = false, RedirectStandardOutput = true });
             string text = System.Text.RegularExpressions.Regex.Replace(run.StandardOutput.ReadToEnd(), @"\s+", " ");
-            Assert.Contains("TTN TTN-7 AA1234BB Цукор 10.00 Сіль 4.00 Signed", text);
+            Assert.Contains("TTN TTN-7 AA1234BB Цукор 10.00 Сіль 4.00", text);
             AssertA4Page(Call("/ettn/draw", new { MedocBody = body })["Images"]);
         }
 
