@@ -59,6 +59,8 @@ namespace Tests.EdiCfg
                         Assert.Equal("12345678", Ui.Field<ToolStripComboBox>(f, "comboEdrpou").SelectedItem);
                         var grid = Ui.Field<DataGridView>(f, "dgCertKey");
                         Assert.Equal("enc.crt", Assert.Single(grid.Rows.Cast<DataGridViewRow>()).Cells["CertFileName"].Value);
+                        // The client asks the service for the stored certificate of a code.
+                        Assert.Equal(System.Convert.ToBase64String(cert), (string)Assert.Single(svc.Call("/svc/getstoredcert", new { Edrpou = "12345678", Dept = "" })["CertKeyArray"])["Cert"]);
 
                         grid.Rows[0].Selected = true;
                         Ui.Call(f, "DeleteCertKeys");
