@@ -10,6 +10,16 @@ namespace Tests
     /// <summary>Runs a program of the build under Mono in a folder of its own, as a user starts it.</summary>
     static class ProcessRun
     {
+        /// <summary>A loopback port that no one listens on now.</summary>
+        public static int FreePort()
+        {
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            var port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
         public static string NewFolder()
         {
             var dir = Path.Combine(Path.GetTempPath(), "edi-tests", Guid.NewGuid().ToString("N"));

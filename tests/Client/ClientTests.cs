@@ -20,15 +20,6 @@ namespace Tests.Client
     /// </summary>
     public class ClientTests
     {
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         static string Xml<T>(T o)
         {
             using (var sw = new StringWriter())
@@ -75,7 +66,7 @@ namespace Tests.Client
         [Fact]
         public void UpdateStepComparesTheLibraryVersionAndFetchesTheListedFilesIntoTheFolder()
         {
-            int port = FreePort();
+            int port = ProcessRun.FreePort();
             string cfgDir = ProcessRun.NewFolder(), dst = ProcessRun.NewFolder();
             File.WriteAllText(Path.Combine(cfgDir, "EDICLIENT.exe.config"),
                 "<configuration><applicationSettings><EdiClient.Properties.Settings><setting name=\"mainService\"><value>http://127.0.0.1:" + port + "/</value></setting>" +

@@ -27,11 +27,7 @@ namespace Tests.Crypto
         // OCSP and timestamp hosts it has used, so every fixture's certificates come from one CA.
         static readonly Lazy<CaServer.Server> SharedCa = new Lazy<CaServer.Server>(() =>
         {
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            var port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            var ca = new CaServer.Server(port, Path.Combine(ProcessRun.NewFolder(), "ca"));
+            var ca = new CaServer.Server(ProcessRun.FreePort(), Path.Combine(ProcessRun.NewFolder(), "ca"));
             ca.Start();
             return ca;
         });

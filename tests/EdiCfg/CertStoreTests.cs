@@ -23,11 +23,7 @@ namespace Tests.EdiCfg
             using (var svc = new ServiceFixture())
             {
                 // A key with its encryption certificate, issued by the CA stand-in.
-                var l = new TcpListener(IPAddress.Loopback, 0);
-                l.Start();
-                var port = ((IPEndPoint)l.LocalEndpoint).Port;
-                l.Stop();
-                var ca = new CaServer.Server(port, Path.Combine(svc.Dir, "ca"));
+                var ca = new CaServer.Server(ProcessRun.FreePort(), Path.Combine(svc.Dir, "ca"));
                 ca.Start();
                 var info = new UAReqInfo { Name = "Петренко Петро", OrganizationName = "ТОВ Тест", EDRPOU = "12345678", DRFO = "1234567890" };
                 Assert.Equal(0, UniCryptWrapper.CreateSimpleCertRequest(9, info, "secret", out var key, out _, out _, out var request, out _, true, false));

@@ -34,11 +34,7 @@ namespace Tests.Ettn
 
         public EttnFixture()
         {
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            var port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            Server = new EttnServer.Server(port);
+            Server = new EttnServer.Server(ProcessRun.FreePort());
             Server.Start();
 
             // The shipped config with the CA stand-in's addresses (timestamps) on the fixture's CA.

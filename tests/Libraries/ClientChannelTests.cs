@@ -20,19 +20,10 @@ namespace Tests.Libraries
             public string Hello(string who) { return "hello " + who; }
         }
 
-        public static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         [Fact]
         public void ChannelOfTheConfigCarriesCallsToTheServer()
         {
-            int port = FreePort();
+            int port = ProcessRun.FreePort();
             var server = new TcpServerChannel(new Hashtable { { "name", "test-server" }, { "port", port }, { "bindTo", "127.0.0.1" } }, new BinaryServerFormatterSinkProvider());
             ChannelServices.RegisterChannel(server, false);
             RemotingConfiguration.RegisterWellKnownServiceType(typeof(Echo), "echo", WellKnownObjectMode.Singleton);

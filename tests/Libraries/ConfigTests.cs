@@ -82,7 +82,7 @@ namespace Tests.Libraries
             // The download goes through a proxy on this machine that no one listens on.
             string appData = ProcessRun.NewFolder();
             var e = Assert.Throws<AggregateException>(() => InstallHelper.CheckDownloadVC2017Async(appData, appData, true,
-                url => new WebClient { Proxy = new WebProxy("http://127.0.0.1:" + ClientChannelTests.FreePort() + "/") }, null).Wait());
+                url => new WebClient { Proxy = new WebProxy("http://127.0.0.1:" + ProcessRun.FreePort() + "/") }, null).Wait());
             Assert.StartsWith(InstallHelper.FormatDownloadException("Microsoft Visual C++ 2015-2019", new Exception(""), true).TrimEnd(), e.InnerException.Message);
             Assert.Empty(Directory.GetFiles(Path.Combine(appData, InstallHelper.RedistDir)));
         }

@@ -21,10 +21,7 @@ namespace Tests.Partners
 
         public SdoFixture()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            Url = "http://127.0.0.1:" + ((IPEndPoint)l.LocalEndpoint).Port + "/";
-            l.Stop();
+            Url = "http://127.0.0.1:" + ProcessRun.FreePort() + "/";
             _Server = new SdoServer.Program(new[] { Url }, null);
             new Thread(_Server.Run) { IsBackground = true }.Start();
         }

@@ -44,7 +44,7 @@ namespace Tests.Service
             var authority = Hosts.AuthorityCertificate.Subject;
             ServicePointManager.ServerCertificateValidationCallback = (s, cert, chain, errors) => cert != null && cert.Issuer == authority;
 
-            _Port = FreePort();
+            _Port = ProcessRun.FreePort();
             Cfg.Server.Host = "127.0.0.1";
             Cfg.Server.Port = (ushort)_Port;
             Cfg.Server.AppData = Dir;
@@ -61,15 +61,6 @@ namespace Tests.Service
         static object Create(string type, params object[] args)
         {
             return Activator.CreateInstance(Edi.GetType(type, true), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, args, null);
-        }
-
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            var port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
 
         public string Url(string route) => "http://127.0.0.1:" + _Port + route;

@@ -25,19 +25,10 @@ namespace Tests.Tax
 
         public TaxFixture()
         {
-            Gate = new DfsServer.Server(FreePort(), FreePort());
+            Gate = new DfsServer.Server(ProcessRun.FreePort(), ProcessRun.FreePort());
             Gate.Start();
             Cfg.DFS.Addr = Gate.GateUrl;
             Cfg.DFSRK.Addr = Gate.RkUrl;
-        }
-
-        public static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            var port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
 
         public void Dispose()
@@ -201,7 +192,7 @@ namespace Tests.Tax
         [Fact]
         public void GatewayNotReachable_IsTheJobsError()
         {
-            var closed = "http://127.0.0.1:" + TaxFixture.FreePort() + "/";
+            var closed = "http://127.0.0.1:" + ProcessRun.FreePort() + "/";
             Cfg.DFS.Addr = Cfg.DFSRK.Addr = closed;
             try
             {
