@@ -37,6 +37,8 @@ namespace TelleTor
             {
                 try
                 {
+                    // A new client folder has no root folder yet; it is made as the service makes its own.
+                    Directory.CreateDirectory(LibEdi.Cfg.CrtRoot);
                     var files = Directory.GetFiles(LibEdi.Cfg.CrtRoot);
                     var req = new List<GetRootCertsReqItem>();
                     if (files != null)

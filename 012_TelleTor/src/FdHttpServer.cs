@@ -271,7 +271,7 @@ namespace TelleTor
 				handler = IndexHandler;
 			else
 			{
-				method = WebUtility.UrlDecode(method.ToLower());
+				method = WebUtility.UrlDecode(method).ToLower();
 				if (!string.IsNullOrEmpty(FdCfg.LocalHttpPath))
 				{
 					var prefix = "/" + WebUtility.UrlDecode(FdCfg.LocalHttpPath).ToLower();

@@ -192,6 +192,7 @@ namespace UniCryptD
 					return Fail(E_ANSWER, "Timestamp answer not valid: " + ex.Message);
 				}
 			}
+			WSAResponse = 0;
 			return Deliver(key, token, timestamp, ref timestampLen);
 		}
 

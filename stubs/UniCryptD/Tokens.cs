@@ -98,17 +98,18 @@ namespace UniCryptD
 		}
 
 		/// <summary>
-		/// The key file with that identifier on the carrier connected as keyTag.
+		/// The key file with that identifier on the carrier connected as keyTag; keyTag 0 (a named
+		/// key) is looked up on every carrier, connected or not.
 		/// </summary>
 		static int TokenKey(int keyTag, string keyId, out byte[] key)
 		{
 			key = null;
-			var dir = Connected(keyTag);
+			var dir = keyTag == 0 ? TokenDirs().FirstOrDefault(d => File.Exists(Path.Combine(d, keyId + ".key"))) : Connected(keyTag);
 			if (dir == null)
-				return Fail(E_NO_DATA, "No key file and no key carrier connected");
+				return Fail(E_NO_DATA, "No key file, and no key carrier connected or holding the key");
 			var file = Path.Combine(dir, keyId + ".key");
 			if (!File.Exists(file))
-				return Fail(E_NOT_FOUND, "No such key on the carrier");
+				return Fail((int)CryptErrors.CRYPT_E_TOKEN, "No such key on the carrier");
 			key = File.ReadAllBytes(file);
 			return OK;
 		}

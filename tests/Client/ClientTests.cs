@@ -10,6 +10,7 @@ using System.Xml.Serialization;
 using Edi.Models.Xchg;
 using LibEdi.Models.Xchg;
 using TelleTor;
+using Tests.Service;
 using Xunit;
 
 namespace Tests.Client
@@ -126,11 +127,16 @@ namespace Tests.Client
                 return FdCfg.LocalHttpPath;
             }
 
-            public int Start()
+            /// <summary>Starts the client in a new folder of its own, with the given main service.</summary>
+            public int Start(string mainService)
             {
+                LibEdi.Cfg.AppData = ProcessRun.NewFolder();
+                FdCfg.Get().MainService = mainService;
                 ServiceMain.Start();
                 return FdCfg.Get().LocalPort;
             }
+
+            public string CrtRoot() => LibEdi.Cfg.CrtRoot;
 
             public void End()
             {
@@ -172,24 +178,33 @@ namespace Tests.Client
         }
 
         [Fact]
-        public void StartedServerAnswersOnTheLocalPath()
+        public void StartedClientAnswersOnALocalPathWithCapitalLettersAndFetchesTheRootCertificatesIntoItsNewFolder()
         {
+            var svc = new ServiceFixture();
+            var ca = svc.Hosts.AuthorityCertificate.RawData;
+            Directory.CreateDirectory(LibEdi.Cfg.CrtRoot);
+            File.WriteAllBytes(Path.Combine(LibEdi.Cfg.CrtRoot, "ca.cer"), ca);
             var resp = InNewDomain(s =>
             {
                 try
                 {
-                    s.Initialize("client one");
-                    int port = s.Start();
+                    s.Initialize("Мій Звіт");
+                    int port = s.Start(svc.Url(""));
+                    var root = Path.Combine(s.CrtRoot(), "ca.cer");
+                    for (int i = 0; i < 100 && !File.Exists(root); i++)
+                        Thread.Sleep(100);
+                    Assert.Equal(ca, File.ReadAllBytes(root));
                     using (var wc = new WebClient())
                     {
                         wc.Headers[HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
                         return Newtonsoft.Json.JsonConvert.DeserializeObject<SvcVerResp>(
-                            wc.DownloadString("http://localhost:" + port + "/client+one/svc/version"));
+                            wc.DownloadString("http://localhost:" + port + "/" + WebUtility.UrlEncode("Мій Звіт") + "/svc/version"));
                     }
                 }
                 finally
                 {
                     s.End();
+                    svc.Dispose();
                 }
             });
             Assert.Equal(Edi.Models.Errors.OK, resp.Code);

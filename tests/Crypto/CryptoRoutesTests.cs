@@ -60,7 +60,8 @@ namespace Tests.Crypto
             {
                 File.WriteAllBytes(Path.Combine(carrier, KeyId(f.Keys.Cert1) + ".key"), f.Keys.Key1);
                 var t = Call("/st/dongles_enumtokens")["Tokens"].Single(x => (string)x["TokenSerialNumber"] == Path.GetFileName(carrier));
-                var token = new { ProviderName = (string)t["ProviderName"], SlotId = (int)t["SlotId"], TokenSerialNumber = (string)t["TokenSerialNumber"] };
+                // As a client sends the service's carrier (listed as remote): its keys found by name.
+                var token = new { ProviderName = (string)t["ProviderName"], SlotId = (int)t["SlotId"], TokenSerialNumber = (string)t["TokenSerialNumber"], UseNamedKeys = true };
                 Assert.Equal(OK, (int)Call("/st/callnamedkeyexists", new { Token = token, KeyId = KeyId(f.Keys.Cert1) })["Code"]);
                 Assert.NotEqual(OK, (int)Call("/st/callnamedkeyexists", new { Token = token, KeyId = KeyId(f.Keys.Cert2) })["Code"]);
                 Assert.Equal(OK, (int)Call("/st/checkskmatchcert", new { Token = token, CertBuf = f.Keys.Cert1, Pwd = CryptoFixture.Password })["Result"]);
@@ -106,6 +107,7 @@ namespace Tests.Crypto
             var tsq = gen.Generate(TspAlgorithms.Sha256, hash);
             var ts = Call("/cs/requesttimestampext", new { Request = tsq.GetEncoded(), Host = f.Keys.Ca.TspUrl, Timeout = 10 });
             Assert.Equal(OK, (int)ts["Result"]);
+            Assert.Equal(0, (int)ts["WSAResponse"]);
             Assert.Equal(hash, new TimeStampToken(new Org.BouncyCastle.Cms.CmsSignedData((byte[])ts["Timestamp"])).TimeStampInfo.GetMessageImprintDigest());
 
             var cmp = Call("/cs/requestcmp", new { KeyId = KeyId(f.Keys.Cert2), CmpHost = f.Keys.Ca.CmpUrl, CmpPort = new Uri(f.Keys.Ca.Url).Port });

@@ -146,6 +146,8 @@ namespace Tests.Crypto
                 Assert.Equal(Errors.OK, Edi.Models.Crypto.NamedKeyExists(null, new CryptoNamedKeyExistsReq { Token = token, Cert = f.Cert1 }).Code);
                 Assert.Equal(Errors.EKeyAbsent, Edi.Models.Crypto.NamedKeyExists(null, new CryptoNamedKeyExistsReq { Token = token, Cert = f.Cert2 }).Code);
                 Assert.Equal(Errors.OK, Edi.Models.Crypto.CheckCertKey(null, new CheckCertKeyReq { Cert = f.Cert1, Token = token, Password = CryptoFixture.Password }).Code);
+                // A key not on the carrier is the carrier's error, not a signing one.
+                Assert.Equal(Errors.ECryptBadPassword, Edi.Models.Crypto.CheckCertKey(null, new CheckCertKeyReq { Cert = f.Cert2, Token = token, Password = CryptoFixture.Password }).Code);
             }
             finally
             {

@@ -747,7 +747,8 @@ namespace LibEdi
 			int i;
 			int cnt = 0;
 			i = TranslateError(UCLDongles_EnumTokens(null, ref cnt));
-			if (i != 0 || cnt == 0)
+			// With no local carrier the server's carriers are still listed below.
+			if (i != 0)
 			{
 				tokens = null;
 				return i;
