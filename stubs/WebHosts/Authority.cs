@@ -1,3 +1,5 @@
+// Stand-in for the outside web hosts (see Program.cs): the certificate authority of its own that
+// issues the certificates it shows as those hosts over https, in place of theirs.
 using System;
 using System.Collections.Generic;
 using System.IO;

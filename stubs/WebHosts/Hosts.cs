@@ -1,3 +1,5 @@
+// Stand-in for the outside web hosts the service calls (see Program.cs): their answers, computed
+// from the files of the stand-in's data folder and from what it was sent.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -24,8 +26,8 @@ namespace WebHosts
     /// (its organization identifier UA-code, or its serial number for a person);</item>
     /// <item>form.php: the form code of a document type, file forms/&lt;type&gt;.txt;</item>
     /// <item>TMPL/: the files of TMPL/, with hash_sum_tmpl.txt computed from them;</item>
-    /// <item>certificates/: the root certificates of ROOT/, their list and version computed from
-    /// them.</item>
+    /// <item>certificates/: the root certificates of ROOT/ and the tax authority's of GOV/ (each
+    /// given as the authority's, code 43005393), their list and versions computed from them.</item>
     /// </list>
     /// </summary>
     public class Hosts
@@ -198,32 +200,55 @@ namespace WebHosts
         }
 
         /// <summary>
-        /// getcrtver: the catalogue's version (a hash of its list); getcrtlist: the list;
-        /// getcrt&lt;type&gt;?Hash=: one certificate with its data.
+        /// getcrtver: the catalogues' versions (a hash of each list: Ver of ROOT/, GovVer of GOV/);
+        /// getcrtlist: the list, of type ROOT and GOV; getcrt&lt;type&gt;?Hash=: one certificate with its
+        /// data, a GOV one as the tax authority's (its code, ISGOV, the dates of its validity).
         /// </summary>
         Response RootCerts(Request req, string call)
         {
-            var list = Directory.GetFiles(Dir("ROOT")).OrderBy(f => f, StringComparer.Ordinal)
-                .Select(f => new RootCert { Type = "ROOT", FileName = Path.GetFileName(f), Hash = Sha256Hex(File.ReadAllBytes(f)) }).ToList();
+            var list = Listed("ROOT").Concat(Listed("GOV")).ToList();
             if (call == "getcrtver")
-                return Json(new { Ver = Sha1Hex(Encoding.UTF8.GetBytes(string.Join(";", list.Select(c => c.FileName + "=" + c.Hash)))) });
+                return Json(new { Ver = Version(list, "ROOT"), GovVer = Version(list, "GOV") });
             if (call == "getcrtlist")
                 return Json(list);
             var hash = req.Param("Hash");
             var item = list.FirstOrDefault(c => call == "getcrt" + c.Type.ToLowerInvariant() && c.Hash == hash);
             if (item == null)
                 return Response.NotFound(call + " " + hash);
-            item.Data = File.ReadAllBytes(Path.Combine(Dir("ROOT"), item.FileName));
+            item.Data = File.ReadAllBytes(Path.Combine(Dir(item.Type), item.FileName));
+            if (item.Type == "GOV")
+            {
+                var cert = new X509CertificateParser().ReadCertificate(item.Data);
+                item.EDRPOU = "43005393";
+                item.ISGOV = "1";
+                item.DTFROM = cert.NotBefore.ToString("dd.MM.yyyy");
+                item.DTEND = cert.NotAfter.ToString("dd.MM.yyyy");
+            }
             return Json(item);
         }
 
+        List<RootCert> Listed(string type)
+        {
+            return Directory.GetFiles(Dir(type)).OrderBy(f => f, StringComparer.Ordinal)
+                .Select(f => new RootCert { Type = type, FileName = Path.GetFileName(f), Hash = Sha256Hex(File.ReadAllBytes(f)) }).ToList();
+        }
+
+        static string Version(IEnumerable<RootCert> list, string type)
+        {
+            return Sha1Hex(Encoding.UTF8.GetBytes(string.Join(";", list.Where(c => c.Type == type).Select(c => c.FileName + "=" + c.Hash))));
+        }
+
+        [JsonObject(ItemNullValueHandling = NullValueHandling.Ignore)]
         class RootCert
         {
             public string Type { get; set; }
             public string FileName { get; set; }
             public string Hash { get; set; }
-            [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
             public byte[] Data { get; set; }
+            public string EDRPOU { get; set; }
+            public string ISGOV { get; set; }
+            public string DTFROM { get; set; }
+            public string DTEND { get; set; }
         }
     }
 }

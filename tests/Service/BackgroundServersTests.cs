@@ -70,19 +70,23 @@ namespace Tests.Service
             var ca = f.Keys.Ca.CaCert.GetEncoded();
             Directory.CreateDirectory(Path.Combine(f.Svc.HostsData, "ROOT"));
             File.WriteAllBytes(Path.Combine(f.Svc.HostsData, "ROOT", "ca.cer"), ca);
+            var dps = f.Keys.Cert2;
+            Directory.CreateDirectory(Path.Combine(f.Svc.HostsData, "GOV"));
+            File.WriteAllBytes(Path.Combine(f.Svc.HostsData, "GOV", "dps.cer"), dps);
             Directory.CreateDirectory(Cfg.CrtRoot);
             File.WriteAllBytes(Path.Combine(Cfg.CrtRoot, "old.cer"), f.Keys.Cert2);
             CertsRootCache.Reload();
             Assert.NotEqual(0, CertsRootCache.Verify(f.Keys.Cert1));
 
-            // The server fetches the site's list and files; their issuer checks at once.
+            // The server fetches the site's list and files, the tax authority's certificate among
+            // them; their issuer checks at once.
             // HttpClient under Mono trusts https only from the machine's store (cert-sync), which
             // the tests leave alone: the site is asked over plain http, through the same stand-in.
             Assembly.Load("Edi").GetType("Edi.MeRootCrtServer", true).GetField("_getCrtApiUrl", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, "http://api.certificates.example");
             BackgroundServersFixture.Run("MeRootCrtServer", "Start");
             try
             {
-                Wait(() => CertsRootCache.Verify(f.Keys.Cert1) == 0);
+                Wait(() => CertsRootCache.Verify(f.Keys.Cert1) == 0 && File.Exists(Path.Combine(Cfg.CrtRoot, "GOV", "dps.cer")));
             }
             finally
             {
@@ -96,6 +100,7 @@ namespace Tests.Service
             Assert.Equal("ca.cer", (string)f.Svc.Call("/svc/getrootcerts", new { })["Files"].Single());
             Assert.Empty(f.Svc.Call("/svc/getrootcerts", new { Items = new[] { new { FileName = "CA.CER", CheckSum = sum } } })["Files"]);
             Assert.Equal(ca, (byte[])f.Svc.Call("/svc/getrootcert", new { FileName = "ca.cer" })["Body"]);
+            Assert.Equal(dps, (byte[])f.Svc.Call("/svc/clientfile", new { Name = @"CERT\DFS.CER" })["Body"]);
         }
 
         [Fact]

@@ -110,9 +110,16 @@ namespace Tests.Service
         [Fact]
         public void ChecksTellWhetherTheGatewaysAnswer()
         {
-            LibEdi.Cfg.DFS.Addr = LibEdi.Cfg.DFSRK.Addr = LibEdi.Cfg.SDO.Addr = _Svc.Url("/");
-            foreach (var route in new[] { "/svc/checkdfs", "/svc/checkdfsrk", "/svc/checksdo" })
-                Assert.Equal(OK, (int)_Svc.Call(route)["Code"]);
+            using (var gate = new DfsServer.Server(ProcessRun.FreePort(), ProcessRun.FreePort()))
+            using (var sdo = new Partners.SdoFixture())
+            {
+                gate.Start();
+                LibEdi.Cfg.DFS.Addr = gate.GateUrl;
+                LibEdi.Cfg.DFSRK.Addr = gate.RkUrl;
+                LibEdi.Cfg.SDO.Addr = sdo.Url + "SdoWebServices.asmx";
+                foreach (var route in new[] { "/svc/checkdfs", "/svc/checkdfsrk", "/svc/checksdo" })
+                    Assert.Equal(OK, (int)_Svc.Call(route)["Code"]);
+            }
             LibEdi.Cfg.DFS.Addr = LibEdi.Cfg.DFSRK.Addr = LibEdi.Cfg.SDO.Addr = "http://127.0.0.1:1/";
             foreach (var route in new[] { "/svc/checkdfs", "/svc/checkdfsrk", "/svc/checksdo" })
                 Assert.Equal(Exception, (int)_Svc.Call(route)["Code"]);
