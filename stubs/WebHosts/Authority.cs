@@ -34,7 +34,9 @@ namespace WebHosts
         public Authority()
         {
             _Key = NewKey();
-            _Cert = Issue("CN=WebHosts stand-in authority", _Key.Public, true, null);
+            // Named by its start: Mono's trust store files a root under its subject's hash, so a
+            // new authority of the old name takes the old one's file, which cert-sync then deletes.
+            _Cert = Issue("CN=WebHosts stand-in authority " + DateTime.UtcNow.ToString("yyyyMMddHHmmss"), _Key.Public, true, null);
             Certificate = new X509Certificate2(_Cert.GetEncoded());
             using (var sw = new StringWriter())
             {
