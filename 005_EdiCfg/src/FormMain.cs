@@ -344,7 +344,8 @@ namespace EdiCfg
 
         /// <summary>
         /// Stored as the decimal enum value that LoadLang parses. Registry errors are ignored, so
-        /// the old language comes back on the next start.
+        /// the old language comes back on the next start. Closing the key writes the value out at
+        /// once (Mono saves its registry files later otherwise), before the restarted copy reads it.
         /// </summary>
         private void SaveLang()
         {
@@ -353,6 +354,7 @@ namespace EdiCfg
                 var regKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software" + @"\LannoTec");
 
                 regKey?.SetValue(@"Language", ((int)_Lang).ToString());
+                regKey?.Close();
             }
             catch
             {

@@ -139,30 +139,42 @@ namespace Tests.EdiCfg
         }
 
         [Fact]
-        public void Language_IsKeptInTheRegistryAndReadAtStart()
+        public void Language_IsKeptInTheRegistry_AndTheNextStartShowsItsTexts()
         {
-            var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\LannoTec");
-            var old = key.GetValue("Language");
+            var old = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\LannoTec").GetValue("Language");
+            // Mono's registry file, which the restarted copy reads.
+            var stored = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), ".mono", "registry", "CurrentUser", "software", "lannotec", "values.xml");
             try
             {
                 Ui.Run(() =>
                 {
-                    using (var f = new FormMain())
+                    foreach (var lang in new[] { FormMain.FormLang.ENG, FormMain.FormLang.UKR })
                     {
-                        Ui.SetField(f, "_Lang", FormMain.FormLang.ENG);
-                        Ui.Call(f, "SaveLang");
-                    }
-                    Assert.Equal("2", key.GetValue("Language"));
-                    using (var f = new FormMain())
-                    {
-                        Assert.Equal(FormMain.FormLang.ENG, C<FormMain.FormLang>(f, "_Lang"));
-                        Assert.Equal("en-GB", System.Threading.Thread.CurrentThread.CurrentUICulture.Name);
+                        using (var f = new FormMain())
+                        {
+                            Ui.SetField(f, "_Lang", lang);
+                            Ui.Call(f, "SaveLang");
+                        }
+                        Assert.Contains(">" + (int)lang + "</value>", File.ReadAllText(stored));
+                        var eng = lang == FormMain.FormLang.ENG;
+                        using (var f = new FormMain())
+                        {
+                            Assert.Equal(lang, C<FormMain.FormLang>(f, "_Lang"));
+                            Assert.Equal(eng ? "en-GB" : "uk-UA", System.Threading.Thread.CurrentThread.CurrentUICulture.Name);
+                            Assert.Equal(eng ? "Certificates and keys" : "Сертифікати і ключі", C<TabPage>(f, "tabCertKey").Text);
+                            Assert.Equal(eng ? "Exit" : "Вихід", C<ToolStripMenuItem>(f, "mbtExit").Text);
+                            Assert.Equal(eng ? "Save" : "Зберегти", C<ToolStripButton>(f, "btSave").Text);
+                        }
+                        Assert.Equal(eng ? "Delete the selected rows?" : "Видалити обрані рядки?", Ui.Res("DeleteRowQuestion"));
                     }
                 });
             }
             finally
             {
+                // Under Mono, SaveLang's Close ends every handle of the key that is open: a new one.
+                var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\LannoTec");
                 if (old == null) key.DeleteValue("Language", false); else key.SetValue("Language", old);
+                key.Close();
             }
         }
     }
