@@ -73,6 +73,27 @@ namespace Tests.EdiCfg
         }
 
         [Fact]
+        public void SelfSigned_WithAnEmptyHost_IsMadeForLocalhost()
+        {
+            var pfx = Path.Combine(ProcessRun.NewFolder(), "ssl.pfx");
+            string pass = null;
+            Ui.Run(() =>
+            {
+                using (var f = (FormCreateSelfSigned)Activator.CreateInstance(typeof(FormCreateSelfSigned),
+                    System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new object[] { "" }, null))
+                {
+                    Ui.Field<TextBox>(f, "edHost").Text = " ";
+                    Ui.Field<TextBox>(f, "edFile").Text = pfx;
+                    pass = Ui.Field<TextBox>(f, "edPass").Text;
+                    Ui.Call(f, "btOk_Click", null, EventArgs.Empty);
+                    Assert.Equal(DialogResult.OK, f.DialogResult);
+                }
+            });
+            var cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(pfx, pass);
+            Assert.Equal("CN=localhost", cert.Subject);
+        }
+
+        [Fact]
         public void CertKeysSelect_ListsTheFolderNotYetLoaded_EncryptionCertificatesFirst()
         {
             var dir = ProcessRun.NewFolder();
