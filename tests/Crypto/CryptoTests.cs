@@ -42,14 +42,15 @@ namespace Tests.Crypto
             (Key2, Cert2) = Issue("Іваненко Іван", "87654321", "0987654321");
         }
 
-        (byte[], byte[]) Issue(string name, string edrpou, string drfo)
+        /// <summary>A key and its certificate, issued by the given CA (the shared one by default).</summary>
+        public (byte[], byte[]) Issue(string name, string edrpou, string drfo, CaServer.Server ca = null)
         {
             var info = new UAReqInfo { Name = name, OrganizationName = "ТОВ Тест", EDRPOU = edrpou, DRFO = drfo, Email = "test@example.com", Obl = "Київська" };
             Assert.Equal(0, UniCryptWrapper.CreateSimpleCertRequest(9, info, Password, out var key, out var request, out _, out _, out _, false, false));
             using (var wc = new WebClient())
             {
                 wc.Headers[HttpRequestHeader.ContentType] = "application/pkcs10";
-                return (key, wc.UploadData(Ca.Url, request));
+                return (key, wc.UploadData((ca ?? Ca).Url, request));
             }
         }
 

@@ -70,6 +70,11 @@ namespace Tests.Documents
                 + "<table tabnum=\"1\"><field name=\"TAB1_A81\" /><field name=\"TAB1_A10\" type=\"FLOAT\" /></table><table tabnum=\"2\"><field name=\"TAB2_VAL\" /></table><table tabnum=\"3\"><field name=\"TAB3_TEXT\" /></table></class>");
             P.Svc.Give("TMPL/T0100102.tgr", "<tgr><row><text w=\"1\">TTN</text><field name=\"PNUM\" x=\"1\" /><field name=\"N3\" x=\"2\" /></row>"
                 + "<row table=\"TAB1\"><field name=\"TAB1_A81\" w=\"2\" /><field name=\"TAB1_A10\" x=\"2\" /></row></tgr>");
+            // A tax form, printed by the partner print with its status stamps.
+            P.Svc.Give("TMPL/J1201010.xfld", "<class xsdname=\"J1201010\"><table tabnum=\"0\"><field name=\"HNAME\" /></table></class>");
+            P.Svc.Give("TMPL/J1201010.tgr", "<tgr><row><text w=\"1\">DECLAR</text><field name=\"HNAME\" x=\"1\" /></row></tgr>");
+            P.Svc.Give("TMPL/J1201010.xsd", "<xs:schema xmlns:xs=\"http://www.w3.org/2001/XMLSchema\"><xs:element name=\"DECLAR\" /></xs:schema>");
+            P.Svc.Give("TMPL/J1201010.ztp", "");
 
             // The waybill jobs lay their forms out in Windows Forms controls on the service's
             // threads: the settings program's tests' UI thread makes the process's first control.
@@ -85,6 +90,7 @@ namespace Tests.Documents
             TmplServer.GetMethod("Stop").Invoke(null, null);
             PtnImpl.TmplResolver = null;
             GovMakeDoc.Forms.Remove("T0100102");
+            GovMakeDoc.Forms.Remove("J1201010");
             P.Dispose();
         }
     }
@@ -179,7 +185,7 @@ namespace Tests.Documents
         }
 
         [Fact]
-        public void Waybill_PrintsItsValuesAndDraws()
+        public void WaybillPrintsItsValuesAndDraws_TaxFormPrintsWithItsStamps()
         {
             var head = new Dictionary<string, string> { ["HFILL"] = "2025-03-04", ["HNUM"] = "TTN-7", ["HTIN"] = DocumentJobsFixture.Owner, ["R01G2S"] = "AA1234BB", ["R02G11S"] = "87654321", ["R02G21S"] = "44444444" };
             var cargo = new[] { new Dictionary<string, string> { ["T1RXXXXG81S"] = "Цукор", ["T1RXXXXG10"] = "10" }, new Dictionary<string, string> { ["T1RXXXXG81S"] = "Сіль", ["T1RXXXXG10"] = "4" } };
@@ -191,6 +197,11 @@ namespace Tests.Documents
             string text = System.Text.RegularExpressions.Regex.Replace(run.StandardOutput.ReadToEnd(), @"\s+", " ");
             Assert.Contains("TTN TTN-7 AA1234BB Цукор 10.00 Сіль 4.00", text);
             AssertA4Page(Call("/ettn/draw", new { MedocBody = body })["Images"]);
+
+            // A tax form prints through the same engine with the status stamps asked for.
+            var declar = Encoding.UTF8.GetBytes("<DECLAR><DECLARHEAD><TIN>" + DocumentJobsFixture.Owner + "</TIN><C_DOC>J12</C_DOC><C_DOC_SUB>010</C_DOC_SUB><C_DOC_VER>10</C_DOC_VER><PERIOD_MONTH>1</PERIOD_MONTH><PERIOD_YEAR>2025</PERIOD_YEAR><PERIOD_TYPE>1</PERIOD_TYPE></DECLARHEAD><DECLARBODY><HNAME>ТОВ Ромашка</HNAME></DECLARBODY></DECLAR>");
+            var stamped = (byte[])Call("/ptn/print", new { MedocBody = declar, StatusImageArr = new[] { DocStatusImageKind.GovAccepted, DocStatusImageKind.PtnDelivered } })["Pdf"];
+            Assert.Equal("%PDF", Encoding.ASCII.GetString(stamped, 0, 4));
         }
 
         [Fact]

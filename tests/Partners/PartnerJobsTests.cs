@@ -123,9 +123,13 @@ namespace Tests.Partners
             Assert.Equal(B, (string)doc["RcvEdrpou"]);
             Assert.Equal(1, (int)doc["DocType"]);
 
-            // The receipt is sent and the document leaves B's mailbox.
-            var ok = Call("/ptn/rcvdocok", B, new { RcvEdrpou = A, FileName = file });
+            // The receipt is sent and the document leaves B's mailbox; it names B as the receiver
+            // and A as the sender.
+            var ok = Call("/ptn/rcvdocok", B, new { Name = "ТОВ Бета", RcvEdrpou = A, RcvName = "ТОВ Альфа", FileName = file });
             Assert.True((int)ok["Code"] == OK, (string)ok["Message"]);
+            var receipt = new System.Xml.XmlDocument();
+            receipt.Load(new MemoryStream((byte[])ok["Body"]));
+            Assert.StartsWith("Отримувач ТОВ Бета (ЄДРПОУ " + B + ", філія ) отримав документ \"\" від відправника ТОВ Альфа (ЄДРПОУ " + A + ", філія )", receipt.SelectSingleNode("/UniRpl/Msg").InnerText);
             Assert.DoesNotContain(Rcv(B), d => (string)d["FileName"] == file);
 
             var kvt = Rcv(A).Single(d => (string)d["FileName"] == file);
@@ -145,6 +149,45 @@ namespace Tests.Partners
             var ans = Call("/ptn/sendans", B, new { RcvEdrpou = A, FileName = file, MedocKvt = Encoding.UTF8.GetBytes("<UniRpl><Status>A</Status></UniRpl>") });
             Assert.True((int)ans["Code"] == OK, (string)ans["Message"]);
             Assert.Contains(Rcv(A), d => (string)d["AnsFileName"] == (string)ans["AnsFileName"] && (string)d["Edrpou"] == B);
+        }
+
+        [Fact]
+        public void ReplyWithoutItsKeyOrSigners_AnswersWhatIsMissing()
+        {
+            var noKey = f.Svc.Call("/ptn/sendans", new { Edrpou = B, RcvEdrpou = A, FileName = "x", MedocKvt = Encoding.UTF8.GetBytes("<UniRpl/>"), Cert = f.Keys.Cert2 });
+            Assert.Equal(LibEdi.Msg.MsgNoKeys, (string)noKey["Message"]);
+            var noSigners = f.Svc.Call("/ptn/sendansfree", new { Edrpou = B, RcvEdrpou = A, FileName = "x", EncryptCert = f.Keys.Cert2 });
+            Assert.Equal(LibEdi.Msg.MsgNoCert, (string)noSigners["Message"]);
+        }
+
+        [Fact]
+        public void AuthorityCheck_FlagsTheConfiguredAuthoritysSignatureAfterTheCutOff_NotAnothers()
+        {
+            var data = Encoding.UTF8.GetBytes("<doc>акт</doc>");
+            Func<byte[], byte[], JToken> check = (key, cert) =>
+            {
+                // Signed and timestamped now (after the cut-off).
+                Assert.Equal(0, LibEdi.UniCryptWrapper.MakeSign(data, out var signed, key, null, cert, CryptoFixture.Password, false, 0L, null, false, true, LibEdi.PrgInteropMode.PrgNone, true));
+                Assert.Equal(0, LibEdi.UniCryptWrapper.CadesAddSignsTS(0, signed, A, out var stamped));
+                return f.Svc.Call("/ptn/checkcskdoc", new { MedocBody = stamped })["IsBodyValid"];
+            };
+            // Another authority, and a certificate of its own for A.
+            var other = new CaServer.Server(ProcessRun.FreePort(), Path.Combine(ProcessRun.NewFolder(), "ca"));
+            other.Start();
+            var (otherKey, otherCert) = f.Keys.Issue("Сидоренко Сидір", A, "1111111111", other);
+            // The setting: the stand-in CA's key identifier, as its certificates name it.
+            LibEdi.UniCryptWrapper.UCL_Cert_GetExtStructB(f.Keys.Cert1, out var info);
+            LibEdi.Cfg.Crypt.AuthorityKeyIdentifier = info.authorityKeyIdentifier;
+            try
+            {
+                Assert.Equal(0, (int)check(f.Keys.Key1, f.Keys.Cert1));
+                Assert.Equal(1, (int)check(otherKey, otherCert));
+            }
+            finally
+            {
+                LibEdi.Cfg.Crypt.AuthorityKeyIdentifier = "";
+                other.Stop();
+            }
         }
 
         [Fact]

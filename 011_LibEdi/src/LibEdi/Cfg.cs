@@ -570,6 +570,17 @@ namespace LibEdi
 			set { this["valrerelOfficeApiUrl"] = value; }
 		}
 
+		/// <summary>
+		/// Authority key identifier (hex, upper case) of the CA whose signatures /ptn/checkcskdoc
+		/// flags after its cut-off; empty names none.
+		/// </summary>
+		[ConfigurationProperty("authorityKeyIdentifier", IsRequired = false, DefaultValue = "")]
+		public string AuthorityKeyIdentifier
+		{
+			get => (string)this["authorityKeyIdentifier"];
+			set { this["authorityKeyIdentifier"] = value; }
+		}
+
         [ConfigurationProperty("CA")]
         [ConfigurationCollection(typeof(CryptCACollection), AddItemName = "add")]
 		public CryptCACollection CA => (CryptCACollection) this["CA"];

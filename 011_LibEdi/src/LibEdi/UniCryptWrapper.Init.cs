@@ -26,9 +26,10 @@ namespace LibEdi
 		[ThreadStatic]
 		static int DontTrace;
 		/// <summary>
-		/// Authority key identifier of the CA whose signatures ValidateSK checks; none is set here.
+		/// Authority key identifier of the CA whose signatures ValidateSK checks, from the config's
+		/// crypt section; empty there names none.
 		/// </summary>
-		static string authorityKeyIdentifier = null;
+		static string authorityKeyIdentifier => string.IsNullOrEmpty(Cfg.Crypt?.AuthorityKeyIdentifier) ? null : Cfg.Crypt.AuthorityKeyIdentifier;
 
 		public static int NmrDefaultCryptLib { get { return _NmrDefaultCryptLib; } }
 		public static IServerToken ServerToken { get; set; }

@@ -747,9 +747,8 @@ namespace Edi.Models
             string txt;
             kvtText = string.Empty;
 
-            // Delivery receipts name the receiver first, while acceptance, rejection and
-            // revocation name the sender first, matching the argument order each format string
-            // expects.
+            // Edrpou makes the receipt, RcvEdrpou gets it: a delivery receipt passes RcvEdrpou's
+            // fields first, the others Edrpou's; each text places them by their numbers.
             if (req.KvtType == MakeKvtType.Received)
             {
                 // A null language counts as Ukrainian; any other value selects the Russian text.

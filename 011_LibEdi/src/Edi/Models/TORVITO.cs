@@ -300,7 +300,7 @@ namespace Edi.Models
 
                     // The password is logged only as "***". KeyInfoForLog builds a copy, so the
                     // real request keeps it.
-                    EdiLogger.LogTrace("KeyInfoReqTORVITO", KeyInfoForLog(keyInfoReqTORVITO));
+                    EdiLogger.Write(EdiLogLevel.INFO, "KeyInfoReqTORVITO {0}", KeyInfoForLog(keyInfoReqTORVITO));
                     byte[] rawReqData = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(keyInfoReqTORVITO));
                     var pubKeys = new List<byte[]>
                     {
@@ -501,7 +501,7 @@ namespace Edi.Models
                         KeyId = senderCertInfo.subjectKeyIdentifier,
                         PrivateKeyPassword = senderPwd
                     };
-                    EdiLogger.LogTrace("KeyInfoReqTORVITO", KeyInfoForLog(keyInfoReqTORVITO));
+                    EdiLogger.Write(EdiLogLevel.INFO, "KeyInfoReqTORVITO {0}", KeyInfoForLog(keyInfoReqTORVITO));
                     byte[] rawReqData = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(keyInfoReqTORVITO));
                     var pubKeys = new List<byte[]>
                     {
@@ -729,7 +729,7 @@ namespace Edi.Models
                         KeyId = cert.subjectKeyIdentifier,
                         PrivateKeyPassword = pwd
                     };
-                    EdiLogger.LogTrace("KeyInfoReqTORVITO", KeyInfoForLog(keyInfoReqTORVITO));
+                    EdiLogger.Write(EdiLogLevel.INFO, "KeyInfoReqTORVITO {0}", KeyInfoForLog(keyInfoReqTORVITO));
                     byte[] rawReqData = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(keyInfoReqTORVITO));
                     var pubKeys = new List<byte[]>
                     {

@@ -148,8 +148,9 @@ namespace Edi.Models.Xchg
 
     public override bool Validate(out string errStr)
     {
-      errStr = null;
-      return true;
+      // As PtnConvertXmlToECOMReq.
+      errStr = Body == null ? Msg.MsgNoBody : null;
+      return string.IsNullOrEmpty(errStr);
     }
   }
 
@@ -171,8 +172,9 @@ namespace Edi.Models.Xchg
 
     public override bool Validate(out string errStr)
     {
-      errStr = null;
-      return true;
+      // As PtnConvertXmlToECOMReq.
+      errStr = Body == null ? Msg.MsgNoBody : null;
+      return string.IsNullOrEmpty(errStr);
     }
   }
 
@@ -242,8 +244,12 @@ namespace Edi.Models.Xchg
 
     public override bool Validate(out string errStr)
     {
-      errStr = null;
-      return true;
+      // As GovRKMakeAnsReq.
+      if (string.IsNullOrEmpty(Edrpou)) errStr = Msg.MsgNoSndEdrpou;
+      else if (string.IsNullOrEmpty(RcvEdrpou)) errStr = Msg.MsgNoRcvEdrpou;
+      else if (string.IsNullOrEmpty(FileName)) errStr = Msg.MsgNoFileName;
+      else errStr = null;
+      return string.IsNullOrEmpty(errStr);
     }
   }
 
@@ -288,8 +294,8 @@ namespace Edi.Models.Xchg
 
     public override bool Validate(out string errStr)
     {
-      errStr = null;
-      return true;
+      // The receipt goes as a reply: the reply's checks (as PtnSendReq's).
+      return new PtnSendAnsReq { Edrpou = Edrpou, RcvEdrpou = RcvEdrpou, Cert = Cert, Key = Key, Token = Token }.Validate(out errStr);
     }
   }
 
@@ -325,8 +331,8 @@ namespace Edi.Models.Xchg
 
     public override bool Validate(out string errStr)
     {
-      errStr = null;
-      return true;
+      // The receipt is taken out of the mailbox: the delete's checks.
+      return new PtnDelReq { Edrpou = Edrpou, FileName = FileName, Cert = Cert, Key = Key, Token = Token }.Validate(out errStr);
     }
   }
 
@@ -382,8 +388,13 @@ namespace Edi.Models.Xchg
 
     public override bool Validate(out string errStr)
     {
-      errStr = null;
-      return true;
+      // As PtnSendReq.
+      if (string.IsNullOrEmpty(Edrpou)) errStr = Msg.MsgNoSndEdrpou;
+      else if (string.IsNullOrEmpty(RcvEdrpou)) errStr = Msg.MsgNoRcvEdrpou;
+      else if (Cert == null) errStr = Msg.MsgNoCert;
+      else if (Key == null && Token == null) errStr = Msg.MsgNoKeys;
+      else errStr = null;
+      return string.IsNullOrEmpty(errStr);
     }
   }
 
@@ -424,8 +435,13 @@ namespace Edi.Models.Xchg
 
     public override bool Validate(out string errStr)
     {
-      errStr = null;
-      return true;
+      // As PtnSendFreeReq.
+      if (string.IsNullOrEmpty(Edrpou)) errStr = Msg.MsgNoSndEdrpou;
+      else if (string.IsNullOrEmpty(RcvEdrpou)) errStr = Msg.MsgNoRcvEdrpou;
+      else if ((Signers?.Count ?? 0) == 0) errStr = Msg.MsgNoCert;
+      else if ((EncryptCert?.Length ?? 0) == 0) errStr = Msg.MsgNoKeys;
+      else errStr = null;
+      return string.IsNullOrEmpty(errStr);
     }
   }
 
@@ -466,8 +482,21 @@ namespace Edi.Models.Xchg
 
     public override bool Validate(out string errStr)
     {
+      // As GovRKRcvReq: each key of the group, else the single key, not both; then the code.
       errStr = null;
-      return true;
+      if (CertKeyGroup != null && CertKeyGroup.Count > 0)
+      {
+        foreach (var ck in CertKeyGroup)
+        {
+          if (ck.Cert == null) { errStr = Msg.MsgNoCert; break; }
+          if (ck.Key == null && ck.Token == null) { errStr = Msg.MsgNoKeys; break; }
+        }
+        if (errStr == null && Cert != null) errStr = Msg.EKeysGroupAndSiglePresent;
+      }
+      else if (Cert == null) errStr = Msg.MsgNoCert;
+      else if (Key == null && Token == null) errStr = Msg.MsgNoKeys;
+      if (errStr == null && string.IsNullOrEmpty(Edrpou)) errStr = Msg.MsgNoSndEdrpou;
+      return string.IsNullOrEmpty(errStr);
     }
   }
 
@@ -513,8 +542,11 @@ namespace Edi.Models.Xchg
 
     public override bool Validate(out string errStr)
     {
-      errStr = null;
-      return true;
+      // As PtnUpdateInfoReq.
+      if (Cert == null) errStr = Msg.MsgNoCert;
+      else if (Key == null && Token == null) errStr = Msg.MsgNoKeys;
+      else errStr = null;
+      return string.IsNullOrEmpty(errStr);
     }
   }
 
@@ -567,8 +599,12 @@ namespace Edi.Models.Xchg
 
     public override bool Validate(out string errStr)
     {
-      errStr = null;
-      return true;
+      // As PtnSignReq: the template body is signed.
+      if (Cert == null) errStr = Msg.MsgNoCert;
+      else if (Key == null && Token == null) errStr = Msg.MsgNoKeys;
+      else if (Body == null) errStr = Msg.MsgNoBody;
+      else errStr = null;
+      return string.IsNullOrEmpty(errStr);
     }
   }
 
