@@ -33,6 +33,8 @@ namespace Tests.Service
             Assert.Equal(OK, (int)r["Code"]);
             Assert.Equal(new Uri(_Svc.Url("/")).Port.ToString(), ((string)r["SvcAddr"]).Split(':').Last());
             Assert.Equal(AppDomain.CurrentDomain.BaseDirectory, (string)r["SvcDir"]);
+            // The build gives all its assemblies, these tests too, one version.
+            Assert.Equal(GetType().Assembly.GetName().Version.ToString(3), (string)r["Version"]);
             // The client's version is that of the libediclient.dll beside the service.
             var client = System.Reflection.AssemblyName.GetAssemblyName(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libediclient.dll"));
             Assert.Equal(client.Version.ToString(4), (string)_Svc.Call("/svc/flydocversion")["Version"]);
