@@ -111,6 +111,57 @@ namespace Tests.Client
             Assert.False(File.Exists(Path.Combine(dst, "missing.dll")));
         }
 
+        [Fact]
+        public void UpdateStepWithAnotherLibraryVersionPutsTheServedFilesInPlaceAndRestartsTheClient()
+        {
+            string baseDir = AppDomain.CurrentDomain.BaseDirectory, cli = ProcessRun.NewFolder();
+            // The service hands out the client from its EDICLIENT folder; its settings name the service.
+            string svcCli = Path.Combine(baseDir, "EDICLIENT"), svcCfg = Path.Combine(svcCli, "EDICLIENT.exe.config");
+            string oldCfg = File.ReadAllText(svcCfg);
+            int localPort = ProcessRun.FreePort();
+            SvcVerResp ver = null;
+            using (var svc = new Tests.Service.ServiceFixture())
+            {
+                var cfg = new System.Xml.XmlDocument();
+                cfg.Load(Path.Combine(baseDir, "EDICLIENT.exe.config"));
+                cfg.SelectSingleNode("//setting[@name='mainService']/value").InnerText = svc.Url("");
+                cfg.SelectSingleNode("//setting[@name='localPort']/value").InnerText = localPort.ToString();
+                cfg.SelectSingleNode("//setting[@name='appendUserName']/value").InnerText = "True";
+                cfg.Save(svcCfg);
+                cfg.Save(Path.Combine(cli, "EDICLIENT.exe.config"));
+                File.Copy(Path.Combine(baseDir, "EDICLIENT.exe"), Path.Combine(svcCli, "EDICLIENT.exe"), true);
+                foreach (var f in new[] { "EDICLIENT.exe", "LibEdi.dll", "Newtonsoft.Json.dll", "MELVILIA.Nativep.dll" })
+                    File.Copy(Path.Combine(baseDir, f), Path.Combine(cli, f));
+                // An assembly of another version stands for the client's older libediclient.dll.
+                File.Copy(Path.Combine(baseDir, "xunit.core.dll"), Path.Combine(cli, "libediclient.dll"));
+                var psi = new System.Diagnostics.ProcessStartInfo("mono", "EDICLIENT.exe -httpPath:upd") { UseShellExecute = false, RedirectStandardInput = true, WorkingDirectory = cli };
+                psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+                try
+                {
+                    // The client fetches into Copy/ and starts the copy there, which puts the files in
+                    // place and starts the client again; that one serves until its input ends.
+                    using (var p = System.Diagnostics.Process.Start(psi))
+                    using (var wc = new WebClient())
+                    {
+                        for (int i = 0; i < 120 && ver == null; i++)
+                        {
+                            try { ver = Newtonsoft.Json.JsonConvert.DeserializeObject<SvcVerResp>(wc.DownloadString("http://localhost:" + localPort + "/upd/svc/version")); }
+                            catch (WebException) { Thread.Sleep(500); }
+                        }
+                        p.StandardInput.Close();
+                    }
+                }
+                finally
+                {
+                    File.Delete(Path.Combine(svcCli, "EDICLIENT.exe"));
+                    File.WriteAllText(svcCfg, oldCfg);
+                }
+            }
+            Assert.Equal(cli + Path.DirectorySeparatorChar, ver?.SvcDir);
+            Assert.Equal(AssemblyName.GetAssemblyName(Path.Combine(baseDir, "libediclient.dll")).Version, AssemblyName.GetAssemblyName(Path.Combine(cli, "libediclient.dll")).Version);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(baseDir, "x64", "crypt.ini")), File.ReadAllBytes(Path.Combine(cli, "x64", "crypt.ini")));
+        }
+
         /// <summary>
         /// ServiceMain in a domain of its own: the client starts it once per process (its logger
         /// starts once), so each start here gets fresh statics.

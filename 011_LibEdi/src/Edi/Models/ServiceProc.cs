@@ -42,10 +42,10 @@ namespace Edi.Models
                 "MELVILIA.Tgr.dll",
                 "MELVILIA.WcfChannel.dll",
                 "edi.exe.config",
-                @"Config\UserSettings.cfg",
+                @"config\UserSettings.cfg",
                 "EDITransform.dll",
-                @"EdiClient\EdiClient.exe",
-                @"EdiClient\EdiClient.exe.config",
+                @"EDICLIENT\EDICLIENT.exe",
+                @"EDICLIENT\EDICLIENT.exe.config",
                 "ICSharpCode.SharpZipLib.dll",
                 "Infragistics4.Shared.v22.1.dll",
                 "Infragistics4.Win.Misc.v22.1.dll",
@@ -53,8 +53,8 @@ namespace Edi.Models
                 "Infragistics4.Win.v22.1.dll",
                 "SkiaSharp.dll",
                 "ldata.dll",
-                "libedi.dll",
-                "LibEdiClient.dll",
+                "LibEdi.dll",
+                "libediclient.dll",
                 "Newtonsoft.Json.dll",
                 "NPOI.dll",
                 "NPOI.OOXML.dll",
@@ -661,7 +661,11 @@ namespace Edi.Models
                     rv.Message = "Access denied";
                     return rv;
                 }
-                fn = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, req.Name);
+                // Each folder of the upper-cased name is found whatever its case, as the file is.
+                fn = AppDomain.CurrentDomain.BaseDirectory;
+                foreach (var part in req.Name.Split('\\'))
+                    fn = (Directory.Exists(fn) ? Directory.GetFileSystemEntries(fn) : new string[0])
+                        .FirstOrDefault(e => string.Compare(Path.GetFileName(e), part, true) == 0) ?? Path.Combine(fn, part);
             }
 
             // The name comes upper-cased: opening finds the file whatever the case of its name
