@@ -61,7 +61,7 @@ namespace Tests.Crypto
                 File.WriteAllBytes(Path.Combine(carrier, KeyId(f.Keys.Cert1) + ".key"), f.Keys.Key1);
                 var t = Call("/st/dongles_enumtokens")["Tokens"].Single(x => (string)x["TokenSerialNumber"] == Path.GetFileName(carrier));
                 // As a client sends the service's carrier (listed as remote): its keys found by name.
-                var token = new { ProviderName = (string)t["ProviderName"], SlotId = (int)t["SlotId"], TokenSerialNumber = (string)t["TokenSerialNumber"], UseNamedKeys = true };
+                var token = new { ProviderName = (string)t["ProviderName"], SlotId = (int)t["SlotId"], TokenSerialNumber = (string)t["TokenSerialNumber"], UseNamedKeys = true, RemoteSlot = true };
                 Assert.Equal(OK, (int)Call("/st/callnamedkeyexists", new { Token = token, KeyId = KeyId(f.Keys.Cert1) })["Code"]);
                 Assert.NotEqual(OK, (int)Call("/st/callnamedkeyexists", new { Token = token, KeyId = KeyId(f.Keys.Cert2) })["Code"]);
                 Assert.Equal(OK, (int)Call("/st/checkskmatchcert", new { Token = token, CertBuf = f.Keys.Cert1, Pwd = CryptoFixture.Password })["Result"]);

@@ -1039,7 +1039,7 @@ namespace LibEdi
 
 		public unsafe static bool Dongles_NamedKeyExists(UADongleId id, string subjectKeyId)
 		{
-			if (id.RemoteSlot)
+			if (id.RemoteSlot && ServerToken != null)
 			{
 				return ServerToken.Dongles_NamedKeyExists(id, subjectKeyId);
 			}
