@@ -57,13 +57,7 @@ namespace Tests.Ettn
             Cfg.SDO.EttnAddr = Server.Url;
             Cfg.WebProxy.Host = "";
 
-            var info = new UAReqInfo { Name = "Сидоренко Сидір", OrganizationName = "ТОВ Третій", EDRPOU = "33333333", DRFO = "3333333333", Email = "test@example.com", Obl = "Київська" };
-            Assert.Equal(0, UniCryptWrapper.CreateSimpleCertRequest(9, info, CryptoFixture.Password, out Key3, out var request, out _, out _, out _, false, false));
-            using (var wc = new WebClient())
-            {
-                wc.Headers[HttpRequestHeader.ContentType] = "application/pkcs10";
-                Cert3 = wc.UploadData(Crypto.Ca.Url, request);
-            }
+            (Key3, Cert3) = Crypto.Issue("Сидоренко Сидір", "33333333", "3333333333");
         }
 
         /// <summary>The service's exchange client, as its waybill jobs make it.</summary>
