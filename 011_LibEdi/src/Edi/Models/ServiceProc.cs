@@ -661,15 +661,14 @@ namespace Edi.Models
                     rv.Message = "Access denied";
                     return rv;
                 }
-                // Each folder of the upper-cased name is found whatever its case, as the file is.
+                // Each part of the upper-cased name, folders and file, is found whatever its case.
                 fn = AppDomain.CurrentDomain.BaseDirectory;
                 foreach (var part in req.Name.Split('\\'))
                     fn = (Directory.Exists(fn) ? Directory.GetFileSystemEntries(fn) : new string[0])
                         .FirstOrDefault(e => string.Compare(Path.GetFileName(e), part, true) == 0) ?? Path.Combine(fn, part);
             }
 
-            // The name comes upper-cased: opening finds the file whatever the case of its name
-            // (MONO_IOMAP), File.Exists does not, so a missing file is told by the open.
+            // A missing file is told by the open.
             try
             {
                 rv.Body = File.ReadAllBytes(fn);
