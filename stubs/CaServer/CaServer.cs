@@ -29,6 +29,7 @@ using Org.BouncyCastle.Tsp;
 using Org.BouncyCastle.X509;
 using Org.BouncyCastle.X509.Extension;
 using Org.BouncyCastle.X509.Store;
+using Loopback;
 using UniCryptD;
 
 namespace CaServer
@@ -61,29 +62,12 @@ namespace CaServer
 			Directory.CreateDirectory(Path.Combine(_Dir, "issued"));
 			LoadKeys();
 			_Listener.Start();
-			new Thread(Listen) { IsBackground = true }.Start();
+			new Thread(() => Http.Serve(_Listener, Handle)) { IsBackground = true }.Start();
 		}
 
 		public void Stop()
 		{
 			_Listener.Close();
-		}
-
-		void Listen()
-		{
-			while (_Listener.IsListening)
-			{
-				HttpListenerContext ctx;
-				try
-				{
-					ctx = _Listener.GetContext();
-				}
-				catch (Exception)
-				{
-					return;
-				}
-				ThreadPool.QueueUserWorkItem(_ => Handle(ctx));
-			}
 		}
 
 		void Handle(HttpListenerContext ctx)

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Security;
+using Loopback;
 
 namespace DfsServer
 {
@@ -64,9 +65,9 @@ namespace DfsServer
 		public string GetMessagesEx(byte[] signedEDRPOU, string senderEmail, out string[] messagesList)
 		{
 			messagesList = null;
-			var content = Wire.Open(signedEDRPOU, out var signer);
-			var code = content == null ? null : Wire.Enc.GetString(content).Trim();
-			if (!Wire.Holds(signer, code))
+			var signed = Signed.Open(signedEDRPOU);
+			var code = signed == null ? null : Wire.Enc.GetString(signed.Content).Trim();
+			if (!Wire.Holds(signed?.Cert, code))
 				return InvalidSign;
 			lock (_Lock)
 				messagesList = _Mailbox.Where(m => m.Code == code && (string.IsNullOrEmpty(senderEmail) || string.Equals(m.EMail, senderEmail, StringComparison.OrdinalIgnoreCase)))
@@ -77,13 +78,13 @@ namespace DfsServer
 		/// <summary>The message of the id signed, when it is in the signer's mailbox.</summary>
 		Message Find(byte[] signedMsgId, out string result)
 		{
-			var content = Wire.Open(signedMsgId, out var signer);
-			result = content == null ? InvalidSign : NotFound;
-			if (content == null)
+			var signed = Signed.Open(signedMsgId);
+			result = signed == null ? InvalidSign : NotFound;
+			if (signed == null)
 				return null;
-			var id = Wire.Enc.GetString(content).Trim();
+			var id = Wire.Enc.GetString(signed.Content).Trim();
 			var m = _Mailbox.FirstOrDefault(x => x.Id == id);
-			if (m != null && !Wire.Holds(signer, m.Code))
+			if (m != null && !Wire.Holds(signed.Cert, m.Code))
 				result = InvalidSign;
 			else if (m != null)
 				result = OK;

@@ -8,20 +8,18 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
 using System.Xml;
+using Loopback;
+using static Loopback.Soap;
 
 namespace DfsServer
 {
 	public class Server : IDisposable
 	{
-		const string Ns = "http://localhost";
-		const string SoapNs = "http://schemas.xmlsoap.org/soap/envelope/";
-
 		readonly HttpListener _Listener = new HttpListener();
 		readonly Gate _Gate = new Gate();
 		readonly Registry _Registry = new Registry();
@@ -49,22 +47,7 @@ namespace DfsServer
 		public void Start()
 		{
 			_Listener.Start();
-			new Thread(() =>
-			{
-				while (_Listener.IsListening)
-				{
-					HttpListenerContext ctx;
-					try
-					{
-						ctx = _Listener.GetContext();
-					}
-					catch (Exception)
-					{
-						break;
-					}
-					ThreadPool.QueueUserWorkItem(_ => Handle(ctx));
-				}
-			}) { IsBackground = true }.Start();
+			new Thread(() => Http.Serve(_Listener, Handle)) { IsBackground = true }.Start();
 		}
 
 		public void Dispose()
@@ -79,7 +62,7 @@ namespace DfsServer
 			{
 				if (ctx.Request.HttpMethod != "POST")
 				{
-					Reply(ctx, 200, Encoding.UTF8.GetBytes(rk ? "SWinED" : "Gate"), "text/plain; charset=utf-8");
+					Http.Reply(ctx, 200, Encoding.UTF8.GetBytes(rk ? "SWinED" : "Gate"), "text/plain; charset=utf-8");
 					return;
 				}
 				var req = new XmlDocument { XmlResolver = null };
@@ -87,7 +70,7 @@ namespace DfsServer
 				var op = req.GetElementsByTagName("Body", SoapNs).OfType<XmlElement>().First().ChildNodes.OfType<XmlElement>().First();
 				var outs = new List<KeyValuePair<string, object>>();
 				var result = rk ? CallRk(op, outs) : CallGate(op, outs);
-				Reply(ctx, 200, Envelope(w =>
+				Http.Reply(ctx, 200, Envelope(w =>
 				{
 					w.WriteStartElement(op.LocalName + "Response", Ns);
 					w.WriteElementString(op.LocalName + "Result", Ns, result);
@@ -101,13 +84,7 @@ namespace DfsServer
 				Console.Error.WriteLine(e);
 				try
 				{
-					Reply(ctx, 500, Envelope(w =>
-					{
-						w.WriteStartElement("soap", "Fault", SoapNs);
-						w.WriteElementString("faultcode", "soap:Server");
-						w.WriteElementString("faultstring", e.Message);
-						w.WriteEndElement();
-					}), "text/xml; charset=utf-8");
+					Http.Reply(ctx, 500, Fault(e.Message), "text/xml; charset=utf-8");
 				}
 				catch (Exception)
 				{
@@ -120,7 +97,6 @@ namespace DfsServer
 		static byte[] Bytes(XmlElement e, string name) => Arg(e, name) == null ? null : Convert.FromBase64String(Str(e, name));
 		static int Int(XmlElement e, string name) => int.Parse(Str(e, name) ?? "0", CultureInfo.InvariantCulture);
 		static List<XmlElement> Items(XmlElement e, string name) => Arg(e, name)?.ChildNodes.OfType<XmlElement>().ToList() ?? new List<XmlElement>();
-		static KeyValuePair<string, object> Out(string name, object value) => new KeyValuePair<string, object>(name, value);
 
 		string CallGate(XmlElement op, List<KeyValuePair<string, object>> outs)
 		{
@@ -187,76 +163,6 @@ namespace DfsServer
 				default:
 					throw new InvalidOperationException("Unknown operation " + op.LocalName);
 			}
-		}
-
-		/// <summary>A record of an array in a reply: its element name and fields.</summary>
-		class Record
-		{
-			public string Name;
-			public KeyValuePair<string, object>[] Fields;
-		}
-
-		static Record Rec(string name, params KeyValuePair<string, object>[] fields) => new Record { Name = name, Fields = fields };
-
-		static void Write(XmlWriter w, string name, object value)
-		{
-			switch (value)
-			{
-				case null:
-					return;
-				case byte[] b:
-					w.WriteElementString(name, Ns, Convert.ToBase64String(b));
-					return;
-				case bool b:
-					w.WriteElementString(name, Ns, b ? "true" : "false");
-					return;
-				case DateTime d:
-					w.WriteElementString(name, Ns, XmlConvert.ToString(d, XmlDateTimeSerializationMode.RoundtripKind));
-					return;
-				case string[] list:
-					w.WriteStartElement(name, Ns);
-					foreach (var s in list)
-						w.WriteElementString("string", Ns, s);
-					w.WriteEndElement();
-					return;
-				case Record[] list:
-					w.WriteStartElement(name, Ns);
-					foreach (var r in list)
-					{
-						w.WriteStartElement(r.Name, Ns);
-						foreach (var f in r.Fields)
-							Write(w, f.Key, f.Value);
-						w.WriteEndElement();
-					}
-					w.WriteEndElement();
-					return;
-				default:
-					w.WriteElementString(name, Ns, Convert.ToString(value, CultureInfo.InvariantCulture));
-					return;
-			}
-		}
-
-		static byte[] Envelope(Action<XmlWriter> body)
-		{
-			var ms = new MemoryStream();
-			using (var w = XmlWriter.Create(ms, new XmlWriterSettings { Encoding = new UTF8Encoding(false) }))
-			{
-				w.WriteStartElement("soap", "Envelope", SoapNs);
-				w.WriteStartElement("soap", "Body", SoapNs);
-				body(w);
-				w.WriteEndElement();
-				w.WriteEndElement();
-			}
-			return ms.ToArray();
-		}
-
-		static void Reply(HttpListenerContext ctx, int status, byte[] body, string contentType)
-		{
-			ctx.Response.StatusCode = status;
-			ctx.Response.ContentType = contentType;
-			ctx.Response.ContentLength64 = body.Length;
-			ctx.Response.OutputStream.Write(body, 0, body.Length);
-			ctx.Response.OutputStream.Close();
 		}
 	}
 }

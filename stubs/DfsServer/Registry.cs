@@ -11,6 +11,7 @@ using System.Security;
 using System.Text;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.X509;
+using Loopback;
 
 namespace DfsServer
 {
@@ -57,7 +58,7 @@ namespace DfsServer
 					var plain = Wire.Decrypt(d.Document, Cert, _Key);
 					if (plain == null || string.IsNullOrEmpty(d.DocId) || string.IsNullOrEmpty(d.EDRPOU))
 						return InvalidData;
-					if (Wire.Open(plain, out var signer) == null || !Wire.Holds(signer, edrpou))
+					if (!Wire.Holds(Signed.Open(plain)?.Cert, edrpou))
 						return InvalidSign;
 					// An answer goes back to the sender of the document it answers.
 					if (docsType == "Response" && !_Docs.Any(o => o.DocType == "Original" && o.DocId == d.OriginalDocId
@@ -132,8 +133,8 @@ namespace DfsServer
 					var signed = Wire.Decrypt(m.Ticket, Cert, _Key);
 					if (signed == null)
 						return InvalidData;
-					var ticket = Wire.Open(signed, out var signer);
-					if (ticket == null || !ticket.SequenceEqual(d.Ticket) || !Wire.Holds(signer, d.RecipientEDRPOU))
+					var ticket = Signed.Open(signed);
+					if (ticket == null || !ticket.Content.SequenceEqual(d.Ticket) || !Wire.Holds(ticket.Cert, d.RecipientEDRPOU))
 						return InvalidSign;
 					found.Add(d);
 				}

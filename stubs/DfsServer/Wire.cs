@@ -1,7 +1,7 @@
 // Stand-in for the tax authority's gateway (see Program.cs): the formats it reads and writes, as
-// the service's code writes and reads them: the transport header of LibEdi.MailHeader, signed
-// buffers and envelopes of the crypto library (CMS, bare or behind "UA1_SIGN\0" / "UA1_CRYPT\0"
-// and a 4-byte length), and the gateway's own key and certificate for its envelopes.
+// the service's code writes and reads them: the transport header of LibEdi.MailHeader, envelopes
+// of the crypto library (CMS, bare or behind "UA1_CRYPT\0" and a 4-byte length; its signed buffers
+// are opened by ../Loopback/Signed.cs), and the gateway's own key and certificate for its envelopes.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -16,6 +16,7 @@ using Org.BouncyCastle.Crypto.Operators;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
+using Loopback;
 using ContentInfo = Org.BouncyCastle.Asn1.Cms.ContentInfo;
 
 namespace DfsServer
@@ -24,23 +25,9 @@ namespace DfsServer
 	{
 		public static readonly Encoding Enc = Encoding.GetEncoding(1251);
 		static readonly byte[] Transportable = Encoding.ASCII.GetBytes("TRANSPORTABLE\0");
-		static readonly byte[] UA1Sign = Encoding.ASCII.GetBytes("UA1_SIGN\0");
 		static readonly byte[] UA1Crypt = Encoding.ASCII.GetBytes("UA1_CRYPT\0");
 		static readonly DerObjectIdentifier OidOrgIdentifier = new DerObjectIdentifier("2.5.4.97");
 		static readonly SecureRandom Random = new SecureRandom();
-
-		/// <summary>The body behind a label and its 4-byte length; null when buf has no such label.</summary>
-		static byte[] Unwrap(byte[] label, byte[] buf, out byte[] rest)
-		{
-			rest = null;
-			if (buf == null || buf.Length < label.Length + 4 || !buf.Take(label.Length).SequenceEqual(label))
-				return null;
-			int len = BitConverter.ToInt32(buf, label.Length);
-			if (len < 0 || label.Length + 4 + len > buf.Length)
-				return null;
-			rest = buf.Skip(label.Length + 4 + len).ToArray();
-			return buf.Skip(label.Length + 4).Take(len).ToArray();
-		}
 
 		static byte[] Wrap(byte[] label, byte[] body)
 		{
@@ -50,7 +37,7 @@ namespace DfsServer
 		/// <summary>The "KEY=VALUE" lines of a transport header at the start of block; null without one.</summary>
 		public static Dictionary<string, string> Header(byte[] block, out byte[] payload)
 		{
-			var text = Unwrap(Transportable, block, out payload);
+			var text = Label.Unwrap(Transportable, block, out payload);
 			if (text == null)
 				return null;
 			return Enc.GetString(text).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries)
@@ -61,32 +48,6 @@ namespace DfsServer
 		public static byte[] Header(IEnumerable<KeyValuePair<string, string>> values, byte[] payload)
 		{
 			return Wrap(Transportable, Enc.GetBytes(string.Concat(values.Select(kv => kv.Key + "=" + kv.Value + "\r\n")))).Concat(payload).ToArray();
-		}
-
-		/// <summary>
-		/// Opens an attached signature (behind any transport header) and checks it with the
-		/// certificate it carries: the signed data and the signer's certificate, or null.
-		/// </summary>
-		public static byte[] Open(byte[] buf, out X509Certificate signer)
-		{
-			signer = null;
-			while (Header(buf, out var rest) != null)
-				buf = rest;
-			buf = Unwrap(UA1Sign, buf, out _) ?? buf;
-			try
-			{
-				var sd = new CmsSignedData(buf);
-				var si = sd.GetSignerInfos().GetSigners().Cast<SignerInformation>().FirstOrDefault();
-				var cert = si == null ? null : sd.GetCertificates("Collection").GetMatches(si.SignerID).Cast<X509Certificate>().FirstOrDefault();
-				if (cert == null || sd.SignedContent == null || !si.Verify(cert))
-					return null;
-				signer = cert;
-				return (byte[])sd.SignedContent.GetContent();
-			}
-			catch (Exception)
-			{
-				return null;
-			}
 		}
 
 		/// <summary>Whether the certificate is a taxpayer's of that code (organization identifier or personal code).</summary>
@@ -123,7 +84,7 @@ namespace DfsServer
 		{
 			try
 			{
-				var ed = new CmsEnvelopedData(Unwrap(UA1Crypt, buf, out _) ?? buf);
+				var ed = new CmsEnvelopedData(Label.Unwrap(UA1Crypt, buf, out _) ?? buf);
 				var ri = ed.GetRecipientInfos().GetRecipients().Cast<RecipientInformation>().FirstOrDefault(r => r.RecipientID.Match(cert));
 				return ri?.GetContent(key);
 			}

@@ -11,6 +11,7 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading;
+using Loopback;
 using Newtonsoft.Json;
 
 namespace EttnServer
@@ -40,29 +41,12 @@ namespace EttnServer
 		public void Start()
 		{
 			_Listener.Start();
-			new Thread(Run) { IsBackground = true }.Start();
+			new Thread(() => Http.Serve(_Listener, Handle)) { IsBackground = true }.Start();
 		}
 
 		public void Dispose()
 		{
 			_Listener.Close();
-		}
-
-		void Run()
-		{
-			while (_Listener.IsListening)
-			{
-				HttpListenerContext ctx;
-				try
-				{
-					ctx = _Listener.GetContext();
-				}
-				catch (Exception)
-				{
-					break;
-				}
-				ThreadPool.QueueUserWorkItem(_ => Handle(ctx));
-			}
 		}
 
 		/// <summary>The exchange's request of its send method (ETtnXchgSvc.SdoETtnSendReq).</summary>
@@ -93,34 +77,34 @@ namespace EttnServer
 				if (req.HttpMethod == "POST" && path == "send")
 				{
 					var r = JsonConvert.DeserializeObject<SendReq>(Read(req));
-					Reply(ctx, 200, "application/json", Json(_Register.Send(r.Header, r.CommandIn, r.Doc, r.Type, baseUrl)));
+					Http.Reply(ctx, 200, Json(_Register.Send(r.Header, r.CommandIn, r.Doc, r.Type, baseUrl)), "application/json");
 				}
 				else if (req.HttpMethod == "POST" && path == "receive")
 				{
 					var r = JsonConvert.DeserializeObject<ReceiveReq>(Read(req));
-					Reply(ctx, 200, "application/json", Json(_Register.Receive(r.Header, r.Type, r.Params, r.Body, baseUrl)));
+					Http.Reply(ctx, 200, Json(_Register.Receive(r.Header, r.Type, r.Params, r.Body, baseUrl)), "application/json");
 				}
 				else if (req.HttpMethod == "GET" && path.StartsWith("files/"))
 				{
 					try
 					{
 						var doc = _Register.File(path.Substring(6), req.Headers["ETTN-TOKEN"]);
-						Reply(ctx, 200, doc.MimeType, doc.Data);
+						Http.Reply(ctx, 200, doc.Data, doc.MimeType);
 					}
 					catch (CbdError e)
 					{
-						Reply(ctx, e.Status, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes(e.Message));
+						Http.Reply(ctx, e.Status, Encoding.UTF8.GetBytes(e.Message), "text/plain; charset=utf-8");
 					}
 				}
 				else
-					Reply(ctx, 404, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes("Not found: " + path));
+					Http.Reply(ctx, 404, Encoding.UTF8.GetBytes("Not found: " + path), "text/plain; charset=utf-8");
 			}
 			catch (Exception e)
 			{
 				Console.Error.WriteLine(e);
 				try
 				{
-					Reply(ctx, 400, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes(e.Message));
+					Http.Reply(ctx, 400, Encoding.UTF8.GetBytes(e.Message), "text/plain; charset=utf-8");
 				}
 				catch (Exception)
 				{
@@ -135,14 +119,5 @@ namespace EttnServer
 		}
 
 		static byte[] Json(object o) => Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(o));
-
-		static void Reply(HttpListenerContext ctx, int status, string type, byte[] body)
-		{
-			ctx.Response.StatusCode = status;
-			ctx.Response.ContentType = type;
-			ctx.Response.ContentLength64 = body.Length;
-			ctx.Response.OutputStream.Write(body, 0, body.Length);
-			ctx.Response.Close();
-		}
 	}
 }

@@ -12,6 +12,7 @@ using System.Globalization;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using Loopback;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -1,15 +1,13 @@
 // Stand-in for the document-exchange service: the wire formats it reads and writes, as the
 // client's code writes and reads them (transport header of LibEdi.TTransHd and PtnImpl.MakeBlock,
-// signed buffers of the crypto library, the exchange container of Edi.Models.EdiMessage).
+// the exchange container of Edi.Models.EdiMessage); the signed buffers of the crypto library are
+// opened by ../Loopback/Signed.cs.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using Org.BouncyCastle.Asn1;
-using Org.BouncyCastle.Asn1.X509;
-using Org.BouncyCastle.Cms;
-using Org.BouncyCastle.X509;
+using Loopback;
 
 namespace SdoServer
 {
@@ -38,16 +36,11 @@ namespace SdoServer
 				this[key] = value;
 		}
 
-		public static bool StartsWith(byte[] buf, byte[] mark)
-		{
-			return buf != null && buf.Length >= mark.Length && !mark.Where((b, i) => buf[i] != b).Any();
-		}
-
 		/// <summary>Reads the header at the start of block; null when block has none.</summary>
 		public static TransHeader Parse(byte[] block, out byte[] payload)
 		{
 			payload = null;
-			if (!StartsWith(block, Mark) || block.Length < Mark.Length + 4)
+			if (!Label.StartsWith(block, Mark) || block.Length < Mark.Length + 4)
 				return null;
 			int len = BitConverter.ToInt32(block, Mark.Length);
 			int start = Mark.Length + 4;
@@ -83,70 +76,6 @@ namespace SdoServer
 		}
 	}
 
-	/// <summary>A signed buffer: the signed data, the signer's certificate and its taxpayer codes.</summary>
-	class Signed
-	{
-		static readonly byte[] UA1Sign = Encoding.ASCII.GetBytes("UA1_SIGN\0");
-		static readonly byte[] Transportable = Encoding.ASCII.GetBytes("TRANSPORTABLE\0");
-		static readonly DerObjectIdentifier OidOrgIdentifier = new DerObjectIdentifier("2.5.4.97");
-
-		public byte[] Content;
-		public X509Certificate Cert;
-		public string Edrpou;
-		public string Drfo;
-
-		public bool IsOf(string code) => !string.IsNullOrEmpty(code) && (code == Edrpou || code == Drfo);
-
-		/// <summary>
-		/// Opens an attached CMS signature, bare or in the older "UA1_SIGN\0" + length wrapping,
-		/// behind any "TRANSPORTABLE\0" headers, and checks it with the certificate it carries.
-		/// Null when buf is not a signature that holds.
-		/// </summary>
-		public static Signed Open(byte[] buf)
-		{
-			while (TransHeader.StartsWith(buf, Transportable) && buf.Length >= Transportable.Length + 4)
-			{
-				int len = BitConverter.ToInt32(buf, Transportable.Length);
-				if (len < 0 || Transportable.Length + 4 + len > buf.Length)
-					return null;
-				buf = buf.Skip(Transportable.Length + 4 + len).ToArray();
-			}
-			if (TransHeader.StartsWith(buf, UA1Sign) && buf.Length >= UA1Sign.Length + 4)
-			{
-				int len = BitConverter.ToInt32(buf, UA1Sign.Length);
-				if (len < 0 || UA1Sign.Length + 4 + len > buf.Length)
-					return null;
-				buf = buf.Skip(UA1Sign.Length + 4).Take(len).ToArray();
-			}
-			try
-			{
-				var sd = new CmsSignedData(buf);
-				var si = sd.GetSignerInfos().GetSigners().Cast<SignerInformation>().FirstOrDefault();
-				var cert = si == null ? null : sd.GetCertificates("Collection").GetMatches(si.SignerID).Cast<X509Certificate>().FirstOrDefault();
-				if (cert == null || sd.SignedContent == null || !si.Verify(cert))
-					return null;
-				var ret = new Signed { Content = (byte[])sd.SignedContent.GetContent(), Cert = cert };
-				ret.Edrpou = Name(cert.SubjectDN, OidOrgIdentifier);
-				if (ret.Edrpou.StartsWith("UA-"))
-					ret.Edrpou = ret.Edrpou.Substring(3);
-				ret.Drfo = Name(cert.SubjectDN, X509Name.SerialNumber);
-				if (ret.Drfo.StartsWith("TINUA-"))
-					ret.Drfo = ret.Drfo.Substring(6);
-				return ret;
-			}
-			catch (Exception)
-			{
-				return null;
-			}
-		}
-
-		static string Name(X509Name name, DerObjectIdentifier oid)
-		{
-			var v = name.GetValueList(oid);
-			return v.Count == 0 ? string.Empty : (string)v[0];
-		}
-	}
-
 	/// <summary>
 	/// The exchange container: "MEDOC_XCHG\0", the item count, then per item its type, header pairs
 	/// and body; numbers 4-byte little-endian, strings and bodies as length (-1 for null) and bytes.
@@ -163,7 +92,7 @@ namespace SdoServer
 
 		public static List<ContainerItem> Read(byte[] buf)
 		{
-			if (!TransHeader.StartsWith(buf, Mark))
+			if (!Label.StartsWith(buf, Mark))
 				throw new InvalidDataException("Not an exchange container");
 			var r = new BinaryReader(new MemoryStream(buf, Mark.Length, buf.Length - Mark.Length));
 			var ret = new List<ContainerItem>();

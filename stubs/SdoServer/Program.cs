@@ -8,21 +8,18 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Threading;
 using System.Xml;
+using Loopback;
 using Newtonsoft.Json;
+using static Loopback.Soap;
 
 namespace SdoServer
 {
 	public class Program
 	{
-		const string Ns = "http://localhost";
-		const string SoapNs = "http://schemas.xmlsoap.org/soap/envelope/";
-
 		readonly Store _Store = new Store();
 		readonly Templates _Templates = new Templates();
 		readonly HttpListener _Listener = new HttpListener();
@@ -56,19 +53,7 @@ namespace SdoServer
 
 		public void Run()
 		{
-			while (_Listener.IsListening)
-			{
-				HttpListenerContext ctx;
-				try
-				{
-					ctx = _Listener.GetContext();
-				}
-				catch (HttpListenerException)
-				{
-					break;
-				}
-				ThreadPool.QueueUserWorkItem(_ => Handle(ctx));
-			}
+			Http.Serve(_Listener, Handle);
 		}
 
 		public void Stop()
@@ -90,13 +75,7 @@ namespace SdoServer
 				Console.Error.WriteLine(e);
 				try
 				{
-					Reply(ctx, 500, Envelope(w =>
-					{
-						w.WriteStartElement("soap", "Fault", SoapNs);
-						w.WriteElementString("faultcode", "soap:Server");
-						w.WriteElementString("faultstring", e.Message);
-						w.WriteEndElement();
-					}));
+					Http.Reply(ctx, 500, Fault(e.Message), "text/xml; charset=utf-8");
 				}
 				catch (Exception)
 				{
@@ -110,8 +89,7 @@ namespace SdoServer
 			// GET of the service address itself gives its page, as an ASMX service does (/svc/checksdo).
 			if (path.EndsWith(".asmx", StringComparison.OrdinalIgnoreCase))
 			{
-				ctx.Response.ContentType = "text/html; charset=utf-8";
-				Reply(ctx, 200, Encoding.UTF8.GetBytes("<html><body>" + WebUtility.HtmlEncode(path) + "</body></html>"));
+				Http.Reply(ctx, 200, Encoding.UTF8.GetBytes("<html><body>" + WebUtility.HtmlEncode(path) + "</body></html>"), "text/html; charset=utf-8");
 				return;
 			}
 			int i = path.LastIndexOf("/doc/", StringComparison.OrdinalIgnoreCase);
@@ -126,8 +104,7 @@ namespace SdoServer
 				{
 				}
 			}
-			ctx.Response.ContentType = "application/octet-stream";
-			Reply(ctx, body == null ? 404 : 200, body ?? new byte[0]);
+			Http.Reply(ctx, body == null ? 404 : 200, body ?? new byte[0], "application/octet-stream");
 		}
 
 		#region SOAP
@@ -143,13 +120,13 @@ namespace SdoServer
 			var outs = new List<KeyValuePair<string, object>>();
 			object result = Call(op.LocalName, new Args(args), outs, links);
 			outs.Insert(0, new KeyValuePair<string, object>(op.LocalName + "Result", result));
-			Reply(ctx, 200, Envelope(w =>
+			Http.Reply(ctx, 200, Envelope(w =>
 			{
 				w.WriteStartElement(op.LocalName + "Response", Ns);
 				foreach (var o in outs)
 					Write(w, o.Key, o.Value);
 				w.WriteEndElement();
-			}));
+			}), "text/xml; charset=utf-8");
 		}
 
 		class Args
@@ -171,15 +148,6 @@ namespace SdoServer
 				Phone = c["Phone", Ns]?.InnerText,
 			}).ToList();
 		}
-
-		/// <summary>A record of an array in a reply: its element name and fields.</summary>
-		class Rec
-		{
-			public string Name;
-			public KeyValuePair<string, object>[] Fields;
-		}
-
-		static KeyValuePair<string, object> Out(string name, object value) => new KeyValuePair<string, object>(name, value);
 
 		/// <summary>Runs an operation: its result, with its out values added to outs.</summary>
 		object Call(string op, Args a, List<KeyValuePair<string, object>> outs, string links)
@@ -221,11 +189,7 @@ namespace SdoServer
 						bool more = false;
 						long last = 0;
 						int ret = Guard(() => items = _Store.List(_Store.SignIn(a.Bytes("signedId")), a.Bytes("messageOut"), out more, out last), out var err);
-						outs.Add(Out("messagesIn", items?.Select(i => new Rec
-						{
-							Name = "Message",
-							Fields = new[] { Out("FileName", i.FileName), Out("Body", i.Block()) },
-						}).ToArray()));
+						outs.Add(Out("messagesIn", items?.Select(i => Rec("Message", Out("FileName", i.FileName), Out("Body", i.Block()))).ToArray()));
 						outs.Add(Out("isExtMes", more));
 						if (op != "ReceiveAll")
 							outs.Add(Out("verPrg", null));
@@ -253,7 +217,7 @@ namespace SdoServer
 					}
 				case "RcvDocConfCH":
 					outs.Add(Out("listCh", _Store.DocConf(a.Str("edrpou") ?? string.Empty, a.Items("charCode")?.Select(e => e.InnerText))
-						.Select(c => new Rec { Name = "DocsConfig", Fields = new[] { Out("PrgType", c.Value) } }).ToArray()));
+						.Select(c => Rec("DocsConfig", Out("PrgType", c.Value))).ToArray()));
 					return 0;
 				case "PublishGlobalTemplate":
 					{
@@ -345,79 +309,6 @@ namespace SdoServer
 			outs.Add(Out("TextResult", resp.TextResult));
 			outs.Add(Out("Command", resp.Command));
 			return resp.Result;
-		}
-
-		static void Write(XmlWriter w, string name, object value)
-		{
-			switch (value)
-			{
-				case null:
-					return;
-				case byte[] b:
-					w.WriteElementString(name, Ns, Convert.ToBase64String(b));
-					return;
-				case bool b:
-					w.WriteElementString(name, Ns, b ? "true" : "false");
-					return;
-				case DateTime d:
-					w.WriteElementString(name, Ns, XmlConvert.ToString(d, XmlDateTimeSerializationMode.RoundtripKind));
-					return;
-				case string s:
-					w.WriteElementString(name, Ns, s);
-					return;
-				case string[] list:
-					w.WriteStartElement(name, Ns);
-					foreach (var s in list)
-						w.WriteElementString("string", Ns, s);
-					w.WriteEndElement();
-					return;
-				case byte[][] list:
-					w.WriteStartElement(name, Ns);
-					foreach (var b in list)
-						Write(w, "base64Binary", b);
-					w.WriteEndElement();
-					return;
-				case Rec[] list:
-					w.WriteStartElement(name, Ns);
-					foreach (var r in list)
-					{
-						w.WriteStartElement(r.Name, Ns);
-						foreach (var f in r.Fields)
-							Write(w, f.Key, f.Value);
-						w.WriteEndElement();
-					}
-					w.WriteEndElement();
-					return;
-				default:
-					w.WriteElementString(name, Ns, Convert.ToString(value, CultureInfo.InvariantCulture));
-					return;
-			}
-		}
-
-		static byte[] Envelope(Action<XmlWriter> body)
-		{
-			var ms = new MemoryStream();
-			using (var w = XmlWriter.Create(ms, new XmlWriterSettings { Encoding = new UTF8Encoding(false) }))
-			{
-				w.WriteStartElement("soap", "Envelope", SoapNs);
-				w.WriteAttributeString("xmlns", "xsi", null, "http://www.w3.org/2001/XMLSchema-instance");
-				w.WriteAttributeString("xmlns", "xsd", null, "http://www.w3.org/2001/XMLSchema");
-				w.WriteStartElement("soap", "Body", SoapNs);
-				body(w);
-				w.WriteEndElement();
-				w.WriteEndElement();
-			}
-			return ms.ToArray();
-		}
-
-		static void Reply(HttpListenerContext ctx, int status, byte[] body)
-		{
-			ctx.Response.StatusCode = status;
-			if (ctx.Response.ContentType == null)
-				ctx.Response.ContentType = "text/xml; charset=utf-8";
-			ctx.Response.ContentLength64 = body.Length;
-			ctx.Response.OutputStream.Write(body, 0, body.Length);
-			ctx.Response.OutputStream.Close();
 		}
 
 		#endregion

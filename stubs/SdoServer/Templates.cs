@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Xml;
+using Loopback;
 
 namespace SdoServer
 {
@@ -52,7 +53,7 @@ namespace SdoServer
 				{
 					var id = item.Get("P_GLOBAL_ID");
 					var signed = item.Body == null ? null : Signed.Open(item.Body);
-					var owner = signed == null ? null : (string.IsNullOrEmpty(signed.Edrpou) ? signed.Drfo : signed.Edrpou);
+					var owner = signed?.Code;
 					var old = _List.FirstOrDefault(t => t.GlobalId == id);
 					string err = null;
 					if (item.Get("CHARCODE") == null || item.Get("GB_NAME") == null)
