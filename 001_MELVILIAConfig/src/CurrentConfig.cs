@@ -27,7 +27,7 @@ namespace MELVILIA.Config
 
             _Configured = true;
             //Визначаємо механізм взаємодії по якому з'єднуватись з серверами
-            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
+            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
         }
 
         public static void LoadConfigFullPath(string filename)
