@@ -215,7 +215,8 @@ namespace MELVILIA.Config
 					using (var p = System.Diagnostics.Process.Start(psi))
 					{
 						p.WaitForExit();
-						exitCode = p.ExitCode;
+						if (!forCurArch || exitCode == 0 || (p.ExitCode != 0 && (exitCode == 1641 || exitCode == 3010)))
+							exitCode = p.ExitCode;
 					}
 				}
 				return exitCode;
@@ -591,7 +592,7 @@ namespace MELVILIA.Config
 							}
 							break;
 						case RedistributablePackageVersion.VC2015to2019x86:
-							var vc2015to2019x86rootKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\DevDiv\VC\Servicing\14.0\RuntimeMinimum", false);
+							var vc2015to2019x86rootKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"SOFTWARE\Microsoft\DevDiv\VC\Servicing\14.0\RuntimeMinimum", false);
 							if (vc2015to2019x86rootKey == null)
 							{
 								return false;
