@@ -478,7 +478,7 @@ namespace MELVILIA.Document
                         // "09:15" on today's date.
                         if (sTime.IndexOf(":") > 0)
                         {
-                            sTime = sTime.Substring(sTime.IndexOf(":") - 2);
+                            sTime = sTime.Substring(Math.Max(0, sTime.IndexOf(":") - 2));
                             DateTime time;
                             // A failed parse is ignored and yields DateTime.MinValue.
                             DateTime.TryParse(sTime, out time);
