@@ -835,9 +835,9 @@ namespace MELVILIA.Report.Control
             }
             width += this.PageMargin.Left + this.PageMargin.Right;
 
-            this.hScrollBar.Location = new Point(this.Location.X, this.Height - this.hScrollBar.Height - 3);
+            this.hScrollBar.Location = new Point(0, this.Height - this.hScrollBar.Height - 3);
             this.hScrollBar.Width = this.Width - this.vScrollBar.Width - 3;
-            this.vScrollBar.Location = new Point(this.Width - this.vScrollBar.Width - 3, this.Location.Y);
+            this.vScrollBar.Location = new Point(this.Width - this.vScrollBar.Width - 3, 0);
             this.vScrollBar.Height = this.Height - this.hScrollBar.Height - 3;
 
             // Scroll bars are shown only when content exceeds the visible area, with the other
@@ -1033,8 +1033,10 @@ namespace MELVILIA.Report.Control
                 finally
                 {
                     ClosePage();
-                    skCanvas.Save();
-                    doc.EndPage();
+                    if (skCanvas != null)
+                        skCanvas.Save();
+                    if (doc != null)
+                        doc.EndPage();
                     ReportDraw.DisposePdfDoc(ref doc, ref skCanvas);
                     // The buffer is read only after the document is disposed, so it holds the
                     // finished PDF.
@@ -1606,9 +1608,9 @@ namespace MELVILIA.Report.Control
         /// </summary>
         public void Rebuild(int rowIndex)
         {
-            HighLightRow(_HighLightedRow, false);
             if (_Report == null)
                 return;
+            HighLightRow(_HighLightedRow, false);
             if (_ActivePage == null)
                 page_Enter(_Pages[this.Report.DataRow[rowIndex].Page - 1], null);
             // _BeginRebuild prevents re-entry when focus changes during the rebuild call Rebuild
@@ -2307,7 +2309,7 @@ namespace MELVILIA.Report.Control
                 h_scroll = ctrl_left_loc;
 
             if (ctrl_right_loc > this.hScrollBar.Value + this._DocContainer.ClientRectangle.Width)
-                h_scroll = ctrl_right_loc;
+                h_scroll = ctrl_right_loc - this._DocContainer.ClientRectangle.Width;
 
             this.VScrollValue = v_scroll;
             this.HScrollValue = h_scroll;
