@@ -265,7 +265,17 @@ namespace Edi
 
         private void OnAccept(IAsyncResult ar)
         {
-            HttpListenerContext ctx = ((HttpListener)ar.AsyncState).EndGetContext(ar);
+            HttpListenerContext ctx;
+            try
+            {
+                ctx = ((HttpListener)ar.AsyncState).EndGetContext(ar);
+            }
+            catch (Exception ex)
+            {
+                if (!_Stop)
+                    EdiLogger.LogException("MeHttpServer.OnAccept", ex);
+                return;
+            }
             ThreadPool.QueueUserWorkItem(state =>
             {
                 HttpListenerContext localCtx = (HttpListenerContext)state;
@@ -635,7 +645,7 @@ namespace Edi
             try
             {
                 SvcStoreCertKeysListReq certKeyLIsts = this._ProtectedCertKeysLists == null ? new SvcStoreCertKeysListReq() : SvcListCertKeysDoProtect.RestoreFromByteArray(this._ProtectedCertKeysLists);
-                certKeyLIsts.CertKeysArray.Where(x => x.Edrpou == req.Edrpou && (x.Dept ?? "") == (req.Dept ?? "")).Select(x => x.CertKeyList).FirstOrDefault().ForEach(x => { resp.CertKeyArray.Add(new StoredCertListItem() { Cert = x.Cert, Token = x.Token }); });
+                certKeyLIsts.CertKeysArray.Where(x => x.Edrpou == req.Edrpou && (x.Dept ?? "") == (req.Dept ?? "")).Select(x => x.CertKeyList).FirstOrDefault()?.ForEach(x => { resp.CertKeyArray.Add(new StoredCertListItem() { Cert = x.Cert, Token = x.Token }); });
 
             }
             catch (Exception ex)
