@@ -157,7 +157,7 @@ namespace Edi
 
                     await SyncGovCertsAsync(certVersion, certList);
                 }
-                catch (TaskCanceledException)
+                catch (TaskCanceledException) when (_cts.Token.IsCancellationRequested)
                 {
                     break;
                 }
@@ -250,16 +250,18 @@ namespace Edi
                 LibEdi.EdiLogger.LogTrace(METHOD, "Каталог сертифікатів не потребує оновлення.");
                 return;
             }
-            // The version is recorded before any file is checked or downloaded. A download that
-            // fails in this cycle is not retried until the server reports a different Ver.
-            _currentCertVersion = certVersion.Ver;
+            // The version is recorded only after every needed file was downloaded. A download
+            // that fails in this cycle is retried in the next cycle.
             var certListToDownload = CompareWithFolder(certListFromApi);
             if (certListToDownload == null || certListToDownload.Count == 0)
             {
                 LibEdi.EdiLogger.LogTrace(METHOD, "Каталог сертифікатів не потребує оновлення.");
+                _currentCertVersion = certVersion.Ver;
                 return;
             }
             var downloadRes = await DownloadListAsync(certListToDownload, LibEdi.Cfg.CrtRoot);
+            if (downloadRes)
+                _currentCertVersion = certVersion.Ver;
             // Signatures are checked against the new roots from now on, not after a restart.
             LibEdi.Service.Models.CertsRootCache.Reload();
         }
@@ -323,6 +325,7 @@ namespace Edi
         private static async Task<bool> DownloadListAsync(List<CertFromApiItem> certListToDownload, string targetDir)
         {
             var METHOD = "MeRootCrtServer.DownloadListAsync";
+            var ok = true;
             if (!Directory.Exists(targetDir))
                 Directory.CreateDirectory(targetDir);
 
@@ -366,12 +369,13 @@ namespace Edi
                         catch (Exception ex)
                         {
                             LibEdi.EdiLogger.LogException(METHOD, ex.GetBaseException());
+                            ok = false;
                             continue;
                         }
                     }
                 }
             }
-            return true;
+            return ok;
         }
         private static void DeleteOldCerts(List<CertFromApiItem> listFromApi, string certDir)
         {
@@ -413,16 +417,17 @@ namespace Edi
                 LibEdi.EdiLogger.LogTrace(METHOD, "Сертифікат ДПС не потребує оновлення.");
                 return;
             }
-            _currentGovCertVersion = certVersion.GovVer;
-
             var certListToDownload = LoadGovCertList(certListFromApi);
             if (certListToDownload == null || certListToDownload.Count == 0)
             {
                 LibEdi.EdiLogger.LogTrace(METHOD, "Сертифікат ДПС не потребує оновлення.");
+                _currentGovCertVersion = certVersion.GovVer;
                 return;
             }
 
             var downloadRes = await DownloadGovCertAsync(certListToDownload);
+            if (downloadRes)
+                _currentGovCertVersion = certVersion.GovVer;
         }
         private static List<CertFromApiItem> LoadGovCertList(List<CertFromApiItem> listFromApi)
         {
@@ -491,7 +496,7 @@ namespace Edi
                                     // The first acceptable certificate wins, and the rest of the
                                     // list is not requested. Its hash is taken from the list item
                                     // rather than computed from the written bytes.
-                                    break;
+                                    return true;
                                 }
                             }
                         }
@@ -503,7 +508,7 @@ namespace Edi
                     }
                 }
             }
-            return true;
+            return false;
         }
 
         //COMMON
