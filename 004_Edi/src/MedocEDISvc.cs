@@ -38,8 +38,8 @@ namespace Edi
 
         protected override void OnStart(string[] args)
         {
-            // Any failure during start is logged inside StartSvc and the remaining steps are
-            // skipped, yet OnStart still returns normally.
+            // Any failure during start is logged inside StartSvc, the remaining steps are
+            // skipped and the exception is passed on so the service does not report running.
             StartSvc();
         }
 
@@ -149,6 +149,7 @@ namespace Edi
             catch (Exception e)
             {
                 EdiLogger.LogException("MedocEDISvc.StartSvc", e);
+                throw;
             }
         }
 
