@@ -139,12 +139,13 @@ namespace Edi
 		}
 
 		/// <summary>
-		/// Set runs CreateFromData outside the lock; a null result is still stored and makes later
-		/// Get calls throw.
+		/// Set runs CreateFromData outside the lock; a null result is not stored.
 		/// </summary>
 		public void Set (string key, byte [] data)
 		{
 			CacheItem ci = CacheItem.CreateFromData (data);
+			if (ci == null)
+				return;
 
 			lock (_Cache) {
 				if (_Cache.ContainsKey (key)) {
