@@ -349,7 +349,11 @@ namespace EdiCfg
                 // Use built-in comparison
                 if (str1.IndexOf('.') == 2 && str1.IndexOf('.', 3) == 5 && str1.Length == 10)
                 {
-                    return DateTime.Compare(Convert.ToDateTime(str1), Convert.ToDateTime(str2)) * (this.m_sortAscending ? 1 : -1);
+                    DateTime dt1, dt2;
+                    if (DateTime.TryParse(str1, out dt1) && DateTime.TryParse(str2, out dt2))
+                    {
+                        return DateTime.Compare(dt1, dt2) * (this.m_sortAscending ? 1 : -1);
+                    }
                 }
                 
                 // check whether both strings are numbers
