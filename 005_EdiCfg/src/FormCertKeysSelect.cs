@@ -262,7 +262,7 @@ namespace EdiCfg
                                 SvcStoreCertKeysListReq req = new SvcStoreCertKeysListReq();
                                 req.CertKeysArray = new List<SvcStoreCertKeysItem>() { item };
                                 ResponseBase resp = StoreCertKeys(req);
-                                if (resp.Code == Errors.OK)
+                                if (resp != null && resp.Code == Errors.OK)
                                 {
                                     if (!string.IsNullOrEmpty(resp.Message))
                                     {
@@ -272,7 +272,7 @@ namespace EdiCfg
                                 }
                                 else
                                 {
-                                    ShowMessage(Properties.Resources.CertLoadErr + resp.Message, FormCertKeysException.ExceptionType.error);
+                                    ShowMessage(Properties.Resources.CertLoadErr + resp?.Message, FormCertKeysException.ExceptionType.error);
                                     // If the upload fails, the certificates removed during the
                                     // previous pass are put back into the list so that they can be
                                     // tried again.
@@ -425,6 +425,11 @@ namespace EdiCfg
                                     ShowMessage(string.Format(Properties.Resources.CertCKInvalidPswd, fi.Name), FormCertKeysException.ExceptionType.error);
                                     continue;
                                 }
+                                if (err != 0)
+                                {
+                                    ShowMessage(string.Format(Properties.Resources.CertKeyNotFoundCK, fi.Name), FormCertKeysException.ExceptionType.error);
+                                    continue;
+                                }
 
                                 ShowMessage(string.Format(Properties.Resources.CertMathKeyCK, fi.Name), FormCertKeysException.ExceptionType.info);
                                 CertKeyListItemEx listItem = new CertKeyListItemEx();
@@ -476,7 +481,7 @@ namespace EdiCfg
                     SvcStoreCertKeysListReq req = new SvcStoreCertKeysListReq();
                     req.CertKeysArray = new List<SvcStoreCertKeysItem>() { item };
                     ResponseBase resp = StoreCertKeys(req);
-                    if (resp.Code == Errors.OK)
+                    if (resp != null && resp.Code == Errors.OK)
                     {
                         if (!string.IsNullOrEmpty(resp.Message))
                         {
@@ -486,7 +491,7 @@ namespace EdiCfg
                     }
                     else
                     {
-                        ShowMessage(string.Format(Properties.Resources.CertLoadingErr, resp.Message), FormCertKeysException.ExceptionType.error);
+                        ShowMessage(string.Format(Properties.Resources.CertLoadingErr, resp?.Message), FormCertKeysException.ExceptionType.error);
                         lvLoadedCerts.Items.AddRange(loadedItems.ToArray());
                         loadedItems.Clear();
                     }
