@@ -377,6 +377,17 @@ namespace EdiCfg
                 return false;
             }
 
+            ushort serverPort;
+            try
+            {
+                serverPort = ushort.Parse(edServerPort.Text);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+                return false;
+            }
+
             switch (cbLogLevel.SelectedIndex)
             {
                 case 0: Cfg.Log.Level = EdiLogLevel.OFF; break;
@@ -399,7 +410,7 @@ namespace EdiCfg
             }
 
             Cfg.Server.Host = edServerHost.Text;
-            Cfg.Server.Port = ushort.Parse(edServerPort.Text);
+            Cfg.Server.Port = serverPort;
             Cfg.Server.Certificate = edServerCertificate.Text;
             Cfg.Server.CertificatePassword = edServerCertificatePass.Text;
 
@@ -934,7 +945,13 @@ namespace EdiCfg
             else if (Page == PageKind.CertKey)
             {
                 List<string> certFileFullNameList = new List<string>();
-                foreach (var edrpou in LoadEdrpouList().EdrpouArray)
+                var edrpouResp = LoadEdrpouList();
+                if (edrpouResp == null)
+                {
+                    MessageBox.Show(Properties.Resources.ServiceUnavailable);
+                    return;
+                }
+                foreach (var edrpou in edrpouResp.EdrpouArray)
                 {
                     foreach (var certKey in LoadCertKeys(edrpou).CertKeysArray)
                     {
@@ -1455,7 +1472,14 @@ namespace EdiCfg
             if (_selectedEdrpou != edrpou)
             {
                 _selectedEdrpou = edrpou;
-                FillGrid(LoadCertKeys(_selectedEdrpou));
+                try
+                {
+                    FillGrid(LoadCertKeys(_selectedEdrpou));
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(ex.Message);
+                }
             }
         }
 
@@ -1986,6 +2010,8 @@ namespace EdiCfg
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message + ": " + response?.Message);
+                if (res == 0)
+                    res = -1;
             }
             finally
             {
