@@ -126,9 +126,16 @@ namespace ModifyAPConfig
         /// </summary>
         private static void WriteError(string message)
         {
-            using (StreamWriter sw = new StreamWriter(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ModifyAPConfig.log"), true))
+            try
             {
-                sw.WriteLine(DateTime.Now.ToString() + ": " + message);
+                using (StreamWriter sw = new StreamWriter(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ModifyAPConfig.log"), true))
+                {
+                    sw.WriteLine(DateTime.Now.ToString() + ": " + message);
+                }
+            }
+            catch
+            {
+                // ignored
             }
         }
 
