@@ -90,10 +90,9 @@ namespace MELVILIA.Client
 							useWcfProxy = true;
 
 							val = clientConf.Settings.Get("Protocol")?.Value?.ValueXml?.InnerText;
-							// Unlike the params path, this value is not lowercased or defaulted,
-							// so a missing Protocol reaches SetupWcfProxy as null and throws
-							// there.
-							wcfBinding = val;
+							// As in the params path, this value is lowercased and a missing or
+							// empty Protocol falls back to tcp.
+							wcfBinding = string.IsNullOrEmpty(val) ? "tcp" : val.ToLower();
 
 							val = clientConf.Settings.Get("wcfHttpProxy")?.Value?.ValueXml?.InnerText;
 							wcfHttpProxy = val;
