@@ -150,7 +150,7 @@ namespace MELVILIA.DocEngine
 
                         if (hasBreak)
                         {
-                            if (spaceCnt > 0) { words.Add(new Word() { SpaceCnt = spaceCnt }); }
+                            if (spaceCnt > 0) { words.Add(new Word() { SpaceCnt = spaceCnt }); spaceCnt = 0; }
 
                             words.Add(new Word() { LineBreak = hasBreak, SpaceCnt = spaceCnt });
 
@@ -241,14 +241,14 @@ namespace MELVILIA.DocEngine
                         {
                             w1 = font.MeasureWord(word.String.Substring(0, index));
 
-                            if (w1 <= MaxX) { break; }
+                            if (w1 <= MaxX - startX) { break; }
                         }
 
                         for (int rightBorder = Math.Min(word.String.Length, index * 2); index <= rightBorder; index++)
                         {
                             w1 = font.MeasureWord(word.String.Substring(0, index));
 
-                            if (w1 > MaxX) { break; }
+                            if (w1 > MaxX - startX) { break; }
                         }
 
                         index--;
