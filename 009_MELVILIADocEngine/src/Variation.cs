@@ -505,8 +505,14 @@ namespace MELVILIA.DocEngine
                                             ++i;
                                         }
                                         // A name must be closed by a second '|' on the same word;
-                                        // an unmatched one makes endIdx -1 and Substring throws.
+                                        // an unmatched one is kept as plain text.
                                         endIdx = word.String.IndexOf('|', idx + 1);
+
+                                        if (endIdx < 0)
+                                        {
+                                            endIdx = idx - 1;
+                                            break;
+                                        }
 
                                         newItem = new TextItem(ci);
                                         newItem.IsDataField = true;
@@ -562,6 +568,8 @@ namespace MELVILIA.DocEngine
                             ci.ChildItems.RemoveAt(itemIdx);
 
                             ci.ChildItems.InsertRange(itemIdx, newFields);
+
+                            i = itemIdx + newFields.Count - 1;
                         }
                     }
                 }
