@@ -127,21 +127,17 @@ namespace LannoTec
         Directory.CreateDirectory(dstDir);
       }
       DirectoryInfo di = new DirectoryInfo(srcDir);
-      try
+      foreach (FileSystemInfo fi in di.EnumerateFileSystemInfos())
       {
-        foreach (FileSystemInfo fi in di.EnumerateFileSystemInfos())
+        if ((fi.Attributes & FileAttributes.Directory) != 0)
         {
-          if ((fi.Attributes & FileAttributes.Directory) != 0)
-          {
-            CopyAll(Path.Combine(srcDir, fi.Name), Path.Combine(dstDir, fi.Name));
-          }
-          else
-          {
-            File.Copy(Path.Combine(srcDir, fi.Name), Path.Combine(dstDir, fi.Name), true);
-          }
+          CopyAll(Path.Combine(srcDir, fi.Name), Path.Combine(dstDir, fi.Name));
+        }
+        else
+        {
+          File.Copy(Path.Combine(srcDir, fi.Name), Path.Combine(dstDir, fi.Name), true);
         }
       }
-      catch { }
     }
 
     private bool ClearRun(string[] args)
