@@ -83,6 +83,10 @@ namespace TelleTor
         fdCfgDir = Path.GetDirectoryName(typeof(FdCfg).Assembly.Location);
       }
       string fileName = Path.Combine(fdCfgDir, "EDICLIENT.exe.config");
+      if (!File.Exists(fileName))
+      {
+        fileName = Path.Combine(fdCfgDir, "EDICLIENT\\EDICLIENT.exe.config");
+      }
       XmlDocument cfg = new XmlDocument();
 
       cfg.Load(fileName);
@@ -105,9 +109,9 @@ namespace TelleTor
         root = cfg.CreateElement("EdiClient.Properties.Settings");
         mypSettings.AppendChild(root);
       }
-      SetSettings(root, "mainService", _Cfg.MainService);
-      SetSettings(root, "localPort", _Cfg.LocalPort.ToString());
-      SetSettings(root, "appendUserName", _Cfg.AppendUserName.ToString());
+      SetSettings(root, "mainService", this.MainService);
+      SetSettings(root, "localPort", this.LocalPort.ToString());
+      SetSettings(root, "appendUserName", this.AppendUserName.ToString());
 
       cfg.Save(fileName);
     }
