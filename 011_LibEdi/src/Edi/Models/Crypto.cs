@@ -351,10 +351,10 @@ namespace Edi.Models
 			var ret = new Xchg.ResponseBase();
 			// A SignNPack certificate whose EDRPOU has at most 8 characters, starts with a digit,
 			// and has an empty DRFO or one equal to the EDRPOU skips the name check. A KupSign
-			// certificate always skips it. EDRPOU is indexed without a null or empty check.
+			// certificate always skips it. An empty EDRPOU does not skip it.
 			if (certInfo.Type == (int) DocSignState.SignNPack)
 			{
-				if (certInfo.EDRPOU.Length <= 8 && char.IsDigit(certInfo.EDRPOU[0]) &&
+				if (!string.IsNullOrEmpty(certInfo.EDRPOU) && certInfo.EDRPOU.Length <= 8 && char.IsDigit(certInfo.EDRPOU[0]) &&
 				    (string.IsNullOrEmpty(certInfo.DRFO) || certInfo.EDRPOU == certInfo.DRFO))
 					return ret;
 			}
@@ -1529,6 +1529,7 @@ namespace Edi.Models
 					break;
 				case VALRERELBuffType.BUF_EDI_MEDOC_XCHG:
 					IEnumerable<EdiMessageItem> edi_items = null;
+					var xmlItemFound = false;
 					using (var ms = new MemoryStream(inBlock))
 						edi_items = EdiMessage.FromStream(ms);
 					if (edi_items != null && edi_items.Count() > 0)
@@ -1536,17 +1537,19 @@ namespace Edi.Models
 						foreach (var edi_item in edi_items)
 						{
 							// Only the first XML-type item is taken as the next layer. If there is
-							// none, inBlock stays the same and the next classification sees the
-							// container again.
+							// none, the block is rejected as invalid.
 							if (edi_item.ItemType == EdiMsgItemType.MIVENO_XML ||
 								edi_item.ItemType == EdiMsgItemType.EDI_XML ||
 								edi_item.ItemType == EdiMsgItemType.GOV_XML)
 							{
 								inBlock = edi_item.Body;
+								xmlItemFound = true;
 								break;
 							}
 						}
 					}
+					if (!xmlItemFound)
+						throw new Exception(Msg.MsgIncomingErrorInvalidBlock + state);
 					break;
 				default:
 					throw new Exception(Msg.MsgIncomingErrorInvalidBlock + state);
@@ -1730,13 +1733,16 @@ namespace Edi.Models
 				{
 				case VALRERELBuffType.BUF_TRANSPORTABLE:
 					var mailHeader = new MailHeader();
-					// If the header fails to parse, curBlock and state stay the same and the
-					// following Buffer_GetType repeats the same type. With no error code set, the
-					// loop keeps going on the same block.
+					// If the header fails to parse, a header parse error is set and the loop ends.
 					if (mailHeader.ParseBlock(curBlock, out out_data))
 					{
 						curBlock = out_data;
 						state = UniCryptWrapper.Buffer_GetType(curBlock);
+					}
+					else
+					{
+						res.Code = Errors.ETransHdrParse;
+						res.Message = Msg.ETransHdrParse;
 					}
 					break;
 				case VALRERELBuffType.BUF_PACKED:
