@@ -357,6 +357,7 @@ namespace Edi.Models
 											// xs:sequence может быть в рамках xs:choice
 											if (tr.Name == @"xs:sequence" & tmp_isChoice) { tmp_isSequence = true; sequenceCount += 1; }
 
+											bool tmp_isEmpty = rd_sub.IsEmptyElement;
 											if (rd_sub.MoveToFirstAttribute())
 											{
 												tmp_name = String.Empty;
@@ -368,7 +369,7 @@ namespace Edi.Models
 													{
 														tmp_name = rd_sub.Value;
 
-														if (ListNodes.Contains(tmp_name))
+														if (ListNodes.Contains(tmp_name) && !tmp_isEmpty)
 														{
 															nestedLevel = rd_sub.Depth;
 															dependentLevel = true;
