@@ -203,7 +203,7 @@ namespace Edi.Models
 
 			// The name must be exactly 43 characters; a missing field leaves the index short and a
 			// longer name fails here too.
-			if (k != val.Length) { return null; }
+			if (k != 43 || k != val.Length) { return null; }
 
 			return rslt;
 		}
