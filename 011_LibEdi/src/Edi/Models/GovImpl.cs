@@ -42,20 +42,19 @@ namespace Edi.Models
             if (xmlDoc.SelectSingleNode("//DECLAR") != null)
             {
                 XmlNode node = xmlDoc.SelectSingleNode("//DECLAR/DECLARHEAD/C_DOC");
-                // A missing or empty C_DOC, C_DOC_SUB or C_DOC_VER returns null rather than an
-                // error response.
+                // A missing or empty C_DOC, C_DOC_SUB or C_DOC_VER yields ECharCode.
                 if (node == null || node.FirstChild == null || string.IsNullOrEmpty(node.FirstChild.Value))
-                    return null;
+                    return new Xchg.ResponseBase() { Code = Errors.ECharCode, Message = Msg.ECharCode };
 
                 strCd.Append(node.FirstChild.Value);
                 node = xmlDoc.SelectSingleNode("//DECLAR/DECLARHEAD/C_DOC_SUB");
                 if (node == null || node.FirstChild == null || string.IsNullOrEmpty(node.FirstChild.Value))
-                    return null;
+                    return new Xchg.ResponseBase() { Code = Errors.ECharCode, Message = Msg.ECharCode };
 
                 strCd.Append(node.FirstChild.Value.PadLeft(3, '0'));
                 node = xmlDoc.SelectSingleNode("//DECLAR/DECLARHEAD/C_DOC_VER");
                 if (node == null || node.FirstChild == null || string.IsNullOrEmpty(node.FirstChild.Value))
-                    return null;
+                    return new Xchg.ResponseBase() { Code = Errors.ECharCode, Message = Msg.ECharCode };
 
                 strCd.Append(node.FirstChild.Value.PadLeft(2, '0'));
             }
@@ -886,7 +885,7 @@ namespace Edi.Models
                                     {
                                         XmlNode nodeText = nodeAns.SelectSingleNode("Text");
                                         if (nodeText != null && nodeText.FirstChild != null)
-                                            res.Message = nodeText.FirstChild.Value;
+                                            doc.Message = nodeText.FirstChild.Value;
                                     }
                                 }
                             }
@@ -986,6 +985,7 @@ namespace Edi.Models
                 if (r != 0)
                 {
                     EdiLogger.LogError(gn, "SignCheckValid: " + UniCryptWrapper.GetErrorStr(r));
+                    outD = buf;
                     break;
                 }
                 buf = outD;
