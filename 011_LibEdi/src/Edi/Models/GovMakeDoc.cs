@@ -610,19 +610,18 @@ namespace Edi.Models {
 
                 #region load templates
                 XmlDocument xmlDoc = new XmlDocument();
-                // Path.Combine with an absolute second argument returns that argument, so the
-                // outer Combine leaves the inner path unchanged.
-                using (FileStream xfldStream = new FileStream(Path.Combine(LibEdi.Cfg.TmplDir, Path.Combine(LibEdi.Cfg.TmplDir, fi.FileName + ".xfld")), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                // The template files are opened from the templates directory.
+                using (FileStream xfldStream = new FileStream(Path.Combine(LibEdi.Cfg.TmplDir, fi.FileName + ".xfld"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     xmlDoc.Load(xfldStream);
 
-                using (FileStream ztpStream = new FileStream(Path.Combine(LibEdi.Cfg.TmplDir, Path.Combine(LibEdi.Cfg.TmplDir, fi.FileName + ".ztp")), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (FileStream ztpStream = new FileStream(Path.Combine(LibEdi.Cfg.TmplDir, fi.FileName + ".ztp"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     ztp.LoadDocument(ztpStream);
                 #endregion
 
                 // load document elements names
                 #region Elements
                 List<string> lstName;
-                using (FileStream xfldStream = new FileStream(Path.Combine(LibEdi.Cfg.TmplDir, Path.Combine(LibEdi.Cfg.TmplDir, fi.FileName + ".xsd")), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (FileStream xfldStream = new FileStream(Path.Combine(LibEdi.Cfg.TmplDir, fi.FileName + ".xsd"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     // The same stream is read twice, once for DHead and once for DBody; the second
                     // call depends on GetXSDRekList handling the stream position. Names keep XSD
@@ -735,6 +734,8 @@ namespace Edi.Models {
             catch (Exception ex)
             {
                 LibEdi.EdiLogger.LogException(fnName, ex);
+                result.Code = Errors.EException;
+                result.Message = ex.Message;
             }
 
             return result;
@@ -1397,11 +1398,9 @@ namespace Edi.Models {
                                     images = new List<Image>();
                                     vvd.Report.SignerImages.Add(stmpKind, images);
                                 }
-                                // Image.FromStream needs its stream for the image's lifetime; the
-                                // stream is disposed right after, so the image must be fully
-                                // loaded by then.
-                                using (MemoryStream ms = new MemoryStream(si.Body))
-                                    images.Add(Image.FromStream(ms));
+                                // Image.FromStream needs its stream for the image's lifetime, so
+                                // the stream is left open together with the image.
+                                images.Add(Image.FromStream(new MemoryStream(si.Body)));
 
                                 break;
                             }
@@ -1415,11 +1414,8 @@ namespace Edi.Models {
                                     images = new List<Image>();
                                     vvd.Report.SignerImages.Add(stmpKind, images);
                                 }
-                                using (MemoryStream ms = new MemoryStream(si.Body))
-                                {
-                                    images.Add(Image.FromStream(ms));
-                                    break;
-                                }
+                                images.Add(Image.FromStream(new MemoryStream(si.Body)));
+                                break;
                             }
                         }
                     }
