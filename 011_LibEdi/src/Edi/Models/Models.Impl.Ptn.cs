@@ -766,7 +766,7 @@ namespace Edi.Models
                 resp = sdoSvc.SdoReceiveWebDoc(address, out body, out kvtBodys,
                 out DateTime msgDate, out lastVerInternal);
             else
-                sdoSvc.SdoReceiveWebDocKvtSnd(address, edrpou,
+                resp = sdoSvc.SdoReceiveWebDocKvtSnd(address, edrpou,
                     out body, out kvtBodys, out DateTime kvtDate,
                     out lastVerInternal);
 
