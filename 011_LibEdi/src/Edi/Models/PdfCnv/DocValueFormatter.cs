@@ -369,7 +369,7 @@ namespace Edi.Models.PdfCnv {
               var sepIdx = strVal.IndexOf('.');
               if ( sepIdx < 0 ) {
                 strVal += ".";
-                sepIdx = strVal.Length;
+                sepIdx = strVal.Length - 1;
               }
 
               if (minimumShowingDigits == 0)
@@ -545,7 +545,7 @@ namespace Edi.Models.PdfCnv {
 
     /// <summary>
     /// Inserts sep every three digits from the right in the integer part, e.g. "1234567.89" with '
-    /// ' gives "1 234 567.89". A leading '-' is counted as a digit.
+    /// ' gives "1 234 567.89". A leading '-' is not counted as a digit.
     /// </summary>
     public string GetNumWithSeparator(string s, char sep) {
       string value = string.Empty;
@@ -561,7 +561,7 @@ namespace Edi.Models.PdfCnv {
       }
       int cnt = 0;
       if (res.Length > 3) {
-        for (int k = res.Length - 1; k > 0; k--) {
+        for (int k = res.Length - 1; k > (res[0] == '-' ? 1 : 0); k--) {
           cnt++;
           if (cnt == 3) {
             res.Insert(k, sep);
