@@ -43,6 +43,7 @@ namespace Edi.Models.PdfCnv
 			// A standalone provider is its own main provider, so the editing-row filter reads this
 			// instance's _EditingRow.
 			_MainProvider = this;
+			_EditingRow = -1;
 			this.InitializeTempStorage();
 		}
 
@@ -270,7 +271,7 @@ namespace Edi.Models.PdfCnv
 							int tabNum = string.IsNullOrEmpty(field.Table) || field.Table == "MAIN" ? 0 : Convert.ToInt16(field.Table.Substring(3));
 							// Changes in table rows are reported against the row being edited, and
 							// main-table changes against row 0.
-							this.FieldChanged(field.Field, propertyInfo.TabNum, tabNum > 0 ? this.RowIndex : 0);
+							this.FieldChanged(field.Field, tabNum, tabNum > 0 ? this.RowIndex : 0);
 						}
 					}
 				}
