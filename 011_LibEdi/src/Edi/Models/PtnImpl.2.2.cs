@@ -583,11 +583,18 @@ namespace Edi.Models
             if (AttachmentBody != null)
             {
                 foreach (var body in AttachmentBody)
+                {
+                    var attHeader = new Dictionary<string, string>() {{"FILENAME", body.FileName}};
+                    if (body.GroupId != null)
+                        attHeader.Add("BATCH", body.GroupId.Value.ToString());
+                    if (body.Type != null)
+                        attHeader.Add("APTYPE", body.Type.Value.ToString());
                     parts.Add(new EdiMessageItem
                               {
                                   ItemType = EdiMsgItemType.DOC_ATTACHMENT, Body = body.Body,
-                                  Header = new Dictionary<string, string>() {{"FILENAME", body.FileName}}
+                                  Header = attHeader
                               });
+                }
             }
 
             byte[] block;
