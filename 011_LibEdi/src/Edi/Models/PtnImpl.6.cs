@@ -747,6 +747,8 @@ namespace Edi.Models
                 doc.Route = new List<RtfDocRouteRecord>(rows.Length);
                 foreach (var row in rows)
                 {
+                    if (row == null)
+                        continue;
                     var rect = new RtfDocRouteRecord();
                     string val;
                     if (row.TryGetValue("DOCROUTE_EDRPOU", out val))
