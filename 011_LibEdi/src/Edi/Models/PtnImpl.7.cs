@@ -382,6 +382,7 @@ namespace Edi.Models
             catch (Exception ex)
             {
                 EdiLogger.LogError("Convert attachment to PDF: " + ex.Message);
+                return null;
             }
             return outAttachment;
         }
@@ -519,9 +520,11 @@ namespace Edi.Models
             using (PdfGraphics graphics = processor.CreateGraphics())
             {
                 SizeF pageSize = PrepareGraphics(firstPage, graphics);
-                // FillSignImage returns null when no image matches a signer, which this method
-                // does not check for.
+                // FillSignImage returns null when no image matches a signer, and then no strip
+                // is drawn.
                 System.Drawing.Image signImage = FillSignImage(signers, signImages);
+                if (signImage == null)
+                    return;
                 // A 20-point margin is kept on each side; wider strips are scaled down keeping
                 // their aspect ratio, for example 800x100 on a 595-wide page becomes 555x69.375.
                 float imMaxWidth = pageSize.Width - 40;
