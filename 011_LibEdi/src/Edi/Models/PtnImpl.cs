@@ -566,6 +566,7 @@ namespace Edi.Models
                     ret.Message = ptnSignExResp.Message;
                     return ret;
                 }
+                byte[] govSignedBody = null;
                 if (req.GovBody?.Length > 0)
                 {
                     GovSignExReq govSignExReq = new GovSignExReq()
@@ -589,8 +590,8 @@ namespace Edi.Models
                         ret.Message = resp1.Message;
                         return ret;
                     }
-                    // The state body signed by GovImpl replaces the empty body left by SignEx.
-                    ptnSignExResp.Body = resp1.Body;
+                    // The state body signed by GovImpl is kept apart from the body signed by SignEx.
+                    govSignedBody = resp1.Body;
                 }
                 if (req.AttachmentBody?.Count > 0)
                 {
@@ -629,9 +630,9 @@ namespace Edi.Models
                 {
                     sendReq.OtherBody = ptnSignExResp.Body;
                 }
-                else if (req.GovBody?.Length > 0)
+                if (req.GovBody?.Length > 0)
                 {
-                    sendReq.GovBody = ptnSignExResp.Body;
+                    sendReq.GovBody = govSignedBody;
                 }
                 sendReq.ImageBody = ptnSignExResp.ImageBody;
                 sendReq.AttachmentBody = req.AttachmentBody;
