@@ -633,7 +633,7 @@ namespace Edi.Models
 
             if (req.Name?.StartsWith(@"TMPL\") ?? false)
             {
-                fn = Path.Combine(Cfg.TmplDir, req.Name.Substring(@"TMPL\".Length));
+                fn = Path.Combine(Cfg.TmplDir, Path.GetFileName(req.Name.Substring(@"TMPL\".Length)));
             }
             else if (req.Name?.StartsWith(@"CERT\") ?? false)
             {
@@ -724,7 +724,7 @@ namespace Edi.Models
         public static GetRootCertResp GetRootCert(MeCallCtx mc, GetRootCertReq req)
         {
             var rv = new GetRootCertResp();
-            string fn = Path.Combine(Cfg.CrtRoot, req.FileName);
+            string fn = Path.Combine(Cfg.CrtRoot, Path.GetFileName(req.FileName));
             if (File.Exists(fn))
                 rv.Body = File.ReadAllBytes(fn);
             return rv;
