@@ -589,6 +589,7 @@ namespace Edi.Models.Xchg
         // 8.
         if (result == 8 || result == 1 || (tkiResp.UseNamedKeys && result != 0))
         { throw new ExceptionErrCase(EdiError.Errors.ECryptBadPassword); }
+        if (result != 0) { throw new ExceptionErrCase(EdiError.Errors.ECryptSkNotMatch); }
       }
       catch (ExceptionErrCase ex) { iRetCode = (int)ex.Code; }
       catch (Exception ex) { iRetCode = (int)EdiError.Errors.EUnhandledException; }
