@@ -116,7 +116,7 @@ namespace Edi.Models
         /// <summary>
         /// Every section is typed as a string in table 0, and every line that is not a header goes
         /// through field parsing. Lines before the first header throw, because the empty name has
-        /// no section. The body of the last section is never assigned.
+        /// no section.
         /// </summary>
         public virtual void LoadTemplateFssDocument( Stream ini_file )
         {
@@ -159,6 +159,8 @@ namespace Edi.Models
                 }
 
             }
+            if ( prevSectionName != string.Empty )
+                sectionItemsDic[ prevSectionName ].SectionBody = SectionBody;
             sr.Close();
 
 
@@ -291,9 +293,9 @@ namespace Edi.Models
                 string key = result.Substring( 0, EPosition ).Trim().ToUpper();
                 string value = result.Remove( 0, EPosition + 1 ).Trim().ToUpper();
                 // With CONST after the start of the value, only the text before the first comma is
-                // kept, with spaces removed: "A, CONST 1" becomes "A". With no comma, Substring
-                // throws.
-                if ( value.IndexOf( "CONST" ) > 1 )
+                // kept, with spaces removed: "A, CONST 1" becomes "A". With no comma, the value
+                // is kept as is.
+                if ( value.IndexOf( "CONST" ) > 1 && value.IndexOf( "," ) != -1 )
                 {
                     value = value.Replace( " ", "" );
                     value = value.Substring( 0, value.IndexOf( "," ) ).Trim().ToUpper();
