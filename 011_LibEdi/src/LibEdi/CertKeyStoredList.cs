@@ -49,10 +49,10 @@ public class CertKeyStoredList
                     }
                 }
             }
-            // Returning here leaves the file unwritten for the whole batch, so one EDRPOU without
-            // keys keeps the previous stored list in place.
+            // An EDRPOU without keys is skipped, so the rest of the batch is still fetched and
+            // stored, matching how StoredSertKeyListChanged builds its list.
             if (data.CertKeysResp == null)
-                return;
+                continue;
             ret.CertKeysArray.AddRange(data.CertKeysResp.CertKeysArray);
         }
         // Only the presence of the key and password survives as IsKeyOK/IsPwdOK; the secrets
