@@ -93,7 +93,11 @@ namespace LibEdi
             lock (_Messages)
             {
                 _Messages.Add(s.ToString());
-                _LogEvent.Set();
+                var ev = _LogEvent;
+                if (ev != null)
+                {
+                    ev.Set();
+                }
             }
         }
 
@@ -267,7 +271,7 @@ namespace LibEdi
                 {
                     // The name ends in yyyy-MM-dd.txt, whose last 14 characters sort by date; the
                     // oldest files beyond MaxFiles are deleted.
-                    var fl = Directory.GetFiles(LogDir, "*????-??-??.txt");
+                    var fl = Directory.GetFiles(LogDir, (LogPrefix ?? string.Empty) + "????-??-??.txt");
                     if (fl != null)
                     {
                         if (fl.Length > MaxFiles)
