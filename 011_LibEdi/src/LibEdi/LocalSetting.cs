@@ -8,10 +8,10 @@ namespace LibEdi
     {
         /// <summary>
         /// Stored next to the entry executable, not AppData. Assembly.GetEntryAssembly() is null
-        /// when hosted from unmanaged code, and then type initialisation fails.
+        /// when hosted from unmanaged code, and then the file sits next to this library.
         /// </summary>
         private static string _FileName =
-            Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "CertKeysSettings.json");
+            Path.Combine(Path.GetDirectoryName((Assembly.GetEntryAssembly() ?? typeof(LocalSetting).Assembly).Location), "CertKeysSettings.json");
 
         public string CertDir { get; set; }
 
