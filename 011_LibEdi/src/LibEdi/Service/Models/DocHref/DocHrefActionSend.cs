@@ -45,8 +45,8 @@ namespace LibEdi.Service.Models.DocHref
 			// The signer's state, EDRPOU and firm name are written on <data> itself, and
 			// InternalFromXml reads them back from there. The <signer> element is left empty.
 			data.SetAttribute("signState", ((int)Signer.SignState).ToString());
-			data.SetAttribute("edrpou", Edrpou);
-			data.SetAttribute("firmName", FirmName);
+			data.SetAttribute("edrpou", Signer.Edrpou ?? Edrpou);
+			data.SetAttribute("firmName", Signer.FirmName ?? FirmName);
 
 			data.AppendChild(signer);
 			
