@@ -172,7 +172,7 @@ namespace LibEdi.Service.Models.ETtn
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
             // Получаем значение из JsonReader
-            string s = reader.Value?.ToString();
+            string s = reader.Value is DateTime dt ? dt.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : reader.Value?.ToString();
 
             // Only exact yyyy-MM-dd text is accepted; other text becomes null, or MinValue for
             // DateTime.
