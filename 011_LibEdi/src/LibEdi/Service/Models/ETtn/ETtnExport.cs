@@ -28,7 +28,18 @@ namespace LibEdi.Service.Models.ETtn
             if (req.Body is null || !req.Body.Any())
                 return InitialExport(req);
 
-            var stage = GetCurrentStage(req.Body);
+            ETtnRouteKind stage;
+            try
+            {
+                stage = GetCurrentStage(req.Body);
+            }
+            catch (XmlException e)
+            {
+                resp.Code = Errors.EException;
+                resp.Message = Msg.MsgTtnParsingErr + e.Message;
+
+                return resp;
+            }
             // Unknown covers both the fully unloaded state and any unrecognised STATE; either way
             // the incoming bytes are returned unchanged.
             if (stage == ETtnRouteKind.Unknown)
