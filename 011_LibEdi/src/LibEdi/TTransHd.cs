@@ -242,7 +242,7 @@ namespace LibEdi
 					{
 						// Only the text before the first '=' is used as the key and the text after
 						// it as the value; lines without '=' are ignored.
-						var kv = str.Split('=');
+						var kv = str.Split(new[] { '=' }, 2);
 
 						if (kv.Length > 1)
 							SafeAdd(kv[0].Trim(), kv[1].Trim());
@@ -257,7 +257,7 @@ namespace LibEdi
 			// Picks up the last line when the header text ends without a control character.
 			if (st_pt < ed_pt)
 			{
-				var tk = enc.GetString(block, st_pt, ed_pt - st_pt).Split('='); 
+				var tk = enc.GetString(block, st_pt, ed_pt - st_pt).Split(new[] { '=' }, 2); 
 				
 				if (tk.Length > 1)
 					SafeAdd(tk[0].Trim(), tk[1].Trim());
