@@ -1694,12 +1694,25 @@ namespace LibEdi
                 {
                     int off = 0;
                     // The reply is read in full to the length set by Content-Length. A missing
-                    // length gives -1, which makes the array allocation throw. If the stream ends
-                    // early, Read returns 0 and the loop never ends.
+                    // length gives -1, and then the stream is read to its end. If the stream ends
+                    // before the stated length, EndOfStreamException is thrown.
+                    if (resp.ContentLength < 0)
+                    {
+                        using (var ms = new MemoryStream())
+                        {
+                            rest.CopyTo(ms);
+                            return ms.ToArray();
+                        }
+                    }
                     byte[] res = new byte[resp.ContentLength];
                     while (off < res.Length)
                     {
-                        off += rest.Read(res, off, res.Length - off);
+                        int n = rest.Read(res, off, res.Length - off);
+                        if (n == 0)
+                        {
+                            throw new EndOfStreamException();
+                        }
+                        off += n;
                     }
                     return res;
                 }
