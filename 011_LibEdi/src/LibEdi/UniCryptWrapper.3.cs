@@ -879,9 +879,8 @@ namespace LibEdi
 			info = new OcspCertInfo();
 			if (retVal == (int)UniLibDCRes.UCLD_OK)
 			{
-				// Status here comes from the response info, not the per-certificate status used in
-				// OCSP_Get.
-				info.Status = (OcspCertStatus)respInfo.Status;
+				// Status here comes from the per-certificate status, as in OCSP_Get.
+				info.Status = (OcspCertStatus)certStatus.CertStatus;
 				if (certStatus.RevocationDate > new DateTime(1970, 1, 2) && info.Status == OcspCertStatus.Good)
 				{
 					info.Status = OcspCertStatus.Revoked;
