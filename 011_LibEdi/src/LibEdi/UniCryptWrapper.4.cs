@@ -92,7 +92,7 @@ namespace LibEdi
             byte[] sig;
             // Pinned scratch area the same size as the input, handed to the native parser as
             // commonBuffer to hold what it extracts.
-            fixed (byte* preBuf = new byte[pInBuf.Length])
+            fixed (byte* preBuf = new byte[pInBuf.Length], pIn = pInBuf)
             {
                 container.commonBuffer.data = (IntPtr)preBuf;
                 container.commonBuffer.datalen = pInBuf.Length;
@@ -116,13 +116,13 @@ namespace LibEdi
                 }
                 if (result != 0)
                     return result;
+                if (container.signature.datalen == 0 || container.signature.data == IntPtr.Zero)
+                {
+                    return 1;
+                }
+                sig = new byte[container.signature.datalen];
+                Marshal.Copy(container.signature.data, sig, 0, sig.Length);
             }
-            if (container.signature.datalen == 0 || container.signature.data == IntPtr.Zero)
-            {
-                return 1;
-            }
-            sig = new byte[container.signature.datalen];
-            Marshal.Copy(container.signature.data, sig, 0, sig.Length);
             // The timestamp is requested over the raw signature bytes, not over the whole input.
             result = RequestTimestamp(null, sig, userCert, out tsBuf, out pWSAResp, pHost, pPort, (int)pTimeout);
             // добавляем TS к подписи
@@ -302,7 +302,7 @@ namespace LibEdi
                 if (request2 != null && request2.Length != request2Len)
                     Array.Resize(ref request2, request2Len);
                 int strlen = requestInfo1.subjectKeyIdentifier.Length;
-                for (int i = requestInfo1.subjectKeyIdentifier.Length - 1; i >= 0 && requestInfo1.subjectKeyIdentifier[i] != 0; i--)
+                for (int i = requestInfo1.subjectKeyIdentifier.Length - 1; i >= 0 && requestInfo1.subjectKeyIdentifier[i] == 0; i--)
                     strlen--;
                 privateKeyId1 = Encoding.ASCII.GetString(requestInfo1.subjectKeyIdentifier, 0, strlen);
                 if (pRequestInfo2 != IntPtr.Zero)
@@ -312,7 +312,7 @@ namespace LibEdi
                     requestInfo2 = (UAReqInfo)Marshal.PtrToStructure(pRequestInfo2, typeof(UAReqInfo));
                     privateKeyId2 = Encoding.ASCII.GetString(requestInfo2.subjectKeyIdentifier);
                     strlen = requestInfo2.subjectKeyIdentifier.Length;
-                    for (int i = requestInfo2.subjectKeyIdentifier.Length - 1; i >= 0 && requestInfo2.subjectKeyIdentifier[i] != 0; i--)
+                    for (int i = requestInfo2.subjectKeyIdentifier.Length - 1; i >= 0 && requestInfo2.subjectKeyIdentifier[i] == 0; i--)
                         strlen--;
                     privateKeyId2 = Encoding.ASCII.GetString(requestInfo2.subjectKeyIdentifier, 0, strlen);
                 }
@@ -365,14 +365,14 @@ namespace LibEdi
                     ptr += 2;
                     int intParam1 = *(int*)ptr;
                     ptr += 4;
-                    if (intParam1 < 0 || keyLen < 6 + intParam1 + 4)
+                    if (intParam1 < 0 || keyLen - 10 < intParam1)
                     {
                         return (int)CryptErrors.UCL_FILE_REAL_LEN_TOO_SHORT;
                     }
                     ptr += intParam1;
                     int intParam2 = *(int*)ptr;
                     ptr += 4;
-                    if (intParam2 < 0 || keyLen < 6 + intParam1 + 4 + intParam2)
+                    if (intParam2 < 0 || keyLen - 10 - intParam1 < intParam2)
                     {
                         return (int)CryptErrors.UCL_FILE_REAL_LEN_TOO_SHORT;
                     }
@@ -392,14 +392,14 @@ namespace LibEdi
                     ptr += 2;
                     int intParam1 = *(int*)ptr;
                     ptr += 4;
-                    if (intParam1 < 0 || keyLen < 6 + intParam1 + 4)
+                    if (intParam1 < 0 || keyLen - 10 < intParam1)
                     {
                         return (int)CryptErrors.UCL_FILE_REAL_LEN_TOO_SHORT;
                     }
                     ptr += intParam1;
                     int intParam2 = *(int*)ptr;
                     ptr += 4;
-                    if (intParam2 < 0 || keyLen < 6 + intParam1 + 4 + intParam2)
+                    if (intParam2 < 0 || keyLen - 10 - intParam1 < intParam2)
                     {
                         return (int)CryptErrors.UCL_FILE_REAL_LEN_TOO_SHORT;
                     }
