@@ -234,7 +234,16 @@ namespace TelleTor
 			var http = (HttpListener)ar.AsyncState;
 			if (!http.IsListening)
 				return;
-			var ctx = http.EndGetContext(ar);
+			HttpListenerContext ctx;
+			try
+			{
+				ctx = http.EndGetContext(ar);
+			}
+			catch (Exception ex)
+			{
+				EdiLogger.LogException("MeHttpServer.OnAccept", ex);
+				return;
+			}
 			ThreadPool.QueueUserWorkItem((state) =>
 			{
 				try
@@ -299,8 +308,8 @@ namespace TelleTor
 			{
 				try
 				{
-					WriteString(ctx, ex.Message);
 					ctx.Response.StatusCode = 500;
+					WriteString(ctx, ex.Message);
 				}
 				catch { }
 			}
