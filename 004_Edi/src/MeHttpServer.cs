@@ -343,8 +343,8 @@ namespace Edi
             {
                 try
                 {
-                    WriteString(ctx, ex.Message);
                     ctx.Response.StatusCode = 500;
+                    WriteString(ctx, ex.Message);
                 }
                 catch
                 {
