@@ -161,7 +161,16 @@ namespace TelleTor
         {
             var lsnr = (HttpListener)ar.AsyncState;
             if (!lsnr.IsListening) return;
-            var ctx = lsnr.EndGetContext(ar);
+            HttpListenerContext ctx;
+            try
+            {
+                ctx = lsnr.EndGetContext(ar);
+            }
+            catch (Exception ex)
+            {
+                EdiLogger.LogException("MeHttpServer.OnAccept", ex);
+                return;
+            }
             ThreadPool.QueueUserWorkItem((state) =>
             {
                 try
@@ -215,8 +224,8 @@ namespace TelleTor
             {
                 try
                 {
-                    WriteString(ctx, ex.Message);
                     ctx.Response.StatusCode = 500;
+                    WriteString(ctx, ex.Message);
                 }
                 catch
                 {
