@@ -127,6 +127,14 @@ namespace Tests.Service
                 Assert.Equal(Exception, (int)_Svc.Call(route)["Code"]);
         }
 
+        [Fact]
+        public void StoredCertificatesOfACodeWithNoneStoredAreAnEmptyList()
+        {
+            var got = _Svc.Call("/svc/getstoredcert", new { Edrpou = "30000005", Dept = "" });
+            Assert.Equal(OK, (int)got["Code"]);
+            Assert.Empty(got["CertKeyArray"]);
+        }
+
         static bool IsNull(JToken t) => t == null || t.Type == JTokenType.Null;
 
         /// <summary>A self-signed certificate of a taxpayer code (organization identifier UA-code).</summary>
