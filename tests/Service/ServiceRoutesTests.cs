@@ -135,6 +135,18 @@ namespace Tests.Service
             Assert.Empty(got["CertKeyArray"]);
         }
 
+        [Fact]
+        public void ARequestThatCannotBeReadIsAnsweredWithAServerError()
+        {
+            using (var wc = new System.Net.WebClient())
+            {
+                wc.Proxy = null;
+                wc.Headers[System.Net.HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
+                var e = Assert.Throws<System.Net.WebException>(() => wc.UploadString(_Svc.Url("/svc/getstoredcert"), "{\"Edrpou\":"));
+                Assert.Equal(System.Net.HttpStatusCode.InternalServerError, ((System.Net.HttpWebResponse)e.Response).StatusCode);
+            }
+        }
+
         static bool IsNull(JToken t) => t == null || t.Type == JTokenType.Null;
 
         /// <summary>A self-signed certificate of a taxpayer code (organization identifier UA-code).</summary>
