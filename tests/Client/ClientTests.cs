@@ -262,5 +262,38 @@ namespace Tests.Client
             // Answered by the service in this process, from its own folder.
             Assert.Equal(AppDomain.CurrentDomain.BaseDirectory, resp.SvcDir);
         }
+
+        [Fact]
+        public void StartedClientAnswersARequestThatCannotBeReadWithAServerError()
+        {
+            var svc = new ServiceFixture();
+            var status = InNewDomain(s =>
+            {
+                try
+                {
+                    s.Initialize("err");
+                    int port = s.Start(svc.Url(""));
+                    using (var wc = new WebClient())
+                    {
+                        wc.Headers[HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
+                        try
+                        {
+                            wc.UploadString("http://localhost:" + port + "/err/ptn/makexmldoc", "{\"CharCode\":");
+                            return HttpStatusCode.OK;
+                        }
+                        catch (WebException e) when (e.Response is HttpWebResponse r)
+                        {
+                            return r.StatusCode;
+                        }
+                    }
+                }
+                finally
+                {
+                    s.End();
+                    svc.Dispose();
+                }
+            });
+            Assert.Equal(HttpStatusCode.InternalServerError, status);
+        }
     }
 }
