@@ -1818,6 +1818,7 @@ namespace Edi.Models
 					break;
 				case VALRERELBuffType.BUF_EDI_MEDOC_XCHG:
 					IEnumerable<EdiMessageItem> edi_items = null;
+					var xmlItemFound = false;
 					using (var ms = new MemoryStream(curBlock))
 						edi_items = EdiMessage.FromStream(ms);
 					if (edi_items != null && edi_items.Count() > 0)
@@ -1829,10 +1830,13 @@ namespace Edi.Models
 								edi_item.ItemType == EdiMsgItemType.GOV_XML)
 							{
 								curBlock = edi_item.Body;
+								xmlItemFound = true;
 								break;
 							}
 						}
 					}
+					if (!xmlItemFound)
+						loop = false;
 					break;
 				default:
 					loop = false;
@@ -2179,6 +2183,7 @@ namespace Edi.Models
 					break;
 				case VALRERELBuffType.BUF_EDI_MEDOC_XCHG:
 					IEnumerable<EdiMessageItem> edi_items = null;
+					var xmlItemFound = false;
 					using (var ms = new MemoryStream(inBlock))
 						edi_items = EdiMessage.FromStream(ms);
 					if (edi_items != null && edi_items.Count() > 0)
@@ -2190,10 +2195,13 @@ namespace Edi.Models
 								edi_item.ItemType == EdiMsgItemType.GOV_XML)
 							{
 								inBlock = edi_item.Body;
+								xmlItemFound = true;
 								break;
 							}
 						}
 					}
+					if (!xmlItemFound)
+						throw new Exception(Msg.MsgIncomingErrorInvalidBlock + state);
 					break;
 				default:
 					throw new Exception(Msg.MsgIncomingErrorInvalidBlock + state);
