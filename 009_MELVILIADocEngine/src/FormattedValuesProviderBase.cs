@@ -178,8 +178,7 @@ namespace MELVILIA.DocEngine
 
         internal static Bitmap LoadBitmap(byte[] data)
         {
-            using (var ms = new MemoryStream(data))
-                return new Bitmap(ms);
+            return new Bitmap(new MemoryStream(data));
         }
     }
 
