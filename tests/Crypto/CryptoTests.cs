@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using Edi.Models;
 using Edi.Models.Xchg;
 using LibEdi;
@@ -154,6 +156,33 @@ namespace Tests.Crypto
             {
                 Directory.Delete(carrier, true);
             }
+        }
+
+        [Fact]
+        public void PersonsCertificateWithoutEdrpouIsCheckedByName()
+        {
+            var (_, cert) = f.Issue("Петренко Петро", "", "");
+            var doc = "<ZVIT><ORG><CARD><DOCUMENT><ROW NAME=\"VO_NAME\" LINE=\"0\" TAB=\"0\"><VALUE>{0}</VALUE></ROW></DOCUMENT></CARD></ORG></ZVIT>";
+            Assert.Equal(Errors.OK, Edi.Models.Crypto.CheckVoName(cert, Encoding.UTF8.GetBytes(string.Format(doc, "Петренко Петро"))).Code);
+            Assert.Equal(Errors.ESignNoVoCert, Edi.Models.Crypto.CheckVoName(cert, Encoding.UTF8.GetBytes(string.Format(doc, "Іваненко Іван"))).Code);
+        }
+
+        [Fact]
+        public void ExchangeContainerWithoutAnXmlItemEndsTheParse()
+        {
+            byte[] block;
+            using (var ms = new MemoryStream())
+            {
+                EdiMessage.ToStream(ms, new[] { new EdiMessageItem { ItemType = EdiMsgItemType.DOC_ATTACHMENT, Body = Data, Header = new Dictionary<string, string>() } });
+                block = ms.ToArray();
+            }
+
+            var parse = Task.Run(() => Edi.Models.Crypto.ParseBlock(block, null, false));
+            Assert.True(Task.WaitAny(new Task[] { parse }, TimeSpan.FromSeconds(20)) == 0, "ParseBlock did not end");
+            Assert.True(parse.IsFaulted);
+            var check = Task.Run(() => Edi.Models.Crypto.CheckSignsByOcsp(block));
+            Assert.True(Task.WaitAny(new Task[] { check }, TimeSpan.FromSeconds(20)) == 0, "CheckSignsByOcsp did not end");
+            Assert.Equal(Errors.ENoSign, check.Result.Code);
         }
 
         static int IndexOf(byte[] buf, byte[] part)
