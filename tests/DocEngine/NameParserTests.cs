@@ -28,6 +28,8 @@ namespace Tests.DocEngine
         public void GnauFileNameOfAnotherLengthIsRejected()
         {
             Assert.Null(GNAUFileNameParser.Parse(Name.Substring(0, 42)));
+            // Too short for the last two fields, which are then left out.
+            Assert.Null(GNAUFileNameParser.Parse(Name.Substring(0, 35)));
             Assert.Null(GNAUFileNameParser.Parse(Name + "X"));
             Assert.Null(GNAUFileNameParser.Parse(null));
             Assert.Null(GNAUFileNameParser.Parse(".xml"));
