@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text;
 using Edi.Models;
 using Edi.Models.Xchg;
@@ -41,6 +42,18 @@ namespace Tests.DocEngine
             Assert.Equal(Errors.ENoXmlDoc, Parse("<TIN>1</TIN><C_DOC>J12</C_DOC>", "").Code);
             Assert.Equal(Errors.ENoXmlDoc, Parse(Head, "<A ROWNUM=\"2\">x</A>").Code);
             Assert.Equal(Errors.ENoXmlDoc, Parse(Head, "<A ROWNUM=\"0\">x</A>").Code);
+        }
+
+        [Fact]
+        public void FieldsAfterAnEmptyLinkedDocsDeclarationAreListed()
+        {
+            const string xsd = "<xs:schema xmlns:xs=\"http://www.w3.org/2001/XMLSchema\"><xs:element name=\"DECLAR\"><xs:complexType><xs:sequence>"
+                + "<xs:element name=\"DECLARBODY\"><xs:complexType><xs:sequence><xs:element name=\"LINKED_DOCS\" type=\"DGLinkedDocs\"/>"
+                + "<xs:element name=\"T1\"><xs:complexType><xs:sequence><xs:element name=\"T1RXXXXG2\" type=\"xs:string\"/></xs:sequence></xs:complexType></xs:element>"
+                + "<xs:element name=\"HNAME\" type=\"xs:string\"/></xs:sequence></xs:complexType></xs:element>"
+                + "</xs:sequence></xs:complexType></xs:element></xs:schema>";
+            using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(xsd)))
+                Assert.Equal(new[] { "LINKED_DOCS", "T1", "T1RXXXXG2", "HNAME" }, DFSXsd.GetXSDRekList(ms, "DECLARBODY"));
         }
 
         [Fact]
