@@ -160,6 +160,13 @@ namespace Tests.Tax
         }
 
         [Fact]
+        public void DeclarationWithoutItsVersion_IsRefusedByItsCode()
+        {
+            var r = Keyed("/gov/sign", A, new { Body = Enc.GetBytes(Declar.Replace("<C_DOC_VER>5</C_DOC_VER>", "")) });
+            Assert.Equal((int)Errors.ECharCode, (int)r["Code"]);
+        }
+
+        [Fact]
         public void CheckXml_PassesADocumentOfItsFormAndRefusesOthers()
         {
             // A form as the templates folder holds it: fields, layout and schema (with the common types);
