@@ -33,6 +33,21 @@ namespace Tests.DocEngine
         }
 
         [Fact]
+        public void FloatWithTriadsGroupsTheDigitsOfANegativeNumberAfterItsSign()
+        {
+            Assert.Equal("-123 456,00", Formatter().GetFormattedValue(Field(TypeProperty.Float, "triads", "true", "digitseparator", " "), "-123456"));
+            Assert.Equal("-1'234,50", Formatter().GetFormattedValue(Field(TypeProperty.Float, "triads", "true"), "-1234.5"));
+        }
+
+        [Fact]
+        public void FloatWithNoDigitsShownGetsExactlyItsMinimumDigits()
+        {
+            var noDigits = new DocValueFormatter(true, "-", "-", "0");
+            Assert.Equal("5,00", noDigits.GetFormattedValue(Field(TypeProperty.Float, "minDigit", "2"), "5"));
+            Assert.Equal("5", noDigits.GetFormattedValue(Field(TypeProperty.Float, "minDigit", "0"), "5"));
+        }
+
+        [Fact]
         public void FloatOptionsNegativeInParenthesesPointSeparatorAndIntegerPart()
         {
             Assert.Equal("(5,00)", Formatter().GetFormattedValue(Field(TypeProperty.Float, "negfrmt", "true"), "-5"));
