@@ -57,6 +57,16 @@ namespace Tests.DocEngine
         }
 
         [Fact]
+        public void FieldDescriptionWithAConstAndNoCommaIsKeptAsItIs()
+        {
+            var ztp = new ZTPDocument();
+            ztp.LoadDocument(new System.IO.MemoryStream(Encoding.GetEncoding(1251).GetBytes("[HEAD]\r\nR01G1 = A CONST 5\r\nR02G1 = B, CONST 1\r\n")));
+            var fields = ztp.SectionItemsDic["HEAD"].SectionFieldsDic;
+            Assert.Equal("A CONST 5", fields["R01G1"]);
+            Assert.Equal("B", fields["R02G1"]);
+        }
+
+        [Fact]
         public void FormWithoutItsFilesAnswersTheMissingTemplateError()
         {
             PtnPrintResp r = GovMakeDoc.Print("J1201003", new PtnPrintReq(), Encoding.UTF8.GetBytes("<DECLAR/>"), null, null, false, null);
