@@ -159,6 +159,29 @@ namespace Tests.Documents
         }
 
         [Fact]
+        public void RouteRowsNumberedFromOne_ParseIntoTheRoute()
+        {
+            var x = new System.Xml.XmlDocument();
+            x.Load(new MemoryStream(Made()));
+            var document = x.SelectSingleNode("//ZVIT/ORG/CARD/DOCUMENT");
+            foreach (var side in new[] { new[] { "1", DocumentJobsFixture.Owner }, new[] { "2", "87654321" } })
+            {
+                var row = x.CreateElement("ROW");
+                row.SetAttribute("LINE", side[0]);
+                row.SetAttribute("TAB", "9000");
+                row.SetAttribute("NAME", "DOCROUTE_EDRPOU");
+                row.AppendChild(x.CreateElement("VALUE")).InnerText = side[1];
+                document.AppendChild(row);
+            }
+            var ms = new MemoryStream();
+            x.Save(ms);
+            var route = (JArray)Call("/ptn/parsexmldoc", new { Body = ms.ToArray() })["Doc"]["Route"];
+            Assert.Equal(2, route.Count);
+            Assert.Equal(DocumentJobsFixture.Owner, (string)route[0]["Edrpou"]);
+            Assert.Equal("87654321", (string)route[1]["Edrpou"]);
+        }
+
+        [Fact]
         public void AttachmentsArePrintedAndDrawnBesideTheDocument()
         {
             var req = new
