@@ -143,6 +143,28 @@ namespace Tests.Partners
         }
 
         [Fact]
+        public void FreeMessageAttachment_KeepsItsBatchAndType()
+        {
+            var key = JObject.FromObject(new { Cert = f.Keys.Cert1, Key = f.Keys.Key1, Password = CryptoFixture.Password });
+            var r = f.Svc.Call("/ptn/sendfree", new
+            {
+                Edrpou = A,
+                RcvEdrpou = B,
+                OtherBody = Encoding.UTF8.GetBytes("<doc>рахунок</doc>"),
+                AttachmentBody = new[] { new { FileName = "note.txt", Body = Encoding.UTF8.GetBytes("Оплата"), GroupId = 7L, Type = 3L } },
+                Signers = new[] { key },
+                EncryptCert = f.Keys.Cert1,
+                EncryptKey = f.Keys.Key1,
+                EncryptPassword = CryptoFixture.Password,
+            });
+            Assert.True((int)r["Code"] == OK, (string)r["Message"]);
+            var att = Rcv(B).Single(d => (string)d["FileName"] == (string)r["FileName"])["AttachmentBody"].Single();
+            Assert.Equal("note.txt", (string)att["FileName"]);
+            Assert.Equal(7L, (long)att["GroupId"]);
+            Assert.Equal(3L, (long)att["Type"]);
+        }
+
+        [Fact]
         public void Reply_ReachesTheSender()
         {
             var file = Sent();
