@@ -18,7 +18,7 @@ public class CertKeyStoredList
     /// same file.
     /// </summary>
     private static string _fileName = Path.Combine(
-        Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "CertKeyStoredList.json");
+        Path.GetDirectoryName((Assembly.GetEntryAssembly() ?? typeof(CertKeyStoredList).Assembly).Location), "CertKeyStoredList.json");
 
     /// <summary>
     /// Fetches cert-key lists per EDRPOU from the server and saves them with secrets stripped; the
