@@ -206,6 +206,13 @@ namespace Tests.Ettn
         }
 
         [Fact]
+        public void TheReceiptsDateReadsBack()
+        {
+            var payload = Newtonsoft.Json.JsonConvert.DeserializeObject<ETtnCbdSendDocPayloadReq>("{\"internalId\":\"TTN-1\",\"date\":\"2025-03-04T00:00:00\"}");
+            Assert.Equal(new DateTime(2025, 3, 4), payload.Date);
+        }
+
+        [Fact]
         public void ASendBeforeRegisteringIsRefusedByTheRegister()
         {
             var signed = Sign(MakeWaybill("33333333", "TTN-3"), f.Key3, f.Cert3);
