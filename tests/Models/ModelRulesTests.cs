@@ -48,6 +48,16 @@ namespace Tests.Models
         }
 
         [Fact]
+        public void AnEqualsSignInATransportHeaderValueIsReadBack()
+        {
+            var hd = new TTransHd { EDRPOU = "12345678", SUBJECT = "Рахунок: сума = 100 грн" };
+            var read = new TTransHd();
+            Assert.True(read.ParseBlock(hd.MakeBlock(), out _));
+            Assert.Equal("Рахунок: сума = 100 грн", read.SUBJECT);
+            Assert.Equal("12345678", read.EDRPOU);
+        }
+
+        [Fact]
         public void UserSettingsAreLoadedAndSavedBackIntoTheirFile()
         {
             var dir = ProcessRun.NewFolder();
