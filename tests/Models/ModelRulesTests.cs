@@ -58,6 +58,20 @@ namespace Tests.Models
         }
 
         [Fact]
+        public void TheLogKeepsOtherProgramsDatedFilesAndTakesMessagesAfterItStops()
+        {
+            var dir = ProcessRun.NewFolder();
+            File.WriteAllText(Path.Combine(dir, "other2024-01-01.txt"), "");
+            File.WriteAllText(Path.Combine(dir, "edi2024-01-02.txt"), "");
+            var log = new EdiLoggerImpl { LogDir = dir, LogPrefix = "edi", LogLevel = EdiLogLevel.ERROR, MaxFiles = 1 };
+            log.Start();
+            log.LogError("first");
+            log.Stop();
+            Assert.True(File.Exists(Path.Combine(dir, "other2024-01-01.txt")));
+            log.LogError("after stop");
+        }
+
+        [Fact]
         public void UserSettingsAreLoadedAndSavedBackIntoTheirFile()
         {
             var dir = ProcessRun.NewFolder();
