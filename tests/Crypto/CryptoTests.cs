@@ -123,6 +123,22 @@ namespace Tests.Crypto
             Assert.True(Edi.Models.Crypto.IsSertForSign(info) && Edi.Models.Crypto.IsSertForCrypt(info));
         }
 
+        [Fact]
+        public void CertificateRequestNamesBothRequestsByTheKeyOfTheCertificate()
+        {
+            var info = new UAReqInfo { Name = "Петренко Петро", OrganizationName = "ТОВ Тест", EDRPOU = "12345678", DRFO = "1234567890" };
+            Assert.Equal(0, UniCryptWrapper.CreateSimpleCertRequest(9, info, CryptoFixture.Password, out _, out var request, out var keyId1, out _, out var keyId2, true, false));
+            byte[] cert;
+            using (var wc = new WebClient())
+            {
+                wc.Headers[HttpRequestHeader.ContentType] = "application/pkcs10";
+                cert = wc.UploadData(f.Ca.Url, request);
+            }
+            var keyId = Edi.Models.Crypto.GetCertInfo(null, new GetCertInfoReq { Cert = cert }).Info.Value.subjectKeyIdentifier;
+            Assert.Equal(keyId, keyId1);
+            Assert.Equal(keyId, keyId2);
+        }
+
         [Theory]
         [InlineData(CryptoFixture.Password, false, Errors.OK)]
         [InlineData("wrong", false, Errors.ECryptBadPassword)]
