@@ -115,5 +115,26 @@ namespace Tests.Crypto
             Assert.Equal(f.Keys.Cert2, (byte[])cmp["Cert"]);
             Assert.NotEqual(OK, (int)Call("/cs/requestcmp", new { KeyId = "00FF", CmpHost = f.Keys.Ca.CmpUrl, CmpPort = new Uri(f.Keys.Ca.Url).Port })["Result"]);
         }
+
+        [Fact]
+        public void CertificateCheckByOcspGivesTheStatusOfTheCertificate()
+        {
+            // A certificate of another authority is unknown to this one's OCSP server.
+            var other = new CaServer.Server(ProcessRun.FreePort(), Path.Combine(ProcessRun.NewFolder(), "ca"));
+            other.Start();
+            try
+            {
+                var (_, otherCert) = f.Keys.Issue("Сидоренко Сидір", "11111111", "1111111111", other);
+                var url = new Uri(f.Keys.Ca.OcspUrl);
+                Assert.Equal(OK, LibEdi.UniCryptWrapper.OCSP_CheckUnsigned(f.Keys.Cert1, url.Host + url.AbsolutePath, (ushort)url.Port, 10, out var info));
+                Assert.Equal(LibEdi.OcspCertStatus.Good, info.Status);
+                Assert.Equal(OK, LibEdi.UniCryptWrapper.OCSP_CheckUnsigned(otherCert, url.Host + url.AbsolutePath, (ushort)url.Port, 10, out info));
+                Assert.Equal(LibEdi.OcspCertStatus.Unknown, info.Status);
+            }
+            finally
+            {
+                other.Stop();
+            }
+        }
     }
 }
