@@ -60,6 +60,9 @@ namespace TelleTor {
                 fdCfgDir = Path.GetDirectoryName(typeof(FdCfg).Assembly.Location);
             }
             String fName = Path.Combine(fdCfgDir, "EDICLIENT.exe.config");
+            if (!File.Exists(fName)) {
+                fName = Path.Combine(fdCfgDir, "EDICLIENT", "EDICLIENT.exe.config");
+            }
             XmlDocument xd = new XmlDocument();
             xd.Load(fName);
             // <configuration>
@@ -79,9 +82,9 @@ namespace TelleTor {
                 confNode = xd.CreateElement("EdiClient.Properties.Settings");
                 appSetsNode.AppendChild(confNode);
             }
-            SetSettings(confNode, "mainService", _Cfg.MainService);
-            SetSettings(confNode, "localPort", _Cfg.LocalPort.ToString());
-            SetSettings(confNode, "appendUserName", _Cfg.AppendUserName.ToString());
+            SetSettings(confNode, "mainService", MainService);
+            SetSettings(confNode, "localPort", LocalPort.ToString());
+            SetSettings(confNode, "appendUserName", AppendUserName.ToString());
             xd.Save(fName);
 
             XmlNode SetSettings(XmlNode parNode, String name, String value) {
