@@ -91,10 +91,8 @@ namespace TelleTor
                 root = doc.CreateElement("LannoTec.Properties.Settings");
                 appSettings.AppendChild(root);
             }
-            // Writes the cached instance's values, not this instance's; they only match when this
-            // object came from Get.
-            SetSettings(root, "mainService", _Cfg.MainService);
-            SetSettings(root, "localPort", _Cfg.LocalPort.ToString());
+            SetSettings(root, "mainService", MainService);
+            SetSettings(root, "localPort", LocalPort.ToString());
             doc.Save(path);
         }
 
