@@ -1858,9 +1858,8 @@ namespace EdiCfg
                                                     UniCryptWrapper.CheckSKMatchCert(tokId?.ToUADongleId(), crkeybuff,
                                                         frmPwd.Password);
                                                 // Result 8 retries the same item with a new
-                                                // password. Result 6 offers removal. Every other
-                                                // result is taken as success and the certificate is
-                                                // loaded.
+                                                // password. Result 6 offers removal. Result 0 loads
+                                                // the certificate; any other result leaves it unloaded.
                                                 if (chckres == 8)
                                                 {
                                                     MessageBox.Show(
@@ -1899,7 +1898,7 @@ namespace EdiCfg
                                                         pwd = "";
                                                     }
                                                 }
-                                                else
+                                                else if (chckres == 0)
                                                 {
                                                     crkeyitem.Cert = crkeybuff;
                                                     crkeyitem.Password = pwd;
