@@ -1923,9 +1923,9 @@ namespace EdiCfg
                     var req = new SvcStoreCertKeysListReq();
                     req.CertKeysArray = listcrkey;
                     var resp = StoreCertKeys(req);
-                    if (resp.Code != Edi.Models.Errors.Success)
+                    if (resp?.Code != Edi.Models.Errors.Success)
                     {
-                        MessageBox.Show(string.Format(Properties.Resources.CertLoadingErr, resp.Message));
+                        MessageBox.Show(string.Format(Properties.Resources.CertLoadingErr, resp?.Message));
                     }
 
                     // The password is cleared before the next EDRPOU, so each company is asked
