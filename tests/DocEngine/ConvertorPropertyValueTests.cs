@@ -55,6 +55,13 @@ namespace Tests.DocEngine
         }
 
         [Fact]
+        public void TimeWithAOneDigitHourIsReadWhole()
+        {
+            var t = (DateTime)ConvertorPropertyValue.ConvertToPropertyType(P(TypeProperty.typeTime), "9:15", CultureInfo.InvariantCulture);
+            Assert.Equal(DateTime.Today.AddHours(9).AddMinutes(15), t);
+        }
+
+        [Fact]
         public void TypesMapBothWays()
         {
             Assert.Equal(TypeProperty.typeFloat, ConvertorPropertyValue.MapType(typeof(int)));
