@@ -20,6 +20,17 @@ namespace Tests.DocEngine
             Assert.Equal("e", w[6].String);
         }
 
+        [Fact]
+        public void SpacesBeforeABreakAreKeptOnce()
+        {
+            List<Word> w = TextFormatter.SplitContent("a  \nb");
+            Assert.Equal(4, w.Count);
+            Assert.Equal(2, w[1].SpaceCnt);
+            Assert.True(w[2].LineBreak);
+            Assert.Equal(0, w[2].SpaceCnt);
+            Assert.Equal("b", w[3].String);
+        }
+
         static FormattedItem Item(string text, Alignment align)
         {
             var para = new ContentItem();
