@@ -77,6 +77,24 @@ namespace Tests.EdiCfg
         }
 
         [Fact]
+        public void Save_RefusesAnEmptyServerPort_AndChangesNoSetting()
+        {
+            using (var s = new SettingsDir())
+                Ui.Run(() =>
+                {
+                    using (var f = new FormMain())
+                    {
+                        Ui.Call(f, "LoadDefConfig");
+                        C<ComboBox>(f, "cbLogLevel").SelectedIndex = 3;
+                        C<TextBox>(f, "edServerPort").Text = "";
+                        Assert.False((bool)Ui.Call(f, "SaveConfig"));
+                        Assert.Equal(LibEdi.EdiLogLevel.ERROR, LibEdi.Cfg.Log.Level);
+                        Assert.Contains("level=\"ERROR\"", s.Read("config/UserSettings.cfg"));
+                    }
+                });
+        }
+
+        [Fact]
         public void DocumentTypes_AreShownAndSavedToTheServiceConfig()
         {
             using (var s = new SettingsDir("<ECOM><add type=\"ORDERS\" /></ECOM><COMDOC /><MEDOC />"))
