@@ -94,6 +94,22 @@ namespace Tests.EdiCfg
         }
 
         [Fact]
+        public void TokenKeyCheck_WithTheServiceUnreachable_FindsNoKey()
+        {
+            var cert = File.ReadAllBytes(MakeCert(ProcessRun.NewFolder(), "enc.crt", "12345678", true));
+            using (new SettingsDir())
+                Ui.Run(() =>
+                {
+                    using (var f = new FormMain())
+                    {
+                        Ui.Call(f, "LoadDefConfig");
+                        Cfg.Server.Port = (ushort)ProcessRun.FreePort();
+                        Assert.NotEqual(0, (int)Ui.Call(f, "CertTokenMach", new CryptoTokenId(), cert));
+                    }
+                });
+        }
+
+        [Fact]
         public void CertKeysSelect_ListsTheFolderNotYetLoaded_EncryptionCertificatesFirst()
         {
             var dir = ProcessRun.NewFolder();
