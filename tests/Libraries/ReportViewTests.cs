@@ -61,6 +61,8 @@ namespace Tests.Libraries
                     Assert.Equal("New name", doc.GetStringValue("NAME"));
 
                     Assert.Contains("New name", PdfText(view.PrintPagesToPDF(1, 1)));
+                    // A range past the last page gives no document.
+                    Assert.Empty(view.PrintPagesToPDF(2, 2));
                     var bmp = new Bitmap(1, 1);
                     view.ExportPageImage(1, ref bmp);
                     Assert.True(bmp.Height > bmp.Width && bmp.Width > 500);
