@@ -113,6 +113,26 @@ namespace Tests.Client
         }
 
         [Fact]
+        public void SettingsAreSavedToTheConfigInTheClientSubfolder()
+        {
+            string dir = ProcessRun.NewFolder(), file = Path.Combine(dir, "EDICLIENT", "EDICLIENT.exe.config");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, "<configuration><applicationSettings><EdiClient.Properties.Settings /></applicationSettings></configuration>");
+            FdCfg.Reset();
+            try
+            {
+                FdCfg cfg = FdCfg.Get(dir);
+                cfg.LocalPort = 20007;
+                cfg.Save(dir);
+            }
+            finally
+            {
+                FdCfg.Reset();
+            }
+            Assert.Contains("<value>20007</value>", File.ReadAllText(file));
+        }
+
+        [Fact]
         public void UpdateStepWithAnotherLibraryVersionPutsTheServedFilesInPlaceAndRestartsTheClient()
         {
             string baseDir = AppDomain.CurrentDomain.BaseDirectory, cli = ProcessRun.NewFolder();
