@@ -23,7 +23,7 @@ namespace EttnServer
 			var hd = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 			foreach (var line in Encoding.GetEncoding(1251).GetString(block, Mark.Length + 4, len).Split(new[] { '\r', '\n', '\0' }, StringSplitOptions.RemoveEmptyEntries))
 			{
-				var kv = line.Split('=');
+				var kv = line.Split(new[] { '=' }, 2);
 				if (kv.Length > 1)
 					hd[kv[0].Trim()] = kv[1].Trim();
 			}

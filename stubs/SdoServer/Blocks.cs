@@ -49,7 +49,7 @@ namespace SdoServer
 			var hd = new TransHeader();
 			foreach (var line in Enc.GetString(block, start, len).Split(new[] { '\r', '\n', '\0' }, StringSplitOptions.RemoveEmptyEntries))
 			{
-				var kv = line.Split('=');
+				var kv = line.Split(new[] { '=' }, 2);
 				if (kv.Length > 1)
 					hd[kv[0].Trim()] = kv[1].Trim();
 			}
