@@ -377,6 +377,17 @@ namespace EdiCfg
                 return false;
             }
 
+            ushort serverPort;
+            try
+            {
+                serverPort = ushort.Parse(edServerPort.Text);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+                return false;
+            }
+
             switch (cbLogLevel.SelectedIndex)
             {
                 case 0: Cfg.Log.Level = EdiLogLevel.OFF; break;
@@ -399,7 +410,7 @@ namespace EdiCfg
             }
 
             Cfg.Server.Host = edServerHost.Text;
-            Cfg.Server.Port = ushort.Parse(edServerPort.Text);
+            Cfg.Server.Port = serverPort;
             Cfg.Server.Certificate = edServerCertificate.Text;
             Cfg.Server.CertificatePassword = edServerCertificatePass.Text;
 
@@ -934,7 +945,13 @@ namespace EdiCfg
             else if (Page == PageKind.CertKey)
             {
                 List<string> certFileFullNameList = new List<string>();
-                foreach (var edrpou in LoadEdrpouList().EdrpouArray)
+                var edrpouResp = LoadEdrpouList();
+                if (edrpouResp == null)
+                {
+                    MessageBox.Show(Properties.Resources.ServiceUnavailable);
+                    return;
+                }
+                foreach (var edrpou in edrpouResp.EdrpouArray)
                 {
                     foreach (var certKey in LoadCertKeys(edrpou).CertKeysArray)
                     {
@@ -1455,7 +1472,14 @@ namespace EdiCfg
             if (_selectedEdrpou != edrpou)
             {
                 _selectedEdrpou = edrpou;
-                FillGrid(LoadCertKeys(_selectedEdrpou));
+                try
+                {
+                    FillGrid(LoadCertKeys(_selectedEdrpou));
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(ex.Message);
+                }
             }
         }
 
@@ -1834,9 +1858,8 @@ namespace EdiCfg
                                                     UniCryptWrapper.CheckSKMatchCert(tokId?.ToUADongleId(), crkeybuff,
                                                         frmPwd.Password);
                                                 // Result 8 retries the same item with a new
-                                                // password. Result 6 offers removal. Every other
-                                                // result is taken as success and the certificate is
-                                                // loaded.
+                                                // password. Result 6 offers removal. Result 0 loads
+                                                // the certificate; any other result leaves it unloaded.
                                                 if (chckres == 8)
                                                 {
                                                     MessageBox.Show(
@@ -1875,7 +1898,7 @@ namespace EdiCfg
                                                         pwd = "";
                                                     }
                                                 }
-                                                else
+                                                else if (chckres == 0)
                                                 {
                                                     crkeyitem.Cert = crkeybuff;
                                                     crkeyitem.Password = pwd;
@@ -1900,9 +1923,9 @@ namespace EdiCfg
                     var req = new SvcStoreCertKeysListReq();
                     req.CertKeysArray = listcrkey;
                     var resp = StoreCertKeys(req);
-                    if (resp.Code != Edi.Models.Errors.Success)
+                    if (resp?.Code != Edi.Models.Errors.Success)
                     {
-                        MessageBox.Show(string.Format(Properties.Resources.CertLoadingErr, resp.Message));
+                        MessageBox.Show(string.Format(Properties.Resources.CertLoadingErr, resp?.Message));
                     }
 
                     // The password is cleared before the next EDRPOU, so each company is asked
@@ -1986,6 +2009,8 @@ namespace EdiCfg
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message + ": " + response?.Message);
+                if (res == 0)
+                    res = -1;
             }
             finally
             {

@@ -113,6 +113,26 @@ namespace Tests.Client
         }
 
         [Fact]
+        public void SettingsAreSavedToTheConfigInTheClientSubfolder()
+        {
+            string dir = ProcessRun.NewFolder(), file = Path.Combine(dir, "EDICLIENT", "EDICLIENT.exe.config");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, "<configuration><applicationSettings><EdiClient.Properties.Settings /></applicationSettings></configuration>");
+            FdCfg.Reset();
+            try
+            {
+                FdCfg cfg = FdCfg.Get(dir);
+                cfg.LocalPort = 20007;
+                cfg.Save(dir);
+            }
+            finally
+            {
+                FdCfg.Reset();
+            }
+            Assert.Contains("<value>20007</value>", File.ReadAllText(file));
+        }
+
+        [Fact]
         public void UpdateStepWithAnotherLibraryVersionPutsTheServedFilesInPlaceAndRestartsTheClient()
         {
             string baseDir = AppDomain.CurrentDomain.BaseDirectory, cli = ProcessRun.NewFolder();
@@ -261,6 +281,39 @@ namespace Tests.Client
             Assert.Equal(Edi.Models.Errors.OK, resp.Code);
             // Answered by the service in this process, from its own folder.
             Assert.Equal(AppDomain.CurrentDomain.BaseDirectory, resp.SvcDir);
+        }
+
+        [Fact]
+        public void StartedClientAnswersARequestThatCannotBeReadWithAServerError()
+        {
+            var svc = new ServiceFixture();
+            var status = InNewDomain(s =>
+            {
+                try
+                {
+                    s.Initialize("err");
+                    int port = s.Start(svc.Url(""));
+                    using (var wc = new WebClient())
+                    {
+                        wc.Headers[HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
+                        try
+                        {
+                            wc.UploadString("http://localhost:" + port + "/err/ptn/makexmldoc", "{\"CharCode\":");
+                            return HttpStatusCode.OK;
+                        }
+                        catch (WebException e) when (e.Response is HttpWebResponse r)
+                        {
+                            return r.StatusCode;
+                        }
+                    }
+                }
+                finally
+                {
+                    s.End();
+                    svc.Dispose();
+                }
+            });
+            Assert.Equal(HttpStatusCode.InternalServerError, status);
         }
     }
 }

@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using Edi.Models;
 using Edi.Models.Xchg;
 using LibEdi;
@@ -121,6 +123,22 @@ namespace Tests.Crypto
             Assert.True(Edi.Models.Crypto.IsSertForSign(info) && Edi.Models.Crypto.IsSertForCrypt(info));
         }
 
+        [Fact]
+        public void CertificateRequestNamesBothRequestsByTheKeyOfTheCertificate()
+        {
+            var info = new UAReqInfo { Name = "Петренко Петро", OrganizationName = "ТОВ Тест", EDRPOU = "12345678", DRFO = "1234567890" };
+            Assert.Equal(0, UniCryptWrapper.CreateSimpleCertRequest(9, info, CryptoFixture.Password, out _, out var request, out var keyId1, out _, out var keyId2, true, false));
+            byte[] cert;
+            using (var wc = new WebClient())
+            {
+                wc.Headers[HttpRequestHeader.ContentType] = "application/pkcs10";
+                cert = wc.UploadData(f.Ca.Url, request);
+            }
+            var keyId = Edi.Models.Crypto.GetCertInfo(null, new GetCertInfoReq { Cert = cert }).Info.Value.subjectKeyIdentifier;
+            Assert.Equal(keyId, keyId1);
+            Assert.Equal(keyId, keyId2);
+        }
+
         [Theory]
         [InlineData(CryptoFixture.Password, false, Errors.OK)]
         [InlineData("wrong", false, Errors.ECryptBadPassword)]
@@ -154,6 +172,33 @@ namespace Tests.Crypto
             {
                 Directory.Delete(carrier, true);
             }
+        }
+
+        [Fact]
+        public void PersonsCertificateWithoutEdrpouIsCheckedByName()
+        {
+            var (_, cert) = f.Issue("Петренко Петро", "", "");
+            var doc = "<ZVIT><ORG><CARD><DOCUMENT><ROW NAME=\"VO_NAME\" LINE=\"0\" TAB=\"0\"><VALUE>{0}</VALUE></ROW></DOCUMENT></CARD></ORG></ZVIT>";
+            Assert.Equal(Errors.OK, Edi.Models.Crypto.CheckVoName(cert, Encoding.UTF8.GetBytes(string.Format(doc, "Петренко Петро"))).Code);
+            Assert.Equal(Errors.ESignNoVoCert, Edi.Models.Crypto.CheckVoName(cert, Encoding.UTF8.GetBytes(string.Format(doc, "Іваненко Іван"))).Code);
+        }
+
+        [Fact]
+        public void ExchangeContainerWithoutAnXmlItemEndsTheParse()
+        {
+            byte[] block;
+            using (var ms = new MemoryStream())
+            {
+                EdiMessage.ToStream(ms, new[] { new EdiMessageItem { ItemType = EdiMsgItemType.DOC_ATTACHMENT, Body = Data, Header = new Dictionary<string, string>() } });
+                block = ms.ToArray();
+            }
+
+            var parse = Task.Run(() => Edi.Models.Crypto.ParseBlock(block, null, false));
+            Assert.True(Task.WaitAny(new Task[] { parse }, TimeSpan.FromSeconds(20)) == 0, "ParseBlock did not end");
+            Assert.True(parse.IsFaulted);
+            var check = Task.Run(() => Edi.Models.Crypto.CheckSignsByOcsp(block));
+            Assert.True(Task.WaitAny(new Task[] { check }, TimeSpan.FromSeconds(20)) == 0, "CheckSignsByOcsp did not end");
+            Assert.Equal(Errors.ENoSign, check.Result.Code);
         }
 
         static int IndexOf(byte[] buf, byte[] part)

@@ -127,6 +127,26 @@ namespace Tests.Service
                 Assert.Equal(Exception, (int)_Svc.Call(route)["Code"]);
         }
 
+        [Fact]
+        public void StoredCertificatesOfACodeWithNoneStoredAreAnEmptyList()
+        {
+            var got = _Svc.Call("/svc/getstoredcert", new { Edrpou = "30000005", Dept = "" });
+            Assert.Equal(OK, (int)got["Code"]);
+            Assert.Empty(got["CertKeyArray"]);
+        }
+
+        [Fact]
+        public void ARequestThatCannotBeReadIsAnsweredWithAServerError()
+        {
+            using (var wc = new System.Net.WebClient())
+            {
+                wc.Proxy = null;
+                wc.Headers[System.Net.HttpRequestHeader.ContentType] = "application/json; charset=utf-8";
+                var e = Assert.Throws<System.Net.WebException>(() => wc.UploadString(_Svc.Url("/svc/getstoredcert"), "{\"Edrpou\":"));
+                Assert.Equal(System.Net.HttpStatusCode.InternalServerError, ((System.Net.HttpWebResponse)e.Response).StatusCode);
+            }
+        }
+
         static bool IsNull(JToken t) => t == null || t.Type == JTokenType.Null;
 
         /// <summary>A self-signed certificate of a taxpayer code (organization identifier UA-code).</summary>

@@ -18,7 +18,7 @@ public class CertKeyStoredList
     /// same file.
     /// </summary>
     private static string _fileName = Path.Combine(
-        Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "CertKeyStoredList.json");
+        Path.GetDirectoryName((Assembly.GetEntryAssembly() ?? typeof(CertKeyStoredList).Assembly).Location), "CertKeyStoredList.json");
 
     /// <summary>
     /// Fetches cert-key lists per EDRPOU from the server and saves them with secrets stripped; the
@@ -49,10 +49,10 @@ public class CertKeyStoredList
                     }
                 }
             }
-            // Returning here leaves the file unwritten for the whole batch, so one EDRPOU without
-            // keys keeps the previous stored list in place.
+            // An EDRPOU without keys is skipped, so the rest of the batch is still fetched and
+            // stored, matching how StoredSertKeyListChanged builds its list.
             if (data.CertKeysResp == null)
-                return;
+                continue;
             ret.CertKeysArray.AddRange(data.CertKeysResp.CertKeysArray);
         }
         // Only the presence of the key and password survives as IsKeyOK/IsPwdOK; the secrets
