@@ -591,11 +591,11 @@ namespace Edi
             ResponseBase resp = new ResponseBase();
             try
             {
-                SvcStoreCertKeysListReq certKeyLIsts = this._ProtectedCertKeysLists == null ? new SvcStoreCertKeysListReq() : SvcListCertKeysDoProtect.RestoreFromByteArray(this._ProtectedCertKeysLists);
+                SvcStoreCertKeysListReq certKeyLists = this._ProtectedCertKeysLists == null ? new SvcStoreCertKeysListReq() : SvcListCertKeysDoProtect.RestoreFromByteArray(this._ProtectedCertKeysLists);
                 int qty = 0;
                 foreach (SvcStoreCertKeysItem i in req.CertKeysArray)
                 {
-                    qty += certKeyLIsts.LoadOrUpdate(i);
+                    qty += certKeyLists.LoadOrUpdate(i);
                 }
                 if (qty > 0)
                 {
@@ -609,7 +609,7 @@ namespace Edi
                 {
                     resp.Message = Messages.MsgAllSelectedCertsLoaded;
                 }
-                this._ProtectedCertKeysLists = SvcListCertKeysDoProtect.StoreToByteArray(certKeyLIsts);
+                this._ProtectedCertKeysLists = SvcListCertKeysDoProtect.StoreToByteArray(certKeyLists);
             }
             catch (Exception ex)
             {
@@ -626,8 +626,8 @@ namespace Edi
             resp.CertKeysResp.CertKeysArray = new List<SvcStoreCertKeysItem>();
             try
             {
-                SvcStoreCertKeysListReq certKeyLIsts = this._ProtectedCertKeysLists == null ? new SvcStoreCertKeysListReq() : SvcListCertKeysDoProtect.RestoreFromByteArray(this._ProtectedCertKeysLists);
-                resp.CertKeysResp.CertKeysArray.AddRange(certKeyLIsts.GetEdrpou(req.Edrpou));
+                SvcStoreCertKeysListReq certKeyLists = this._ProtectedCertKeysLists == null ? new SvcStoreCertKeysListReq() : SvcListCertKeysDoProtect.RestoreFromByteArray(this._ProtectedCertKeysLists);
+                resp.CertKeysResp.CertKeysArray.AddRange(certKeyLists.GetEdrpou(req.Edrpou));
 
             }
             catch (Exception ex)
@@ -644,8 +644,8 @@ namespace Edi
             resp.CertKeyArray = new List<StoredCertListItem>();
             try
             {
-                SvcStoreCertKeysListReq certKeyLIsts = this._ProtectedCertKeysLists == null ? new SvcStoreCertKeysListReq() : SvcListCertKeysDoProtect.RestoreFromByteArray(this._ProtectedCertKeysLists);
-                certKeyLIsts.CertKeysArray.Where(x => x.Edrpou == req.Edrpou && (x.Dept ?? "") == (req.Dept ?? "")).Select(x => x.CertKeyList).FirstOrDefault()?.ForEach(x => { resp.CertKeyArray.Add(new StoredCertListItem() { Cert = x.Cert, Token = x.Token }); });
+                SvcStoreCertKeysListReq certKeyLists = this._ProtectedCertKeysLists == null ? new SvcStoreCertKeysListReq() : SvcListCertKeysDoProtect.RestoreFromByteArray(this._ProtectedCertKeysLists);
+                certKeyLists.CertKeysArray.Where(x => x.Edrpou == req.Edrpou && (x.Dept ?? "") == (req.Dept ?? "")).Select(x => x.CertKeyList).FirstOrDefault()?.ForEach(x => { resp.CertKeyArray.Add(new StoredCertListItem() { Cert = x.Cert, Token = x.Token }); });
 
             }
             catch (Exception ex)
@@ -661,8 +661,8 @@ namespace Edi
             SvcGetStoredEdrpousResp resp = new SvcGetStoredEdrpousResp();
             try
             {
-                SvcStoreCertKeysListReq certKeyLIsts = this._ProtectedCertKeysLists == null ? new SvcStoreCertKeysListReq() : SvcListCertKeysDoProtect.RestoreFromByteArray(this._ProtectedCertKeysLists);
-                resp.EdrpouArray = certKeyLIsts.CertKeysArray.Select(x => x.Edrpou).Distinct().ToList();
+                SvcStoreCertKeysListReq certKeyLists = this._ProtectedCertKeysLists == null ? new SvcStoreCertKeysListReq() : SvcListCertKeysDoProtect.RestoreFromByteArray(this._ProtectedCertKeysLists);
+                resp.EdrpouArray = certKeyLists.CertKeysArray.Select(x => x.Edrpou).Distinct().ToList();
 
             }
             catch (Exception ex)
@@ -678,23 +678,23 @@ namespace Edi
             ResponseBase resp = new ResponseBase();
             try
             {
-                SvcStoreCertKeysListReq certKeyLIsts = this._ProtectedCertKeysLists == null ? new SvcStoreCertKeysListReq() : SvcListCertKeysDoProtect.RestoreFromByteArray(this._ProtectedCertKeysLists);
+                SvcStoreCertKeysListReq certKeyLists = this._ProtectedCertKeysLists == null ? new SvcStoreCertKeysListReq() : SvcListCertKeysDoProtect.RestoreFromByteArray(this._ProtectedCertKeysLists);
                 foreach (RemoveCertKeysListItem i in req.RemoveCertKeysArray)
                 {
                     bool isFound = false;
-                    for (int j = 0; j < certKeyLIsts.CertKeysArray.Count; j++)
+                    for (int j = 0; j < certKeyLists.CertKeysArray.Count; j++)
                     {
-                        for (int k = 0; k < certKeyLIsts.CertKeysArray[j].CertKeyList.Count; k++)
+                        for (int k = 0; k < certKeyLists.CertKeysArray[j].CertKeyList.Count; k++)
                         {
-                            if (certKeyLIsts.CertKeysArray[j].Edrpou == i.Edrpou)
+                            if (certKeyLists.CertKeysArray[j].Edrpou == i.Edrpou)
                             {
-                                if ((certKeyLIsts.CertKeysArray[j].Dept ?? "") == (i.Dept ?? "")
-                                    && certKeyLIsts.CertKeysArray[j].CertKeyList[k].CertFileName == i.CertFileName
-                                    && (certKeyLIsts.CertKeysArray[j].CertKeyList[k].KeyFileName ?? "") == (i.KeyFileName ?? ""))
+                                if ((certKeyLists.CertKeysArray[j].Dept ?? "") == (i.Dept ?? "")
+                                    && certKeyLists.CertKeysArray[j].CertKeyList[k].CertFileName == i.CertFileName
+                                    && (certKeyLists.CertKeysArray[j].CertKeyList[k].KeyFileName ?? "") == (i.KeyFileName ?? ""))
                                 {
-                                    if (i.IsForceDelete || certKeyLIsts.CertKeysArray[j].CertKeyList[k].Cert == null || certKeyLIsts.CertKeysArray[j].CertKeyList[k].Key == null || string.IsNullOrEmpty(certKeyLIsts.CertKeysArray[j].CertKeyList[k].Password))
+                                    if (i.IsForceDelete || certKeyLists.CertKeysArray[j].CertKeyList[k].Cert == null || certKeyLists.CertKeysArray[j].CertKeyList[k].Key == null || string.IsNullOrEmpty(certKeyLists.CertKeysArray[j].CertKeyList[k].Password))
                                     {
-                                        certKeyLIsts.CertKeysArray[j].CertKeyList.RemoveAt(k);
+                                        certKeyLists.CertKeysArray[j].CertKeyList.RemoveAt(k);
                                         resp.Message += string.Format(Properties.Messages.MsgDeleted, i.CertFileName);
                                         isFound = true;
                                         break;
@@ -708,14 +708,14 @@ namespace Edi
                         resp.Message += string.Format(Properties.Messages.MsgNotFound, i.CertFileName);
                     }
                 }
-                for (int j = 0; j < certKeyLIsts.CertKeysArray.Count; j++)
+                for (int j = 0; j < certKeyLists.CertKeysArray.Count; j++)
                 {
-                    if (certKeyLIsts.CertKeysArray[j].CertKeyList.Count == 0)
+                    if (certKeyLists.CertKeysArray[j].CertKeyList.Count == 0)
                     {
-                        certKeyLIsts.CertKeysArray.RemoveAt(j--);
+                        certKeyLists.CertKeysArray.RemoveAt(j--);
                     }
                 }
-                this._ProtectedCertKeysLists = SvcListCertKeysDoProtect.StoreToByteArray(certKeyLIsts);
+                this._ProtectedCertKeysLists = SvcListCertKeysDoProtect.StoreToByteArray(certKeyLists);
 
             }
             catch (Exception ex)
@@ -732,8 +732,8 @@ namespace Edi
             certKeyListItem = null;
             try
             {
-                SvcStoreCertKeysListReq certKeyLIsts = this._ProtectedCertKeysLists == null ? new SvcStoreCertKeysListReq() : SvcListCertKeysDoProtect.RestoreFromByteArray(this._ProtectedCertKeysLists);
-                certKeyListItem = certKeyLIsts.GetEdrpouDept(Edrpou, Dept).CertKeyList.ToArray();
+                SvcStoreCertKeysListReq certKeyLists = this._ProtectedCertKeysLists == null ? new SvcStoreCertKeysListReq() : SvcListCertKeysDoProtect.RestoreFromByteArray(this._ProtectedCertKeysLists);
+                certKeyListItem = certKeyLists.GetEdrpouDept(Edrpou, Dept).CertKeyList.ToArray();
                 if (certKeyListItem.Count() > 0)
                 {
                     resp.Code = Errors.OK;
