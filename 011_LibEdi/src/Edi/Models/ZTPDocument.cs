@@ -199,7 +199,7 @@ namespace Edi.Models
                                     // header with no digits there makes int.Parse throw, and a
                                     // header ending at "TABLE" makes Substring throw.
                                     int index = sectionHeader.LastIndexOf( "TABLE" );
-                                    string strTAbNum = string.Empty;
+                                    string strTabNum = string.Empty;
                                     string subNum = sectionHeader.Substring( index + 5 + 1);
                                     for (int i = 0; i < subNum.Length; i++)
                                     {
@@ -209,10 +209,10 @@ namespace Edi.Models
                                         {
                                             break;
                                         }
-                                        strTAbNum += digit.ToString();
+                                        strTabNum += digit.ToString();
                                     }
 
-                                    TabNum = int.Parse( strTAbNum );
+                                    TabNum = int.Parse( strTabNum );
 
                                 }
                                 // Later checks win, so a name holding both NUM and DATE becomes
