@@ -208,7 +208,7 @@ namespace EdiCfg
 
             if (tokensInfoList != null)
             {
-                UADonglesKeyInfo[] keyInfojList = null;
+                UADonglesKeyInfo[] keyInfoList = null;
 
                 // browse all dongles/tokens
                 foreach (var token in tokensInfoList)
@@ -227,13 +227,13 @@ namespace EdiCfg
                     }
                     else
                     {
-                        if (UniCryptWrapper.Dongles_EnumTokenKeys(UADongleId.FromInfo(token), out keyInfojList) == 0)
+                        if (UniCryptWrapper.Dongles_EnumTokenKeys(UADongleId.FromInfo(token), out keyInfoList) == 0)
                         {
 
                             // look through all key pairs in token
-                            if (keyInfojList != null)
+                            if (keyInfoList != null)
                             {
-                                foreach (var keyInfo in keyInfojList)
+                                foreach (var keyInfo in keyInfoList)
                                 {
                                     if (extCertInfo.subjectKeyIdentifier == keyInfo.keyId)
                                     {
