@@ -326,7 +326,7 @@ namespace EdiCfg
                                 throw new FormCertKeysException(Properties.Resources.NoKeysInFolder, FormCertKeysException.ExceptionType.info);
                             }
 
-                            int kayCount = 0;
+                            int keyCount = 0;
                             for (int k = 0; k < fileKeys.Count; k++)
                             {
                                 FileInfo fk = fileKeys[k];
@@ -342,7 +342,7 @@ namespace EdiCfg
                                 }
                                 else if (err == 0)
                                 {
-                                    kayCount++;
+                                    keyCount++;
                                     ShowMessage(string.Format(Properties.Resources.CertMathKey, fi.Name, fk.Name), FormCertKeysException.ExceptionType.info);
 
                                     CertKeyListItemEx listItem = new CertKeyListItemEx();
@@ -358,19 +358,19 @@ namespace EdiCfg
                                 }
                             }
 
-                            if (kayCount == 0)
+                            if (keyCount == 0)
                             {
                                 ShowMessage(string.Format(Properties.Resources.CertKeyNotFound, fi.Name), FormCertKeysException.ExceptionType.info);
                             }
 
                             // More than one matching key means several pairs for the same
                             // certificate go into the request, so the user is warned.
-                            if (kayCount > 1)
+                            if (keyCount > 1)
                             {
                                 ShowMessage(Properties.Resources.PayAttention, FormCertKeysException.ExceptionType.warning);
                             }
 
-                            if (kayCount > 0)
+                            if (keyCount > 0)
                             {
                                 // loaded
                                 loadedItems.Add(lvLoadedCerts.SelectedItems[i]);
