@@ -162,7 +162,7 @@ namespace MELVILIA.Report.Control
         private Panel _DocContainer;
         private Panel _RightInfo;
 
-        private Color _HightlightColor;
+        private Color _HighlightColor;
 
         internal EventHandler _PagePrintedToPDF;
 
@@ -501,11 +501,11 @@ namespace MELVILIA.Report.Control
         {
             get
             {
-                return _HightlightColor;
+                return _HighlightColor;
             }
             set
             {
-                _HightlightColor = value;
+                _HighlightColor = value;
             }
         }
         #endregion
@@ -973,9 +973,9 @@ namespace MELVILIA.Report.Control
                     for (int p = page_start; p <= page_end; p++)
                     {
                         PageView pv = _Pages[p -1];
-                        const int onePxInition = 72;
-                        int pageWidth = (int)Math.Floor(this.Report.Shema.PageSize[p - 1].Width * onePxInition);
-                        int pageHeight = (int)Math.Floor(this.Report.Shema.PageSize[p - 1].Height * onePxInition);
+                        const int onePxInInch = 72;
+                        int pageWidth = (int)Math.Floor(this.Report.Shema.PageSize[p - 1].Width * onePxInInch);
+                        int pageHeight = (int)Math.Floor(this.Report.Shema.PageSize[p - 1].Height * onePxInInch);
 
                         if (doc == null)
                         {
@@ -1621,9 +1621,9 @@ namespace MELVILIA.Report.Control
             }
             // The operation-enabled handlers are copied from the active page so newly created
             // pages get the same subscribers.
-            Delegate[] eventDalegate = null;
+            Delegate[] eventDelegates = null;
             if (this._ActivePage._PageOperationEnabledEvent != null)
-                eventDalegate = this._ActivePage._PageOperationEnabledEvent.GetInvocationList();
+                eventDelegates = this._ActivePage._PageOperationEnabledEvent.GetInvocationList();
             try
             {
                 this._BeginRebuild = true;
@@ -1677,9 +1677,9 @@ namespace MELVILIA.Report.Control
                         
                         _PageTopLocList.Add(pp - 1, _PageTopLocList[pp - 2] + prevPv.Height + PageMargin.Top + PageMargin.Bottom);
 
-                        if (eventDalegate != null)
+                        if (eventDelegates != null)
                         {
-                            foreach (ReportOperationEnabledEventHandler ped in eventDalegate)
+                            foreach (ReportOperationEnabledEventHandler ped in eventDelegates)
                                 pv2._PageOperationEnabledEvent += ped;
                         }
                         pv2.SendToBack();
@@ -2277,7 +2277,7 @@ namespace MELVILIA.Report.Control
         #endregion
 
         #region Focus to control
-        internal void ScrollForControll(int page, Rectangle ctrl_loc_param)
+        internal void ScrollForControl(int page, Rectangle ctrl_loc_param)
         {
             int v_scroll = this.vScrollBar.Value;
             int h_scroll = this.hScrollBar.Value;
@@ -2622,7 +2622,7 @@ namespace MELVILIA.Report.Control
 
         internal bool ShowToolTip(ReportDBCell dbcell, ReportDataRow row
             , float sx, float sy, MELVILIA.Report.Document.ErorrInfo err
-            , Point pageLocation, Size pageClienSize)
+            , Point pageLocation, Size pageClientSize)
         {
             this.InitToolTip(err == null);
             MELVILIA.Report.Info.FieldInfo fld_info
@@ -2661,7 +2661,7 @@ namespace MELVILIA.Report.Control
                     , (int)(Math.Ceiling((row.Y + row.Height) / sy)) + pageLocation.Y + 4);
             // Width is limited to the space from the label to the page's right edge, and height
             // follows from word-wrapped text measured at that width.
-            int m_width = pageClienSize.Width - this.lToolTipLabel.Location.X + pageLocation.X;
+            int m_width = pageClientSize.Width - this.lToolTipLabel.Location.X + pageLocation.X;
             Size textDrawSize = new Size(m_width - this.lToolTipLabel.Padding.Left - this.lToolTipLabel.Padding.Right
                 , int.MaxValue);
             textDrawSize = TextRenderer.MeasureText(this.lToolTipLabel.Text, this.lToolTipLabel.Font, textDrawSize
