@@ -417,12 +417,12 @@ namespace MELVILIA.Report
         public void BuildReport()
         {
             changedPageList = new List<int>();
-            BuidFragmentGrpIndexes();
+            BuildFragmentGrpIndexes();
             BuildFirst(false);
             RecalcTextCellsFont();
         }
         // 2.1.59 определяем порядковый номер группы для блока строк
-        private void BuidFragmentGrpIndexes()
+        private void BuildFragmentGrpIndexes()
         {
             if (Shema.Rows.Count == 0) return;
             FragRowType prevType = Shema.Rows[0].FragmentType;
@@ -727,7 +727,7 @@ namespace MELVILIA.Report
             // Для каждой строки
             for (int i = 0; i < prLst; i++)
             {
-                float calckHeight = 0;
+                float calcHeight = 0;
                 ReportDataRow rdr = prListDataRow[i];
                 rdr.PageRow = pageRow;
                 rdr.Y = yPos;
@@ -828,7 +828,7 @@ namespace MELVILIA.Report
                                         {
                                             tmpHeight = Shema.PageSize[newPage - 1].Height / 4f * 3f;
                                         }
-                                        calckHeight = Math.Max(calckHeight, tmpHeight);
+                                        calcHeight = Math.Max(calcHeight, tmpHeight);
                                     }
                                 }
                             }
@@ -838,7 +838,7 @@ namespace MELVILIA.Report
 
                 // Fixed-height rows ignore the measured text. Other rows only ever grow past their
                 // template height, never shrink below it.
-                rdr.Height = rdr.RowTemplate.FixedHeight ? rdr.RowTemplate.Height : Math.Max(rdr.RowTemplate.Height, calckHeight);
+                rdr.Height = rdr.RowTemplate.FixedHeight ? rdr.RowTemplate.Height : Math.Max(rdr.RowTemplate.Height, calcHeight);
                 yPos += rdr.Height;
                 
                 pageRow++; // переход на следующую строку
