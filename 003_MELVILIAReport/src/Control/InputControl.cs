@@ -460,21 +460,21 @@ namespace MELVILIA.Report.Control
                 if (lastchar == '\r' || lastchar == '\n')
                     lnCount++;
             }
-            Size recomendSize = new Size(this.Size.Width, ((edit.Font.Height) * (lnCount + 1)) + ((edit.PreferredHeight - edit.Font.Height) * (lnCount + 1)));
+            Size recommendedSize = new Size(this.Size.Width, ((edit.Font.Height) * (lnCount + 1)) + ((edit.PreferredHeight - edit.Font.Height) * (lnCount + 1)));
 
             // The control only resizes above _MinCntrlHeight, the height it had when focus
             // arrived.
-            if (recomendSize.Height != this.Size.Height && recomendSize.Height > MinCntrlHeight)
+            if (recommendedSize.Height != this.Size.Height && recommendedSize.Height > MinCntrlHeight)
             {
                 // The button's Y position is kept across the resize and its height follows the new
                 // control height.
                 int btHeight = 0;
                 if (btDic.Visible)
                     btHeight = btDic.Location.Y;
-                this.Size = recomendSize;
+                this.Size = recommendedSize;
                 if (btDic.Visible)
                 {
-                    btDic.Height = recomendSize.Height;
+                    btDic.Height = recommendedSize.Height;
                     btDic.Location = new Point(btDic.Location.X, btHeight);
                 }
                 Refresh();
@@ -1110,15 +1110,15 @@ namespace MELVILIA.Report.Control
 
                         // Same formula as in edit_TextChanged. The control grows to fit the
                         // starting text but is not shrunk here.
-                        Size recomendSize = new Size(this.Size.Width, ((edit.Font.Height) * (_BeginEditLines + 1)) + ((edit.PreferredHeight - edit.Font.Height) * (_BeginEditLines + 1)));
+                        Size recommendedSize = new Size(this.Size.Width, ((edit.Font.Height) * (_BeginEditLines + 1)) + ((edit.PreferredHeight - edit.Font.Height) * (_BeginEditLines + 1)));
 
                         _NeedRebuild = false;
 
                         if (this.Size.Height > BeginCntrlHeight + (this.Size.Height / (2 * (_BeginEditLines + 1)))) //Для проверки изменился ли размер контрола
                             _NeedRebuild = true;
 
-                        if (recomendSize.Height > this.Size.Height)
-                            this.Size = recomendSize;
+                        if (recommendedSize.Height > this.Size.Height)
+                            this.Size = recommendedSize;
                     }
                     else
                         edit.Multiline = false;
