@@ -10,7 +10,7 @@ namespace MELVILIA.DocEngine
     /// </summary>
     public class TextFormatter
     {
-        int _Resoltion;
+        int _Resolution;
 
         public List<FormattedItem> Items { get; set; }
 
@@ -19,7 +19,7 @@ namespace MELVILIA.DocEngine
 
         public Graphics Gfx { get; set; }
 
-        public TextFormatter(int resolution) { _Resoltion = resolution; }
+        public TextFormatter(int resolution) { _Resolution = resolution; }
 
         public void Clear() { Items = null; }
 
@@ -93,20 +93,20 @@ namespace MELVILIA.DocEngine
             }
             else
             {
-                for (int temp1 = words.Count, val3 = 0; val3 < temp1; val3++)
+                for (int count = words.Count, i = 0; i < count; i++)
                 {
-                    Word element = words[val3];
+                    Word element = words[i];
 
                     // A trailing space word is excluded from the measured width so right and
                     // center alignment ignore it.
-                    if (element.String != null || val3 < temp1 - 1)
+                    if (element.String != null || i < count - 1)
                     {
                         width += element.Width;
                     }
                 }
 
                 // Right alignment leaves a margin of one 96-dpi unit, e.g. 3 units at 288 dpi.
-                if (st.HorisontalAlignment == Alignment.Right) { start = MaxX - width - _Resoltion / 96f; }
+                if (st.HorisontalAlignment == Alignment.Right) { start = MaxX - width - _Resolution / 96f; }
                 else if (st.HorisontalAlignment == Alignment.Center) { start = (((MaxX - width - start) / 2) + start); }
 
 
@@ -178,7 +178,7 @@ namespace MELVILIA.DocEngine
             this.Format(startX, startY, delegate (string str, Style style)
             {
                 // расчет ширины слова
-                var zFont = style.GetZFont(this.Gfx, this._Resoltion);
+                var zFont = style.GetZFont(this.Gfx, this._Resolution);
                 return new SizeF(zFont.MeasureWord(str), zFont.FontHeight);
             });
         }
@@ -202,7 +202,7 @@ namespace MELVILIA.DocEngine
                 bool isDataField = ((TextItem)formatted.Source).IsDataField;
 
 
-                GraphicsCache.ZFont font = st.GetZFont(Gfx, _Resoltion);
+                GraphicsCache.ZFont font = st.GetZFont(Gfx, _Resolution);
 
                 // Space width is measured once per style as the gap between "X X" and "XX",
                 // avoiding trimmed trailing spaces.
@@ -216,9 +216,9 @@ namespace MELVILIA.DocEngine
                 int wordLen = contents.Count;
                 formatted.MaxCellDescent = 0f;
 
-                for (int temp5 = 0; temp5 < wordLen; temp5++)
+                for (int i = 0; i < wordLen; i++)
                 {
-                    word = contents[temp5];
+                    word = contents[i];
 
                     // считаем ширину
                     float w1;
@@ -257,11 +257,11 @@ namespace MELVILIA.DocEngine
                         Word forNewLine = new Word() { String = word.String.Substring(index) };
 
                         //Вставляем новое слово, чтобы измерить его позже.
-                        contents.Insert(temp5 + 1, forNewLine);
+                        contents.Insert(i + 1, forNewLine);
                         wordLen++;
 
                         forNewLine = new Word() { String = word.String.Substring(0, index) };
-                        contents[temp5] = forNewLine;
+                        contents[i] = forNewLine;
                         word = forNewLine;
                     }
 
@@ -289,7 +289,7 @@ namespace MELVILIA.DocEngine
                         startX = RowLeft;
                         words.Clear();
 
-                        if (temp5 > 0) { formatted.Multiline = true; }
+                        if (i > 0) { formatted.Multiline = true; }
                     }
 
                     words.Add(word);
