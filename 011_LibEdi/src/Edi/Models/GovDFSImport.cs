@@ -133,18 +133,18 @@ namespace Edi.Models
                 var pCsubdocV = requitesValues["C_DOC_SUB"];
                 if (string.IsNullOrEmpty(pCsubdocV))
                     throw new Exception(string.Format(Msg.MsgRequisitesNotFound, "C_DOC_SUB"));
-                var pVartiantV = requitesValues["C_DOC_VER"];
-                if (string.IsNullOrEmpty(pVartiantV))
+                var pVariantV = requitesValues["C_DOC_VER"];
+                if (string.IsNullOrEmpty(pVariantV))
                     throw new Exception(string.Format(Msg.MsgRequisitesNotFound, "C_DOC_VER"));
 
                 // Pads the code parts to fixed widths. For example C_DOC "J01", C_DOC_SUB "1" and
                 // C_DOC_VER "5" become "J01" + "001" + "05" = "J0100105". Longer values are not
                 // cut, so the code length can vary.
-                if (pVartiantV.Length < 2)
-                    pVartiantV = pVartiantV.PadLeft(2, '0');
+                if (pVariantV.Length < 2)
+                    pVariantV = pVariantV.PadLeft(2, '0');
                 if (pCsubdocV.Length < 3)
                     pCsubdocV = pCsubdocV.PadLeft(3, '0');
-                var formCharCode = pCdocV + pCsubdocV + pVartiantV;
+                var formCharCode = pCdocV + pCsubdocV + pVariantV;
 
                 //перевіряємо чи є потрібна форма в списку
                 string template;
@@ -257,16 +257,16 @@ namespace Edi.Models
                 }
 
                 var pPeriodMonthVal = requitesValues["PERIOD_MONTH"];
-                var pPeriodYeartVal = requitesValues["PERIOD_YEAR"];
+                var pPeriodYearVal = requitesValues["PERIOD_YEAR"];
                 var nPeriodMonthVal = 0;
                 var nPeriodYearVal = 0;
                 if (!string.IsNullOrEmpty(pPeriodMonthVal))
                 {
                     int.TryParse(pPeriodMonthVal, out nPeriodMonthVal);
                 }
-                if (!string.IsNullOrEmpty(pPeriodYeartVal))
+                if (!string.IsNullOrEmpty(pPeriodYearVal))
                 {
-                    int.TryParse(pPeriodYeartVal, out nPeriodYearVal);
+                    int.TryParse(pPeriodYearVal, out nPeriodYearVal);
                 }
 
                 // The status value 1, 2 or 3 picks the flags. Any other value, including one that
