@@ -23,7 +23,7 @@ namespace Edi.Models
         /// These fields skip the template lookup and are mapped under their own names. A per-form
         /// copy is built before extra names are added, so this shared list is never changed.
         /// </summary>
-        private static readonly List<string> nonMondatoryFields = new List<string> { "EDR_POK", "DEPT_POK" };
+        private static readonly List<string> nonMandatoryFields = new List<string> { "EDR_POK", "DEPT_POK" };
 
         public class TDocTabItem
         {
@@ -108,32 +108,32 @@ namespace Edi.Models
             {
                 // Every key must be present before PreloadValues runs, because it only overwrites
                 // keys that already exist. Fields missing from the header row stay null.
-                var requitesValues = new Dictionary<string, string>();
-                requitesValues.Add("C_DOC", null);
-                requitesValues.Add("C_DOC_SUB", null);
-                requitesValues.Add("C_DOC_VER", null);
-                requitesValues.Add("PERIOD_MONTH", null);
-                requitesValues.Add("PERIOD_YEAR", null);
-                requitesValues.Add("PERIOD_TYPE", null);
-                requitesValues.Add("C_DOC_TYPE", null);
-                requitesValues.Add("HZ", null);
-                requitesValues.Add("HZN", null);
-                requitesValues.Add("HZU", null);
-                requitesValues.Add("C_DOC_STAN", null);
-                requitesValues.Add("C_REG", null);
-                requitesValues.Add("C_RAJ", null);
-                requitesValues.Add("C_STI_ORIG", null);
-                requitesValues.Add("HKSEL", null);
-                requitesValues.Add("HKBUY", null);
-                PreloadValues(tables, requitesValues);
+                var requisitesValues = new Dictionary<string, string>();
+                requisitesValues.Add("C_DOC", null);
+                requisitesValues.Add("C_DOC_SUB", null);
+                requisitesValues.Add("C_DOC_VER", null);
+                requisitesValues.Add("PERIOD_MONTH", null);
+                requisitesValues.Add("PERIOD_YEAR", null);
+                requisitesValues.Add("PERIOD_TYPE", null);
+                requisitesValues.Add("C_DOC_TYPE", null);
+                requisitesValues.Add("HZ", null);
+                requisitesValues.Add("HZN", null);
+                requisitesValues.Add("HZU", null);
+                requisitesValues.Add("C_DOC_STAN", null);
+                requisitesValues.Add("C_REG", null);
+                requisitesValues.Add("C_RAJ", null);
+                requisitesValues.Add("C_STI_ORIG", null);
+                requisitesValues.Add("HKSEL", null);
+                requisitesValues.Add("HKBUY", null);
+                PreloadValues(tables, requisitesValues);
 
-                var pCdocV = requitesValues["C_DOC"];
+                var pCdocV = requisitesValues["C_DOC"];
                 if (string.IsNullOrEmpty(pCdocV))
                     throw new Exception(string.Format(Msg.MsgRequisitesNotFound, "C_DOC"));
-                var pCsubdocV = requitesValues["C_DOC_SUB"];
+                var pCsubdocV = requisitesValues["C_DOC_SUB"];
                 if (string.IsNullOrEmpty(pCsubdocV))
                     throw new Exception(string.Format(Msg.MsgRequisitesNotFound, "C_DOC_SUB"));
-                var pVariantV = requitesValues["C_DOC_VER"];
+                var pVariantV = requisitesValues["C_DOC_VER"];
                 if (string.IsNullOrEmpty(pVariantV))
                     throw new Exception(string.Format(Msg.MsgRequisitesNotFound, "C_DOC_VER"));
 
@@ -180,7 +180,7 @@ namespace Edi.Models
                     throw new Exception(string.Format(Msg.MsgFldFileMissing, formCharCode));
 
                 //Період звітування CMM
-                var pPeriodMonthV = requitesValues["PERIOD_MONTH"];
+                var pPeriodMonthV = requisitesValues["PERIOD_MONTH"];
                 if (string.IsNullOrEmpty(pPeriodMonthV))
                     throw new Exception(string.Format(Msg.MsgRequisitesNotFound, "PERIOD_MONTH"));
                 var _periodMonth = 0;
@@ -194,7 +194,7 @@ namespace Edi.Models
                     throw new Exception(string.Format(Msg.MsgRequisitesIncorrect, "PERIOD_MONTH", pPeriodMonthV));
                 }
                 //Період звітування YYYY
-                var pPeriodYearV = requitesValues["PERIOD_YEAR"];
+                var pPeriodYearV = requisitesValues["PERIOD_YEAR"];
                 if (string.IsNullOrEmpty(pPeriodYearV))
                     throw new Exception(string.Format(Msg.MsgRequisitesNotFound, "PERIOD_YEAR"));
                 var _periodYear = 0;
@@ -211,7 +211,7 @@ namespace Edi.Models
                     throw new Exception(string.Format(Msg.MsgRequisitesIncorrect, "PERIOD_YEAR", pPeriodYearV));
                 }
                 var _iPeriodYear = int.Parse(pPeriodYearV);
-                var pPeriodTypeV = requitesValues["PERIOD_TYPE"];
+                var pPeriodTypeV = requisitesValues["PERIOD_TYPE"];
                 if (string.IsNullOrEmpty(pPeriodTypeV))
                     throw new Exception(string.Format(Msg.MsgRequisitesNotFound, "PERIOD_TYPE"));
                 // int.Parse throws a FormatException, not the requisite message, when PERIOD_TYPE
@@ -222,9 +222,9 @@ namespace Edi.Models
                 // have already been range-checked above, so this constructor cannot throw.
                 var repPerAsD = new DateTime(_periodYear, _periodMonth, 1);
                 //Тип документа HZ HZN HZU
-                var pnDocKindV = requitesValues["HZ"];
-                var pnDocKindNVal = requitesValues["HZN"];
-                var pnDocKindUVal = requitesValues["HZU"];
+                var pnDocKindV = requisitesValues["HZ"];
+                var pnDocKindNVal = requisitesValues["HZN"];
+                var pnDocKindUVal = requisitesValues["HZU"];
 
                 var nDocTypeReport = -1;
                 var nDocTypeNewReport = -1;
@@ -246,7 +246,7 @@ namespace Edi.Models
 
                 //Статус документа,зазвиайч вказується в шапці
                 var cDocStanV = string.Empty;
-                cDocStanV = requitesValues["C_DOC_STAN"];
+                cDocStanV = requisitesValues["C_DOC_STAN"];
                 var nDocStanV = -1;
                 // Because C_DOC_STAN is compared to string.Empty and not null-checked, a missing
                 // C_DOC_STAN is still passed to TryParse and ends up as 0. That falls into the
@@ -256,8 +256,8 @@ namespace Edi.Models
                     int.TryParse(cDocStanV, out nDocStanV);
                 }
 
-                var pPeriodMonthVal = requitesValues["PERIOD_MONTH"];
-                var pPeriodYearVal = requitesValues["PERIOD_YEAR"];
+                var pPeriodMonthVal = requisitesValues["PERIOD_MONTH"];
+                var pPeriodYearVal = requisitesValues["PERIOD_YEAR"];
                 var nPeriodMonthVal = 0;
                 var nPeriodYearVal = 0;
                 if (!string.IsNullOrEmpty(pPeriodMonthVal))
@@ -294,28 +294,28 @@ namespace Edi.Models
                 var docType_Count = 0;
                 var procErr = string.Empty;
                 var hzCnt = 0;
-                if (!string.IsNullOrEmpty(requitesValues["HZ"]))
+                if (!string.IsNullOrEmpty(requisitesValues["HZ"]))
                 {
                     hzCnt++;
-                    if (requitesValues["HZ"].Trim() == "1")
+                    if (requisitesValues["HZ"].Trim() == "1")
                     {
                         docType = 1; // для основного
                         docType_Count++;
                     }
                 }
-                if (!string.IsNullOrEmpty(requitesValues["HZN"]))
+                if (!string.IsNullOrEmpty(requisitesValues["HZN"]))
                 {
                     hzCnt++;
-                    if (requitesValues["HZN"].Trim() == "1")
+                    if (requisitesValues["HZN"].Trim() == "1")
                     {
                         docType = 2; // для итогового
                         docType_Count++;
                     }
                 }
-                if (!string.IsNullOrEmpty(requitesValues["HZU"]))
+                if (!string.IsNullOrEmpty(requisitesValues["HZU"]))
                 {
                     hzCnt++;
-                    if (requitesValues["HZU"].Trim() == "1")
+                    if (requisitesValues["HZU"].Trim() == "1")
                     {
                         docType = 4; // для уточняющеого
                         docType_Count++;
@@ -360,8 +360,8 @@ namespace Edi.Models
                     throw new Exception(Msg.MsgNotDefinedDocType);
                 }
 
-                var cRegV = requitesValues["C_REG"];
-                var cRajV = requitesValues["C_RAJ"];
+                var cRegV = requisitesValues["C_REG"];
+                var cRajV = requisitesValues["C_RAJ"];
 
                 var repDpaNmRDpa = string.Empty;
 
@@ -383,9 +383,9 @@ namespace Edi.Models
                     repDpaNmRDpa += cRajV;
                 }
 
-                if (!string.IsNullOrEmpty(requitesValues["C_STI_ORIG"]))
+                if (!string.IsNullOrEmpty(requisitesValues["C_STI_ORIG"]))
                 {
-                    ImpRepDPAcd = requitesValues["C_STI_ORIG"];
+                    ImpRepDPAcd = requisitesValues["C_STI_ORIG"];
                     if (ImpRepDPAcd != null) ImpRepDPAcd = ImpRepDPAcd.Trim();
                     else ImpRepDPAcd = string.Empty;
                 }
@@ -404,26 +404,26 @@ namespace Edi.Models
                 var _tableMaxIndex = new Dictionary<int, int>();
                 //поля які не присутні в ХМЛ документі можно не перевіряти
                 //знайдемо комбінації
-                var _cNonMondatoryFields = nonMondatoryFields;
+                var _cNonMandatoryFields = nonMandatoryFields;
                 if (NaklFunction.IsPNForm(formCharCode))
                 {
-                    _cNonMondatoryFields = new List<string>();
-                    _cNonMondatoryFields.AddRange(nonMondatoryFields);
-                    _cNonMondatoryFields.Add("N22");
-                    _cNonMondatoryFields.Add("N23");
-                    _cNonMondatoryFields.Add("N82");
-                    _cNonMondatoryFields.Add("N81");
-                    _cNonMondatoryFields.Add("N8");
+                    _cNonMandatoryFields = new List<string>();
+                    _cNonMandatoryFields.AddRange(nonMandatoryFields);
+                    _cNonMandatoryFields.Add("N22");
+                    _cNonMandatoryFields.Add("N23");
+                    _cNonMandatoryFields.Add("N82");
+                    _cNonMandatoryFields.Add("N81");
+                    _cNonMandatoryFields.Add("N8");
                 }
                 else if (NaklFunction.IsD2Form(formCharCode))
                 {
-                    _cNonMondatoryFields = new List<string>();
-                    _cNonMondatoryFields.AddRange(nonMondatoryFields);
-                    _cNonMondatoryFields.Add("N24");
-                    _cNonMondatoryFields.Add("N25");
-                    _cNonMondatoryFields.Add("N82");
-                    _cNonMondatoryFields.Add("N81");
-                    _cNonMondatoryFields.Add("N8");
+                    _cNonMandatoryFields = new List<string>();
+                    _cNonMandatoryFields.AddRange(nonMandatoryFields);
+                    _cNonMandatoryFields.Add("N24");
+                    _cNonMandatoryFields.Add("N25");
+                    _cNonMandatoryFields.Add("N82");
+                    _cNonMandatoryFields.Add("N81");
+                    _cNonMandatoryFields.Add("N8");
                 }
                 var IsD1orPNform = NaklFunction.IsPNForm(formCharCode) || NaklFunction.IsD2Form(formCharCode);
 
@@ -446,7 +446,7 @@ namespace Edi.Models
                             Type extRkType = null;
                             // Fields that the template does not know are dropped silently. Only
                             // listed non-mandatory fields bypass that check.
-                            if (!_cNonMondatoryFields.Contains(expRkName))
+                            if (!_cNonMandatoryFields.Contains(expRkName))
                             {
                                 if (!_impZtpDoc.FindByExpRekName(expRkName, string.Empty, ref expRkType, ref extRkType, ref aimRekName, ref expRkSize))
                                 {
