@@ -161,7 +161,7 @@ namespace Edi
       var userUrl = UniCryptWrapper.MakeUrl(userId, cmpHost, cmpPort);
       var resCount = 1;
       var decRes = new UARecord[resCount];
-      var decliedCert = 0;
+      var declinedCerts = 0;
       cert = null;
       for (var i = 0; i < resCount; i++)
       {
@@ -174,7 +174,7 @@ namespace Edi
                                                      uaTkLen,
                                                      decRes,
                                                      ref resCount,
-                                                     ref decliedCert,
+                                                     ref declinedCerts,
                                                      userUrl,
                                                      cmpPort,
                                                      10);
