@@ -469,9 +469,9 @@ namespace Edi.Models
             {
                 // The offset is taken from the full name, which includes the directory part when a
                 // path is given.
-                var codeChrst = fileName.Substring(14, 8);
+                var charCode = fileName.Substring(14, 8);
 
-                if (GovCharCodeLst.Contains(codeChrst))
+                if (GovCharCodeLst.Contains(charCode))
                 {
                     hdrKvtDocType = MailHeader.KvtDocType.UnifiedContainerNakl;
                 }
@@ -537,18 +537,18 @@ namespace Edi.Models
                         }
                     }
 
-                    var signesResp = Crypto.MakePtnSign(signReq);
+                    var signResp = Crypto.MakePtnSign(signReq);
 
-                    if (signesResp.Code != Errors.OK)
+                    if (signResp.Code != Errors.OK)
                     {
-                        resp.Code = signesResp.Code;
-                        resp.Message = signesResp.Message;
+                        resp.Code = signResp.Code;
+                        resp.Message = signResp.Message;
 
                         return resp;
                     }
 
-                    req.MedocBody = signesResp.Body;
-                    req.ImageBody = signesResp.ImageBody;
+                    req.MedocBody = signResp.Body;
+                    req.ImageBody = signResp.ImageBody;
 
                     if (req.AttachmentBody != null)
                     {
@@ -558,7 +558,7 @@ namespace Edi.Models
                             // Signed attachments are matched by index, so the signing result keeps
                             // the order and count of the inputs.
                             req.AttachmentBody[i].Body =
-                                signesResp.Attachments[i];
+                                signResp.Attachments[i];
                         }
                     }
 
