@@ -214,7 +214,7 @@ namespace LibEdi
         Array.Resize(ref OutBuf, OutLen);
       if (rc != 0 & logErrors)
       {
-        var strack = new StackTrace();
+        var stackTrace = new StackTrace();
         var msg = new StringBuilder();
         msg.AppendLine("MakeSign:");
         msg.AppendLine("  Error: " + rc.ToString());
@@ -224,7 +224,7 @@ namespace LibEdi
         msg.AppendLine("  KeyTag: " + (keyTag == 0 ? "0" : keyTag.ToString()));
         msg.AppendLine("  CertBuf: " + (CertBuf == null ? "null" : CertBuf.Length.ToString()));
         msg.AppendLine("  StackTrace:");
-        msg.AppendLine(strack.ToString());
+        msg.AppendLine(stackTrace.ToString());
         EdiLogger.LogError("UniCryptWrapper.MakeSign", msg.ToString());
       }
       // Once signing has succeeded, the signature timestamp is applied to the signature at
