@@ -363,21 +363,21 @@ namespace LibEdi
                     if (keyLen < 6) // BZ label
                         return (int)CryptErrors.UCL_FILE_REAL_LEN_TOO_SHORT;
                     ptr += 2;
-                    int intParam1 = *(int*)ptr;
+                    int firstLen = *(int*)ptr;
                     ptr += 4;
-                    if (intParam1 < 0 || keyLen - 10 < intParam1)
+                    if (firstLen < 0 || keyLen - 10 < firstLen)
                     {
                         return (int)CryptErrors.UCL_FILE_REAL_LEN_TOO_SHORT;
                     }
-                    ptr += intParam1;
-                    int intParam2 = *(int*)ptr;
+                    ptr += firstLen;
+                    int keyIdLen = *(int*)ptr;
                     ptr += 4;
-                    if (intParam2 < 0 || keyLen - 10 - intParam1 < intParam2)
+                    if (keyIdLen < 0 || keyLen - 10 - firstLen < keyIdLen)
                     {
                         return (int)CryptErrors.UCL_FILE_REAL_LEN_TOO_SHORT;
                     }
                     // The id is capped at 255 bytes even when the stored length is larger.
-                    keyId = new byte[Math.Min(intParam2, 255)];
+                    keyId = new byte[Math.Min(keyIdLen, 255)];
                     Marshal.Copy((IntPtr)ptr, keyId, 0, keyId.Length);
                     cert1Id = Encoding.ASCII.GetString(keyId);
                 }
@@ -390,20 +390,20 @@ namespace LibEdi
                     if (keyLen < 6) // QL label
                         return (int)CryptErrors.UCL_FILE_REAL_LEN_TOO_SHORT;
                     ptr += 2;
-                    int intParam1 = *(int*)ptr;
+                    int firstLen = *(int*)ptr;
                     ptr += 4;
-                    if (intParam1 < 0 || keyLen - 10 < intParam1)
+                    if (firstLen < 0 || keyLen - 10 < firstLen)
                     {
                         return (int)CryptErrors.UCL_FILE_REAL_LEN_TOO_SHORT;
                     }
-                    ptr += intParam1;
-                    int intParam2 = *(int*)ptr;
+                    ptr += firstLen;
+                    int keyIdLen = *(int*)ptr;
                     ptr += 4;
-                    if (intParam2 < 0 || keyLen - 10 - intParam1 < intParam2)
+                    if (keyIdLen < 0 || keyLen - 10 - firstLen < keyIdLen)
                     {
                         return (int)CryptErrors.UCL_FILE_REAL_LEN_TOO_SHORT;
                     }
-                    keyId = new byte[Math.Min(intParam2, 255)];
+                    keyId = new byte[Math.Min(keyIdLen, 255)];
                     Marshal.Copy((IntPtr)ptr, keyId, 0, keyId.Length);
                     cert1Id = Encoding.ASCII.GetString(keyId);
                 }
