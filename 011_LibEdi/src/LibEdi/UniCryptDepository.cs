@@ -1505,10 +1505,10 @@ namespace LibEdi
                 message = null;
                 return icerr;
             }
-            var valrerelOfficeResponce = ValrerelOfficeInvokeServerPhoneSend(userId, sscData);
+            var valrerelOfficeResponse = ValrerelOfficeInvokeServerPhoneSend(userId, sscData);
             // A network failure is not caught here. It leaves as a CertAdmRemoteException from the
             // invoke helpers.
-            icerr = UniCryptWrapper.DecryptDataSSC(valrerelOfficeResponce, extKey, null, key, valrerelOfficeCert, out var reqData);
+            icerr = UniCryptWrapper.DecryptDataSSC(valrerelOfficeResponse, extKey, null, key, valrerelOfficeCert, out var reqData);
             if (icerr != 0)
             {
                 message = null;
@@ -1566,8 +1566,8 @@ namespace LibEdi
                 message = null;
                 return icerr;
             }
-            var valrerelOfficeResponce = ValrerelOfficeInvokeServerPhoneCheck(userId, sscData);
-            icerr = UniCryptWrapper.DecryptDataSSC(valrerelOfficeResponce, extKey, null, key, valrerelOfficeCert, out var reqData);
+            var valrerelOfficeResponse = ValrerelOfficeInvokeServerPhoneCheck(userId, sscData);
+            icerr = UniCryptWrapper.DecryptDataSSC(valrerelOfficeResponse, extKey, null, key, valrerelOfficeCert, out var reqData);
             if (icerr != 0)
             {
                 message = null;
