@@ -120,7 +120,7 @@ namespace Edi.Models
 			Dictionary<int, Dictionary<string, string>[]> tables,
 			XmlTextWriter wr,
 			string schemaName,
-			bool isChoiseContent)
+			bool isChoiceContent)
 		{
 			XmlSchemaComplexType cType = el.ElementSchemaType as XmlSchemaComplexType;
 
@@ -153,7 +153,7 @@ namespace Edi.Models
 
 					if (ch == null)
 					{
-						RMakeXml(it as XmlSchemaElement, tables, wr, schemaName, isChoiseContent);
+						RMakeXml(it as XmlSchemaElement, tables, wr, schemaName, isChoiceContent);
 					}
 					else
 					{
@@ -181,7 +181,7 @@ namespace Edi.Models
 										if (chel1 != null)
 										{
 											// Elements in a sequence inside a choice are written
-											// with isChoiseContent true, so required ones missing
+											// with isChoiceContent true, so required ones missing
 											// from the tables are not emitted empty.
 											RMakeXml(chel1, tables, wr, schemaName, true);
 										}
@@ -196,7 +196,7 @@ namespace Edi.Models
 			}
 			else
 			{
-				TryWriteXmlVal(el, tables, wr, isChoiseContent);
+				TryWriteXmlVal(el, tables, wr, isChoiceContent);
 			}
 		}
 
@@ -204,7 +204,7 @@ namespace Edi.Models
 			XmlSchemaElement el, 
 			Dictionary<int, Dictionary<string, string>[]> tables, 
 			XmlTextWriter wr, 
-			bool isChoiseContent)
+			bool isChoiceContent)
 		{
 			bool hasRowNum = false;
 			bool isWritten = false;
@@ -241,7 +241,7 @@ namespace Edi.Models
 							// A required element absent from a row is still written, empty or nil,
 							// so every row keeps its position; inside a choice it is left out
 							// instead.
-							if (el.MinOccurs > 0 && !isChoiseContent)
+							if (el.MinOccurs > 0 && !isChoiceContent)
 							{
 								TryWriteXmlElVal(el, wr, null, k);
 								isWritten = true;
@@ -265,7 +265,7 @@ namespace Edi.Models
 						}
 						else
 						{
-							if (el.MinOccurs > 0 && !isChoiseContent)
+							if (el.MinOccurs > 0 && !isChoiceContent)
 							{
 								TryWriteXmlElVal(el, wr, null, 0);
 								isWritten = true;
