@@ -17,7 +17,7 @@ namespace Edi.Models
 	private string[] _Tokens;
 	private string[] _Delimiters;
 	private int _LastVal;
-	private Dictionary<string, SplittedNameComponets> _CerifNameComponents;
+	private Dictionary<string, SplittedNameComponets> _CertNameComponents;
 	private static readonly string DOT = ".";
 
 	public NameFieldParser()
@@ -180,7 +180,7 @@ namespace Edi.Models
         }
 
         List<CertInfo> res = new List<CertInfo>();
-        _CerifNameComponents = new Dictionary<string, SplittedNameComponets>();
+        _CertNameComponents = new Dictionary<string, SplittedNameComponets>();
         int setToFind = -1;
         int setToCheck = -1;
         SplittedNameComponets lastCmp = null;
@@ -196,10 +196,10 @@ namespace Edi.Models
 
             // кэшируем разбор имени по серийному номеру сертификата
             SplittedNameComponets splitted;
-            if (!_CerifNameComponents.TryGetValue(ci.Serial, out splitted))
+            if (!_CertNameComponents.TryGetValue(ci.Serial, out splitted))
             {
                 splitted = CheckComponents(ConvertLatin(ci.Name));
-                _CerifNameComponents.Add(ci.Serial, splitted);
+                _CertNameComponents.Add(ci.Serial, splitted);
             }
 
             if (splitted == null || splitted.Tokens.Length < 2)
