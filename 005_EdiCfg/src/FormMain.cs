@@ -56,7 +56,7 @@ namespace EdiCfg
         #region Private fields
         private bool _Modified;
         private bool _StoredCertKeyListModified;
-        private bool _bServiceRuning;
+        private bool _bServiceRunning;
 
         /// <summary>
         /// Stored in the registry as its integer value.
@@ -486,31 +486,31 @@ namespace EdiCfg
             }
             else if (Page == PageKind.CertKey)
             {
-                // If the service check fails, _bServiceRuning is not updated, and the grid or the
+                // If the service check fails, _bServiceRunning is not updated, and the grid or the
                 // "service off" panel is shown from its last value.
                 if (CheckConnection())
                 {
                     // Re-sends the locally saved certificate list to the service. A failure here
                     // hides the grid just as an unreachable service does.
-                    _bServiceRuning = RestoreCerKey();
+                    _bServiceRunning = RestoreCerKey();
                 }
 
-                btRefreshCert.Visible = _bServiceRuning;
-                menuCertKey.Visible = _bServiceRuning;
+                btRefreshCert.Visible = _bServiceRunning;
+                menuCertKey.Visible = _bServiceRunning;
 
-                dgCertKey.Visible = _bServiceRuning;
-                panelInfoServiceOff.Visible = !_bServiceRuning;
-                mbtAddRow.Enabled = _bServiceRuning;
-                btAddRow.Enabled = _bServiceRuning;
+                dgCertKey.Visible = _bServiceRunning;
+                panelInfoServiceOff.Visible = !_bServiceRunning;
+                mbtAddRow.Enabled = _bServiceRunning;
+                btAddRow.Enabled = _bServiceRunning;
 
                 // Nothing can be deleted from an empty grid.
-                mbtDelRow.Enabled = _bServiceRuning && dgCertKey.RowCount > 0;
-                btDelRow.Enabled = _bServiceRuning && dgCertKey.RowCount > 0;
+                mbtDelRow.Enabled = _bServiceRunning && dgCertKey.RowCount > 0;
+                btDelRow.Enabled = _bServiceRunning && dgCertKey.RowCount > 0;
 
                 mbtSave.Enabled = StoredCertKeyListModified;
                 btSave.Enabled = StoredCertKeyListModified;
 
-                if (_bServiceRuning)
+                if (_bServiceRunning)
                 {
                     FillComboEdrpou();
                 }
