@@ -97,17 +97,17 @@ namespace TelleTor
         //неправильный конфигурационный файл
         return;
       }
-      XmlNode mypSettings = root.SelectSingleNode("applicationSettings");
-      if (mypSettings == null)
+      XmlNode appSettings = root.SelectSingleNode("applicationSettings");
+      if (appSettings == null)
       {
-        mypSettings = cfg.CreateElement("applicationSettings");
-        root.AppendChild(mypSettings);
+        appSettings = cfg.CreateElement("applicationSettings");
+        root.AppendChild(appSettings);
       }
-      root = mypSettings.SelectSingleNode("EdiClient.Properties.Settings");
+      root = appSettings.SelectSingleNode("EdiClient.Properties.Settings");
       if(root == null)
       {
         root = cfg.CreateElement("EdiClient.Properties.Settings");
-        mypSettings.AppendChild(root);
+        appSettings.AppendChild(root);
       }
       SetSettings(root, "mainService", this.MainService);
       SetSettings(root, "localPort", this.LocalPort.ToString());
