@@ -233,7 +233,7 @@ namespace MELVILIA.Document
                         // negative value means no limit.
                         if (propertyInfo.MaxLength > 0 && txt.Length > propertyInfo.MaxLength)
                         {
-                            txt = txt.Substring(0, (int)propertyInfo.MaxLength);
+                            txt = txt.Substring(0, propertyInfo.MaxLength);
                         }
                         return txt;
                     }
@@ -266,7 +266,7 @@ namespace MELVILIA.Document
                         // and dates are never cut.
                         if (propertyInfo.MaxLength > 0 && txt.Length > propertyInfo.MaxLength && propertyInfo.DicType == TypeProperty.typeText)
                         {
-                            txt = txt.Substring(0, (int)propertyInfo.MaxLength);
+                            txt = txt.Substring(0, propertyInfo.MaxLength);
                         }
                         return txt;
                     }
@@ -411,7 +411,7 @@ namespace MELVILIA.Document
 
                         if (propertyInfo.MaxLength > 0 && txt.Length > propertyInfo.MaxLength)
                         {
-                            txt = txt.Substring(0, (int)propertyInfo.MaxLength);
+                            txt = txt.Substring(0, propertyInfo.MaxLength);
                         }
 
                         // Empty text is stored as null, so "" and a missing value are treated
@@ -427,7 +427,7 @@ namespace MELVILIA.Document
                         // For a text-kind dictionary longer than MaxLength the value is truncated
                         // and returned as text; otherwise it is converted by DicType below.
                         if (propertyInfo.MaxLength > 0 && valueDicTxt.Length > propertyInfo.MaxLength && propertyInfo.DicType == TypeProperty.typeText)
-                            valueDicTxt = valueDicTxt.Substring(0, (int)propertyInfo.MaxLength);
+                            valueDicTxt = valueDicTxt.Substring(0, propertyInfo.MaxLength);
                         else
                         {
                             try
