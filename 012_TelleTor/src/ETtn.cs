@@ -57,8 +57,7 @@ namespace TelleTor
 
             var ds = new ETtnDocSend(null);
             var svc = new SdoSvc();
-            var ret = ds.SendDoc(mc, svc, req);  
-            return ret;
+            return ds.SendDoc(mc, svc, req);
         }
 
         public static ETtnSendAppResp SendApp(MeCallCtx mc, ETtnSendAppReq req, IMeLic meLic)

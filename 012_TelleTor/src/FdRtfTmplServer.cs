@@ -34,8 +34,7 @@ namespace TelleTor
 
             public TmplResp GetTempalte(DocTmpl docTmpl)
             {
-                TmplResp resp = FdMainApi.RtfGetTempalte(null, docTmpl);
-                return resp;
+                return FdMainApi.RtfGetTempalte(null, docTmpl);
             }
 
             public GetTmplByCharCodeResp GetTmplByCharCode(string charCode, string ownerEdrpou)
@@ -47,8 +46,7 @@ namespace TelleTor
                     CharCode = charCode,
                     OwnerEdrpou = ownerEdrpou
                 };
-                GetTmplByCharCodeResp resp = FdMainApi.RtfGetTmplByCharCode(null, t);
-                return resp;
+                return FdMainApi.RtfGetTmplByCharCode(null, t);
             }
 
             public GetTmplByVersionResp GetTmplByVersion(string version)
@@ -57,8 +55,7 @@ namespace TelleTor
                 {
                     Version = version
                 };
-                GetTmplByVersionResp resp = FdMainApi.RtfGetTmplByVersion(null, t);
-                return resp;
+                return FdMainApi.RtfGetTmplByVersion(null, t);
             }
         }
     }

@@ -13,8 +13,7 @@ namespace TelleTor
             var req = new LibEdi.Service.Models.XWDfsDeleteReq() { SignedMsgId = signedMsgId };
             // The response is returned as is. Out values are copied from it even on error, so they
             // may be null.
-            var resp = FdMainApi.DfsDelete(null, req);
-            return resp;
+            return FdMainApi.DfsDelete(null, req);
         }
 
         /// <summary>
@@ -41,8 +40,7 @@ namespace TelleTor
         public ResponseBase DfsSend(string fileName, string senderEMail, byte[] data)
         {
             var req = new LibEdi.Service.Models.XWDfsSendReq() { FileName = fileName, SenderEMail = senderEMail, Data = data };
-            var resp = FdMainApi.DfsSend(null, req);
-            return resp;
+            return FdMainApi.DfsSend(null, req);
         }
     }
 }
