@@ -120,8 +120,7 @@ namespace EdiCfg
                     // Each read writes the current token password into the selected item before
                     // building the id.
                     info.TokenPassword = TokenPass;
-                    var tokenId = info.ToTokenId();
-                    return tokenId;
+                    return info.ToTokenId();
                 }
                 return null;
             }

@@ -92,8 +92,7 @@ namespace MELVILIA.Report.Control
         {
             decimal koef = PView.Report.ReportZoom;
             float size = current_font.Size;
-            Font font = new Font(current_font.FontFamily, size * (float)koef - 0.05f * size, current_font.Style, current_font.Unit);
-            return font;
+            return new Font(current_font.FontFamily, size * (float)koef - 0.05f * size, current_font.Style, current_font.Unit);
         }
 
         /// <summary>
