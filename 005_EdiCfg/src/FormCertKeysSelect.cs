@@ -336,7 +336,7 @@ namespace EdiCfg
                                 int err = LibEdi.UniCryptWrapper.CheckSKMatchCert(keyBuff, certBuff, password);
                                 // Result 8 is the only one answered with the invalid-password
                                 // message. Any other non-zero result skips the file silently.
-                                if (err == 8)
+                                if (err == (int)CryptErrors.CRYPT_BAD_PASSWORD)
                                 {
                                     ShowMessage(string.Format(Properties.Resources.PrivateKeyInvalidPswd, fk.Name), FormCertKeysException.ExceptionType.info);
                                 }
@@ -420,7 +420,7 @@ namespace EdiCfg
                             else
                             {
                                 int err = LibEdi.UniCryptWrapper.CheckSKMatchCert(token?.ToUADongleId(), certBuff, frm.Password);
-                                if (err == 8)
+                                if (err == (int)CryptErrors.CRYPT_BAD_PASSWORD)
                                 {
                                     ShowMessage(string.Format(Properties.Resources.CertCKInvalidPswd, fi.Name), FormCertKeysException.ExceptionType.error);
                                     continue;

@@ -1767,7 +1767,7 @@ namespace EdiCfg
                                             // With named keys any non-zero result counts as a
                                             // wrong password, and both passwords are cleared
                                             // before the retry.
-                                            if (chckres == 8 ||
+                                            if (chckres == (int)CryptErrors.CRYPT_BAD_PASSWORD ||
                                                 (crkeyitem.Token?.UseNamedKeys ?? false) && chckres != 0)
                                             {
                                                 MessageBox.Show(string.Format(
@@ -1860,7 +1860,7 @@ namespace EdiCfg
                                                 // Result 8 retries the same item with a new
                                                 // password. Result 6 offers removal. Result 0 loads
                                                 // the certificate; any other result leaves it unloaded.
-                                                if (chckres == 8)
+                                                if (chckres == (int)CryptErrors.CRYPT_BAD_PASSWORD)
                                                 {
                                                     MessageBox.Show(
                                                         string.Format(
@@ -1869,7 +1869,7 @@ namespace EdiCfg
                                                     pwd = "";
                                                     crkey_ind--;
                                                 }
-                                                else if (chckres == 6)
+                                                else if (chckres == (int)CryptErrors.CRYPT_SK_NOT_MATCH)
                                                 {
                                                     var res = MessageBox.Show(
                                                         string.Format(
