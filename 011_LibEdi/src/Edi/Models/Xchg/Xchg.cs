@@ -342,7 +342,7 @@ namespace Edi.Models.Xchg
                       // Return code 8 from CheckSKMatchCert is reported as a wrong password; any
                       // other non-zero code is reported as a key that does not match the
                       // certificate.
-                      if (iRetCode1 == 8) { errStr += $"{string.Format(LibEdi.Msg.CertWrongPwd, ckli.CertFileName)}"; } // CertWrongPwd = "Невiрно заданий пароль доступу до закритого ключа для сертифіката '{0}'";
+                      if (iRetCode1 == (int)CryptErrors.CRYPT_BAD_PASSWORD) { errStr += $"{string.Format(LibEdi.Msg.CertWrongPwd, ckli.CertFileName)}"; } // CertWrongPwd = "Невiрно заданий пароль доступу до закритого ключа для сертифіката '{0}'";
                       else if (iRetCode1 != 0) { errStr += $"{string.Format(LibEdi.Msg.CertNotMatchKey, ckli.CertFileName)}"; } // CertNotMatchKey = "Переданий ключ не відповідає сертифікату '{0}'"
                     }
                   }
@@ -382,7 +382,7 @@ namespace Edi.Models.Xchg
                       int iRetCode1 = UniCryptWrapper.CheckSKMatchCert(st?.ToUADongleId(), ckli.Cert, ckli.Password);
                       // Codes 6 and 8 both mean the cloud key password failed; any other non-zero
                       // code is not reported.
-                      if (iRetCode1 == 6 || iRetCode1 == 8) { errStr += $"{string.Format(LibEdi.Msg.CertNoPwdCloudKey, ckli.CertFileName)}"; }
+                      if (iRetCode1 == (int)CryptErrors.CRYPT_SK_NOT_MATCH || iRetCode1 == (int)CryptErrors.CRYPT_BAD_PASSWORD) { errStr += $"{string.Format(LibEdi.Msg.CertNoPwdCloudKey, ckli.CertFileName)}"; }
                     }
                   }
                   else { errStr += $"{string.Format(LibEdi.Msg.CertNoKey, ckli.CertFileName)}"; } // CertNoKey = "По сертифікату '{0}' не задано ні ключ, ні токен!"
@@ -584,10 +584,10 @@ namespace Edi.Models.Xchg
         if (tkiResp.SlotId != token.SlotId) { throw new ExceptionErrCase(EdiError.Errors.ETokenSlotNotFound); }
         if (tkiResp.ProviderName != token.ProviderName) { throw new ExceptionErrCase(EdiError.Errors.ESelectedTokenNotFound); }
         int result = UniCryptWrapper.CheckSKMatchCert(token.ToUADongleId(), certBuff, pwd);
-        if (result == 6) { throw new ExceptionErrCase(EdiError.Errors.ECryptSkNotMatch); }
+        if (result == (int)CryptErrors.CRYPT_SK_NOT_MATCH) { throw new ExceptionErrCase(EdiError.Errors.ECryptSkNotMatch); }
         // For named-key tokens, any non-zero result counts as a bad password, not only codes 1 and
         // 8.
-        if (result == 8 || result == 1 || (tkiResp.UseNamedKeys && result != 0))
+        if (result == (int)CryptErrors.CRYPT_BAD_PASSWORD || result == 1 || (tkiResp.UseNamedKeys && result != 0))
         { throw new ExceptionErrCase(EdiError.Errors.ECryptBadPassword); }
         if (result != 0) { throw new ExceptionErrCase(EdiError.Errors.ECryptSkNotMatch); }
       }
