@@ -1741,7 +1741,7 @@ namespace EdiCfg
                                                 // shown, the password is cleared and the same item
                                                 // is retried. Any other non-zero result leaves the
                                                 // item unloaded and moves on.
-                                                case 8:
+                                                case (int)CryptErrors.CRYPT_BAD_PASSWORD:
                                                     MessageBox.Show(
                                                         string.Format(Properties.Resources.PrivateKeyInvalidPswd, crkeyitem.KeyFileName));
                                                     crkey_ind--;
