@@ -120,8 +120,7 @@ namespace EdiCfg
                     // Each read writes the current token password into the selected item before
                     // building the id.
                     info.TokenPassword = TokenPass;
-                    var tokenId = info.ToTokenId();
-                    return tokenId;
+                    return info.ToTokenId();
                 }
                 return null;
             }
@@ -208,7 +207,7 @@ namespace EdiCfg
 
             if (tokensInfoList != null)
             {
-                UADonglesKeyInfo[] keyInfojList = null;
+                UADonglesKeyInfo[] keyInfoList = null;
 
                 // browse all dongles/tokens
                 foreach (var token in tokensInfoList)
@@ -227,13 +226,13 @@ namespace EdiCfg
                     }
                     else
                     {
-                        if (UniCryptWrapper.Dongles_EnumTokenKeys(UADongleId.FromInfo(token), out keyInfojList) == 0)
+                        if (UniCryptWrapper.Dongles_EnumTokenKeys(UADongleId.FromInfo(token), out keyInfoList) == 0)
                         {
 
                             // look through all key pairs in token
-                            if (keyInfojList != null)
+                            if (keyInfoList != null)
                             {
-                                foreach (var keyInfo in keyInfojList)
+                                foreach (var keyInfo in keyInfoList)
                                 {
                                     if (extCertInfo.subjectKeyIdentifier == keyInfo.keyId)
                                     {

@@ -56,7 +56,7 @@ namespace EdiCfg
         #region Private fields
         private bool _Modified;
         private bool _StoredCertKeyListModified;
-        private bool _bServiceRuning;
+        private bool _bServiceRunning;
 
         /// <summary>
         /// Stored in the registry as its integer value.
@@ -486,31 +486,31 @@ namespace EdiCfg
             }
             else if (Page == PageKind.CertKey)
             {
-                // If the service check fails, _bServiceRuning is not updated, and the grid or the
+                // If the service check fails, _bServiceRunning is not updated, and the grid or the
                 // "service off" panel is shown from its last value.
                 if (CheckConnection())
                 {
                     // Re-sends the locally saved certificate list to the service. A failure here
                     // hides the grid just as an unreachable service does.
-                    _bServiceRuning = RestoreCerKey();
+                    _bServiceRunning = RestoreCerKey();
                 }
 
-                btRefreshCert.Visible = _bServiceRuning;
-                menuCertKey.Visible = _bServiceRuning;
+                btRefreshCert.Visible = _bServiceRunning;
+                menuCertKey.Visible = _bServiceRunning;
 
-                dgCertKey.Visible = _bServiceRuning;
-                panelInfoServiceOff.Visible = !_bServiceRuning;
-                mbtAddRow.Enabled = _bServiceRuning;
-                btAddRow.Enabled = _bServiceRuning;
+                dgCertKey.Visible = _bServiceRunning;
+                panelInfoServiceOff.Visible = !_bServiceRunning;
+                mbtAddRow.Enabled = _bServiceRunning;
+                btAddRow.Enabled = _bServiceRunning;
 
                 // Nothing can be deleted from an empty grid.
-                mbtDelRow.Enabled = _bServiceRuning && dgCertKey.RowCount > 0;
-                btDelRow.Enabled = _bServiceRuning && dgCertKey.RowCount > 0;
+                mbtDelRow.Enabled = _bServiceRunning && dgCertKey.RowCount > 0;
+                btDelRow.Enabled = _bServiceRunning && dgCertKey.RowCount > 0;
 
                 mbtSave.Enabled = StoredCertKeyListModified;
                 btSave.Enabled = StoredCertKeyListModified;
 
-                if (_bServiceRuning)
+                if (_bServiceRunning)
                 {
                     FillComboEdrpou();
                 }
@@ -1741,7 +1741,7 @@ namespace EdiCfg
                                                 // shown, the password is cleared and the same item
                                                 // is retried. Any other non-zero result leaves the
                                                 // item unloaded and moves on.
-                                                case 8:
+                                                case (int)CryptErrors.CRYPT_BAD_PASSWORD:
                                                     MessageBox.Show(
                                                         string.Format(Properties.Resources.PrivateKeyInvalidPswd, crkeyitem.KeyFileName));
                                                     crkey_ind--;
@@ -1767,7 +1767,7 @@ namespace EdiCfg
                                             // With named keys any non-zero result counts as a
                                             // wrong password, and both passwords are cleared
                                             // before the retry.
-                                            if (chckres == 8 ||
+                                            if (chckres == (int)CryptErrors.CRYPT_BAD_PASSWORD ||
                                                 (crkeyitem.Token?.UseNamedKeys ?? false) && chckres != 0)
                                             {
                                                 MessageBox.Show(string.Format(
@@ -1860,7 +1860,7 @@ namespace EdiCfg
                                                 // Result 8 retries the same item with a new
                                                 // password. Result 6 offers removal. Result 0 loads
                                                 // the certificate; any other result leaves it unloaded.
-                                                if (chckres == 8)
+                                                if (chckres == (int)CryptErrors.CRYPT_BAD_PASSWORD)
                                                 {
                                                     MessageBox.Show(
                                                         string.Format(
@@ -1869,7 +1869,7 @@ namespace EdiCfg
                                                     pwd = "";
                                                     crkey_ind--;
                                                 }
-                                                else if (chckres == 6)
+                                                else if (chckres == (int)CryptErrors.CRYPT_SK_NOT_MATCH)
                                                 {
                                                     var res = MessageBox.Show(
                                                         string.Format(
