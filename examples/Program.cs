@@ -32,7 +32,7 @@ namespace Examples
 
         static readonly string Base = AppDomain.CurrentDomain.BaseDirectory;
 
-        /// <summary>001_MELVILIAConfig: the MELVILIA section, key=value info, the bitness folder, the installers.</summary>
+        /// <summary>MELVILIA.Config: the MELVILIA section, key=value info, the bitness folder, the installers.</summary>
         static void Config()
         {
             Console.WriteLine("program config, Server address: " + new AppConfig().GetValue("Server", "address"));
@@ -71,7 +71,7 @@ namespace Examples
             }
         }
 
-        /// <summary>008_MELVILIAClient: the client channel of the config, to a remoting server started here.</summary>
+        /// <summary>MELVILIA.Client: the client channel of the config, to a remoting server started here.</summary>
         static void Channel()
         {
             int port = FreePort();

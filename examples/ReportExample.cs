@@ -17,7 +17,7 @@ using PropertyInfo = MELVILIA.Document.MetaInfo.PropertyInfo;
 
 namespace Examples
 {
-    /// <summary>003_MELVILIAReport: a small report in a ReportView on a form, a cell edited through its InputControl, a page to PDF and to an image.</summary>
+    /// <summary>MELVILIA.Report: a small report in a ReportView on a form, a cell edited through its InputControl, a page to PDF and to an image.</summary>
     static class ReportExample
     {
         const string Layout = "<tgr charcode='EXAMPLE'>"

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Tests.Libraries
 {
-    /// <summary>008_MELVILIAClient: the client channel of the config, to a remoting server on loopback.</summary>
+    /// <summary>MELVILIA.Client: the client channel of the config, to a remoting server on loopback.</summary>
     public class ClientChannelTests
     {
         public class Echo : MarshalByRefObject

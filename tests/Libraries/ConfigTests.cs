@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests.Libraries
 {
-    /// <summary>001_MELVILIAConfig through its public calls.</summary>
+    /// <summary>MELVILIA.Config through its public calls.</summary>
     public class ConfigTests
     {
         [Fact]

@@ -17,7 +17,7 @@ using PropertyInfo = MELVILIA.Document.MetaInfo.PropertyInfo;
 
 namespace Tests.Libraries
 {
-    /// <summary>003_MELVILIAReport: a report shown in a ReportView on a form, edited through its InputControl, printed.</summary>
+    /// <summary>MELVILIA.Report: a report shown in a ReportView on a form, edited through its InputControl, printed.</summary>
     public class ReportViewTests
     {
         // The page's text as poppler's pdftotext reads it.
