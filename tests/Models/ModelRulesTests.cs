@@ -48,13 +48,15 @@ namespace Tests.Models
         }
 
         [Fact]
-        public void AnEqualsSignInATransportHeaderValueIsReadBack()
+        public void AnEqualsSignAndTheDatesInATransportHeaderAreReadBack()
         {
-            var hd = new TTransHd { EDRPOU = "12345678", SUBJECT = "Рахунок: сума = 100 грн" };
+            var hd = new TTransHd { EDRPOU = "12345678", SUBJECT = "Рахунок: сума = 100 грн", DATE_BEG = new DateTime(2026, 1, 31).ToOADate(), DATE_END = new DateTime(2026, 2, 28).ToOADate() };
             var read = new TTransHd();
             Assert.True(read.ParseBlock(hd.MakeBlock(), out _));
             Assert.Equal("Рахунок: сума = 100 грн", read.SUBJECT);
             Assert.Equal("12345678", read.EDRPOU);
+            Assert.Equal(new DateTime(2026, 1, 31), DateTime.FromOADate(read.DATE_BEG));
+            Assert.Equal(new DateTime(2026, 2, 28), DateTime.FromOADate(read.DATE_END));
         }
 
         [Fact]

@@ -429,13 +429,13 @@ namespace LibEdi
 				case "SUBJECT": this.SUBJECT = val; break;
 				case "DATE_BEG":
 					DateTime dt;
-					if (DateTime.TryParseExact(val, "dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dt))
+					if (DateTime.TryParseExact(val, new[] { "dd.MM.yyyy", "dd/MM/yyyy" }, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dt))
 						this.DATE_BEG = dt.ToOADate();
 					else
 						this.DATE_BEG = 0;	
 					break;
 				case "DATE_END":
-					if (DateTime.TryParseExact(val, "dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dt))
+					if (DateTime.TryParseExact(val, new[] { "dd.MM.yyyy", "dd/MM/yyyy" }, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dt))
 						this.DATE_END = dt.ToOADate();
 					else
 						this.DATE_END = 0;
