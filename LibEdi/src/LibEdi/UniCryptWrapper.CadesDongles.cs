@@ -262,82 +262,82 @@ namespace LibEdi
 				i = UCLCTX_GetContainerInfos(signedData, signedData.Length, Infos, ref infosCnt, recordP);
 				if (i != 0)
 					return i;
-			}
 
-			// outData is replaced after each added timestamp, and later signers are stamped on top
-			// of the previous result. Signer indices stay stable because adding a timestamp does
-			// not reorder signers.
-			outData = signedData;
+				// outData is replaced after each added timestamp, and later signers are stamped on top
+				// of the previous result. Signer indices stay stable because adding a timestamp does
+				// not reorder signers.
+				outData = signedData;
 
-			// tsHost and tsPort carry over between signers. A signer whose certificate names no
-			// timestamping point reuses the previous signer's server, or the configured one.
-			UniCryptSrvReq.GetTSPSERVERData(NmrDefaultCryptLib, ref tsHost, ref tsPort);
+				// tsHost and tsPort carry over between signers. A signer whose certificate names no
+				// timestamping point reuses the previous signer's server, or the configured one.
+				UniCryptSrvReq.GetTSPSERVERData(NmrDefaultCryptLib, ref tsHost, ref tsPort);
 
-			for (int j = 0; j < Infos.Length; j++)
-			{
-				// Infos still holds the pointers into the scratch buffer, which is no longer
-				// pinned here. The signer certificate and signature are read through those
-				// pointers.
-				UACADESInfo si = Infos[j];
-                if (si.signerCert.datalen != 0 && si.signatureTS.datalen == 0)
+				for (int j = 0; j < Infos.Length; j++)
 				{
-					byte[] cert = new byte[si.signerCert.datalen];
-					Marshal.Copy(si.signerCert.data, cert, 0, si.signerCert.datalen);
-
-                    UACertInfo info;
-					i = UCL_Cert_GetStructB(cert, out info);
-					if (i != 0)
-						return i;
-
-					// A certificate without an EDRPOU is matched by DRFO instead.
-					if ((string.IsNullOrEmpty(info.EDRPOU) ? info.DRFO : info.EDRPOU) != orgEdrpou)
-						continue;
-
-					byte[] timestamp;
-					int WSAResponse;
-
-					if (cert != null)
+					// Infos holds pointers into the scratch buffer, which stays pinned until the
+					// loop ends. The signer certificate and signature are read through those
+					// pointers.
+					UACADESInfo si = Infos[j];
+                    if (si.signerCert.datalen != 0 && si.signatureTS.datalen == 0)
 					{
-						UAExtCertInfo extCertInfo = new UAExtCertInfo();
+						byte[] cert = new byte[si.signerCert.datalen];
+						Marshal.Copy(si.signerCert.data, cert, 0, si.signerCert.datalen);
 
-						if (_UCLD.UCLD_Cert_GetExtStructB(_UniLib, _NmrDefaultCryptLib, cert, cert.Length, ref extCertInfo) == 0)
+                        UACertInfo info;
+						i = UCL_Cert_GetStructB(cert, out info);
+						if (i != 0)
+							return i;
+
+						// A certificate without an EDRPOU is matched by DRFO instead.
+						if ((string.IsNullOrEmpty(info.EDRPOU) ? info.DRFO : info.EDRPOU) != orgEdrpou)
+							continue;
+
+						byte[] timestamp;
+						int WSAResponse;
+
+						if (cert != null)
 						{
-							if (!string.IsNullOrEmpty(extCertInfo.accessTimeStamping))
+							UAExtCertInfo extCertInfo = new UAExtCertInfo();
+
+							if (_UCLD.UCLD_Cert_GetExtStructB(_UniLib, _NmrDefaultCryptLib, cert, cert.Length, ref extCertInfo) == 0)
 							{
-								Uri uri = new Uri(extCertInfo.accessTimeStamping);
-								tsHost = uri.Host + uri.AbsolutePath;
-								if (uri.IsDefaultPort)
-									tsPort = 80;
-								else
-									tsPort = (ushort)uri.Port;
+								if (!string.IsNullOrEmpty(extCertInfo.accessTimeStamping))
+								{
+									Uri uri = new Uri(extCertInfo.accessTimeStamping);
+									tsHost = uri.Host + uri.AbsolutePath;
+									if (uri.IsDefaultPort)
+										tsPort = 80;
+									else
+										tsPort = (ushort)uri.Port;
+								}
 							}
 						}
+
+						if (si.signature.data == IntPtr.Zero || si.signature.datalen == 0)
+							return (int)CryptErrors.CRYPT_E_NOMEM;
+
+						byte[] sign = new byte[si.signature.datalen];
+						Marshal.Copy(si.signature.data, sign, 0, sign.Length);
+
+                        // The timestamp covers the signature value, not the signed content.
+                        i = RequestTimestamp(userId, sign, cert, out timestamp, out WSAResponse, tsHost, tsPort, timeout);
+						if (i != 0)
+							return i;
+
+						int outDataLen = 0;
+						i = UCLCTX_AddTimestampExt(outData, outData.Length, j, timestamp, timestamp.Length, null, ref outDataLen);
+						if (i != 0)
+							return i;
+						signedData = new byte[outDataLen];
+						i = UCLCTX_AddTimestampExt(outData, outData.Length, j, timestamp, timestamp.Length, signedData, ref outDataLen);
+						if (i != 0)
+							return i;
+
+                        if (signedData.Length != outDataLen)
+                            Array.Resize(ref signedData, outDataLen);
+
+						outData = signedData;
 					}
-
-					if (si.signature.data == IntPtr.Zero || si.signature.datalen == 0)
-						return (int)CryptErrors.CRYPT_E_NOMEM;
-
-					byte[] sign = new byte[si.signature.datalen];
-					Marshal.Copy(si.signature.data, sign, 0, sign.Length);
-
-                    // The timestamp covers the signature value, not the signed content.
-                    i = RequestTimestamp(userId, sign, cert, out timestamp, out WSAResponse, tsHost, tsPort, timeout);
-					if (i != 0)
-						return i;
-
-					int outDataLen = 0;
-					i = UCLCTX_AddTimestampExt(outData, outData.Length, j, timestamp, timestamp.Length, null, ref outDataLen);
-					if (i != 0)
-						return i;
-					signedData = new byte[outDataLen];
-					i = UCLCTX_AddTimestampExt(outData, outData.Length, j, timestamp, timestamp.Length, signedData, ref outDataLen);
-					if (i != 0)
-						return i;
-
-                    if (signedData.Length != outDataLen)
-                        Array.Resize(ref signedData, outDataLen);
-
-					outData = signedData;
 				}
 			}
 
@@ -371,25 +371,25 @@ namespace LibEdi
 				i = UCLCTX_GetContainerInfos(signedData, signedData.Length, Infos, ref infosCnt, recordP);
 				if (i != 0)
 					return i;
-			}
 
 
-			// The list has one entry per signer, in signer order, with null where the signer
-			// carries no certificate, so indices match those of CadesGetInfo.
-			for (int j = 0; j < Infos.Length; j++)
-			{
-				UACADESInfo si = Infos[j];
-				if (certs == null)
-					certs = new List<byte[]>();
-
-				if (si.signerCert.datalen != 0)
+				// The list has one entry per signer, in signer order, with null where the signer
+				// carries no certificate, so indices match those of CadesGetInfo.
+				for (int j = 0; j < Infos.Length; j++)
 				{
-					byte[] encSignerCert = new byte[si.signerCert.datalen];
-					Marshal.Copy(si.signerCert.data, encSignerCert, 0, si.signerCert.datalen);
-					certs.Add(encSignerCert);
+					UACADESInfo si = Infos[j];
+					if (certs == null)
+						certs = new List<byte[]>();
+
+					if (si.signerCert.datalen != 0)
+					{
+						byte[] encSignerCert = new byte[si.signerCert.datalen];
+						Marshal.Copy(si.signerCert.data, encSignerCert, 0, si.signerCert.datalen);
+						certs.Add(encSignerCert);
+					}
+					else
+						certs.Add(null);
 				}
-				else
-					certs.Add(null);
 			}
 
 			return i;
