@@ -34,7 +34,7 @@ namespace TelleTor
         VALRERELBuffType bufType = UniCryptWrapper.Buffer_GetType(buf);
         switch (bufType)
         {
-          case VALRERELBuffType.Base64:
+          case VALRERELBuffType.BUF_UNKNOWN:
             string sBase64;
             // A failed decode breaks out of the switch and then the loop, returning the buffer as
             // it stands.
@@ -42,13 +42,12 @@ namespace TelleTor
             if (!Packed.IsBase64(sBase64)) { break; }
             try { buf = Convert.FromBase64String(sBase64); } catch { break; }
             continue;
-          case VALRERELBuffType.Lzma:
+          case VALRERELBuffType.BUF_PACKED:
             buf = Packed.UnpackRawLZMA(buf);
             continue;
           default:
             // Any other type is treated as a signed or encrypted block. The loop only ends once
-            // Crypto.ParseBlock succeeds and the result is classed as Base64 or Lzma but cannot be
-            // unwrapped further.
+            // the buffer is of no known type and is not Base64 text.
             ParseMsgResp ldRsp1 = Crypto.ParseBlock(buf);
             if (ldRsp1.Code != Edi.Models.Errors.OK)
             {
