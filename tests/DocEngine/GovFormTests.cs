@@ -67,6 +67,14 @@ namespace Tests.DocEngine
         }
 
         [Fact]
+        public void AnFssTemplateWithABlankFirstLineLoads()
+        {
+            var ztp = new ZTPDocument();
+            ztp.LoadTemplateFssDocument(new MemoryStream(Encoding.GetEncoding(1251).GetBytes("\r\n[HEAD]\r\nR01G1 = A\r\n")));
+            Assert.Equal("A", ztp.SectionItemsDic["HEAD"].SectionFieldsDic["R01G1"]);
+        }
+
+        [Fact]
         public void FormWithoutItsFilesAnswersTheMissingTemplateError()
         {
             PtnPrintResp r = GovMakeDoc.Print("J1201003", new PtnPrintReq(), Encoding.UTF8.GetBytes("<DECLAR/>"), null, null, false, null);

@@ -115,8 +115,7 @@ namespace Edi.Models
 
         /// <summary>
         /// Every section is typed as a string in table 0, and every line that is not a header goes
-        /// through field parsing. Lines before the first header throw, because the empty name has
-        /// no section.
+        /// through field parsing. Lines before the first header are skipped.
         /// </summary>
         public virtual void LoadTemplateFssDocument( Stream ini_file )
         {
@@ -150,7 +149,7 @@ namespace Edi.Models
                     prevSectionName = sectionHeader;
                     continue;
                 }
-                else//поля секции или содержимое тега <PRG> или <XSD>
+                else if ( prevSectionName != string.Empty )//поля секции или содержимое тега <PRG> или <XSD>
                 {
 
                     AddIniSectionField( strLine, sectionItemsDic[ prevSectionName ].SectionFieldsDic );
