@@ -189,6 +189,22 @@ namespace Tests.Ettn
         }
 
         [Fact]
+        public void AWaybillDeclaredInWindows1251KeepsItsTextWhenSignedAndWrapped()
+        {
+            var doc = new XmlDocument { PreserveWhitespace = true };
+            doc.Load(new MemoryStream(MakeWaybill(Originator, "TTN-4")));
+            ((XmlDeclaration)doc.FirstChild).Encoding = "windows-1251";
+            var signed = Sign(Encoding.GetEncoding(1251).GetBytes(doc.InnerXml), f.Crypto.Key1, f.Crypto.Cert1);
+            var wrapped = new ETtnExport().Export(new ETtnMakeXmlDocReq { Body = signed.Body, Tables = new Dictionary<int, Dictionary<string, string>[]>() });
+            Assert.Equal(Errors.OK, wrapped.Code);
+            foreach (var body in new[] { signed.Body, wrapped.Body })
+            {
+                doc.Load(new MemoryStream(body));
+                Assert.Equal("ТОВ Тест", doc.SelectSingleNode("//HNAME").InnerText);
+            }
+        }
+
+        [Fact]
         public void TheReceiptsTonnageReadsBackUnderAUkrainianCulture()
         {
             var culture = System.Threading.Thread.CurrentThread.CurrentCulture;

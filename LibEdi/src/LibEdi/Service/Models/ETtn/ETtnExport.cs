@@ -401,8 +401,10 @@ namespace LibEdi.Service.Models.ETtn
                 }
             }
 
-            // The result is taken from InnerXml and encoded as UTF-8.
-            resp.Body = Encoding.UTF8.GetBytes(doc.InnerXml);
+            // The result is taken from InnerXml and encoded as its XML declaration names, UTF-8
+            // when it names none.
+            XmlDeclaration decl = doc.FirstChild as XmlDeclaration;
+            resp.Body = (string.IsNullOrEmpty(decl?.Encoding) ? Encoding.UTF8 : Encoding.GetEncoding(decl.Encoding)).GetBytes(doc.InnerXml);
 
             return resp;
         }

@@ -201,7 +201,9 @@ namespace LibEdi.Service.Models.ETtn
 			signEl.AppendChild(text);
 			declarNode.AppendChild(signEl);
 
-			return Encoding.UTF8.GetBytes(xDoc.InnerXml);
+			// The text is encoded as its XML declaration names, UTF-8 when it names none.
+			XmlDeclaration decl = xDoc.FirstChild as XmlDeclaration;
+			return (string.IsNullOrEmpty(decl?.Encoding) ? Encoding.UTF8 : Encoding.GetEncoding(decl.Encoding)).GetBytes(xDoc.InnerXml);
 		}
 	}
 }
